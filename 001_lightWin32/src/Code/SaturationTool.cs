@@ -1,0 +1,299 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace light
+{
+    partial class SaturationTool : Form, ImageTransform
+    {
+        private static int MAX_VALUE = 65535;
+
+        private ImageViewer viewer_;
+        private GraphFunction func_;
+        private bool firstupdate_;
+        public bool ok_;
+        private bool stopupdate_;
+
+        private RadioGroup methodlist;
+        private ValueControl parameterscroll;
+        private System.Windows.Forms.Button okbutton;
+        private System.Windows.Forms.Button cancelbutton;
+        private System.Windows.Forms.CheckBox protectbutton;
+        private Graph methodgraph;
+        private Graph resultgraph;
+        private ImageViewer originalview;
+        private ImageViewer resultview;
+
+        public SaturationTool(ImageViewer v)
+        {
+            viewer_ = v;
+            func_ = null;
+            firstupdate_ = true;
+            ok_ = false;
+            stopupdate_ = false;
+
+            try
+            {
+                InitializeComponent();
+                UpdateGraph();
+            }
+            catch
+            {
+                Dispose(true);
+                throw;
+            }
+        }
+
+        void si()
+        {
+        }
+
+        void InitializeComponent()
+        {
+            methodlist = new RadioGroup();
+            SuspendLayout();
+            methodlist.SuspendLayout();
+
+            //
+            // radio buttons to switch between different plot modes
+            //
+            methodlist.Text = "Method:";
+            methodlist.Choices = new string[] {
+                "Multiplicative",
+                "Exponential" };
+            methodlist.SelectedIndex = 0;
+            methodlist.Name = "methodlist";
+            methodlist.RowCount = 2;
+            methodlist.SelectedChanged += new EventHandler(methodlist_SelectedChanged);
+
+            //
+            // scroll bar for changing the parameters of the plot
+            //
+            parameterscroll = new ValueControl();
+            parameterscroll.Accelerate = true;
+            parameterscroll.Resolution = 0.02f;
+            parameterscroll.Minimum = 0;
+            parameterscroll.Maximum = 5;
+            parameterscroll.Value = 1;
+            parameterscroll.Text = "Slope:";
+            parameterscroll.Name = "parameterscroll";
+            parameterscroll.TabIndex = 2;
+            parameterscroll.ValueChanged += new EventHandler(parameterscroll_ValueChanged);
+
+            //
+            // ok and cancel button
+            //
+            protectbutton = new System.Windows.Forms.CheckBox();
+            protectbutton.AutoSize = true;
+            protectbutton.CausesValidation = false;
+            protectbutton.Checked = false;
+            protectbutton.Name = "protectbutton";
+            protectbutton.Text = "Protect Tint";
+            protectbutton.Font = MyStyle.ListFont;
+            protectbutton.BackColor = SystemColors.Info;
+            protectbutton.Click += new System.EventHandler(protectbutton_Click);
+
+            okbutton = new System.Windows.Forms.Button();
+            okbutton.Font = MyStyle.BigButtonFont;
+            okbutton.Name = "okbutton";
+            okbutton.TabIndex = 3;
+            okbutton.Text = "OK";
+            okbutton.BackColor = SystemColors.HotTrack;
+            okbutton.ForeColor = SystemColors.HighlightText;
+            okbutton.Click += new System.EventHandler(okbutton_Click);
+
+            cancelbutton = new System.Windows.Forms.Button();
+            cancelbutton.Font = MyStyle.BigButtonFont;
+            cancelbutton.Name = "cancelbutton";
+            cancelbutton.TabIndex = 4;
+            cancelbutton.Text = "Cancel";
+            cancelbutton.BackColor = SystemColors.HotTrack;
+            cancelbutton.ForeColor = SystemColors.HighlightText;
+            cancelbutton.Click += new System.EventHandler(cancelbutton_Click);
+
+            //
+            // graphical plots of functions
+            //
+            methodgraph = new Graph();
+            methodgraph.Name = "methodgraph";
+            methodgraph.MinimumX = 0;
+            methodgraph.MaximumX = 1;
+            methodgraph.MinimumY = 0;
+            methodgraph.MaximumY = 1;
+            resultgraph = new Graph();
+            resultgraph.Name = "resultgraph";
+            resultgraph.MinimumX = 0;
+            resultgraph.MaximumX = 1;
+            resultgraph.MinimumY = 0;
+            resultgraph.MaximumY = 1;
+
+            //
+            // image viewers for original and result images
+            //
+            originalview = new ImageViewer(this, "original", null, true);
+            originalview.ResizeMode = ResizeModeList.None;
+            originalview.Name = "originalview";
+            resultview = new ImageViewer(this, "result", null, true);
+            resultview.ResizeMode = ResizeModeList.None;
+            resultview.Name = "resultview";
+
+            //
+            // tool window
+            //
+            AutoScaleMode = AutoScaleMode.None;
+            Controls.Add(resultview);
+            Controls.Add(originalview);
+            Controls.Add(methodgraph);
+            Controls.Add(resultgraph);
+            Controls.Add(cancelbutton);
+            Controls.Add(okbutton);
+            Controls.Add(protectbutton);
+            Controls.Add(parameterscroll);
+            Controls.Add(methodlist);
+            Name = "SaturationTool";
+            Text = "Saturation Tool";
+            Icon = Turds.instance_.appicon_ico;
+            SizeGripStyle = SizeGripStyle.Hide;
+
+            // Two views in upper left corner
+            Point p4 = new Point(8, 8);
+            originalview.Location = p4;
+            Size s4 = new Size(400, 400);
+            originalview.Size = s4;
+            Point p5 = new Point(originalview.Right + 8, 8);
+            resultview.Location = p5;
+            Size s5 = new Size(400, 400);
+            resultview.Size = s5;
+            // 2 graphs below
+            Point p7 = new Point(8, originalview.Bottom + 8);
+            methodgraph.Location = p7;
+            Size s7 = new Size(300, 300);
+            methodgraph.Size = s7;
+            Point p6 = new Point(methodgraph.Right + 8, methodgraph.Top);
+            resultgraph.Location = p6;
+            Size s6 = new Size(300, 300);
+            resultgraph.Size = s6;
+            // method list to right of graphs
+            Point p1 = new Point(resultgraph.Right + 8, methodgraph.Top);
+            methodlist.Location = p1;
+            Size s1 = methodlist.GetPreferredSize(Size.Empty);
+            methodlist.Size = s1;
+            Point p2 = new Point(methodlist.Left, methodlist.Bottom + 8);
+            protectbutton.Location = p2;
+            // slider below graphs
+            Point p8 = new Point(originalview.Left, methodgraph.Bottom + 8);
+            parameterscroll.Location = p8;
+            Size s8 = new Size(resultview.Right - originalview.Left, 0);
+            Size s2 = parameterscroll.GetPreferredSize(s8);
+            parameterscroll.Size = s2;
+            // buttons below the slider
+            Point p10 = new Point(originalview.Left, parameterscroll.Bottom + 8);
+            okbutton.Location = p10;
+            okbutton.Size = MyStyle.BigButtonSize;
+            Point p9 = new Point(parameterscroll.Right - MyStyle.BigButtonSize.Width, parameterscroll.Bottom + 8);
+            cancelbutton.Location = p9;
+            cancelbutton.Size = MyStyle.BigButtonSize;
+            // Dialog occupies only as much space as contains stuff
+            Size s9 = new Size(parameterscroll.Right + 8, okbutton.Bottom + 8);
+            ClientSize = s9;
+            Size s3 = Size;
+            MinimumSize = s3;
+            Size s10 = Size;
+            MaximumSize = s10;
+            methodlist.ResumeLayout(false);
+            methodlist.PerformLayout();
+            ResumeLayout(false);
+            PerformLayout();
+
+            //
+            // Initialization
+            //
+            originalview.CopyAndApply(viewer_, new LimitSize(800), true);
+            UpdateGraph();
+        }
+
+        private void UpdateGraph()
+        {
+            if (!stopupdate_)
+            {
+                float p = parameterscroll.Value;
+                switch (methodlist.SelectedIndex)
+                {
+                    case 0:
+                        func_ = new MultiplicativeFunction(p, 0, 5);
+                        break;
+                    case 1:
+                        if (p < 0.25f)
+                            p = 0.25f;
+                        else if (p > 4)
+                            p = 4;
+                        func_ = new ExponentialFunction(p);
+                        break;
+                }
+                methodgraph.Function = func_;
+                resultview.CopyAndApply(originalview, this, firstupdate_);
+                firstupdate_ = false;
+            }
+        }
+
+        void okbutton_Click(object sender, EventArgs e)
+        {
+            ok_ = true;
+            Close();
+        }
+
+        void cancelbutton_Click(object sender, EventArgs e)
+        {
+            ok_ = false;
+            Close();
+        }
+
+        void protectbutton_Click(object sender, EventArgs e)
+        {
+            UpdateGraph();
+        }
+
+        void parameterscroll_ValueChanged(object sender, EventArgs e)
+        {
+            UpdateGraph();
+        }
+
+        void methodlist_SelectedChanged(object sender, EventArgs e)
+        {
+            parameterscroll.SuspendLayout();
+            stopupdate_ = true;
+            switch (methodlist.SelectedIndex)
+            {
+                case 0:
+                    parameterscroll.Accelerate = true;
+                    parameterscroll.Resolution = 0.02f;
+                    parameterscroll.Minimum = 0;
+                    parameterscroll.Maximum = 5;
+                    parameterscroll.Value = 1;
+                    parameterscroll.Text = "Slope:";
+                    break;
+                case 1:
+                    parameterscroll.Accelerate = true;
+                    parameterscroll.Resolution = 0.02f;
+                    parameterscroll.Minimum = 0.28f;
+                    parameterscroll.Maximum = 3.7f;
+                    parameterscroll.Value = 1;
+                    parameterscroll.Text = "Slope:";
+                    break;
+            }
+            parameterscroll.ResumeLayout();
+            stopupdate_ = false;
+            UpdateGraph();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                base.Dispose(disposing);
+            }
+            else
+                base.Dispose(disposing);
+        }
+    }
+}

@@ -1,0 +1,316 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace light
+{
+    partial class TintTool : Form, ImageTransform
+    {
+        public bool ok_;
+
+        private ImageViewer viewer_;
+        private PixelTransform pixfunc_;
+        private bool firstupdate_;
+        private bool stopupdate_;
+        public static int MAX_VALUE = 65535;
+
+        private System.Windows.Forms.Button okbutton;
+        private System.Windows.Forms.Button cancelbutton;
+        private ValueControl parameterscroll;
+        private ImageViewer originalview;
+        private ImageViewer resultview;
+        private ImageViewer originalpattern;
+        private ImageViewer resultpattern;
+        private RadioGroup methodlist;
+
+        public TintTool(ImageViewer v)
+        {
+            viewer_ = v;
+            pixfunc_ = null;
+            firstupdate_ = true;
+            stopupdate_ = false;
+
+            try
+            {
+                InitializeComponent();
+                UpdateGraph();
+                ok_ = false;
+            }
+            catch
+            {
+                Dispose(true);
+                throw;
+            }
+        }
+
+        void sh()
+        {
+        }
+
+        void InitializeComponent()
+        {
+            methodlist = new RadioGroup();
+            SuspendLayout();
+
+            //
+            // scroll bar for changing the parameters of the plot
+            //
+            parameterscroll = new ValueControl();
+            parameterscroll.Accelerate = false;
+            parameterscroll.Resolution = 5;
+            parameterscroll.Minimum = -180;
+            parameterscroll.Maximum = 180;
+            parameterscroll.Value = 0;
+            parameterscroll.Text = "Angle:";
+            parameterscroll.Name = "parameterscroll";
+            parameterscroll.Value = 0;
+            parameterscroll.ValueChanged += new EventHandler(parameterscroll_ValueChanged);
+
+            //
+            // radio buttons to switch between different plot modes
+            //
+            methodlist.Text = "Method:";
+            methodlist.Choices = new string[] {
+                "Rotation",
+                "Add Red",
+                "Multiply Red",
+                "Add Green",
+                "Multiply Green",
+                "Add Blue",
+                "Multiply Blue" };
+            methodlist.Name = "methodlist";
+            methodlist.RowCount = 7;
+            methodlist.SelectedChanged += new EventHandler(methodlist_SelectedChanged);
+
+            //
+            // ok and cancel button
+            //
+            okbutton = new System.Windows.Forms.Button();
+            okbutton.Font = MyStyle.BigButtonFont;
+            okbutton.Name = "okbutton";
+            okbutton.Text = "OK";
+            okbutton.BackColor = SystemColors.HotTrack;
+            okbutton.ForeColor = SystemColors.HighlightText;
+            okbutton.Click += new System.EventHandler(okbutton_Click);
+
+            cancelbutton = new System.Windows.Forms.Button();
+            cancelbutton.Font = MyStyle.BigButtonFont;
+            cancelbutton.Name = "cancelbutton";
+            cancelbutton.Text = "Cancel";
+            cancelbutton.BackColor = SystemColors.HotTrack;
+            cancelbutton.ForeColor = SystemColors.HighlightText;
+            cancelbutton.Click += new System.EventHandler(cancelbutton_Click);
+
+            //
+            // image viewers for original and result images and test patterns
+            //
+            originalview = new ImageViewer(this, "original", null, true);
+            originalview.Name = "originalview";
+            originalview.ResizeMode = ResizeModeList.None;
+            resultview = new ImageViewer(this, "result", null, true);
+            resultview.Name = "resultview";
+            resultview.ResizeMode = ResizeModeList.None;
+            originalpattern = new ImageViewer(this, "originalpattern", null, true);
+            originalpattern.Name = "originalpattern";
+            originalpattern.ResizeMode = ResizeModeList.None;
+            resultpattern = new ImageViewer(this, "resultpattern", null, true);
+            resultpattern.Name = "resultpattern";
+            resultpattern.ResizeMode = ResizeModeList.None;
+
+            //
+            // tool window
+            //
+            AutoScaleMode = AutoScaleMode.None;
+            Controls.Add(resultview);
+            Controls.Add(originalview);
+            Controls.Add(originalpattern);
+            Controls.Add(resultpattern);
+            Controls.Add(cancelbutton);
+            Controls.Add(okbutton);
+            Controls.Add(parameterscroll);
+            Controls.Add(methodlist);
+            Name = "TintTool";
+            Text = "Tint Tool";
+            Icon = Turds.instance_.appicon_ico;
+            SizeGripStyle = SizeGripStyle.Hide;
+
+            // View in upper left corner
+            Point p5 = new Point(8, 8);
+            originalview.Location = p5;
+            Size s5 = new Size(400, 400);
+            originalview.Size = s5;
+            // Test pattern underneath
+            Point p6 = new Point(originalview.Left, originalview.Bottom + 8);
+            originalpattern.Location = p6;
+            Size s6 = new Size(300, 200);
+            originalpattern.Size = s6;
+            // View to the right
+            Point p4 = new Point(originalview.Right + 8, 8);
+            resultview.Location = p4;
+            Size s7 = new Size(400, 400);
+            resultview.Size = s7;
+            // Test pattern underneath
+            Point p7 = new Point(resultview.Right - 300, resultview.Bottom + 8);
+            resultpattern.Location = p7;
+            Size ss7 = new Size(300, 200);
+            resultpattern.Size = ss7;
+            // Radiogroup above test patterns, centered between views
+            Size rs2 = methodlist.GetPreferredSize(Size.Empty);
+            methodlist.Size = rs2;
+            int right1 = resultview.Right - 8;
+            Point rp2 = new Point((right1 - methodlist.Width) / 2 + 8, originalpattern.Top);
+            methodlist.Location = rp2;
+            // Control underneath radio group
+            Point p3 = new Point(originalview.Left, methodlist.Bottom + 8);
+            parameterscroll.Location = p3;
+            Size s4 = new Size(resultview.Right - originalview.Left, 0);
+            Size s3 = parameterscroll.GetPreferredSize(s4);
+            parameterscroll.Size = s3;
+            // Ok and cancel buttons below that
+            okbutton.Size = MyStyle.BigButtonSize;
+            Point p1 = new Point(originalview.Left, parameterscroll.Bottom + 8);
+            okbutton.Location = p1;
+            cancelbutton.Size = MyStyle.BigButtonSize;
+            Point p2 = new Point(resultview.Right - MyStyle.BigButtonSize.Width, parameterscroll.Bottom + 8);
+            cancelbutton.Location = p2;
+            // Dialog same size as contents
+            Size s1 = new Size(cancelbutton.Right + 8, cancelbutton.Bottom + 8);
+            ClientSize = s1;
+            Size s = Size;
+            MinimumSize = s;
+            Size s8 = Size;
+            MaximumSize = s8;
+
+            ResumeLayout(false);
+            PerformLayout();
+
+            //
+            // Initialization
+            //
+            originalview.CopyAndApply(viewer_, new LimitSize(800), true);
+            originalpattern.loadLayer(GenerateTestPattern(300, 200), "Test pattern");
+            UpdateGraph();
+        }
+
+        private void UpdateGraph()
+        {
+            if (!stopupdate_)
+            {
+                switch (methodlist.SelectedIndex)
+                {
+                    case 0:
+                        pixfunc_ = new ColorRotate(parameterscroll.Value);
+                        break;
+                    case 1:
+                    case 3:
+                    case 5:
+                        {
+                            int offset = (int)(parameterscroll.Value * MAX_VALUE);
+                            switch (methodlist.SelectedIndex)
+                            {
+                                case 1:
+                                    pixfunc_ = new ColorAdd(offset, 0, 0);
+                                    break;
+                                case 3:
+                                    pixfunc_ = new ColorAdd(0, offset, 0);
+                                    break;
+                                case 5:
+                                    pixfunc_ = new ColorAdd(0, 0, offset);
+                                    break;
+                            }
+                        }
+                        break;
+                    case 2:
+                    case 4:
+                    case 6:
+                        {
+                            float slope = parameterscroll.Value;
+                            switch (methodlist.SelectedIndex)
+                            {
+                                case 2:
+                                    pixfunc_ = new ColorMult(slope, 1, 1);
+                                    break;
+                                case 4:
+                                    pixfunc_ = new ColorMult(1, slope, 1);
+                                    break;
+                                case 6:
+                                    pixfunc_ = new ColorMult(1, 1, slope);
+                                    break;
+                            }
+                        }
+                        break;
+                }
+                resultview.CopyAndApply(originalview, this, firstupdate_);
+                resultpattern.CopyAndApply(originalpattern, this, firstupdate_);
+                firstupdate_ = false;
+            }
+        }
+
+        void okbutton_Click(object sender, EventArgs e)
+        {
+            ok_ = true;
+            Close();
+        }
+
+        void cancelbutton_Click(object sender, EventArgs e)
+        {
+            ok_ = false;
+            Close();
+        }
+
+        void parameterscroll_ValueChanged(object sender, EventArgs e)
+        {
+            UpdateGraph();
+        }
+
+        void methodlist_SelectedChanged(object sender, EventArgs e)
+        {
+            parameterscroll.SuspendLayout();
+            stopupdate_ = true;
+            switch (methodlist.SelectedIndex)
+            {
+                case 0:
+                    parameterscroll.Accelerate = false;
+                    parameterscroll.Resolution = 5;
+                    parameterscroll.Minimum = -180;
+                    parameterscroll.Maximum = 180;
+                    parameterscroll.Value = 0;
+                    parameterscroll.Text = "Angle:";
+                    break;
+                case 1:
+                case 3:
+                case 5:
+                    parameterscroll.Accelerate = false;
+                    parameterscroll.Resolution = 0.05f;
+                    parameterscroll.Minimum = -0.75f;
+                    parameterscroll.Maximum = 0.75f;
+                    parameterscroll.Value = 0;
+                    parameterscroll.Text = "Offset:";
+                    break;
+                case 2:
+                case 4:
+                case 6:
+                    parameterscroll.Accelerate = true;
+                    parameterscroll.Resolution = 0.01f;
+                    parameterscroll.Minimum = 0.333f;
+                    parameterscroll.Maximum = 3;
+                    parameterscroll.Value = 1;
+                    parameterscroll.Text = "Slope:";
+                    break;
+            }
+            stopupdate_ = false;
+            parameterscroll.ResumeLayout();
+            UpdateGraph();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                base.Dispose(disposing);
+            }
+            else
+                base.Dispose(disposing);
+        }
+    }
+}

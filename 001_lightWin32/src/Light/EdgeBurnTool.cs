@@ -1,0 +1,174 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace light
+{
+	partial class EdgeBurnTool : Form, ImageTransform
+	{
+		public static int MAX_VALUE=65535;
+		public bool ok_;
+		
+		ImageViewer viewer_;
+		bool firstupdate_;
+		ValueControl distancescroll;
+		ValueControl intensityscroll;
+		ValueControl variationscroll;
+		Button okbutton;
+		Button cancelbutton;
+		ImageViewer originalpattern;
+		ImageViewer resultpattern;
+		
+		public EdgeBurnTool(ImageViewer v)
+		{
+			viewer_=v;
+			firstupdate_=true;
+			
+			bool ok=false;
+	
+			try {
+				InitializeComponent();
+				UpdateGraph();
+				ok_=false;
+	
+				ok=true;
+			} finally {
+				if(!ok)
+					base.Dispose(true);
+			}
+		}
+		
+		void sc()
+		{
+		}
+		
+		unsafe void InitializeComponent()
+		{
+			this.SuspendLayout();
+			this.distancescroll=new ValueControl();
+			this.distancescroll.Accelerate=false;
+			this.distancescroll.Resolution=1.0f;
+			this.distancescroll.Minimum=1.0f;
+			this.distancescroll.Maximum=100.0f;
+			this.distancescroll.Value=15.0f;
+			this.distancescroll.Text="Distance:";
+			this.distancescroll.Name="distancescroll";
+			this.distancescroll.ValueChanged+=new EventHandler(distancescroll_ValueChanged);
+			this.intensityscroll=new ValueControl();
+			this.intensityscroll.Accelerate=false;
+			this.intensityscroll.Resolution=1.0f;
+			this.intensityscroll.Minimum=2.0f;
+			this.intensityscroll.Maximum=50.0f;
+			this.intensityscroll.Value=15.0f;
+			this.intensityscroll.Text="Intensity:";
+			this.intensityscroll.Name="intensityscroll";
+			this.intensityscroll.ValueChanged+=new EventHandler(intensityscroll_ValueChanged);
+			this.variationscroll=new ValueControl();
+			this.variationscroll.Accelerate=false;
+			this.variationscroll.Resolution=1.0f;
+			this.variationscroll.Minimum=0.0f;
+			this.variationscroll.Maximum=90.0f;
+			this.variationscroll.Value=40.0f;
+			this.variationscroll.Text="Variation:";
+			this.variationscroll.Name="variationscroll";
+			this.variationscroll.ValueChanged+=new EventHandler(variationscroll_ValueChanged);
+			this.okbutton=new Button();
+			this.okbutton.Font=MyStyle.BigButtonFont;
+			this.okbutton.Name="okbutton";
+			this.okbutton.Text="OK";
+			this.okbutton.BackColor=SystemColors.HotTrack;
+			this.okbutton.ForeColor=SystemColors.HighlightText;
+			this.okbutton.Click+=new EventHandler(okbutton_Click);
+			this.cancelbutton=new Button();
+			this.cancelbutton.Font=MyStyle.BigButtonFont;
+			this.cancelbutton.Name="cancelbutton";
+			this.cancelbutton.Text="Cancel";
+			this.cancelbutton.BackColor=SystemColors.HotTrack;
+			this.cancelbutton.ForeColor=SystemColors.HighlightText;
+			this.cancelbutton.Click+=new EventHandler(cancelbutton_Click);
+			this.originalpattern=new ImageViewer(this, "originalpattern", null, true);
+			this.originalpattern.Name="originalpattern";
+			this.originalpattern.ResizeMode=ResizeModeList.Zoom;
+			this.resultpattern=new ImageViewer(this, "resultpattern", null, true);
+			this.resultpattern.Name="resultpattern";
+			this.resultpattern.ResizeMode=ResizeModeList.Zoom;
+			this.AutoScaleMode=AutoScaleMode.None;
+			this.Controls.Add(this.distancescroll);
+			this.Controls.Add(this.intensityscroll);
+			this.Controls.Add(this.variationscroll);
+			this.Controls.Add(this.originalpattern);
+			this.Controls.Add(this.resultpattern);
+			this.Controls.Add(this.cancelbutton);
+			this.Controls.Add(this.okbutton);
+			this.Name="EdgeBurnTool";
+			this.Text="Burn Tool";
+			this.Icon=Turds.instance_.appicon_ico;
+			this.SizeGripStyle=SizeGripStyle.Hide;
+			this.originalpattern.Location=new Point(8, 8);
+			this.originalpattern.Size=new Size(300, 300);
+			this.resultpattern.Location=new Point(8+originalpattern.Right, 8);
+			this.resultpattern.Size=new Size(300, 300);
+			this.distancescroll.Location=new Point(originalpattern.Left, originalpattern.Bottom+8);
+			this.distancescroll.Size=distancescroll.GetPreferredSize(new Size(resultpattern.Right-originalpattern.Left, 0));
+			this.intensityscroll.Location=new Point(originalpattern.Left, distancescroll.Bottom+8);
+			this.intensityscroll.Size=intensityscroll.GetPreferredSize(new Size(resultpattern.Right-originalpattern.Left, 0));
+			this.variationscroll.Location=new Point(originalpattern.Left, intensityscroll.Bottom+8);
+			this.variationscroll.Size=variationscroll.GetPreferredSize(new Size(resultpattern.Right-originalpattern.Left, 0));
+			this.okbutton.Size=MyStyle.BigButtonSize;
+			this.okbutton.Location=new Point(originalpattern.Left, variationscroll.Bottom+8);
+			this.cancelbutton.Size=MyStyle.BigButtonSize;
+			this.cancelbutton.Location=new Point(resultpattern.Right-MyStyle.BigButtonSize.Width, variationscroll.Bottom+8);
+			this.ClientSize=new Size(cancelbutton.Right+8, cancelbutton.Bottom+8);
+			this.MinimumSize=this.Size;
+			this.MaximumSize=this.Size;
+			this.ResumeLayout(false);
+			this.PerformLayout();
+			originalpattern.loadLayer(GenerateTestPattern(60, 60), "Test pattern");
+			
+			UpdateGraph();
+		
+		}
+		
+		void UpdateGraph()
+		{
+			resultpattern.CopyAndApply(originalpattern, this, firstupdate_);
+			firstupdate_=false;
+		}
+		
+		void okbutton_Click(object sender, EventArgs e)
+		{
+			ok_=true;
+			Close();
+		}
+		
+		void cancelbutton_Click(object sender, EventArgs e)
+		{
+			ok_=false;
+			Close();
+		}
+
+		void distancescroll_ValueChanged(object sender, EventArgs e)
+		{
+			UpdateGraph();
+		}
+
+		void intensityscroll_ValueChanged(object sender, EventArgs e)
+		{
+			UpdateGraph();
+		}
+
+		void variationscroll_ValueChanged(object sender, EventArgs e)
+		{
+			UpdateGraph();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if(disposing) {
+				base.Dispose(true);
+			} else {
+				base.Dispose(false);
+			}
+		}
+	}
+}

@@ -1,0 +1,370 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace light
+{
+	partial class OverlayTool : MouseTool
+	{
+		public delegate void OverlayChangedHandler(ImageViewer viewer, OverlayTool tool);
+		public delegate void OverlaySelectHandler(OverlayTool tool);
+		static uint MAX_VALUE = 65535;
+		PointF where_;
+		PointF whereoff_;
+		OverlayChangedHandler changed_;
+		OverlaySelectHandler select_;
+		ImageViewer lastview_;
+		OverlayViewer pictview;
+		RadioGroup methodlist;
+		ValueControl pressurescroll;
+		ValueControl xstretchscroll;
+		ValueControl ystretchscroll;
+		Button selectbutton;
+		Button placebutton;
+		Button pickbutton;
+		CheckBox stayinsidecheck;
+
+		public OverlayTool(Control parent, String name, ImageDatabase imageData) : base(parent, name)
+		{
+			bool ok=false;
+	
+			try {
+				InitializeComponent(imageData);
+				
+				changed_=null;
+				lastview_=null;
+				select_=null;
+	
+				ok=true;
+			} finally {
+				if(!ok)
+					base.Dispose(true);
+			}
+		}
+
+		public override String GetFormTitle()
+		{
+			return("Overlay Tool");
+		}
+
+		public override Cursor GetCursor()
+		{
+			return(Turds.instance_.Overlay_cur);
+		}
+
+		public unsafe override int StartDraw(PointF where, MouseButtons button, RawLayer *image, ImageViewer viewer)
+		{
+			switch(button)
+			{
+				case MouseButtons.Left:
+					if(canUndo(image))
+						whereoff_=new PointF(
+							where_.X-where.X,
+							where_.Y-where.Y);
+					else
+					{
+						whereoff_=new PointF(0.0f, 0.0f);
+						where_=where;
+					}
+
+					renderOverlay(image, viewer);
+					return(6);
+
+				default:
+					return(0);
+			}
+		}
+
+		public unsafe override int ContinueDraw(PointF where, MouseButtons button, RawLayer *image, ImageViewer viewer)
+		{
+			switch(button)
+			{
+				case MouseButtons.Left:
+					where_=new PointF(whereoff_.X+where.X, whereoff_.Y+where.Y);
+					renderOverlay(image, viewer);
+					return(6);
+
+				default:
+					return(0);
+			}
+		}
+
+		public unsafe override void PropertyChangeDraw(RawLayer *image, ImageViewer viewer)
+		{
+			if(canUndo(image))
+				renderOverlay(image, viewer);
+		}
+
+		public unsafe override bool NeedUndo(RawLayer *image)
+		{
+			return(!canUndo(image));
+		}
+
+		public override void ExtraUndo()
+		{
+			clearUndo();
+		}
+
+
+		public void TakeSelection(SelectTool t)
+		{
+			pictview.CopyAndApply(t.SelectionViewer, null, true);
+		}
+
+		public OverlayChangedHandler OverlayChanged
+		{
+			get{return(changed_);}
+			set{changed_=value;}
+		}
+
+		public OverlaySelectHandler OverlaySelect
+		{
+			get{return(select_);}
+			set{select_=value;}
+		}
+
+		void sb() {}
+
+		void InitializeComponent(ImageDatabase imageData)
+		{
+			SuspendLayout();
+			pictview=new OverlayViewer(this, "picture", imageData);
+			pictview.ResizeMode=ResizeModeList.None;
+			pictview.TabStop=false;
+			methodlist=new RadioGroup();
+			methodlist.SuspendLayout();
+			methodlist.Text="Method:";
+			methodlist.Choices=new string[] {
+				"Overlay",
+				"Underlay",
+				"Add",
+				"Subtract",
+				"Replace",
+				"R->A",
+				"G->A",
+				"B->A",
+				"A->A"
+			};
+			methodlist.SelectedIndex=0;
+			methodlist.Name="methodlist";
+			methodlist.RowCount=4;
+			methodlist.TabIndex=0;
+			methodlist.TabStop=true;
+			methodlist.ResumeLayout();
+			methodlist.SelectedChanged+=new EventHandler(methodlist_SelectedChanged);
+			selectbutton=new Button();
+			selectbutton.Font=MyStyle.BigButtonFont;
+			selectbutton.Name="selectbutton";
+			selectbutton.Text="Select";
+			selectbutton.BackColor=SystemColors.GradientInactiveCaption;
+			selectbutton.Click+=new EventHandler(selectbutton_Click);
+			selectbutton.TabIndex=1;
+			pickbutton=new Button();
+			pickbutton.Font=MyStyle.BigButtonFont;
+			pickbutton.Name="pickbutton";
+			pickbutton.Text="Pick...";
+			pickbutton.BackColor=SystemColors.GradientInactiveCaption;
+			pickbutton.Click+=new EventHandler(pickbutton_Click);
+			pickbutton.TabIndex=2;
+			placebutton=new Button();
+			placebutton.Font=MyStyle.BigButtonFont;
+			placebutton.Name="placebutton";
+			placebutton.Text="Place";
+			placebutton.BackColor=SystemColors.GradientInactiveCaption;
+			placebutton.Click+=new EventHandler(placebutton_Click);
+			placebutton.TabIndex=3;
+			pressurescroll=new ValueControl();
+			pressurescroll.Resolution=1.0f;
+			pressurescroll.Minimum=1.0f;
+			pressurescroll.Maximum=100.0f;
+			pressurescroll.Name="pressurescroll";
+			pressurescroll.Text="Pressure:";
+			pressurescroll.TabIndex=5;
+			pressurescroll.Accelerate=true;
+			pressurescroll.Percent=true;
+			pressurescroll.Value=100.0f;
+			pressurescroll.ValueChanged+=new EventHandler(pressurescroll_ValueChanged);
+			xstretchscroll=new ValueControl();
+			xstretchscroll.Resolution=0.05f;
+			xstretchscroll.Minimum=0.1f;
+			xstretchscroll.Maximum=10.0f;
+			xstretchscroll.Name="xstretchscroll";
+			xstretchscroll.Text="X Stretch:";
+			xstretchscroll.TabIndex=6;
+			xstretchscroll.Value=1.0f;
+			xstretchscroll.Accelerate=true;
+			xstretchscroll.ValueChanged+=new EventHandler(xstretchscroll_ValueChanged);
+			ystretchscroll=new ValueControl();
+			ystretchscroll.Resolution=0.05f;
+			ystretchscroll.Minimum=0.1f;
+			ystretchscroll.Maximum=10.0f;
+			ystretchscroll.Name="ystretchscroll";
+			ystretchscroll.Text="Y Stretch:";
+			ystretchscroll.TabIndex=7;
+			ystretchscroll.Value=1.0f;
+			ystretchscroll.Accelerate=true;
+			ystretchscroll.ValueChanged+=new EventHandler(ystretchscroll_ValueChanged);
+			stayinsidecheck=new CheckBox();
+			stayinsidecheck.AutoSize=true;
+			stayinsidecheck.Name="stayinsidecheck";
+			stayinsidecheck.Text="Stay Inside";
+			stayinsidecheck.BackColor=SystemColors.Info;
+			stayinsidecheck.Font=MyStyle.ListFont;
+			stayinsidecheck.TabIndex=4;
+			stayinsidecheck.TabStop=true;
+			stayinsidecheck.Checked=false;
+
+			Name="OverlayTool";
+			Text="Overlay Tool";
+			Controls.Add(ystretchscroll);
+			Controls.Add(xstretchscroll);
+			Controls.Add(pressurescroll);			
+			Controls.Add(methodlist);
+			Controls.Add(pictview);
+			Controls.Add(selectbutton);
+			Controls.Add(placebutton);
+			Controls.Add(pickbutton);
+			Controls.Add(stayinsidecheck);
+			Closed+=new ClosedEventHandler(OverlayTool_Closed);
+
+			Size msize=methodlist.GetPreferredSize(Size.Empty);
+			methodlist.Size=msize;
+
+			Size listsize=new Size(methodlist.Height, methodlist.Height);
+			pictview.Size=listsize;
+
+			Size sliderarea=new Size(pictview.Width+methodlist.Width+8, 0);
+
+			Size s1size=pressurescroll.GetPreferredSize(sliderarea);
+			pressurescroll.Size=s1size;
+
+			Size s2size=pressurescroll.GetPreferredSize(sliderarea);
+			xstretchscroll.Size=s2size;
+
+			Size s3size=pressurescroll.GetPreferredSize(sliderarea);
+			ystretchscroll.Size=s3size;
+
+			Size b2size=selectbutton.GetPreferredSize(Size.Empty);
+			selectbutton.Size=b2size;
+
+			Size b1size=pickbutton.GetPreferredSize(Size.Empty);
+			pickbutton.Size=b1size;
+
+			Size b3size=placebutton.GetPreferredSize(Size.Empty);
+			placebutton.Size=b3size;
+
+			Size cbsize=stayinsidecheck.GetPreferredSize(Size.Empty);
+			stayinsidecheck.Size=cbsize;
+
+			Point picloc=new Point(8, 8);
+			pictview.Location=picloc;
+
+			Point listloc=new Point(8+pictview.Right, 8);
+			methodlist.Location=listloc;
+
+			Point b2loc=new Point(8, 8+pictview.Bottom);
+			selectbutton.Location=b2loc;
+			
+			Point b1loc=new Point(8+selectbutton.Right, selectbutton.Top);
+			pickbutton.Location=b1loc;
+
+			Point b3loc=new Point(8+pickbutton.Right, pickbutton.Top);
+			placebutton.Location=b3loc;
+
+			Point cloc=new Point(8+placebutton.Right, pickbutton.Top);
+			stayinsidecheck.Location=cloc;
+
+			Point s1loc=new Point(8, 8+pickbutton.Bottom);
+			pressurescroll.Location=s1loc;
+
+			Point s2loc=new Point(8, 8+pressurescroll.Bottom);
+			xstretchscroll.Location=s2loc;
+
+			Point s3loc=new Point(8, 8+xstretchscroll.Bottom);
+			ystretchscroll.Location=s3loc;
+
+			Size fsize=new Size(8+ystretchscroll.Right, 8+ystretchscroll.Bottom);
+			Size=fsize;
+			MinimumSize=Size;
+			MaximumSize=Size;
+
+			ResumeLayout();
+		}
+
+		void OverlayTool_Closed(FocusableControl c)
+		{
+			clearUndo();
+		}
+
+		void selectbutton_Click(object sender, EventArgs e)
+		{
+			if(select_!=null)
+				select_(this);
+		}
+
+		void pickbutton_Click(object sender, EventArgs e)
+		{
+			OpenFileDialog d=new OpenFileDialog();
+			d.Filter=ImageFile.GetFileNameFilter();
+			d.Multiselect=false;
+			d.CheckFileExists=true;
+			d.InitialDirectory=ImageViewer.WorkingDirectory;
+
+			if(d.ShowDialog()==DialogResult.OK && d.FileNames.Length>0)
+			{
+				string path=d.FileNames[0];
+				int i;
+				int stopat=-1;
+				for(i=0;i<path.Length;++i)
+				{
+					if(path[i]=='/' || path[i]=='\\')
+						stopat=i;
+				}
+				if(stopat!=-1)
+					ImageViewer.WorkingDirectory=path.Substring(0, stopat);
+				pictview.loadFile(path, true);
+			}
+
+			if(changed_!=null)
+				changed_(lastview_, this);
+		}
+
+		void placebutton_Click(object sender, EventArgs e)
+		{
+			clearUndo();
+		}
+
+		void methodlist_SelectedChanged(object sender, System.EventArgs e)
+		{
+			if(changed_!=null)
+				changed_(lastview_, this);
+		}
+
+		void pressurescroll_ValueChanged(object sender, System.EventArgs e)
+		{
+			if(changed_!=null)
+				changed_(lastview_, this);
+		}
+
+		void xstretchscroll_ValueChanged(object sender, System.EventArgs e)
+		{
+			if(changed_!=null)
+				changed_(lastview_, this);
+		}
+
+		void ystretchscroll_ValueChanged(object sender, System.EventArgs e)
+		{
+			if(changed_!=null)
+				changed_(lastview_, this);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if(disposing) {
+				base.Dispose(true);
+			} else {
+				base.Dispose(false);
+			}
+		}
+	}
+}

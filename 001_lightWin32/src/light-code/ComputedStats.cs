@@ -1,0 +1,5 @@
+namespace light {
+    public class ComputedStats {
+        public double centerBright_;
+    }
+}

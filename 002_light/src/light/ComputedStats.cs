@@ -1,0 +1,13 @@
+namespace light
+{
+
+
+/// <summary>
+/// Computed statistics about the image
+/// </summary>
+public class ComputedStats
+{
+	/// <summary>Center brightness</summary>
+	public double centerBright_;
+}
+}

@@ -1,0 +1,185 @@
+namespace light
+{
+using System.Reflection;
+using System.Xml.Serialization;
+using System.Collections.Generic;
+using System.Threading;
+
+
+
+[DefaultMember("Item")]
+public partial class ImageDatabase : System.Collections.Generic.Dictionary<string, ImageFile>, System.IDisposable
+{
+	class CacheLine
+	{
+		
+		public string filename_;
+		
+		public unsafe RawLayer* layer_;
+		
+		public uint priority_;
+		
+		public bool busy_;
+	}
+	
+	
+	const uint NUM_CACHE_LINES = 20;
+	
+	
+	public uint hits_;
+	
+	public uint misses_;
+	
+	FilenameStack needTimesCheck_;
+	
+	FilenameStack needPropsCheck_;
+	
+	Mutex mutex_;
+	
+	
+	CacheLine[] lines_;
+	
+	
+	Thread thread_;
+	
+	bool stopflag_;
+	
+	ManualResetEvent event_;
+	
+	System.Collections.Generic.Dictionary<string, string> normaldirs_;
+	
+	
+	void HighestPriority(uint lineno)
+	{
+		uint l2 = 0;
+		uint l1 = 0;
+		bool b = true;
+		for (uint i = 0; i < NUM_CACHE_LINES; i++)
+		{
+			if (i == lineno) continue;
+			CacheLine line = lines_[i];
+			if (line.filename_ == null)
+			continue; 
+			if (b)
+			{
+				l1 = line.priority_;
+				l2 = l1;
+				b = false;
+				continue;
+			}
+			uint prio = line.priority_;
+			if (prio < l2)
+			l2 = prio;
+			if (prio > l1)
+			l1 = prio;
+		}
+		if (b)
+		{
+			lines_[lineno].priority_ = 1;
+			return;
+		}
+		for (uint i = 0; i < NUM_CACHE_LINES; i++)
+		{
+			CacheLine line = lines_[i];
+			if (i == lineno)
+			line.priority_ = l1 - l2 + 2;
+			else if (line.filename_ != null)
+			line.priority_ += 1 - l2;
+		}
+	}
+	
+	
+	string NormalizeFileName(string filename)
+	{
+		string drive = null;
+		if (filename.Length > 2 && filename[1] == ':')
+		{
+			drive = filename.Substring(0, 2).ToLower();
+			filename = filename.Substring(2);
+		}
+		int l1 = filename.Length;
+		while (l1 != 0)
+		{
+			if (filename[l1 - 1] == '/' || filename[l1 - 1] == '\\')
+			break;
+			l1--;
+		}
+		string dir;
+		string s3;
+		if (l1 == 0)
+		{
+			dir = "\\";
+			s3 = filename;
+		}
+		else
+		{
+			if (l1 == 1)
+			dir = "\\";
+			else
+			dir = filename.Substring(0, l1 - 1);
+			s3 = filename.Substring(l1);
+		}
+		if (drive != null)
+		dir = drive + dir;
+		dir = NormalizeDirectory(dir);
+		if (dir == null)
+		return null;
+		int l2 = s3.Length;
+		if (l2 > 0)
+		{
+			while (l2 > 0)
+			{
+				int i = l2 - 1;
+				if (s3[i] == '.')
+				{
+					s3 = s3.Substring(0, l2) + s3.Substring(l2).ToLower();
+					break;
+				}
+				l2 = i;
+			}
+		}
+		string s;
+		if (dir[dir.Length - 1] == '\\')
+		s = dir + s3;
+		else
+		s = dir + "\\" + s3;
+		return s;
+	}
+	
+	
+	public void ReadSerializer(ImageDatabaseSerializer s, bool resetprops)
+	{
+		ImageFile[] files = s.files;
+		int l = 0;
+		if (0 < files.Length)
+		{
+			do
+			{
+				if (resetprops)
+				{
+					this.AddToDatabase(files[l].fullname);
+				}
+				else
+				{
+					this.AddToDatabase(files[l]);
+				}
+				l = l + 1;
+			} while (l < files.Length);
+		}
+	}
+	
+	
+	protected virtual void Dispose(bool disposing)
+	{
+		if (disposing)
+		this.Cleanup();
+	}
+	
+	
+	public void Dispose()
+	{
+		this.Dispose(true);
+		System.GC.SuppressFinalize(this);
+	}
+}
+}

@@ -1,0 +1,84 @@
+namespace light
+{
+using System.Drawing.Printing;
+using System.Windows.Forms;
+
+
+
+
+partial class PrintTool : System.IDisposable
+{
+	public PrintTool(ImageDatabase imageData, PrintSource[] srcs)
+	{
+		imageData_ = imageData;
+		srcs_ = srcs;
+	}
+
+	
+	ImageDatabase imageData_;
+	
+	
+	PrintSource[] srcs_;
+	
+	
+	PrintLayoutComponent[] comps_;
+	
+	PrintDocument doc_;
+	
+	bool crop_;
+	
+	
+	int pagenum_;
+	
+	
+	public void Print()
+	{
+		var pdialog = new PrintDialog();
+		pdialog.AllowPrintToFile = true;
+		pdialog.AllowSelection = false;
+		pdialog.AllowSomePages = false;
+		var doc = new PrintDocument();
+		this.doc_ = doc;
+		pdialog.Document = doc;
+		if (pdialog.ShowDialog() == DialogResult.OK)
+		{
+			var ds = this.doc_.PrinterSettings;
+			var l = this.srcs_;
+			this.comps_ = new PrintLayoutComponent[l.Length];
+			int l1 = 0;
+			if (0 < l.Length)
+			{
+				do
+				{
+					this.comps_[l1] = new PrintLayoutComponent();
+					var sz = this.srcs_[l1].GetImageSize(this.imageData_, false);
+					this.comps_[l1].origsize_ = sz;
+					sz = this.srcs_[l1].GetImageSize(this.imageData_, true);
+					this.comps_[l1].cropsize_ = sz;
+					l1 = l1 + 1;
+				} while (l1 < l.Length);
+			}
+			var pdlg = new PrintLayoutDlg(ds.DefaultPageSettings, comps_);
+			if (pdlg.ShowDialog() == DialogResult.OK)
+			{
+				this.crop_ = pdlg.Crop;
+				this.pagenum_ = 0;
+				this.doc_.PrintPage += new PrintPageEventHandler(doc_PrintPage);
+				this.doc_.Print();
+			}
+		}
+	}
+	
+	
+	protected virtual void Dispose(bool disposing)
+	{
+	}
+	
+	
+	public void Dispose()
+	{
+		this.Dispose(true);
+		System.GC.SuppressFinalize(this);
+	}
+}
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+namespace light
+{
+	class MyMenuItem:ToolStripMenuItem
+	{
+		public MyMenuItem()
+		{
+		}
+
+		void vd()
+		{
+		}
+
+		public void FakeClick()
+		{
+			OnClick(new EventArgs());
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool a)
+		{
+			if(a)
+				try
+				{
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+			else
+				base.Dispose(false);
+		}
+	}
+}
