@@ -141,7 +141,7 @@ namespace light
                 frombutton.Tag = j;
                 frombutton.Click += new EventHandler(this.frombutton_Click);
 
-                SmartTextBox redtext = new SmartTextBox(SmartTextType.FLOAT);
+                SmartTextBox redtext = new SmartTextBox(SmartTextType.SingleFloat);
                 r.fromRed_ = redtext;
 
                 redtext.Font = MyStyle.TextFont;
@@ -154,7 +154,7 @@ namespace light
                 redtext.Activate += new EventHandler(this.ColorCorrectTool_Text_Activate);
                 Controls.Add(redtext);
 
-                SmartTextBox greentext = new SmartTextBox(SmartTextType.FLOAT);
+                SmartTextBox greentext = new SmartTextBox(SmartTextType.SingleFloat);
                 r.fromGreen_ = greentext;
 
                 greentext.Font = MyStyle.TextFont;
@@ -167,7 +167,7 @@ namespace light
                 greentext.Activate += new EventHandler(this.ColorCorrectTool_Text_Activate);
                 Controls.Add(greentext);
 
-                SmartTextBox bluetext = new SmartTextBox(SmartTextType.FLOAT);
+                SmartTextBox bluetext = new SmartTextBox(SmartTextType.SingleFloat);
                 r.fromBlue_ = bluetext;
 
                 bluetext.Font = MyStyle.TextFont;
@@ -200,7 +200,7 @@ namespace light
                 tobutton.Tag = j;
                 tobutton.Click += new EventHandler(this.tobutton_Click);
 
-                SmartTextBox toredtext = new SmartTextBox(SmartTextType.FLOAT);
+                SmartTextBox toredtext = new SmartTextBox(SmartTextType.SingleFloat);
                 r.toRed_ = toredtext;
 
                 toredtext.Font = MyStyle.TextFont;
@@ -213,7 +213,7 @@ namespace light
                 toredtext.Activate += new EventHandler(this.ColorCorrectTool_Text_Activate);
                 Controls.Add(toredtext);
 
-                SmartTextBox togreentext = new SmartTextBox(SmartTextType.FLOAT);
+                SmartTextBox togreentext = new SmartTextBox(SmartTextType.SingleFloat);
                 r.toGreen_ = togreentext;
 
                 togreentext.Font = MyStyle.TextFont;
@@ -226,7 +226,7 @@ namespace light
                 togreentext.Activate += new EventHandler(this.ColorCorrectTool_Text_Activate);
                 Controls.Add(togreentext);
 
-                SmartTextBox tobluetext = new SmartTextBox(SmartTextType.FLOAT);
+                SmartTextBox tobluetext = new SmartTextBox(SmartTextType.SingleFloat);
                 r.toBlue_ = tobluetext;
 
                 tobluetext.Font = MyStyle.TextFont;

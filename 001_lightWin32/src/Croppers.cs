@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace light
 {
   /* Scale down the image to have a maximum size given */
-  class LimitSize : ImageTransform, IDisposable
+  partial class LimitSize : ImageTransform, IDisposable
   {
     protected int maxsize_;
 
@@ -28,7 +28,7 @@ namespace light
   }
 
 
-  class CenterCrop : ImageTransform, IDisposable
+  partial class CenterCrop : ImageTransform, IDisposable
   {
     protected int maxsize_;
 

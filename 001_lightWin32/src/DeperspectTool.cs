@@ -5,7 +5,7 @@ namespace light
 	using System.Drawing.Drawing2D;
 	using System.Windows.Forms;
 	
-	class DeperspectTool : MouseTool, ImageTransform
+	partial class DeperspectTool : MouseTool, ImageTransform
 	{
 		protected static SolidBrush whitebrush_ = new SolidBrush(Color.White);
 		protected static SolidBrush blackbrush_ = new SolidBrush(Color.Black);
@@ -255,9 +255,9 @@ namespace light
 		ylabel = new Label();
 		poslabel = new Label();
 		sizelabel = new Label();
-		xpostext = new SmartTextBox(SmartTextType.integer);
-		ypostext = new SmartTextBox(SmartTextType.integer);
-		sizetext = new SmartTextBox(SmartTextType.none);
+		xpostext = new SmartTextBox(SmartTextType.Integer);
+		ypostext = new SmartTextBox(SmartTextType.Integer);
+		sizetext = new SmartTextBox(SmartTextType.Any);
 		cornergroup = new RadioGroup();
 		performbutton = new Button();
 		SuspendLayout();

@@ -1305,39 +1305,39 @@ namespace light
 
 	protected void centermenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.center));
+		applyTransform(new ImageViewerSetPosition(PositionList.CenterMiddle));
 	    }
 	protected void topleftmenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.topleft));
+		applyTransform(new ImageViewerSetPosition(PositionList.LeftTop));
 	    }
 	protected void topcentermenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.topcenter));
+		applyTransform(new ImageViewerSetPosition(PositionList.CenterTop));
 	    }
 	protected void toprightmenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.topright));
+		applyTransform(new ImageViewerSetPosition(PositionList.RightTop));
 	    }
 	protected void centerleftmenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.centerleft));
+		applyTransform(new ImageViewerSetPosition(PositionList.LeftMiddle));
 	    }
 	protected void centerrightmenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.centerright));
+		applyTransform(new ImageViewerSetPosition(PositionList.RightMiddle));
 	    }
 	protected void bottomleftmenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.bottomleft));
+		applyTransform(new ImageViewerSetPosition(PositionList.LeftBottom));
 	    }
 	protected void bottomcentermenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.bottomcenter));
+		applyTransform(new ImageViewerSetPosition(PositionList.CenterBottom));
 	    }
 	protected void bottomrightmenu_Click(object sender, EventArgs e)
 	    {
-		applyTransform(new ImageViewerSetPosition(PositionList.bottomright));
+		applyTransform(new ImageViewerSetPosition(PositionList.RightBottom));
 	    }
 
 	protected void useMouseTool(MouseTool newtool, MyMenuItem menu)
@@ -1377,7 +1377,7 @@ namespace light
 			    }
 		    }
 
-		ImageViewer.MouseMode = MouseModeList.toolmod;
+		ImageViewer.MouseMode = MouseModeList.MouseTool;
 
 		foreach (ImageViewer nv in viewers_)
 		    {

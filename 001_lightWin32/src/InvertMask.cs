@@ -11,11 +11,11 @@ namespace light
 
     public unsafe virtual RawLayer *perform(RawLayer *l)
     {
-      UInt32 count = (UInt32)l->width * (UInt32)l->height;
-      RawLayerPixel *c = l->c;
+      UInt32 count = (UInt32)l->width_ * (UInt32)l->height_;
+      RawLayerPixel *c = l->target_;
       for (UInt32 i = 0; i < count; i++, c++)
       {
-        c->m =(UInt16)(0xffff - c->m);
+        c->alpha_ =(UInt16)(0xffff - c->alpha_);
       }
 
       return l;

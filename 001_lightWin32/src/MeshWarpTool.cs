@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace light{
 
-internal class MeshWarpTool : MouseTool, ImageTransform
+internal partial class MeshWarpTool : MouseTool, ImageTransform
   {
     protected static SolidBrush whitebrush_ = new SolidBrush( Color.White ) ;
     protected static SolidBrush blackbrush_ = new SolidBrush( Color.Black ) ;
@@ -213,10 +213,10 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 	ylabel = new System.Windows.Forms.Label();
 	oldlabel = new System.Windows.Forms.Label();
 	newlabel = new System.Windows.Forms.Label();
-	oldxtext = new SmartTextBox( SmartTextType.FLOAT );
-	oldytext = new SmartTextBox( SmartTextType.FLOAT );
-	newxtext = new SmartTextBox( SmartTextType.FLOAT );
-	newytext = new SmartTextBox( SmartTextType.FLOAT );
+	oldxtext = new SmartTextBox( SmartTextType.SingleFloat );
+	oldytext = new SmartTextBox( SmartTextType.SingleFloat );
+	newxtext = new SmartTextBox( SmartTextType.SingleFloat );
+	newytext = new SmartTextBox( SmartTextType.SingleFloat );
 	prevbutton = new System.Windows.Forms.Button();
 	nextbutton = new System.Windows.Forms.Button();
 	deletebutton = new System.Windows.Forms.Button();

@@ -4,56 +4,56 @@ namespace light {
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerOverlay
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerReplace
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerReplaceAWithA
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerReplaceAWithB
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerReplaceAWithG
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerReplaceAWithR
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerSubtract
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal unsafe struct PixelMixerUnderlay
 	{
-		private int data;
+		internal int transparency;
 	};
 	
 	
@@ -64,10 +64,11 @@ namespace light {
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 24)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct PixelSourceBitmapBase
 	{
-		private long data;
+		internal int width, height, stride;
+		internal OrientationList orient;
 	};
 	
 	
@@ -316,17 +317,22 @@ namespace light {
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 40)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct PixelSourceScaleBase
 	{
-		private long data;
+		internal int srcwidth, srcheight;
+		internal RawLayerPixel* srcdata;
+		internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy;
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 48)]
+	[StructLayout(LayoutKind.Sequential)]
 	public unsafe struct PixelTarget24bppRGB
 	{
-		private long data;
+		internal int width, height, pitch;
+		internal void* screenbitmap;
+		internal byte* bitmapbase, writebitmap;
+		internal ushort backR, backG, backB;
 	};
 	
 	
@@ -393,10 +399,12 @@ namespace light {
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 24)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct PixelTargetRaw
 	{
-		private long data;
+		internal int width, height;
+		internal void* screenbitmap;
+		internal RawLayerPixel* ptr;
 	};
 	
 	
@@ -406,10 +414,12 @@ namespace light {
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 24)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct PointStack
 	{
-		private long data;
+		internal void* pbase;
+		internal int pindex, nmax;
+		internal int width, height;
 	};
 	
 	
@@ -427,10 +437,22 @@ namespace light {
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 40)]
+	[StructLayout(LayoutKind.Sequential)]
 	public unsafe struct RawLayer
 	{
-		private long data;
+		internal int width_, height_;
+		internal RawLayerPixel* target_;
+		internal RawLayerProperties props_;
+
+		// Deep copy of source into this layer (pixels and properties).
+		internal RawLayer* op_assign(RawLayer* source)
+		{
+			fixed (RawLayer* self = &this)
+			{
+				Module1.om(self, source);
+				return self;
+			}
+		}
 	};
 	
 	
@@ -444,21 +466,44 @@ namespace light {
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	internal unsafe struct RawLayerPixel
 	{
-		private short data;
+		internal ushort red_, green_, blue_, alpha_;
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 16)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct RawLayerProperties
 	{
-		private long data;
+		internal RawLayerProperty* list_;
+		internal int count_;
+
+		internal RawLayerProperty* find(uint tag)
+		{
+			for (int i = 0; i < count_; i++)
+				if (list_[i].tag_ == tag) return list_ + i;
+			return null;
+		}
+
+		internal bool hasProperty(uint tag)
+		{
+			return find(tag) != null;
+		}
+
+		internal uint get(uint tag)
+		{
+			RawLayerProperty* p = find(tag);
+			return p == null ? 0u : p->value1_;
+		}
 	};
 	
 	
-	[StructLayout(LayoutKind.Sequential, Size = 48)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct RawLayerProperty
 	{
-		private long data;
+		internal uint tag_;
+		internal uint value1_, value2_;
+		internal float float_;
+		internal sbyte* text_;
+		internal uint length_;
 	};
 	
 	
@@ -481,4 +526,67 @@ namespace light {
 	{
 		private long data;
 	};
+
+	// Module1's job structs (names from the decompiler); a job that is cast to
+	// a base struct starts with that struct's fields.
+	internal unsafe struct PixelMixerAdd { internal int transparency; };
+	internal unsafe struct PixelDrawer { internal int erasemode; internal short r16, g16, b16, a16; };
+	internal unsafe struct am { internal void* pbase; internal int pindex, nmax; };
+	internal unsafe struct at { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct au { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct av { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct aw { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct ax { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct az { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
+	internal unsafe struct dp { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; internal int newwidth, newheight; internal RawLayerPixel fill; };
+	internal unsafe struct bg { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
+	internal unsafe struct bh { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
+	internal unsafe struct bi { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct bj { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct cj { internal int width, height, stride; internal OrientationList orient; internal byte* data; internal PixelTargetRaw* target; };
+	internal unsafe struct FileMap { internal void* file_handle, mapping_handle, view_base; };
+	internal unsafe struct z { internal void* root; };
+
+	// Mixing targets: PixelMixer fields first, then the destination layer.
+	internal unsafe struct ck { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct cm { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct co { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct cq { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct cs { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct cu { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct cw { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct cy { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct da { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+
+	// Scale jobs: PixelSourceScaleBase fields first, then the target.
+	internal unsafe struct ba { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal PixelTargetRaw* target; };
+	internal unsafe struct ce { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal PixelTarget24bppRGB* target; };
+	internal unsafe struct ct { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cs* target; };
+	internal unsafe struct cv { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cu* target; };
+	internal unsafe struct cx { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cw* target; };
+	internal unsafe struct cz { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cy* target; };
+	internal unsafe struct db { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal da* target; };
+	internal unsafe struct dc { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ck* target; };
+	internal unsafe struct dd { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cm* target; };
+	internal unsafe struct df { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal co* target; };
+	internal unsafe struct dg { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cq* target; };
+	internal unsafe struct dh { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cs* target; };
+	internal unsafe struct di { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cu* target; };
+	internal unsafe struct dj { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cw* target; };
+	internal unsafe struct dk { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cy* target; };
+	internal unsafe struct dl { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal da* target; };
+
+	// Opaque native types named in Module1's signatures.
+	internal unsafe struct ColorCorrectMap { private int data; };
+	internal unsafe struct ColorCorrectModel { private int data; };
+	internal unsafe struct _WIN32_FIND_DATAW { private int data; };
+	internal unsafe struct _SECURITY_ATTRIBUTES { private int data; };
+	internal unsafe struct _SHFILEOPSTRUCTW { private int data; };
+	internal unsafe struct _s__ThrowInfo { private int data; };
+
+	// EXIF orientation (tag 274) values as Module1.BitmapOrientation reads them:
+	// 1 as stored, 2 mirrored, 3 turned 180, 4 flipped, 5 transposed,
+	// 6 turned clockwise, 7 transversed, 8 turned counterclockwise.
+	internal enum OrientationList { BOTTOM_LEFT = 1, LEFT_TOP, RIGHT_BOTTOM, TOP_RIGHT, TOP_LEFT, LEFT_BOTTOM, BOTTOM_RIGHT, RIGHT_TOP };
+	internal enum SamplingMode { Nearest, Average };
 }

@@ -17,11 +17,11 @@ namespace light
         public float v3x_, v3y_;           /* vectors used for speckles */
         unsafe public PaintingWaterMedia()
         {  
-            speckles_ = (float*)Turds.MALLOC(SPECKLE_SIZE * SPECKLE_SIZE * sizeof(float));
+            speckles_ = (float*)Module1.malloc(SPECKLE_SIZE * SPECKLE_SIZE * sizeof(float));
         }
         unsafe private void FREEOBJ()
         {
-            Turds.FREE((void*)speckles_);
+            Module1.free((void*)speckles_);
         }
         unsafe public virtual void StartDraw(PaintingTool tool)
         {
@@ -194,7 +194,7 @@ namespace light
         {
             if (disposing)
             {
-                Turds.FREE((void*)speckles_);
+                Module1.free((void*)speckles_);
             }
         }
 
@@ -213,11 +213,11 @@ namespace light
 
         unsafe public PaintingChalkMedia()
         {
-            speckles_ = (float*)Turds.MALLOC(SPECKLE_SIZE * SPECKLE_SIZE * sizeof(float));
+            speckles_ = (float*)Module1.malloc(SPECKLE_SIZE * SPECKLE_SIZE * sizeof(float));
         }
         unsafe private void FREEOBJ()
         {
-            Turds.FREE((void*)speckles_);
+            Module1.free((void*)speckles_);
         }
         unsafe public virtual uint GetPressure(PaintingTool tool, int x, int y, float dy, float de)
         {
@@ -240,7 +240,7 @@ namespace light
         {
             if (disposing)
             {
-                Turds.FREE((void*)speckles_);
+                Module1.free((void*)speckles_);
             }
         }
 
@@ -317,7 +317,7 @@ namespace light
         {
             if (done_ != null)
             {
-                Turds.FREE((void*)done_);
+                Module1.free((void*)done_);
                 done_ = null;
             }
             if (media_ != null)
@@ -375,7 +375,7 @@ namespace light
             lastSeg_ = false;
             if (done_ != null)
             {
-                Turds.FREE((void*)done_);
+                Module1.free((void*)done_);
                 done_ = null;
             }
             if (media_ != null)
@@ -460,7 +460,7 @@ namespace light
 
             if (done_ != null)
             {
-                Turds.FREE((void*)done_);
+                Module1.free((void*)done_);
                 done_ = null;
             }
             if (media_ != null)

@@ -131,10 +131,10 @@ namespace light
             // image viewers for original and result images
             //
             originalview = new ImageViewer(this, "original", null, true);
-            originalview.ResizeMode = ResizeModeList.None;
+            originalview.ResizeMode = ResizeModeList.FreeScale;
             originalview.Name = "originalview";
             resultview = new ImageViewer(this, "result", null, true);
-            resultview.ResizeMode = ResizeModeList.None;
+            resultview.ResizeMode = ResizeModeList.FreeScale;
             resultview.Name = "resultview";
 
             //

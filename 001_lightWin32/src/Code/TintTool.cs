@@ -47,7 +47,7 @@ namespace light
         {
         }
 
-        void InitializeComponent()
+        unsafe void InitializeComponent()
         {
             methodlist = new RadioGroup();
             SuspendLayout();
@@ -106,16 +106,16 @@ namespace light
             //
             originalview = new ImageViewer(this, "original", null, true);
             originalview.Name = "originalview";
-            originalview.ResizeMode = ResizeModeList.None;
+            originalview.ResizeMode = ResizeModeList.FreeScale;
             resultview = new ImageViewer(this, "result", null, true);
             resultview.Name = "resultview";
-            resultview.ResizeMode = ResizeModeList.None;
+            resultview.ResizeMode = ResizeModeList.FreeScale;
             originalpattern = new ImageViewer(this, "originalpattern", null, true);
             originalpattern.Name = "originalpattern";
-            originalpattern.ResizeMode = ResizeModeList.None;
+            originalpattern.ResizeMode = ResizeModeList.FreeScale;
             resultpattern = new ImageViewer(this, "resultpattern", null, true);
             resultpattern.Name = "resultpattern";
-            resultpattern.ResizeMode = ResizeModeList.None;
+            resultpattern.ResizeMode = ResizeModeList.FreeScale;
 
             //
             // tool window

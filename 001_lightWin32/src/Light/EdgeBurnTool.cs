@@ -88,10 +88,10 @@ namespace light
 			this.cancelbutton.Click+=new EventHandler(cancelbutton_Click);
 			this.originalpattern=new ImageViewer(this, "originalpattern", null, true);
 			this.originalpattern.Name="originalpattern";
-			this.originalpattern.ResizeMode=ResizeModeList.Zoom;
+			this.originalpattern.ResizeMode=ResizeModeList.FitWindow;
 			this.resultpattern=new ImageViewer(this, "resultpattern", null, true);
 			this.resultpattern.Name="resultpattern";
-			this.resultpattern.ResizeMode=ResizeModeList.Zoom;
+			this.resultpattern.ResizeMode=ResizeModeList.FitWindow;
 			this.AutoScaleMode=AutoScaleMode.None;
 			this.Controls.Add(this.distancescroll);
 			this.Controls.Add(this.intensityscroll);

@@ -129,7 +129,7 @@ namespace light
 		{
 			SuspendLayout();
 			pictview=new OverlayViewer(this, "picture", imageData);
-			pictview.ResizeMode=ResizeModeList.None;
+			pictview.ResizeMode=ResizeModeList.FreeScale;
 			pictview.TabStop=false;
 			methodlist=new RadioGroup();
 			methodlist.SuspendLayout();

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 
 namespace light {
-	class BrightnessTool : Form, ImageTransform {
+	partial class BrightnessTool : Form, ImageTransform {
 
 		public bool
 			ok_;
@@ -98,11 +98,11 @@ namespace light {
 			this.resultgraph.MaximumY = 1.0F;
 			
 			this.originalview = new ImageViewer(this, "original", null, true);
-			this.originalview.ResizeMode = ResizeModeList.ResizeToFit;
+			this.originalview.ResizeMode = ResizeModeList.FitWindow;
 			this.originalview.Name = "originalview";
 
 			this.resultview = new ImageViewer(this, "result", null, true);
-			this.resultview.ResizeMode = ResizeModeList.ResizeToFit;
+			this.resultview.ResizeMode = ResizeModeList.FitWindow;
 			this.resultview.Name = "resultview";
 			
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;

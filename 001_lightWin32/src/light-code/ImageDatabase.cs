@@ -25,6 +25,53 @@ namespace light {
         private bool stopflag_;
         private ManualResetEvent event_;
 
+        public ImageDatabase() {
+            lines_ = new CacheLine[NUM_CACHE_LINES];
+            for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
+                lines_[i] = new CacheLine();
+            }
+            needTimesCheck_ = new FilenameStack();
+            needPropsCheck_ = new FilenameStack();
+            normaldirs_ = new Dictionary<string, string>();
+            mutex_ = new Mutex();
+            event_ = new ManualResetEvent(false);
+            stopflag_ = false;
+            thread_ = new Thread(new ThreadStart(LoaderThread));
+            thread_.IsBackground = true;
+            thread_.Start();
+        }
+
+        // The loader thread sleeps until event_ is set, then loads what is queued.
+        private void LoaderThread() {
+            for (;;) {
+                event_.WaitOne();
+                if (stopflag_) {
+                    return;
+                }
+                LoadQueued();
+            }
+        }
+
+        private unsafe void Cleanup() {
+            if (thread_ != null) {
+                stopflag_ = true;
+                event_.Set();
+                thread_.Join();
+                thread_ = null;
+                for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
+                    CacheLine line = lines_[i];
+                    if (line.layer_ != null) {
+                        Module1.ow(line.layer_);
+                        Module1.delete(line.layer_);
+                        line.layer_ = null;
+                    }
+                    line.filename_ = null;
+                }
+                mutex_.Close();
+                event_.Close();
+            }
+        }
+
         private unsafe void HighestPriority(uint lineno) {
             uint i;
             uint x;

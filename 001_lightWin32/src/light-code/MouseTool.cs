@@ -66,7 +66,7 @@ namespace light {
         public unsafe void clearUndo() {
             RawLayerPixel *d = undodata_;
             if (d != null) {
-                CRTCalls.free(d);
+                Module1.free(d);
                 undodata_ = null;
             }
         }

@@ -6,241 +6,368 @@ using System.Runtime.InteropServices;
 using System.Security;
 using light;
 
-internal class Module1 {
-    [DllImport("", EntryPoint = "??2@YAPAXI@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+internal partial class Module1 {
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* @new(uint size);
+    internal unsafe static void* @new(uint size)
+    {
+        return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
+    }
 
-    [DllImport("", EntryPoint = "??3@YAXPAX@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void delete(void* memory);
+    internal unsafe static void delete(void* memory)
+    {
+        Marshal.FreeHGlobal((IntPtr)memory);
+    }
 
-    [DllImport("", EntryPoint = "?ol@@YAPAURawLayer@@PAU1@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern RawLayer* ol(RawLayer* layer);
+    internal unsafe static RawLayer* ol(RawLayer* layer)
+    {
+        layer->width_ = 0;
+        layer->height_ = 0;
+        layer->target_ = null;
+        layer->props_.list_ = null;
+        layer->props_.count_ = 0;
+        return layer;
+    }
 
-    [DllImport("", EntryPoint = "?om@@YAXPAURawLayer@@0@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void om(RawLayer* layer, RawLayer* source);
+    internal unsafe static void om(RawLayer* layer, RawLayer* source)
+    {
+        if (layer == source)
+        {
+            return;
+        }
+        ow(layer);
+        ol(layer);
+        uint count = (uint)(source->width_ * source->height_);
+        if (source->target_ != null)
+        {
+            layer->target_ = (RawLayerPixel*)malloc(count << 3);
+            Buffer.MemoryCopy(source->target_, layer->target_, count << 3, count << 3);
+        }
+        layer->width_ = source->width_;
+        layer->height_ = source->height_;
+        int props = source->props_.count_;
+        if (props > 0)
+        {
+            uint bytes = (uint)(props * sizeof(RawLayerProperty));
+            layer->props_.list_ = (RawLayerProperty*)malloc(bytes);
+            Buffer.MemoryCopy(source->props_.list_, layer->props_.list_, bytes, bytes);
+            layer->props_.count_ = props;
+            for (int i = 0; i < props; i++)
+            {
+                RawLayerProperty* item = layer->props_.list_ + i;
+                if (item->text_ != null)
+                {
+                    sbyte* text = (sbyte*)malloc(item->length_ + 1u);
+                    Buffer.MemoryCopy(item->text_, text, item->length_ + 1u, item->length_ + 1u);
+                    item->text_ = text;
+                }
+            }
+        }
+    }
 
-    [DllImport("", EntryPoint = "?oo@@YAXPAURawLayer@@II@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void oo(RawLayer* layer, uint width, uint height);
+    internal unsafe static void oo(RawLayer* layer, uint width, uint height)
+    {
+        if (layer->target_ != null)
+        {
+            free(layer->target_);
+        }
+        layer->width_ = (int)width;
+        layer->height_ = (int)height;
+        layer->target_ = (RawLayerPixel*)malloc((width * height) << 3);
+    }
 
-    [DllImport("", EntryPoint = "?op@@YAXPAURawLayer@@IIPAURawLayerPixel@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", EntryPoint = "?op@@YAXPAURawLayer@@IIPAURawLayerPixel@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void op(RawLayer* layer, uint x, uint y, RawLayerPixel* pixel);
 
-    [DllImport("", EntryPoint = "?ceil@@YANN@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern double ceil(double value);
+    internal unsafe static double ceil(double value)
+    {
+        return Math.Ceiling(value);
+    }
 
-    [DllImport("", EntryPoint = "?oq@@YAPAU__s__ColorCorrectMap@@I@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", EntryPoint = "?oq@@YAPAU__s__ColorCorrectMap@@I@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern ColorCorrectMap* oq(uint size);
 
-    [DllImport("", EntryPoint = "?os@@YAXPAU__s__ColorCorrectMap@@GGGGGG@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", EntryPoint = "?os@@YAXPAU__s__ColorCorrectMap@@GGGGGG@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void os(ColorCorrectMap* map, ushort value1, ushort value2, ushort value3, ushort value4, ushort value5, ushort value6);
 
-    [DllImport("", EntryPoint = "?ot@@YAXPAU__s__ColorCorrectMap@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", EntryPoint = "?ot@@YAXPAU__s__ColorCorrectMap@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void ot(ColorCorrectMap* map);
 
-    [DllImport("", EntryPoint = "?ou@@YAPAU__s__ColorCorrectModel@@PAU__s__ColorCorrectMap@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", EntryPoint = "?ou@@YAPAU__s__ColorCorrectModel@@PAU__s__ColorCorrectMap@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern ColorCorrectModel* ou(ColorCorrectMap* map);
 
-    [DllImport("", EntryPoint = "?ov@@YAXPAU__s__ColorCorrectModel@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void ov(ColorCorrectModel* model);
+    internal unsafe static void* malloc(uint size)
+    {
+        return Marshal.AllocHGlobal((IntPtr)(size == 0u ? 1u : size)).ToPointer();
+    }
 
-    [DllImport("", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* malloc(uint size);
+    internal unsafe static void free(void* memory)
+    {
+        if (memory != null)
+        {
+            Marshal.FreeHGlobal((IntPtr)memory);
+        }
+    }
 
-    [DllImport("", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void free(void* memory);
+    internal unsafe static void* realloc(void* memory, uint size)
+    {
+        if (memory == null)
+        {
+            return malloc(size);
+        }
+        return Marshal.ReAllocHGlobal((IntPtr)memory, (IntPtr)(size == 0u ? 1u : size)).ToPointer();
+    }
 
-    [DllImport("", EntryPoint = "realloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* realloc(void* memory, uint size);
+    internal static int GetSystemMetrics(int index)
+    {
+        Size screen = System.Windows.Forms.SystemInformation.PrimaryMonitorSize;
+        return index == 0 ? screen.Width : index == 1 ? screen.Height : 0;
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern int GetSystemMetrics(int index);
-
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int SetCurrentDirectoryW(char* path);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int FindClose(void* findHandle);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern uint GetCurrentDirectoryW(uint bufferLength, char* buffer);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern RawLayer* ol(RawLayer* layer, RawLayer* source);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void ow(RawLayer* layer);
+    internal unsafe static void ow(RawLayer* layer)
+    {
+        free(layer->target_);
+        layer->target_ = null;
+        for (int i = 0; i < layer->props_.count_; i++)
+        {
+            free(layer->props_.list_[i].text_);
+        }
+        free(layer->props_.list_);
+        layer->props_.list_ = null;
+        layer->props_.count_ = 0;
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void ox(RawLayer* layer);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void oy(RawLayer* layer, char* fileName, [MarshalAs(UnmanagedType.U1)] bool option);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void oz(RawLayer* layer, char* fileName, uint size, SamplingMode mode);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void* FindFirstFileW(char* fileName, _WIN32_FIND_DATAW* findData);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pa(RawLayer* layer);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pb(RawLayer* layer);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int CloseHandle(void* handle);
+    internal unsafe static int CloseHandle(void* handle)
+    {
+        GCHandle owner = GCHandle.FromIntPtr((IntPtr)handle);
+        ((IDisposable)owner.Target).Dispose();
+        owner.Free();
+        return 1;
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void _CxxThrowException(void* exceptionObject, _s__ThrowInfo* throwInfo);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void* CreateFileMappingW(void* file, _SECURITY_ATTRIBUTES* attributes, uint protect, uint maximumSizeHigh, uint maximumSizeLow, char* name);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern uint GetLastError();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static extern bool pd(char* text, int length);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int pe(char* text, int length);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern RawLayerException* pf(RawLayerException* exception, char* message);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void* CreateFileW(char* fileName, uint desiredAccess, uint shareMode, _SECURITY_ATTRIBUTES* attributes, uint creationDisposition, uint flagsAndAttributes, void* templateFile);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern uint FormatMessageW(uint flags, void* source, uint messageId, uint languageId, char* buffer, uint size, sbyte** arguments);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void Sleep(uint milliseconds);
+    internal static void Sleep(uint milliseconds)
+    {
+        System.Threading.Thread.Sleep((int)milliseconds);
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int UnmapViewOfFile(void* baseAddress);
+    internal unsafe static int UnmapViewOfFile(void* baseAddress)
+    {
+        free(baseAddress);
+        return 1;
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void* MapViewOfFile(void* mapping, uint desiredAccess, uint offsetHigh, uint offsetLow, uint bytesToMap);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern uint GetFileSize(void* file, uint* fileSizeHigh);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int FindNextFileW(void* findHandle, _WIN32_FIND_DATAW* findData);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("shell32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int SHFileOperationW(_SHFILEOPSTRUCTW* fileOperation);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static extern bool pg(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static extern bool ph(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static extern bool pi(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static extern bool pj(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pk(RawLayerProperties* properties, uint index, sbyte* value, uint length);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pl(RawLayerProperties* properties, uint index, ushort value);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pm(RawLayerProperties* properties, uint index, uint value1, uint value2);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pn(RawLayerProperties* properties, uint index, float value);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern sbyte* po(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern ushort pp(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pq(RawLayerProperties* properties, uint index, uint* value1, uint* value2);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern float pr(RawLayerProperties* properties, uint index);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void ps(RawLayer* layer, char* text);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern RawLayer* pt(int value);
+    internal unsafe static RawLayer* pt(int value)
+    {
+        // Test images 1..6: colour ramps, grey ramp, checkerboard, colour bars,
+        // an alpha ramp and a colour circle.
+        const int size = 256;
+        RawLayer* layer = ol((RawLayer*)@new((uint)sizeof(RawLayer)));
+        oo(layer, size, size);
+        ushort* pixel = (ushort*)layer->target_;
+        for (int y = 0; y < size; y++)
+        {
+            for (int x = 0; x < size; x++)
+            {
+                int r = 0, g = 0, b = 0, a = 255;
+                switch (value)
+                {
+                    case 1: r = x; g = y; b = 255 - x; break;
+                    case 2: r = g = b = x; break;
+                    case 3: r = g = b = ((x >> 5) + (y >> 5)) % 2 * 255; break;
+                    case 4:
+                        int bar = x * 8 / size;
+                        r = (bar & 4) != 0 ? 255 : 0;
+                        g = (bar & 2) != 0 ? 255 : 0;
+                        b = (bar & 1) != 0 ? 255 : 0;
+                        break;
+                    case 5: r = 255; g = y; b = 0; a = x; break;
+                    default:
+                        double dx = x - size / 2, dy = y - size / 2;
+                        double angle = Math.Atan2(dy, dx);
+                        r = (int)(127.5 + 127.5 * Math.Cos(angle));
+                        g = (int)(127.5 + 127.5 * Math.Cos(angle - 2.0944));
+                        b = (int)(127.5 + 127.5 * Math.Cos(angle + 2.0944));
+                        a = dx * dx + dy * dy < size * size / 4 ? 255 : 0;
+                        break;
+                }
+                pixel[0] = (ushort)(r * 257);
+                pixel[1] = (ushort)(g * 257);
+                pixel[2] = (ushort)(b * 257);
+                pixel[3] = (ushort)(a * 257);
+                pixel = pixel + 4;
+            }
+        }
+        return layer;
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void pu();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void pv();
 
@@ -556,14 +683,14 @@ internal class Module1 {
 
     internal static unsafe void RawTargetMoveToLayer(PixelTargetRaw* target, RawLayer* layerdata)
     {
-        if (layerdata->data != null)
+        if (layerdata->target_ != null)
         {
-            free(layerdata->data);
+            free(layerdata->target_);
         }
-        layerdata->data = (RawLayerPixel*)target->screenbitmap;
+        layerdata->target_ = (RawLayerPixel*)target->screenbitmap;
         target->screenbitmap = null;
-        layerdata->width = target->width;
-        layerdata->height = target->height;
+        layerdata->width_ = target->width;
+        layerdata->height_ = target->height;
     }
 
     internal static unsafe PixelSourceScaleBase* ScaleBaseInit(PixelSourceScaleBase* scaler, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)

@@ -15,7 +15,7 @@ namespace light {
 		public ImagePickerLine(ImageFile file) {
 			file_ = file;
 			index_ = -1;
-			select_ = SelectionState.Normal;
+			select_ = SelectionState.None;
 			next_ = null;
 			dispcache_ = null;
 			sortcache_ = null;

@@ -356,13 +356,13 @@ namespace light {
 	}
 
 	public unsafe ImagePickerLine ScanFile(char *filename) {
-	    return this.ScanFile(filename, true);
+	    return this.ScanFile(new String(filename), true);
 	}
 	public ImagePickerLine ScanFile(String filename) {
 	    return this.ScanFile(filename, true);
 	}
 	public unsafe ImagePickerLine ScanDirectory(char *dirname) {
-	    return this.ScanDirectory(dirname, true);
+	    return this.ScanDirectory(new String(dirname), true);
 	}
 	public ImagePickerLine ScanDirectory(String dirname) {
 	    return this.ScanDirectory(dirname, true);

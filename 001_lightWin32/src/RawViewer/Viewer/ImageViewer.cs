@@ -7,7 +7,6 @@ namespace light
 	using System.Drawing.Imaging;
 	using System.Windows.Forms;
 	using System.IO;
-	using Microsoft.VisualC;
 
 	public partial class ImageViewer : FocusableControl, PrintSource
 	{
@@ -131,7 +130,7 @@ namespace light
 			if (layer == null) {
 				if (!synchronous) return;
 				do {
-					NativeMethods.Sleep(50);
+					Module1.Sleep(50);
 					layer = imageData_.LoadFile(file);
 				} while (layer == null);
 			}
@@ -163,7 +162,7 @@ namespace light
 
 		unsafe public void loadTestImage(int which)
 		{
-			loadLayer(NativeMethods.newTestImage(which),
+			loadLayer(Module1.pt(which),
 				  "Test Image " + which.ToString());
 		}
 
@@ -193,8 +192,8 @@ namespace light
 					RawLayer *d = raw_;
 					if (d != null)
 					{
-						NativeMethods.ow(d);
-						NativeMethods.delete(d);
+						Module1.ow(d);
+						Module1.delete(d);
 					}
 
 					raw_ = l;
@@ -224,7 +223,7 @@ namespace light
 			RawLayer *l;
 			if (x == null)
 			{
-				l = NativeMethods.newRawLayer();
+				l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 				if (l != null) {
 					l = l->op_assign(src.raw_);
 				}
@@ -240,8 +239,8 @@ namespace light
 				if (l != d)
 				{
 					if (d != null) {
-						NativeMethods.ow(d);
-						NativeMethods.delete(d);
+						Module1.ow(d);
+						Module1.delete(d);
 					}
 					raw_ = l;
 				}
@@ -272,7 +271,7 @@ namespace light
 
 			RawLayer *t = x.perform(l);
 			if (t == null || t != raw_) return t;
-			var s = NativeMethods.newRawLayer();
+			var s = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 			if (s != null) s = s->op_assign(t);
 			return s;
 		}
@@ -425,8 +424,8 @@ namespace light
 				return;
 			}
 			RawLayer *d = raw_;
-			NativeMethods.ow(d);
-			NativeMethods.delete(d);
+			Module1.ow(d);
+			Module1.delete(d);
 
 			raw_ = undo0_;
 			undo0_ = undo1_;
@@ -1024,26 +1023,26 @@ namespace light
 			RawLayer *u2 = undo2_;
 			if (raw != null)
 			{
-				NativeMethods.ow(raw);
-				NativeMethods.delete(raw);
+				Module1.ow(raw);
+				Module1.delete(raw);
 				raw_ = null;
 			}
 			if (u0 != null)
 			{
-				NativeMethods.ow(u0);
-				NativeMethods.delete(u0);
+				Module1.ow(u0);
+				Module1.delete(u0);
 				undo0_ = null;
 			}
 			if (u1 != null)
 			{
-				NativeMethods.ow(u1);
-				NativeMethods.delete(u1);
+				Module1.ow(u1);
+				Module1.delete(u1);
 				undo1_ = null;
 			}
 			if (u2 != null)
 			{
-				NativeMethods.ow(u2);
-				NativeMethods.delete(u2);
+				Module1.ow(u2);
+				Module1.delete(u2);
 				undo2_ = null;
 			}
 

@@ -144,28 +144,28 @@ namespace light
 	sizelabel.TabIndex = 0;
 	sizelabel.Text = "Size:";
 
-	locationx = new SmartTextBox(SmartTextType.NUMBER);
+	locationx = new SmartTextBox(SmartTextType.Number);
 	locationx.Font = MyStyle.TextFont;
 	locationx.MaxLength = 100;
 	locationx.Name = "locationx";
 	locationx.TabIndex = 1;
 	locationx.Activate += new EventHandler(text_Activate);
 
-	locationy = new SmartTextBox(SmartTextType.NUMBER);
+	locationy = new SmartTextBox(SmartTextType.Number);
 	locationy.Font = MyStyle.TextFont;
 	locationy.MaxLength = 100;
 	locationy.Name = "locationy";
 	locationy.TabIndex = 2;
 	locationy.Activate += new EventHandler(text_Activate);
 
-	sizewidth = new SmartTextBox(SmartTextType.NUMBER);
+	sizewidth = new SmartTextBox(SmartTextType.Number);
 	sizewidth.Font = MyStyle.TextFont;
 	sizewidth.MaxLength = 100;
 	sizewidth.Name = "sizewidth";
 	sizewidth.TabIndex = 3;
 	sizewidth.Activate += new EventHandler(text_Activate);
 
-	sizeheight = new SmartTextBox(SmartTextType.NUMBER);
+	sizeheight = new SmartTextBox(SmartTextType.Number);
 	sizeheight.Font = MyStyle.TextFont;
 	sizeheight.MaxLength = 100;
 	sizeheight.Name = "sizeheight";
@@ -217,7 +217,7 @@ namespace light
 
 	ImageViewer copyview = new ImageViewer(this, "copyview", imageData, true);
 	this.copyview = copyview;
-	copyview.ResizeMode = ResizeModeList.None;
+	copyview.ResizeMode = ResizeModeList.FreeScale;
 
 	// add everything to the dialog
 	this.Controls.Add(sizeheight);

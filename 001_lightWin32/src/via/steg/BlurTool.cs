@@ -136,25 +136,25 @@ namespace light
 			// 
 			this.originalview = new ImageViewer( this, "original", null, true );
 			this.originalview.Name = "originalview";
-			this.originalview.ResizeMode = ResizeModeList.UseOriginal;
+			this.originalview.ResizeMode = ResizeModeList.Zoom100;
 			// 
 			// resultview
 			// 
 			this.resultview = new ImageViewer( this, "result", null, true );
 			this.resultview.Name = "resultview";
-			this.resultview.ResizeMode = ResizeModeList.UseOriginal;
+			this.resultview.ResizeMode = ResizeModeList.Zoom100;
 			// 
 			// originalpattern
 			// 
 			this.originalpattern = new ImageViewer( this, "originalpattern", null, true );
 			this.originalpattern.Name = "originalpattern";
-			this.originalpattern.ResizeMode = ResizeModeList.WidthCorner;
+			this.originalpattern.ResizeMode = ResizeModeList.FitWidth;
 			// 
 			// resultpattern
 			// 
 			this.resultpattern = new ImageViewer( this, "resultpattern", null, true );
 			this.resultpattern.Name = "resultpattern";
-			this.resultpattern.ResizeMode = ResizeModeList.WidthCorner;
+			this.resultpattern.ResizeMode = ResizeModeList.FitWidth;
 			// 
 			// edgecheck
 			// 

@@ -68,7 +68,7 @@ namespace light
 		{
 			this.namelabel            = new System.Windows.Forms.Label();
 			this.hScrollBar1          = new System.Windows.Forms.HScrollBar();
-			this.valuetext            = new light.SmartTextBox(SmartTextType.Floating);
+			this.valuetext            = new light.SmartTextBox(SmartTextType.SingleFloat);
 			this.SuspendLayout();
 			// 
 			// namelabel
@@ -189,7 +189,7 @@ namespace light
 					if ( value )
 						valuetext.Type = SmartTextType.Percent;
 					else
-						valuetext.Type = SmartTextType.Floating;
+						valuetext.Type = SmartTextType.SingleFloat;
 				}
 			}
 		}
