@@ -63,10 +63,6 @@ namespace light
 		ImagePickerLine CopyFileTo(ImagePickerLine line, string dirname) { throw new NotImplementedException("pending: ImagePicker.CopyFileTo (file list)"); }
 		public void PurgeDeleted() { throw new NotImplementedException("pending: ImagePicker.PurgeDeleted (file list)"); }
 		public void Randomize() { throw new NotImplementedException("pending: ImagePicker.Randomize (file list)"); }
-		void ImagePicker_MouseDown(object sender, MouseEventArgs e) { throw new NotImplementedException("pending: ImagePicker.ImagePicker_MouseDown (file list)"); }
-		void continuePreview(int x, int y) { throw new NotImplementedException("pending: ImagePicker.continuePreview (file list)"); }
-		void continueMoveColumn(int x, int y) { throw new NotImplementedException("pending: ImagePicker.continueMoveColumn (file list)"); }
-		void endMoveColumn(int x, int y) { throw new NotImplementedException("pending: ImagePicker.endMoveColumn (file list)"); }
 		void updatePropertyOn(ImagePickerLine[] lines, int propnum, string text) { throw new NotImplementedException("pending: ImagePicker.updatePropertyOn (file list)"); }
 	}
 

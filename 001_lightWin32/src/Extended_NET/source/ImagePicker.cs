@@ -1620,6 +1620,75 @@ namespace light {
 		this.mousecolumn_ = column;
 	}
 
+	unsafe private void ImagePicker_MouseDown(Object sender, MouseEventArgs e) {
+		this.Focus();
+		if (e.Button == MouseButtons.Right) {
+			this.contextMenuStrip_.Show(this, e.Location);
+			return;
+		}
+		if (e.Button != MouseButtons.Left) return;
+		int column = 0;
+		this.mousemode_ = this.determineMouseMode(e.X, e.Y, &column);
+		this.mousestartx_ = e.X;
+		this.mousestarty_ = e.Y;
+		switch (this.mousemode_) {
+		case PickerMouseMode.Select1:
+			this.startSelect(e.X, e.Y);
+			break;
+		case PickerMouseMode.Column:
+			this.startMoveDivider(e.X, e.Y, column);
+			break;
+		case PickerMouseMode.MoveColumn:
+			this.startMoveColumn(e.X, e.Y, column);
+			break;
+		default:
+			this.mousemode_ = PickerMouseMode.None;
+			break;
+		}
+	}
+
+	// Show by the cursor what a press at (x, y) would do.
+	unsafe private void continuePreview(int x, int y) {
+		int column = 0;
+		switch (this.determineMouseMode(x, y, &column)) {
+		case PickerMouseMode.Column:
+			this.Cursor = Cursors.VSplit;
+			break;
+		case PickerMouseMode.MoveColumn:
+			this.Cursor = Cursors.Hand;
+			break;
+		default:
+			this.Cursor = Cursors.Arrow;
+			break;
+		}
+	}
+
+	// Move the dragged column to the header position under x.
+	unsafe private void continueMoveColumn(int x, int y) {
+		int column = this.mousecolumn_;
+		Rectangle cr = this.ContentRectangle;
+		if (this.determineMouseMode(x, cr.Y - 1, &column) != PickerMouseMode.MoveColumn ||
+		    column == this.mousecolumn_) return;
+		int from = this.mousecolumn_;
+		int prop = this.displayOrder_[from], wid = this.displayWidths_[from];
+		int step = column > from ? 1 : -1;
+		for (int i = from; i != column; i += step) {
+			this.displayOrder_[i] = this.displayOrder_[i + step];
+			this.displayWidths_[i] = this.displayWidths_[i + step];
+		}
+		this.displayOrder_[column] = prop;
+		this.displayWidths_[column] = wid;
+		this.mousecolumn_ = column;
+		for (int i = 0; i < this.count_; i++) {
+			this.lines_[i].dispcache_ = null;
+		}
+		this.paint();
+	}
+
+	private void endMoveColumn(int x, int y) {
+		this.continueMoveColumn(x, y);
+	}
+
 	private void keyUp() {
 		ImagePickerLine[] prefetch = new ImagePickerLine[4];
 		ImagePickerLine pv = this.primarySelect_;
