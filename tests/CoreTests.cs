@@ -17,7 +17,7 @@ namespace light.Tests
         public Button[] QuickButtons { get { return quickbuttons_; } }
         public void Bookmark(string f) { AddBookmark(f); }
         public void Save(string f) { SaveState(f); }
-        public void Load(string f) { LoadState(f); }
+        public void LoadFrom(string f) { LoadState(f); }
     }
 
     public class MainWindowTests
@@ -82,7 +82,7 @@ namespace light.Tests
             Assert.Contains("/pictures/a.jpg", File.ReadAllText(file));
             using (var form = new TestForm1())
             {
-                form.Load(file);
+                form.LoadFrom(file);
                 Assert.Equal(new[] { "/pictures/a.jpg" }, form.GetBookmarks());
             }
         }
