@@ -45,7 +45,6 @@ namespace light
 		public void PreloadFile(ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.PreloadFile (loading images)"); }
 		public void FileRenamed(string oldname, ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.FileRenamed (file list)"); }
 		private string NormalizeDirectory(string dir) { throw new NotImplementedException("pending: ImageDatabase.NormalizeDirectory (loading images)"); }
-		public void WriteSerializer(ImageDatabaseSerializer s) { throw new NotImplementedException("pending: ImageDatabase.WriteSerializer (saved state)"); }
 	}
 
 	public partial class ImageFile

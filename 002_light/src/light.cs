@@ -500,10 +500,7 @@ namespace light {
 	internal unsafe struct RawLayerProperty
 	{
 		internal uint tag_;
-		internal uint value1_, value2_;
-		internal float float_;
-		internal sbyte* text_;
-		internal uint length_;
+		internal uint value1_;
 	};
 	
 	
@@ -588,5 +585,5 @@ namespace light {
 	// 1 as stored, 2 mirrored, 3 turned 180, 4 flipped, 5 transposed,
 	// 6 turned clockwise, 7 transversed, 8 turned counterclockwise.
 	internal enum OrientationList { BOTTOM_LEFT = 1, LEFT_TOP, RIGHT_BOTTOM, TOP_RIGHT, TOP_LEFT, LEFT_BOTTOM, BOTTOM_RIGHT, RIGHT_TOP };
-	internal enum SamplingMode { Nearest, Average };
+	internal enum SamplingMode { };
 }

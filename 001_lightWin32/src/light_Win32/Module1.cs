@@ -10,13 +10,13 @@ internal partial class Module1 {
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static void* @new(uint size)
     {
-        return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
+        return malloc(size);
     }
 
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static void delete(void* memory)
     {
-        Marshal.FreeHGlobal((IntPtr)memory);
+        free(memory);
     }
 
     [SuppressUnmanagedCodeSecurity]
@@ -54,16 +54,6 @@ internal partial class Module1 {
             layer->props_.list_ = (RawLayerProperty*)malloc(bytes);
             Buffer.MemoryCopy(source->props_.list_, layer->props_.list_, bytes, bytes);
             layer->props_.count_ = props;
-            for (int i = 0; i < props; i++)
-            {
-                RawLayerProperty* item = layer->props_.list_ + i;
-                if (item->text_ != null)
-                {
-                    sbyte* text = (sbyte*)malloc(item->length_ + 1u);
-                    Buffer.MemoryCopy(item->text_, text, item->length_ + 1u, item->length_ + 1u);
-                    item->text_ = text;
-                }
-            }
         }
     }
 
@@ -158,10 +148,6 @@ internal partial class Module1 {
     {
         free(layer->target_);
         layer->target_ = null;
-        for (int i = 0; i < layer->props_.count_; i++)
-        {
-            free(layer->props_.list_[i].text_);
-        }
         free(layer->props_.list_);
         layer->props_.list_ = null;
         layer->props_.count_ = 0;
