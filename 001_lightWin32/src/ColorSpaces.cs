@@ -14,6 +14,22 @@ namespace light
       method_ = method;
     }
 
+    public unsafe virtual RawLayer *perform(RawLayer *l)
+    {
+      PixelTargetRaw target = new PixelTargetRaw();
+      at job = new at { target = &target, width = l->width_, height = l->height_, source = l->target_ };
+      switch (method_)
+      {
+      case ChangeOrientationMethod.rotate90: Module1.RawRotateClockwise(&job); break;
+      case ChangeOrientationMethod.rotate180: Module1.RawRotate180((au *)&job); break;
+      case ChangeOrientationMethod.rotate270: Module1.RawRotateCounterClockwise((av *)&job); break;
+      case ChangeOrientationMethod.flipvertical: Module1.RawFlipVertical((aw *)&job); break;
+      default: Module1.RawMirror((ax *)&job); break;
+      }
+      Module1.RawTargetMoveToLayer(&target, l);
+      return l;
+    }
+
     //--- Disposing stuff ---
 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)

@@ -7,23 +7,11 @@ using System.Windows.Forms;
 
 namespace light
 {
-	partial class ChangeOrientation { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ChangeOrientation.perform (effects)"); } }
-	partial class LimitSize { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: LimitSize.perform (effects)"); } }
-	partial class CenterCrop { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: CenterCrop.perform (effects)"); } }
-	partial class CropTransform { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: CropTransform.perform (effects)"); } }
-	partial class BrightnessTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: BrightnessTool.perform (effects)"); } }
-	partial class TintTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: TintTool.perform (effects)"); } }
-	partial class SaturationTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: SaturationTool.perform (effects)"); } }
-	partial class BlurTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: BlurTool.perform (effects)"); } }
-	partial class EdgeBurnTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: EdgeBurnTool.perform (effects)"); } }
 	partial class ColorCorrectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ColorCorrectTool.perform (mouse tools)"); } }
 	partial class MeshWarpTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: MeshWarpTool.perform (mouse tools)"); } }
 	partial class DeperspectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: DeperspectTool.perform (mouse tools)"); } }
 	partial class PaintingChalkMedia { public void StartDraw(PaintingTool tool) { throw new NotImplementedException("pending: PaintingChalkMedia.StartDraw (mouse tools)"); } }
 
-	partial class TintTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: TintTool.GenerateTestPattern (effects)"); } }
-	partial class BlurTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: BlurTool.GenerateTestPattern (effects)"); } }
-	partial class EdgeBurnTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: EdgeBurnTool.GenerateTestPattern (effects)"); } }
 
 	public partial class ImageViewer
 	{
@@ -121,20 +109,6 @@ namespace light
 		public SpotColorTool(Control parent, string name) : base(parent, name) { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
 		public override Cursor GetCursor() { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
 		public override string GetFormTitle() { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-	}
-
-	class GenRotationTool : Form, ImageTransform
-	{
-		public bool ok_;
-		public GenRotationTool(ImageViewer viewer) { throw new NotImplementedException("pending: GenRotationTool (effects)"); }
-		public unsafe RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: GenRotationTool (effects)"); }
-	}
-
-	class ResizeTool : Form, ImageTransform
-	{
-		public bool ok_;
-		public ResizeTool(ImageViewer viewer) { throw new NotImplementedException("pending: ResizeTool (effects)"); }
-		public unsafe RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ResizeTool (effects)"); }
 	}
 
 	class NewImageTool : Form

@@ -236,6 +236,37 @@ namespace light
             }
         }
 
+        // Moves each colour away from or towards its grey by the factor the graph gives its saturation
+        public unsafe virtual RawLayer* perform(RawLayer* l)
+        {
+            RawLayer* r = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+            float[] spect = new float[256];
+            const float fullsat = 4F / 3F * 65535F;
+            RawLayerPixel* p = r->target_;
+            for (int n = r->width_ * r->height_; n > 0; n--, p++)
+            {
+                int mean = (p->red_ + p->green_ + p->blue_) / 3;
+                int dr = p->red_ - mean, dg = p->green_ - mean, db = p->blue_ - mean;
+                float sat = (Math.Abs(dr) + Math.Abs(dg) + Math.Abs(db)) / fullsat;
+                float k = sat > 0 ? func_.f(sat) / sat : 1;
+                if (protectbutton.Checked)
+                {
+                    foreach (int d in new int[] { dr, dg, db })
+                    {
+                        if (d > 0) k = Math.Min(k, (float)(MAX_VALUE - mean) / d);
+                        else if (d < 0) k = Math.Min(k, (float)mean / -d);
+                    }
+                }
+                p->red_ = (ushort)Math.Min(Math.Max(mean + dr * k + 0.5f, 0), MAX_VALUE);
+                p->green_ = (ushort)Math.Min(Math.Max(mean + dg * k + 0.5f, 0), MAX_VALUE);
+                p->blue_ = (ushort)Math.Min(Math.Max(mean + db * k + 0.5f, 0), MAX_VALUE);
+                int v = Module1.PixelSaturation(p);
+                if (v >= 0) spect[Math.Min((int)(v / fullsat * 255), 255)] += 1;
+            }
+            BrightnessTool.ShowSpectrum(resultgraph, spect);
+            return r;
+        }
+
         void okbutton_Click(object sender, EventArgs e)
         {
             ok_ = true;

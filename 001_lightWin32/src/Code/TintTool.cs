@@ -246,6 +246,37 @@ namespace light
             }
         }
 
+        public unsafe virtual RawLayer* perform(RawLayer* l)
+        {
+            RawLayer* r = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+            RawLayerPixel* p = r->target_;
+            for (int n = r->width_ * r->height_; n > 0; n--, p++)
+                pixfunc_.perform(p, p);
+            return r;
+        }
+
+        // Hues from left to right, from white at the top through full colour to black at the bottom
+        unsafe RawLayer* GenerateTestPattern(int w, int h)
+        {
+            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            Module1.oo(l, (uint)w, (uint)h);
+            RawLayerPixel* p = l->target_;
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++, p++)
+                {
+                    float t = 2F * y / (h - 1);
+                    ushort* c = (ushort*)p;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        double v = 0.5 + 0.5 * Math.Cos(2 * Math.PI * ((double)x / w - i / 3.0));
+                        v = t < 1 ? 1 - t * (1 - v) : v * (2 - t);
+                        c[i] = (ushort)(v * MAX_VALUE);
+                    }
+                    c[3] = (ushort)MAX_VALUE;
+                }
+            return l;
+        }
+
         void okbutton_Click(object sender, EventArgs e)
         {
             ok_ = true;

@@ -135,6 +135,50 @@ namespace light
 			firstupdate_=false;
 		}
 		
+		// Darkens the image towards its edges: Distance is the reach in percent of half the
+		// shorter side, Intensity the percent of darkening at the edge, Variation the percent
+		// by which the reach wavers along each edge
+		public unsafe virtual RawLayer* perform(RawLayer* l)
+		{
+			int w=l->width_, h=l->height_;
+			float reach=distancescroll.Value/200.0f*Math.Min(w, h);
+			RawLayer* r=Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+			ushort* c=(ushort*)r->target_;
+			for(int y=0; y<h; y++) {
+				for(int x=0; x<w; x++, c+=4) {
+					float k=(1-burn(Math.Min(x, w-1-x), reach, x<w/2 ? (float)y/h : 1+(float)y/h))
+						*(1-burn(Math.Min(y, h-1-y), reach, y<h/2 ? 2+(float)x/w : 3+(float)x/w));
+					for(int i=0; i<3; i++)
+						c[i]=(ushort)(c[i]*k+0.5f);
+				}
+			}
+			return r;
+		}
+
+		float burn(int d, float reach, float along)
+		{
+			reach*=1+variationscroll.Value/100.0f*(float)(Math.Sin(along*19.0)*Math.Sin(along*7.0+1.0));
+			if(d>=reach)
+				return 0;
+			float t=1-d/reach;
+			return intensityscroll.Value/100.0f*t*t;
+		}
+
+		// Light grey squares with a darker grid between them
+		unsafe RawLayer* GenerateTestPattern(int w, int h)
+		{
+			RawLayer* l=Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			Module1.oo(l, (uint)w, (uint)h);
+			ushort* c=(ushort*)l->target_;
+			for(int y=0; y<h; y++) {
+				for(int x=0; x<w; x++, c+=4) {
+					c[0]=c[1]=c[2]=(ushort)(x%10==0 || y%10==0 ? MAX_VALUE*3/5 : MAX_VALUE*9/10);
+					c[3]=(ushort)MAX_VALUE;
+				}
+			}
+			return l;
+		}
+
 		void okbutton_Click(object sender, EventArgs e)
 		{
 			ok_=true;

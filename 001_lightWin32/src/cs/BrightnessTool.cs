@@ -186,6 +186,37 @@ namespace light {
 			}
 		}
 
+		public unsafe virtual RawLayer* perform(RawLayer* l)
+		{
+			ushort[] map = new ushort[MAX_VALUE + 1];
+			for (int i = 0; i <= MAX_VALUE; i++) {
+				float y = func_.f((float)i / MAX_VALUE);
+				map[i] = (ushort)(Math.Min(Math.Max(y, 0F), 1F) * MAX_VALUE + 0.5F);
+			}
+			RawLayer* r = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+			float[] spect = new float[256];
+			RawLayerPixel* p = r->target_;
+			for (int n = r->width_ * r->height_; n > 0; n--, p++) {
+				p->red_ = map[p->red_];
+				p->green_ = map[p->green_];
+				p->blue_ = map[p->blue_];
+				int b = Module1.PixelBrightness(p);
+				if (b >= 0) spect[b / (3 * 256)] += 1F;
+			}
+			ShowSpectrum(resultgraph, spect);
+			return r;
+		}
+
+		/* Shows a histogram in a graph, scaled to its highest bar */
+		public static void ShowSpectrum(Graph graph, float[] spect)
+		{
+			float max = 1F;
+			foreach (float v in spect) max = Math.Max(max, v);
+			for (int i = 0; i < spect.Length; i++) spect[i] /= max;
+			graph.MaximumX = spect.Length - 0.5F;
+			graph.Function = new SpectrumFunction(spect);
+		}
+
 		private void okbutton_Click(object sender, EventArgs e)
 		{
 			ok_ = true;

@@ -679,6 +679,22 @@ internal partial class Module1 {
         layerdata->height_ = target->height;
     }
 
+    // A new layer holding the target's pixels and a copy of the properties of layer.
+    internal static unsafe RawLayer* RawTargetToNewLayer(PixelTargetRaw* target, RawLayer* layer)
+    {
+        RawLayer* result = ol((RawLayer*)@new((uint)sizeof(RawLayer)));
+        int props = layer->props_.count_;
+        if (props > 0)
+        {
+            uint bytes = (uint)(props * sizeof(RawLayerProperty));
+            result->props_.list_ = (RawLayerProperty*)malloc(bytes);
+            Buffer.MemoryCopy(layer->props_.list_, result->props_.list_, bytes, bytes);
+            result->props_.count_ = props;
+        }
+        RawTargetMoveToLayer(target, result);
+        return result;
+    }
+
     internal static unsafe PixelSourceScaleBase* ScaleBaseInit(PixelSourceScaleBase* scaler, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
     {
         scaler->srcwidth = (int)srcwidth;
@@ -846,6 +862,33 @@ internal partial class Module1 {
         job->viewincy = scaler->viewincy;
         job->target = target;
         return job;
+    }
+
+    internal static unsafe void RawScaleRender(ba* job)
+    {
+        PixelTargetRaw* target = job->target;
+        int srcWidth = (int)job->srcwidth;
+        int srcHeight = (int)job->srcheight;
+        int incX = job->viewincx;
+        int incY = job->viewincy;
+        RawTargetResize(target, (uint)((job->viewx2 + (incX - job->viewx1) - 1) / incX), (uint)((job->viewy2 + (incY - job->viewy1) - 1) / incY));
+        for (int y = job->viewy1; y < job->viewy2; y = incY + y)
+        {
+            int row = y >> 12;
+            for (int x = job->viewx1; x < job->viewx2; x = incX + x)
+            {
+                int column = x >> 12;
+                if (row >= 0 && row < srcHeight && column >= 0 && column < srcWidth)
+                {
+                    ushort* pixel = (ushort*)(job->srcdata + (column + row * srcWidth));
+                    RawTargetWritePixel(target, pixel[0], pixel[1], pixel[2], pixel[3]);
+                }
+                else
+                {
+                    RawTargetWritePixel(target, 0, 0, 0, 0);
+                }
+            }
+        }
     }
 
     internal static unsafe void FileMapClose(FileMap* map)

@@ -234,6 +234,56 @@ namespace light
 			firstupdate_ = false;
 		}
 
+		// Each pixel becomes the mean of its neighbours weighted by the blur function;
+		// with "Edge Only" a pixel takes the blur only as far as it differs from it (edges)
+		public unsafe virtual RawLayer* perform( RawLayer* l ) {
+			double radius = parameterscroll.Value;
+			int k = (int) Math.Ceiling( radius * 1.5 ) + 1;
+			var taps = new System.Collections.Generic.List<double[]>();
+			for ( int dy = -k; dy <= k; dy++ )
+				for ( int dx = -k; dx <= k; dx++ ) {
+					double f = blurfunc_.blurFactor( dx, dy, radius );
+					if ( f > 0.0001 ) taps.Add( new double[] { dx, dy, f } );
+				}
+			int w = l->width_, h = l->height_;
+			RawLayer* r = Module1.ol( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) )->op_assign( l );
+			for ( int y = 0; y < h; y++ )
+				for ( int x = 0; x < w; x++ ) {
+					double[] sum = new double[4];
+					double wsum = 0;
+					foreach ( double[] t in taps ) {
+						int sx = x + (int) t[0], sy = y + (int) t[1];
+						if ( sx < 0 || sy < 0 || sx >= w || sy >= h ) continue;
+						ushort* c = (ushort*) ( l->target_ + sy * w + sx );
+						for ( int i = 0; i < 4; i++ ) sum[i] += t[2] * c[i];
+						wsum += t[2];
+					}
+					ushort* o = (ushort*) ( r->target_ + y * w + x );
+					double e = 1;
+					if ( edgecheck.Checked ) {
+						e = 0;
+						for ( int i = 0; i < 3; i++ ) e = Math.Max( e, Math.Abs( sum[i] / wsum - o[i] ) * 8 / MAX_VALUE );
+						e = Math.Min( e, 1 );
+					}
+					for ( int i = 0; i < 4; i++ ) o[i] = (ushort) ( o[i] + e * ( sum[i] / wsum - o[i] ) + 0.5 );
+				}
+			return r;
+		}
+
+		// A checkerboard of 5 pixel squares with a white cross through it
+		unsafe RawLayer* GenerateTestPattern( int w, int h ) {
+			RawLayer* l = Module1.ol( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) );
+			Module1.oo( l, (uint) w, (uint) h );
+			ushort* c = (ushort*) l->target_;
+			for ( int y = 0; y < h; y++ )
+				for ( int x = 0; x < w; x++, c += 4 ) {
+					bool white = x == w / 2 || y == h / 2 || ( x / 5 + y / 5 ) % 2 == 0;
+					c[0] = c[1] = c[2] = (ushort) ( white ? MAX_VALUE : 0 );
+					c[3] = (ushort) MAX_VALUE;
+				}
+			return l;
+		}
+
 		private void edgecheck_Click(object sender, System.EventArgs e)
 		{
 			UpdateGraph();
