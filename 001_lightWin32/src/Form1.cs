@@ -1036,8 +1036,8 @@ namespace light
 		    }
 
 		ImageViewer newviewer = createViewer();
-		newviewer.loadFile(f, false);
 		MakeFloater( newviewer );
+		newviewer.loadFile(f, false);
 		if (focus)
 		    newviewer.Focus();
 	    }
@@ -1798,7 +1798,15 @@ namespace light
 		ImagePickerLine file = sender.SelectedItem;
 		if (file != null)
 		    {
-			newViewer( file.file_, false );
+			try
+			    {
+				newViewer( file.file_, false );
+			    }
+			catch (SystemException ex)
+			    {
+				MessageBox.Show("File \"" + file.file_.fullname + "\": " + ex.Message, "Load Failed",
+						MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+			    }
 		    }
 	    }
 

@@ -27,38 +27,25 @@ namespace light
 
 	public partial class ImageViewer
 	{
-		public override string GetFormTitle() { throw new NotImplementedException("pending: ImageViewer.GetFormTitle (viewer)"); }
-		protected void render() { throw new NotImplementedException("pending: ImageViewer.render (viewer)"); }
 		protected void prepareUndo() { throw new NotImplementedException("pending: ImageViewer.prepareUndo (viewer)"); }
-		public unsafe void RenderImage(PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageViewer.RenderImage (viewer)"); }
 		public void loadNewImage(Size size, Color color) { throw new NotImplementedException("pending: ImageViewer.loadNewImage (new image)"); }
 		public void thumbFrom(string path) { throw new NotImplementedException("pending: ImageViewer.thumbFrom (loading images)"); }
 	}
 
 	public partial class ImageDatabase
 	{
-		private void LoadQueued() { throw new NotImplementedException("pending: ImageDatabase.LoadQueued (loading images)"); }
-		public unsafe RawLayer* LoadFile(ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.LoadFile (loading images)"); }
-		public ImageFile AddToDatabase(string filename) { throw new NotImplementedException("pending: ImageDatabase.AddToDatabase (loading images)"); }
-		public ImageFile AddToDatabase(ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.AddToDatabase (loading images)"); }
 		public unsafe void SaveFile(ImageFile file, RawLayer* layer, int quality) { throw new NotImplementedException("pending: ImageDatabase.SaveFile (saving images)"); }
-		public void PreloadFile(ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.PreloadFile (loading images)"); }
 		public void FileRenamed(string oldname, ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.FileRenamed (file list)"); }
-		private string NormalizeDirectory(string dir) { throw new NotImplementedException("pending: ImageDatabase.NormalizeDirectory (loading images)"); }
 	}
 
 	public partial class ImageFile
 	{
-		public static string GetFileNameFilter() { throw new NotImplementedException("pending: ImageFile.GetFileNameFilter (loading images)"); }
-		public static bool ValidFileNameExtention(string ext) { throw new NotImplementedException("pending: ImageFile.ValidFileNameExtention (loading images)"); }
 		public unsafe void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageFile.RenderImage (printing)"); }
 		static DateTime ParseJPEGDateTime(string s) { throw new NotImplementedException("pending: ImageFile.ParseJPEGDateTime (file list)"); }
 	}
 
 	public partial class ImagePicker
 	{
-		public ImagePickerLine ScanFile(string filename, bool select) { throw new NotImplementedException("pending: ImagePicker.ScanFile (file list)"); }
-		public ImagePickerLine ScanDirectory(string dirname, bool select) { throw new NotImplementedException("pending: ImagePicker.ScanDirectory (file list)"); }
 		ImagePickerLine CopyFileTo(ImagePickerLine line, string dirname) { throw new NotImplementedException("pending: ImagePicker.CopyFileTo (file list)"); }
 		public void PurgeDeleted() { throw new NotImplementedException("pending: ImagePicker.PurgeDeleted (file list)"); }
 		public void Randomize() { throw new NotImplementedException("pending: ImagePicker.Randomize (file list)"); }

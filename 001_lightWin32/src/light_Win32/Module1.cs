@@ -1134,6 +1134,55 @@ internal partial class Module1 {
         }
     }
 
+    // Target24ScaleRender with each screen pixel the mean of samples x samples
+    // points of the source spread over its width and height.
+    internal static unsafe void Target24SampleRender(ce* job, int samples)
+    {
+        PixelTarget24bppRGB* target = job->target;
+        int srcWidth = (int)job->srcwidth;
+        int srcHeight = (int)job->srcheight;
+        int x1 = job->viewx1;
+        int y1 = job->viewy1;
+        int incX = job->viewincx;
+        int incY = job->viewincy;
+        int columns = (job->viewx2 + (incX - x1) - 1) / incX;
+        int rows = (job->viewy2 + (incY - y1) - 1) / incY;
+        Target24Resize(target, (uint)columns, (uint)rows);
+        for (int y = 0; y < rows; y++)
+        {
+            for (int x = 0; x < columns; x++)
+            {
+                uint r = 0, g = 0, b = 0, a = 0, n = 0;
+                for (int sy = 0; sy < samples; sy++)
+                {
+                    int row = (y1 + y * incY + sy * incY / samples) >> 12;
+                    for (int sx = 0; sx < samples; sx++)
+                    {
+                        int column = (x1 + x * incX + sx * incX / samples) >> 12;
+                        if (row >= 0 && row < srcHeight && column >= 0 && column < srcWidth)
+                        {
+                            ushort* pixel = (ushort*)(job->srcdata + (column + row * srcWidth));
+                            r += pixel[0];
+                            g += pixel[1];
+                            b += pixel[2];
+                            a += pixel[3];
+                            n++;
+                        }
+                    }
+                }
+                if (n == 0u)
+                {
+                    Target24WriteBackground(target, 1u);
+                }
+                else
+                {
+                    Target24WritePixel(target, (ushort)(r / n), (ushort)(g / n), (ushort)(b / n), (ushort)(a / n));
+                }
+            }
+            Target24NextLine(target);
+        }
+    }
+
     internal static unsafe ce* Target24ScaleInit(ce* job, PixelTarget24bppRGB* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
@@ -1216,6 +1265,26 @@ internal partial class Module1 {
         job->data = data;
         job->target = target;
         return job;
+    }
+
+    // Reads a 32-bit BGRA bitmap into the raw target, turned as its orientation says.
+    internal static unsafe void RawBitmapSourceRender(cj* job)
+    {
+        int start, inc, stride;
+        bool flipped;
+        BitmapOrientation((PixelSourceBitmapBase*)job, 4, &start, &inc, &stride, &flipped);
+        int width = flipped ? job->height : job->width;
+        int height = flipped ? job->width : job->height;
+        RawTargetResize(job->target, (uint)width, (uint)height);
+        for (int row = 0; row < height; row++)
+        {
+            byte* source = job->data + (start + row * stride);
+            for (int column = 0; column < width; column++)
+            {
+                RawTargetWritePixel(job->target, (ushort)(source[2] * 257), (ushort)(source[1] * 257), (ushort)(source[0] * 257), (ushort)(source[3] * 257));
+                source = source + inc;
+            }
+        }
     }
 
     internal static unsafe void MixOverlay(PixelMixerOverlay* mixer, RawLayerPixel* dest, ushort r, ushort g, ushort b, ushort a)

@@ -368,6 +368,31 @@ namespace light {
 	    return this.ScanDirectory(dirname, true);
 	}
 
+	// Adds the file to the list through the database; select makes it the selection.
+	public ImagePickerLine ScanFile(String filename, bool select) {
+	    ImageFile f = this.imageData_.AddToDatabase(filename);
+	    if (f == null) return null;
+	    ImagePickerLine l = this.AddFile(f);
+	    if (select) this.SelectedItem = l;
+	    else this.Invalidate();
+	    return l;
+	}
+
+	// Adds every image file of the directory; select makes the first the selection.
+	public ImagePickerLine ScanDirectory(String dirname, bool select) {
+	    ImagePickerLine first = null;
+	    foreach (FileInfo info in new DirectoryInfo(dirname).GetFiles()) {
+		String extension = info.Extension;
+		if (extension.Length > 1 &&
+		    ImageFile.ValidFileNameExtention(extension.Substring(1))) {
+		    ImagePickerLine l = this.ScanFile(info.FullName, false);
+		    if (first == null) first = l;
+		}
+	    }
+	    if (select && first != null) this.SelectedItem = first;
+	    return first;
+	}
+
 	public void MoveSelectedTo(String dirname) {
 	    ImagePickerLine[] selection = this.getAllSelections();
 	    if (selection.Length == 0) {

@@ -1173,6 +1173,103 @@ namespace light
 			}
 		}
 
+		// Draws raw_ into image_ as the transform says: the scale, the center
+		// (kept within centerLimit_) and the samples a screen pixel is made of.
+		unsafe protected void render()
+		{
+			RawLayer *l = raw_;
+			Size s = Size;
+			image_ = null;
+			if (l == null || l->target_ == null || s.Width <= 0 || s.Height <= 0 || scale_.Width <= 0 || scale_.Height <= 0) {
+				Invalidate();
+				return;
+			}
+			float viewW = s.Width / scale_.Width;
+			float viewH = s.Height / scale_.Height;
+			float moveW = l->width_ - viewW;
+			float moveH = l->height_ - viewH;
+			centerLimit_.X = moveW > 0 ? viewW * 0.5f : l->width_ * 0.5f;
+			centerLimit_.Y = moveH > 0 ? viewH * 0.5f : l->height_ * 0.5f;
+			centerLimit_.Width = moveW > 0 ? moveW : 0;
+			centerLimit_.Height = moveH > 0 ? moveH : 0;
+			center_.X = Math.Min(Math.Max(center_.X, centerLimit_.Left), centerLimit_.Right);
+			center_.Y = Math.Min(Math.Max(center_.Y, centerLimit_.Top), centerLimit_.Bottom);
+
+			PixelSourceScaleBase scaler;
+			Module1.ScaleBaseInit(&scaler, (uint)l->width_, (uint)l->height_, l->target_,
+					      center_.X - viewW * 0.5f, center_.Y - viewH * 0.5f, viewW, viewH,
+					      scale_.Width, scale_.Height);
+			Module1.ScaleBaseAlign(&scaler);
+			imageview_ = Module1.ScaleBaseViewRect(&scaler);
+
+			PixelTarget24bppRGB target = new PixelTarget24bppRGB();
+			Color c = BackColor;
+			target.backR = (ushort)(c.R * 257);
+			target.backG = (ushort)(c.G * 257);
+			target.backB = (ushort)(c.B * 257);
+			ce job;
+			Module1.Target24ScaleInit(&job, &target, &scaler);
+			if (method_ == ScalingMethodList.Single)
+				Module1.Target24ScaleRender(&job);
+			else	Module1.Target24SampleRender(&job, method_ == ScalingMethodList.Linear ? 2 : 3);
+			image_ = TargetBitmap(&target);
+			Module1.Target24Release(&target);
+			Invalidate();
+		}
+
+		// A bitmap holding what a 24-bit target holds.
+		unsafe public static Bitmap TargetBitmap(PixelTarget24bppRGB *target)
+		{
+			if (target->width <= 0 || target->height <= 0) return null;
+			Bitmap bm = new Bitmap(target->width, target->height, PixelFormat.Format24bppRgb);
+			BitmapData data = bm.LockBits(new Rectangle(0, 0, target->width, target->height),
+						      ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+			for (int y = 0; y < target->height; y++)
+				Buffer.MemoryCopy((byte*)target->screenbitmap + y * target->pitch, (byte*)data.Scan0 + y * data.Stride,
+						  data.Stride, target->width * 3);
+			bm.UnlockBits(data);
+			return bm;
+		}
+
+		// The whole image, or its cropping rectangle, into a 24-bit target; flip turns it clockwise.
+		unsafe public void RenderImage(PixelTarget24bppRGB *target, bool flip, bool crop)
+		{
+			RawLayer *l = raw_;
+			if (l == null || l->target_ == null) return;
+			if (crop && croprect_.Width > 0 && croprect_.Height > 0) {
+				bg job;
+				job.target = target;
+				job.width = l->width_;
+				job.height = l->height_;
+				job.source = l->target_;
+				job.destx = (int)croprect_.X;
+				job.desty = (int)croprect_.Y;
+				job.tw = (int)croprect_.Width;
+				job.th = (int)croprect_.Height;
+				if (flip) Module1.Target24CropRotate(&job);
+				else	  Module1.Target24Crop((bh*)&job);
+			} else {
+				bi job;
+				job.target = target;
+				job.width = l->width_;
+				job.height = l->height_;
+				job.source = l->target_;
+				if (flip) Module1.Target24RotateClockwise(&job);
+				else	  Module1.Target24Copy((bj*)&job);
+			}
+		}
+
+		// The image's name, a mark while it differs from its file, and the zoom.
+		unsafe public override string GetFormTitle()
+		{
+			string title = Name;
+			if (modified_) title += " *";
+			if (inSave_) title += " (saving)";
+			if (raw_ != null && raw_->target_ != null)
+				title += " (" + (int)Math.Round(scale_.Width * 100) + "%)";
+			return title;
+		}
+
 		unsafe protected void startGrab(int x, int y)
 		{
 			lastmousepos_.X = x;

@@ -620,6 +620,40 @@ namespace light
         /// Initializes a new ImageFile object by copying another.
         /// </summary>
         /// <param name="f">Another ImageFile object to clone.</param>
+        // The image files the program reads: a name and its suffixes, each family.
+        private static readonly string[] fileFamilies_ = {
+            "JPEG", "jpg;jpeg;jpe;jfif", "BMP", "bmp;dib;rle", "GIF", "gif",
+            "TIFF", "tif;tiff", "PNG", "png", "Negative Light", "nlt" };
+
+        public static string GetFileNameFilter()
+        {
+            if (fileNameFilter_ == null)
+            {
+                string all = "", each = "";
+                for (int i = 0; i < fileFamilies_.Length; i += 2)
+                {
+                    string suffixes = "*." + fileFamilies_[i + 1].Replace(";", ";*.");
+                    all += (all.Length == 0 ? "" : ";") + suffixes;
+                    each += "|" + fileFamilies_[i] + "|" + suffixes;
+                }
+                fileNameFilter_ = "Image Files|" + all + each + "|All Files|*.*";
+            }
+            return fileNameFilter_;
+        }
+
+        public static bool ValidFileNameExtention(string ext)
+        {
+            bool valid;
+            ext = ext.ToLowerInvariant();
+            if (!extentionResults_.TryGetValue(ext, out valid))
+            {
+                for (int i = 1; i < fileFamilies_.Length && !valid; i += 2)
+                    valid = Array.IndexOf(fileFamilies_[i].Split(';'), ext) >= 0;
+                extentionResults_[ext] = valid;
+            }
+            return valid;
+        }
+
         public ImageFile(ImageFile f)
         {
             this.validtimes = f.validtimes;
