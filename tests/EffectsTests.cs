@@ -32,9 +32,9 @@ namespace light.Tests
             return (T)dialog.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
         }
 
-        static ImageViewer Viewer(int w, int h)
+        static ImageViewer Viewer(Form f, int w, int h)
         {
-            ImageViewer v = new ImageViewer(new Form(), "test", null, true);
+            ImageViewer v = new ImageViewer(f, "test", null, true);
             v.loadLayer(NewLayer(w, h, 1000, 1000, 1000), "test");
             return v;
         }
@@ -76,33 +76,40 @@ namespace light.Tests
         [Fact]
         public void GeneralRotationBy90EqualsRotateRightAndBy30WidensWithTransparentCorners()
         {
-            var tool = new GenRotationTool(null);
-            Control<ValueControl>(tool, "anglescroll").Value = 90;
-            RawLayer* l = NewLayer(4, 2, 0, 0, 0, 1, 0);
-            RawLayer* g = tool.perform(l);
-            new ChangeOrientation(ChangeOrientationMethod.rotate90).perform(l);
-            Assert.Equal(new Size(l->width_, l->height_), new Size(g->width_, g->height_));
-            for (int i = 0; i < 8; i++)
-                Assert.Equal(l->target_[i].red_, g->target_[i].red_);
-            Control<ValueControl>(tool, "anglescroll").Value = 30;
-            RawLayer* t = tool.perform(l);
-            Assert.Equal(new Size(4, 4), new Size(t->width_, t->height_));
-            Assert.Equal(0, At(t, 0, 0).alpha_);
-            Assert.Equal(65535, At(t, 1, 2).alpha_);
-            Free(l); Free(g); Free(t);
+            using (var tool = new GenRotationTool(null))
+            {
+                Control<ValueControl>(tool, "anglescroll").Value = 90;
+                RawLayer* l = NewLayer(4, 2, 0, 0, 0, 1, 0);
+                RawLayer* g = tool.perform(l);
+                new ChangeOrientation(ChangeOrientationMethod.rotate90).perform(l);
+                Assert.Equal(new Size(l->width_, l->height_), new Size(g->width_, g->height_));
+                for (int i = 0; i < 8; i++)
+                    Assert.Equal(l->target_[i].red_, g->target_[i].red_);
+                Control<ValueControl>(tool, "anglescroll").Value = 30;
+                RawLayer* t = tool.perform(l);
+                Assert.Equal(new Size(4, 4), new Size(t->width_, t->height_));
+                Assert.Equal(0, At(t, 0, 0).alpha_);
+                Assert.Equal(65535, At(t, 1, 2).alpha_);
+                Free(l); Free(g); Free(t);
+            }
         }
 
         [Fact]
         public void ResizeToolHalvesTheImageKeepingItsAspect()
         {
-            ImageViewer v = Viewer(640, 480);
-            var tool = new ResizeTool(v);
-            var width = Control<SmartTextBox>(tool, "widthtext");
-            width.Text = "320";
-            width.Activate(width, EventArgs.Empty);
-            Assert.Equal("240", Control<SmartTextBox>(tool, "heighttext").Text);
-            v.Apply(tool, true);
-            Assert.Equal(new Size(320, 240), v.GetImageSize(false));
+            using (var f = new Form())
+            {
+                ImageViewer v = Viewer(f, 640, 480);
+                var tool = new ResizeTool(v);
+                var width = Control<SmartTextBox>(tool, "widthtext");
+                width.Text = "320";
+                width.Activate(width, EventArgs.Empty);
+                Assert.Equal("240", Control<SmartTextBox>(tool, "heighttext").Text);
+                RawLayer* l = v.ApplyAndReturn(tool);
+                Assert.Equal(new Size(320, 240), new Size(l->width_, l->height_));
+                Free(l);
+                tool.Dispose();
+            }
         }
 
         // Applies the dialog at its opening settings and after set(), to a grey
@@ -123,35 +130,42 @@ namespace light.Tests
         [Fact]
         public void AdjustmentsMoveAPixelAndLeaveItAtTheirNeutralSetting()
         {
-            ImageViewer v = Viewer(9, 9);
-            var bright = new BrightnessTool(v);
-            var p = Adjust(bright, () => Control<ValueControl>(bright, "parameterscroll").Value = 0.25f, 0, 0);
-            Assert.True(p[2].red_ > p[0].red_ && p[2].blue_ > p[0].blue_);
+            RawLayerPixel[] p;
+            using (var f = new Form())
+            {
+                ImageViewer v = Viewer(f, 9, 9);
+                using (var bright = new BrightnessTool(v))
+                    p = Adjust(bright, () => Control<ValueControl>(bright, "parameterscroll").Value = 0.25f, 0, 0);
+                Assert.True(p[2].red_ > p[0].red_ && p[2].blue_ > p[0].blue_);
+                Assert.Equal(p[0], p[1]);
 
-            Assert.Equal(p[0], p[1]);
+                using (var tint = new TintTool(v))
+                    p = Adjust(tint, () => { Control<RadioGroup>(tint, "methodlist").SelectedIndex = 1;
+                                             Control<ValueControl>(tint, "parameterscroll").Value = 0.25f; }, 0, 0);
+                Assert.True(p[2].red_ > p[0].red_ && p[2].green_ == p[0].green_);
+                Assert.Equal(p[0], p[1]);
 
-            var tint = new TintTool(v);
-            p = Adjust(tint, () => { Control<RadioGroup>(tint, "methodlist").SelectedIndex = 1;
-                                     Control<ValueControl>(tint, "parameterscroll").Value = 0.25f; }, 0, 0);
-            Assert.True(p[2].red_ > p[0].red_ && p[2].green_ == p[0].green_);
-            Assert.Equal(p[0], p[1]);
+                using (var sat = new SaturationTool(v))
+                    p = Adjust(sat, () => Control<ValueControl>(sat, "parameterscroll").Value = 0.5f, 0, 0);
+                Assert.True(p[2].red_ < p[0].red_ && p[2].blue_ > p[0].blue_);
+                Assert.Equal(p[0], p[1]);
 
-            var sat = new SaturationTool(v);
-            p = Adjust(sat, () => Control<ValueControl>(sat, "parameterscroll").Value = 0.5f, 0, 0);
-            Assert.True(p[2].red_ < p[0].red_ && p[2].blue_ > p[0].blue_);
-            Assert.Equal(p[0], p[1]);
+                using (var blur = new BlurTool(v))
+                {
+                    var radius = Control<ValueControl>(blur, "parameterscroll");
+                    Control<RadioGroup>(blur, "methodlist").SelectedIndex = 2;
+                    radius.Value = 0.1f;
+                    p = Adjust(blur, () => radius.Value = 2, 3, 2);
+                }
+                Assert.True(p[2].red_ > p[0].red_);
+                Assert.Equal(p[0], p[1]);
 
-            var blur = new BlurTool(v);
-            var radius = Control<ValueControl>(blur, "parameterscroll");
-            Control<RadioGroup>(blur, "methodlist").SelectedIndex = 2;
-            radius.Value = 0.1f;
-            p = Adjust(blur, () => radius.Value = 2, 3, 2);
-            Assert.True(p[2].red_ > p[0].red_);
-            Assert.Equal(p[0], p[1]);
-
-            var burn = new EdgeBurnTool(v);
-            Assert.True(Adjust(burn, () => { }, 0, 4)[1].red_ < 30000);
-            Assert.Equal(30000, Adjust(burn, () => { }, 4, 4)[1].red_);
+                using (var burn = new EdgeBurnTool(v))
+                {
+                    Assert.True(Adjust(burn, () => { }, 0, 4)[1].red_ < 30000);
+                    Assert.Equal(30000, Adjust(burn, () => { }, 4, 4)[1].red_);
+                }
+            }
         }
     }
 }
