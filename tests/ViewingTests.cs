@@ -84,5 +84,109 @@ namespace light.Tests
             Assert.Equal(6, f.orientation);
             Free(l);
         }
+
+        [Fact]
+        public void SecondLoadIsACacheHitAndACopy()
+        {
+            ImageFile f = db_.AddToDatabase(Path.Combine(dir_, "pat.png"));
+            RawLayer* a = db_.LoadFile(f);
+            uint hits = db_.hits_;
+            RawLayer* b = db_.LoadFile(f);
+            Assert.Equal(hits + 1, db_.hits_);
+            Assert.NotEqual((IntPtr)a->target_, (IntPtr)b->target_);
+            Assert.Equal(Pixel(a, 1, 0), Pixel(b, 1, 0));
+            Free(a);
+            Free(b);
+        }
+
+        [Fact]
+        public void OneRecordForTwoSpellingsOfAPath()
+        {
+            ImageFile f = db_.AddToDatabase(Path.Combine(dir_, "pat.png"));
+            Assert.Same(f, db_.AddToDatabase(dir_ + "/./sub/../pat.png"));
+            Assert.Equal(dir_ + "/pat.png", f.fullname);
+            Assert.True(f.validtimes && f.length > 0);
+            Assert.Null(db_.AddToDatabase(dir_ + "/nowhere/pat.png"));
+        }
+
+        [Fact]
+        public void AFileThatIsNoImageGivesAnError()
+        {
+            ImageFile f = db_.AddToDatabase(Path.Combine(dir_, "bad.jpg"));
+            Assert.ThrowsAny<SystemException>(() => { db_.LoadFile(f); });
+            Assert.ThrowsAny<SystemException>(() => { db_.LoadFile(f); });
+            Assert.True(ImageFile.ValidFileNameExtention("JPG") && ImageFile.ValidFileNameExtention("nlt"));
+            Assert.False(ImageFile.ValidFileNameExtention("txt"));
+        }
+
+        [Fact]
+        public void ViewerFitsAndSamplesTheLayer()
+        {
+            using (var viewer = new TestViewer(db_))
+            {
+                viewer.loadLayer(Module1.pt(4), "bars");
+                Assert.Equal(Color.FromArgb(0, 0, 255), viewer.Shown.GetPixel(20, 50));
+                Assert.Equal(Color.FromArgb(255, 255, 255), viewer.Shown.GetPixel(95, 50));
+                viewer.ResizeMode = ResizeModeList.Zoom25;
+                Assert.Equal("bars (25%)", viewer.GetFormTitle());
+
+                RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+                Module1.oo(l, 2, 1);
+                ushort* p = (ushort*)l->target_;
+                for (int i = 0; i < 8; i++) p[i] = (ushort)(i < 3 ? 0 : 65535);
+                viewer.loadLayer(l, "black and white");
+                viewer.ScalingFactors = new SizeF(0.5f, 0.5f);
+                viewer.ScalingMethod = ScalingMethodList.Single;
+                Assert.Equal(0, viewer.Shown.GetPixel(0, 0).G);
+                viewer.ScalingMethod = ScalingMethodList.Linear;
+                Assert.Equal(127, viewer.Shown.GetPixel(0, 0).G);
+            }
+        }
+
+        static ToolStripMenuItem Item(TestForm1 form, string menu, string item)
+        {
+            var m = form.Menus.Items.Cast<ToolStripMenuItem>().Single(i => i.Text == menu);
+            return m.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == item);
+        }
+
+        [Fact]
+        public void ListScansFilesAndFoldersAndTheViewerFollows()
+        {
+            string sub = Path.Combine(dir_, "sub");
+            Directory.CreateDirectory(sub);
+            File.Copy(Path.Combine(dir_, "pat.png"), Path.Combine(sub, "a.png"));
+            File.Copy(Path.Combine(dir_, "pat.GIF"), Path.Combine(sub, "b.GIF"));
+            File.Copy(Path.Combine(dir_, "notes.txt"), Path.Combine(sub, "notes.txt"));
+            using (var form = new TestForm1())
+            {
+                form.Show();
+                Item(form, "File", "New List").PerformClick();
+                ImagePicker picker = form.findAllPickers().Single();
+                picker.ScanDirectory(sub);
+                Assert.Equal(2, picker.Count);
+                picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "pat.png"));
+                Assert.Equal(3, picker.Count);
+                ImageViewer viewer = form.findCurrentViewer();
+                Assert.StartsWith("pat.png", viewer.GetFormTitle());
+
+                picker.ImagePicker_KeyCommand(new KeyCommandArgs((int)Keys.Down));
+                Assert.Equal(picker.SelectedItem.file_.Name, viewer.Name);
+                Assert.NotEqual("pat.png", viewer.Name);
+
+                Item(form, "Resize", "50%").PerformClick();
+                Assert.EndsWith("(50%)", viewer.GetFormTitle());
+                Assert.True(Item(form, "Resize", "50%").Checked);
+
+                var drop = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(dir_, "pat.GIF") });
+                picker.DragDropImpl(new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Link, DragDropEffects.None));
+                Assert.Equal(4, picker.Count);
+                Assert.StartsWith("pat.GIF", viewer.GetFormTitle());
+
+                ((ToolStripMenuItem)Item(form, "File", "Test Image").DropDownItems[2]).PerformClick();
+                Assert.Equal("Test Image 3", viewer.Name);
+                picker.FindForm().Close();
+                viewer.FindForm().Close();
+            }
+        }
     }
 }

@@ -282,23 +282,19 @@ namespace light {
                 if (file == null) {
                     continue;
                 }
-                if (times) {
-                    if (CheckTimes(file) || !file.validprops) {
-                        Queue(needPropsCheck_, name);
-                    }
-                    continue;
-                }
                 try {
-                    RawLayer* layer = CacheFile(file, false);
-                    if (layer != null) {
-                        Module1.ow(layer);
-                        Module1.delete(layer);
+                    if (times) {
+                        if (CheckTimes(file) || !file.validprops) {
+                            Queue(needPropsCheck_, name);
+                        }
+                    }
+                    else {
+                        CacheFile(file, false);
                     }
                 }
                 catch (Exception) {
-                    ImageFile t = new ImageFile();
-                    t.validprops = true;
-                    file.CopyPropertiesFrom(t);
+                    // A file that cannot be read keeps no properties; waiting for them ends.
+                    file.validprops = true;
                 }
             }
         }

@@ -368,28 +368,38 @@ namespace light {
 	    return this.ScanDirectory(dirname, true);
 	}
 
-	// Adds the file to the list through the database; select makes it the selection.
+	// Adds the file to the list through the database; select adds its line
+	// to the selection (quietly: the caller opens what it wants shown).
 	public ImagePickerLine ScanFile(String filename, bool select) {
 	    ImageFile f = this.imageData_.AddToDatabase(filename);
 	    if (f == null) return null;
 	    ImagePickerLine l = this.AddFile(f);
-	    if (select) this.SelectedItem = l;
-	    else this.Invalidate();
+	    if (select && l.select_ == SelectionState.None) {
+		if (this.primarySelect_ == null) {
+		    l.select_ = SelectionState.Primary;
+		    this.primarySelect_ = l;
+		} else {
+		    l.select_ = SelectionState.Secondary;
+		    l.next_ = this.primarySelect_.next_;
+		    this.primarySelect_.next_ = l;
+		}
+		this.UpdateFormTitle();
+	    }
+	    this.Invalidate();
 	    return l;
 	}
 
-	// Adds every image file of the directory; select makes the first the selection.
+	// Adds every image file of the directory; the first line added is returned.
 	public ImagePickerLine ScanDirectory(String dirname, bool select) {
 	    ImagePickerLine first = null;
 	    foreach (FileInfo info in new DirectoryInfo(dirname).GetFiles()) {
 		String extension = info.Extension;
 		if (extension.Length > 1 &&
 		    ImageFile.ValidFileNameExtention(extension.Substring(1))) {
-		    ImagePickerLine l = this.ScanFile(info.FullName, false);
+		    ImagePickerLine l = this.ScanFile(info.FullName, select);
 		    if (first == null) first = l;
 		}
 	    }
-	    if (select && first != null) this.SelectedItem = first;
 	    return first;
 	}
 
