@@ -58,8 +58,10 @@ namespace light {
 
         private unsafe void Cleanup() {
             if (thread_ != null) {
+                mutex_.WaitOne();
                 stopflag_ = true;
                 event_.Set();
+                mutex_.ReleaseMutex();
                 thread_.Join();
                 thread_ = null;
                 for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
@@ -268,7 +270,7 @@ namespace light {
                 else {
                     name = needPropsCheck_.pop();
                 }
-                if (name == null) {
+                if (name == null && !stopflag_) {
                     event_.Reset();
                 }
                 ImageFile file = null;
