@@ -673,6 +673,161 @@ namespace light
         {
             this.lastview_ = viewer;
         }
+
+        // A click in the image samples the colour around it into the current
+        // row, on the sides the "Update" boxes allow.
+        public override int StartDraw(PointF where, MouseButtons button, RawLayer* image, ImageViewer viewer)
+        {
+            this.lastview_ = viewer;
+            int cx = (int)where.X, cy = (int)where.Y, rad = ColorCorrectTool.SAMPLE_RADIUS;
+            ulong r = 0, g = 0, b = 0, n = 0;
+            for (int y = Math.Max(cy - rad, 0); y <= Math.Min(cy + rad, image->height_ - 1); ++y)
+            {
+                for (int x = Math.Max(cx - rad, 0); x <= Math.Min(cx + rad, image->width_ - 1); ++x)
+                {
+                    if ((x - cx) * (x - cx) + (y - cy) * (y - cy) > rad * rad) continue;
+                    RawLayerPixel* p = image->target_ + (y * image->width_ + x);
+                    r += p->red_;
+                    g += p->green_;
+                    b += p->blue_;
+                    ++n;
+                }
+            }
+            if (n == 0) return 0;
+            this.textRows_[this.currentRow_].takeValues((ushort)(r / n), (ushort)(g / n), (ushort)(b / n), this.updateleftcheck_.Checked, this.updaterightcheck_.Checked);
+            this.clearModel();
+            this.Invalidate();
+            return 0;
+        }
+
+        public virtual RawLayer* perform(RawLayer* l)
+        {
+            if (this.model_ == null)
+            {
+                ColorCorrectMap* map = Module1.oq((uint)this.textRows_.Length);
+                for (int r = 0; r < this.textRows_.Length; ++r)
+                {
+                    ColorCorrectTool.TextRow t = this.textRows_[r];
+                    if (t.fromValid_ && t.toValid_)
+                    {
+                        Module1.os(map, t.fromRedVal_, t.fromGreenVal_, t.fromBlueVal_, t.toRedVal_, t.toGreenVal_, t.toBlueVal_);
+                    }
+                }
+                this.model_ = Module1.ou(map);
+                Module1.ot(map);
+            }
+            int n = l->width_ * l->height_;
+            for (int i = 0; i < n; ++i)
+            {
+                Module1.ColorCorrectPixel(this.model_, l->target_ + i);
+            }
+            return l;
+        }
+
+        public void xButton_Click(object sender, EventArgs e)
+        {
+            ColorCorrectTool.TextRow t = this.textRows_[(int)((Control)sender).Tag];
+            t.clear();
+            t.userlabel_.Text = "";
+            this.clearModel();
+            this.Invalidate();
+        }
+
+        public void frombutton_Click(object sender, EventArgs e)
+        {
+            this.pickColor((int)((Control)sender).Tag, true);
+        }
+
+        public void tobutton_Click(object sender, EventArgs e)
+        {
+            this.pickColor((int)((Control)sender).Tag, false);
+        }
+
+        private void pickColor(int row, bool from)
+        {
+            ColorCorrectTool.TextRow t = this.textRows_[row];
+            ColorDialog dlg = new ColorDialog();
+            dlg.FullOpen = true;
+            int[] custom = from ? ColorCorrectTool.fromCustomColors_ : ColorCorrectTool.toCustomColors_;
+            if (custom != null) dlg.CustomColors = custom;
+            if (from ? t.fromValid_ : t.toValid_)
+            {
+                dlg.Color = from ? Color.FromArgb(t.fromRedVal_ >> 8, t.fromGreenVal_ >> 8, t.fromBlueVal_ >> 8) : Color.FromArgb(t.toRedVal_ >> 8, t.toGreenVal_ >> 8, t.toBlueVal_ >> 8);
+            }
+            if (dlg.ShowDialog() != DialogResult.OK) return;
+            if (from) ColorCorrectTool.fromCustomColors_ = dlg.CustomColors;
+            else ColorCorrectTool.toCustomColors_ = dlg.CustomColors;
+            Color c = dlg.Color;
+            t.takeValues((ushort)(c.R << 8), (ushort)(c.G << 8), (ushort)(c.B << 8), from, !from);
+            this.currentRow_ = row;
+            this.clearModel();
+            this.Invalidate();
+        }
+
+        public void applybut_Click(object sender, EventArgs e)
+        {
+            if (this.lastview_ != null)
+            {
+                this.lastview_.Apply(this, false);
+            }
+        }
+
+        public void ColorCorrectTool_Text_Enter(object sender, EventArgs e)
+        {
+            this.currentRow_ = (int)((Control)sender).Tag;
+            this.Invalidate();
+        }
+
+        // A side of the row counts only when its three fields hold numbers; a
+        // field left without one takes back the last value taken.
+        public void ColorCorrectTool_Text_Activate(object sender, EventArgs e)
+        {
+            if (this.inUpdate_) return;
+            ColorCorrectTool.TextRow t = this.textRows_[(int)((Control)sender).Tag];
+            t.fromValid_ = ColorCorrectTool.readValue(t.fromRed_, ref t.fromRedVal_, t.fromValid_)
+                & ColorCorrectTool.readValue(t.fromGreen_, ref t.fromGreenVal_, t.fromValid_)
+                & ColorCorrectTool.readValue(t.fromBlue_, ref t.fromBlueVal_, t.fromValid_);
+            t.toValid_ = ColorCorrectTool.readValue(t.toRed_, ref t.toRedVal_, t.toValid_)
+                & ColorCorrectTool.readValue(t.toGreen_, ref t.toGreenVal_, t.toValid_)
+                & ColorCorrectTool.readValue(t.toBlue_, ref t.toBlueVal_, t.toValid_);
+            t.fromBrush_ = null;
+            t.toBrush_ = null;
+            this.clearModel();
+            this.Invalidate();
+        }
+
+        private static bool readValue(SmartTextBox box, ref ushort value, bool valid)
+        {
+            float f;
+            if (float.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f))
+            {
+                value = (ushort)Math.Max(0f, Math.Min(65535f, f * 256f));
+                return true;
+            }
+            if (valid) box.setFloatValue(value * (1f / 256f));
+            return valid;
+        }
+
+        // Paints each row's "from" and "to" swatches; a side without a colour
+        // shows the grey ramp.
+        private void drawPreview()
+        {
+            if (this.graph_ == null) return;
+            if (this.gradbrush_ == null)
+            {
+                this.gradbrush_ = new System.Drawing.Drawing2D.LinearGradientBrush(this.textRows_[0].fromPreview_, Color.White, Color.Black, 45f);
+            }
+            for (int r = 0; r < this.textRows_.Length; ++r)
+            {
+                ColorCorrectTool.TextRow t = this.textRows_[r];
+                if (t.fromValid_ && t.fromBrush_ == null) t.fromBrush_ = new SolidBrush(Color.FromArgb(t.fromRedVal_ >> 8, t.fromGreenVal_ >> 8, t.fromBlueVal_ >> 8));
+                if (t.toValid_ && t.toBrush_ == null) t.toBrush_ = new SolidBrush(Color.FromArgb(t.toRedVal_ >> 8, t.toGreenVal_ >> 8, t.toBlueVal_ >> 8));
+                this.graph_.FillRectangle(t.fromValid_ ? t.fromBrush_ : this.gradbrush_, t.fromPreview_);
+                this.graph_.FillRectangle(t.toValid_ ? t.toBrush_ : this.gradbrush_, t.toPreview_);
+                this.graph_.DrawRectangle(r == this.currentRow_ ? Pens.Red : Pens.Black, t.fromPreview_);
+                this.graph_.DrawRectangle(r == this.currentRow_ ? Pens.Red : Pens.Black, t.toPreview_);
+            }
+        }
         
         public static int SAMPLE_RADIUS = 10;
         public ColorCorrectTool.TextRow[] textRows_;

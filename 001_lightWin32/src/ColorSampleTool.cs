@@ -153,6 +153,38 @@ namespace light
 ////////////////////////////////////////////////////////////////////////////////
 	// Helpers
 	
+	// The pixels around the sampled point, each MAGNIFY_SCALE wide, and the
+	// colour averaged over the aperture taken as the normal (or with Shift, the
+	// shift) colour, whose control shows its values.
+	unsafe void GenerateMagImage(PointF where, RawLayer* image)
+	{
+		int cx = (int)Math.Floor(where.X), cy = (int)Math.Floor(where.Y), half = MAGNIFY_SIZE / 2;
+		Bitmap bm = new Bitmap(MAGNIFY_SIZE * MAGNIFY_SCALE, MAGNIFY_SIZE * MAGNIFY_SCALE);
+		Graphics g = Graphics.FromImage(bm);
+		g.Clear(SystemColors.Control);
+		int rad = (int)aperturescroll.Value - 1;
+		long r = 0, gr = 0, b = 0, n = 0;
+		for (int y = -half; y <= half; y++) {
+			for (int x = -half; x <= half; x++) {
+				int px = cx + x, py = cy + y;
+				if (px < 0 || py < 0 || px >= image->width_ || py >= image->height_) continue;
+				RawLayerPixel* p = image->target_ + (py * image->width_ + px);
+				using (SolidBrush brush = new SolidBrush(Color.FromArgb(p->red_ >> 8, p->green_ >> 8, p->blue_ >> 8)))
+					g.FillRectangle(brush, (x + half) * MAGNIFY_SCALE, (y + half) * MAGNIFY_SCALE, MAGNIFY_SCALE, MAGNIFY_SCALE);
+				if (x * x + y * y <= rad * rad) {
+					r += p->red_; gr += p->green_; b += p->blue_; n++;
+				}
+			}
+		}
+		g.Dispose();
+		if (magnifyimage != null) magnifyimage.Dispose();
+		magnifyimage = bm;
+		if (n == 0) return;
+		Color c = Color.FromArgb((int)(r / n) >> 8, (int)(gr / n) >> 8, (int)(b / n) >> 8);
+		if ((Control.ModifierKeys & Keys.Shift) != 0) shiftcolor.SelectedColor = c;
+		else normalcolor.SelectedColor = c;
+	}
+	
 	protected void DoPaint()
 	{
 		if (magnifyimage != null) {

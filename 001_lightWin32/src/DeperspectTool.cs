@@ -476,6 +476,75 @@ namespace light
 		}
 	}
 	
+	// Maps the quadrangle of the corners onto an upright result: "W x H", or
+	// one number for the longer side with the quadrangle's mean side ratio.
+	// The corners then move to the result's corners (undo takes them back).
+	public unsafe virtual RawLayer* perform(RawLayer* l)
+	{
+		PointF tl = corners_[0], bl = corners_[1], tr = corners_[2], br = corners_[3];
+		float qw = (Distance(tl, tr) + Distance(bl, br)) * 0.5f;
+		float qh = (Distance(tl, bl) + Distance(tr, br)) * 0.5f;
+		string text = sizetext.Text;
+		int pos = 0;
+		int w = Module1.ParseNumber(text, &pos);
+		while (pos < text.Length && (text[pos] < '0' || text[pos] > '9')) {
+			pos++;
+		}
+		int h = Module1.ParseNumber(text, &pos);
+		if (w <= 0) {
+			w = 1000;
+		}
+		if (h <= 0) {
+			float longer = Math.Max(qw, qh);
+			h = Math.Max(1, (int)(w * qh / longer + 0.5f));
+			w = Math.Max(1, (int)(w * qw / longer + 0.5f));
+		}
+		
+		// unit square to quadrangle (Heckbert): x = (a s + b t + c) / (g s + h t + 1)
+		float dx1 = tr.X - br.X, dx2 = bl.X - br.X, dx3 = tl.X - tr.X + br.X - bl.X;
+		float dy1 = tr.Y - br.Y, dy2 = bl.Y - br.Y, dy3 = tl.Y - tr.Y + br.Y - bl.Y;
+		float det = dx1 * dy2 - dx2 * dy1;
+		float pg = 0.0f, ph = 0.0f;
+		if (det != 0.0f) {
+			pg = (dx3 * dy2 - dx2 * dy3) / det;
+			ph = (dx1 * dy3 - dx3 * dy1) / det;
+		}
+		float pa = tr.X - tl.X + pg * tr.X, pb = bl.X - tl.X + ph * bl.X;
+		float pd = tr.Y - tl.Y + pg * tr.Y, pe = bl.Y - tl.Y + ph * bl.Y;
+		
+		PixelTargetRaw target = new PixelTargetRaw();
+		Module1.RawTargetResize(&target, (uint)w, (uint)h);
+		for (int v = 0; v < h; v++) {
+			float t = (v + 0.5f) / h;
+			for (int u = 0; u < w; u++) {
+				float s = (u + 0.5f) / w;
+				float z = pg * s + ph * t + 1.0f;
+				int sx = (int)Math.Floor((pa * s + pb * t + tl.X) / z);
+				int sy = (int)Math.Floor((pd * s + pe * t + tl.Y) / z);
+				if (sx < 0 || sy < 0 || sx >= l->width_ || sy >= l->height_) {
+					Module1.RawTargetWritePixel(&target, 0, 0, 0, 0);
+				} else {
+					RawLayerPixel* p = l->target_ + (sy * l->width_ + sx);
+					Module1.RawTargetWritePixel(&target, p->red_, p->green_, p->blue_, p->alpha_);
+				}
+			}
+		}
+		Module1.RawTargetMoveToLayer(&target, l);
+		
+		oldcorners_ = (PointF[])corners_.Clone();
+		corners_[0] = new PointF(0.0f, 0.0f);
+		corners_[1] = new PointF(0.0f, h);
+		corners_[2] = new PointF(w, 0.0f);
+		corners_[3] = new PointF(w, h);
+		UpdateText();
+		return l;
+	}
+	
+	protected static float Distance(PointF a, PointF b)
+	{
+		return (float)Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+	}
+	
 ////////////////////////////////////////////////////////////////////////////////
 	// Helpers
 	

@@ -1123,5 +1123,40 @@ internal partial class MeshWarpTool : MouseTool, ImageTransform
 	  }
       }
 
+    // Each pixel of the result takes the source pixel the mesh maps it back to;
+    // pixels mapped outside the image come out clear.
+    public virtual unsafe RawLayer *perform( RawLayer *l )
+      {
+	if( mesh_ == null )
+	    mesh_ = new MeshLine[ 0 ] ;
+	for( int ii = 0; ii < mesh_.Length; ii++ )
+	  {
+	    MeshLine line = mesh_[ ii ] ;
+	    line.PrepareForWarp( anchors_[ line.start_ ], anchors_[ line.end_ ],
+				 dests_[ line.start_ ], dests_[ line.end_ ] ) ;
+	  }
+
+	int width = l->width_, height = l->height_ ;
+	PixelTargetRaw target = new PixelTargetRaw() ;
+	Module1.RawTargetResize( &target, (uint)width, (uint)height ) ;
+	for( int yy = 0; yy < height; yy++ )
+	    for( int xx = 0; xx < width; xx++ )
+	      {
+		int sx = xx, sy = yy ;
+		ReverseWarp( &sx, &sy ) ;
+		sx >>= 2 ;
+		sy >>= 2 ;
+		if( sx < 0 || sy < 0 || sx >= width || sy >= height )
+		    Module1.RawTargetWritePixel( &target, 0, 0, 0, 0 ) ;
+		else
+		  {
+		    RawLayerPixel *p = l->target_ + (sy * width + sx) ;
+		    Module1.RawTargetWritePixel( &target, p->red_, p->green_, p->blue_, p->alpha_ ) ;
+		  }
+	      }
+	Module1.RawTargetMoveToLayer( &target, l ) ;
+	return l ;
+      }
+
   }
 }

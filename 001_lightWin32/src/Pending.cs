@@ -16,9 +16,6 @@ namespace light
 	partial class SaturationTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: SaturationTool.perform (effects)"); } }
 	partial class BlurTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: BlurTool.perform (effects)"); } }
 	partial class EdgeBurnTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: EdgeBurnTool.perform (effects)"); } }
-	partial class ColorCorrectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ColorCorrectTool.perform (mouse tools)"); } }
-	partial class MeshWarpTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: MeshWarpTool.perform (mouse tools)"); } }
-	partial class DeperspectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: DeperspectTool.perform (mouse tools)"); } }
 	partial class PaintingChalkMedia { public void StartDraw(PaintingTool tool) { throw new NotImplementedException("pending: PaintingChalkMedia.StartDraw (mouse tools)"); } }
 
 	partial class TintTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: TintTool.GenerateTestPattern (effects)"); } }
@@ -29,7 +26,6 @@ namespace light
 	{
 		public override string GetFormTitle() { throw new NotImplementedException("pending: ImageViewer.GetFormTitle (viewer)"); }
 		protected void render() { throw new NotImplementedException("pending: ImageViewer.render (viewer)"); }
-		protected void prepareUndo() { throw new NotImplementedException("pending: ImageViewer.prepareUndo (viewer)"); }
 		public unsafe void RenderImage(PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageViewer.RenderImage (viewer)"); }
 		public void loadNewImage(Size size, Color color) { throw new NotImplementedException("pending: ImageViewer.loadNewImage (new image)"); }
 		public void thumbFrom(string path) { throw new NotImplementedException("pending: ImageViewer.thumbFrom (loading images)"); }
@@ -93,20 +89,6 @@ namespace light
 		void screencapmen_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: Form1.screencapmen_Click (screen capture)"); }
 	}
 
-	partial class ColorCorrectTool
-	{
-		void xButton_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.xButton_Click (mouse tools)"); }
-		void frombutton_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.frombutton_Click (mouse tools)"); }
-		void tobutton_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.tobutton_Click (mouse tools)"); }
-		void applybut_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.applybut_Click (mouse tools)"); }
-		void ColorCorrectTool_Text_Enter(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool_Text_Enter (mouse tools)"); }
-		void ColorCorrectTool_Text_Activate(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool_Text_Activate (mouse tools)"); }
-		void drawPreview() { throw new NotImplementedException("pending: ColorCorrectTool.drawPreview (mouse tools)"); }
-	}
-
-	public partial class ColorControl { void drawPreview() { throw new NotImplementedException("pending: ColorControl.drawPreview (mouse tools)"); } }
-	partial class ColorSampleTool { unsafe void GenerateMagImage(PointF where, RawLayer* image) { throw new NotImplementedException("pending: ColorSampleTool.GenerateMagImage (mouse tools)"); } }
-	partial class OverlayTool { unsafe void renderOverlay(RawLayer* image, ImageViewer viewer) { throw new NotImplementedException("pending: OverlayTool.renderOverlay (mouse tools)"); } }
 	partial class PaintingTool { unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image) { throw new NotImplementedException("pending: PaintingTool.DrawArc (mouse tools)"); } }
 
 	class FillTool : MouseTool
@@ -172,9 +154,4 @@ namespace light
 		public bool Crop { get { throw new NotImplementedException("pending: PrintLayoutDlg.Crop (printing)"); } }
 		public PrintLayoutDlg(PageSettings page, PrintLayoutComponent[] comps) { throw new NotImplementedException("pending: PrintLayoutDlg (printing)"); }
 	}
-}
-
-partial class Module1
-{
-	internal unsafe static void ov(light.ColorCorrectModel* model) { throw new NotImplementedException("pending: Module1.ov (colour correction)"); }
 }

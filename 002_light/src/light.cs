@@ -574,8 +574,8 @@ namespace light {
 	internal unsafe struct dl { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal da* target; };
 
 	// Opaque native types named in Module1's signatures.
-	internal unsafe struct ColorCorrectMap { private int data; };
-	internal unsafe struct ColorCorrectModel { private int data; };
+	internal unsafe struct ColorCorrectMap { internal int size, count; internal ushort* values; };
+	internal unsafe struct ColorCorrectModel { internal int count; internal float* points; };
 	internal unsafe struct _WIN32_FIND_DATAW { private int data; };
 	internal unsafe struct _SECURITY_ATTRIBUTES { private int data; };
 	internal unsafe struct _SHFILEOPSTRUCTW { private int data; };

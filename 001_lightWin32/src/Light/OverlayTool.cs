@@ -95,6 +95,51 @@ namespace light
 				renderOverlay(image, viewer);
 		}
 
+		// Mixes the picture, stretched and centred on where_, onto the image as it
+		// was before this placement, with the chosen method and pressure.
+		unsafe void renderOverlay(RawLayer *image, ImageViewer viewer)
+		{
+			lastview_=viewer;
+			RawLayer *pict=pictview.Raw;
+			if(pict==null || pict->target_==null)
+				return;
+			keepUndo(image);
+
+			float sx=xstretchscroll.Value, sy=ystretchscroll.Value;
+			float w=pict->width_*sx, h=pict->height_*sy;
+			float x=where_.X-w*0.5f, y=where_.Y-h*0.5f;
+			if(stayinsidecheck.Checked)
+			{
+				x=Math.Max(0.0f, Math.Min(x, image->width_-w));
+				y=Math.Max(0.0f, Math.Min(y, image->height_-h));
+			}
+
+			ck target=new ck();
+			target.transparency=(int)(pressurescroll.Value*MAX_VALUE/100.0f);
+			target.width=image->width_;
+			target.height=image->height_;
+			target.data=image->target_;
+			target.destx=(int)Math.Floor(x);
+			target.desty=(int)Math.Floor(y);
+			PixelSourceScaleBase s;
+			Module1.ScaleBaseInit(&s, (uint)pict->width_, (uint)pict->height_, pict->target_, 0.0f, 0.0f, pict->width_, pict->height_, sx, sy);
+
+			// the mixing targets share one layout
+			void *t=&target;
+			switch(methodlist.SelectedIndex)
+			{
+				case 0: { dc j; Module1.OverlayScaleRender(Module1.OverlayScaleInit(&j, (ck*)t, &s)); break; }
+				case 1: { dd j; Module1.UnderlayScaleRender(Module1.UnderlayScaleInit(&j, (cm*)t, &s)); break; }
+				case 2: { df j; Module1.AddScaleRender(Module1.AddScaleInit(&j, (co*)t, &s)); break; }
+				case 3: { dg j; Module1.SubtractScaleRender(Module1.SubtractScaleInit(&j, (cq*)t, &s)); break; }
+				case 4: { dh j; Module1.ReplaceScaleRender(Module1.ReplaceScaleInit(&j, (cs*)t, &s)); break; }
+				case 5: { di j; Module1.ReplaceRedScaleRender(Module1.ReplaceRedScaleInit(&j, (cu*)t, &s)); break; }
+				case 6: { dj j; Module1.ReplaceGreenScaleRender(Module1.ReplaceGreenScaleInit(&j, (cw*)t, &s)); break; }
+				case 7: { dk j; Module1.ReplaceBlueScaleRender(Module1.ReplaceBlueScaleInit(&j, (cy*)t, &s)); break; }
+				default: { dl j; Module1.ReplaceAlphaScaleRender(Module1.ReplaceAlphaScaleInit(&j, (da*)t, &s)); break; }
+			}
+		}
+
 		public unsafe override bool NeedUndo(RawLayer *image)
 		{
 			return(!canUndo(image));

@@ -79,21 +79,100 @@ internal partial class Module1 {
         return Math.Ceiling(value);
     }
 
-    [DllImport("light_native", EntryPoint = "?oq@@YAPAU__s__ColorCorrectMap@@I@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern ColorCorrectMap* oq(uint size);
+    internal unsafe static ColorCorrectMap* oq(uint size)
+    {
+        ColorCorrectMap* map = (ColorCorrectMap*)malloc((uint)sizeof(ColorCorrectMap));
+        map->size = (int)size;
+        map->count = 0;
+        map->values = (ushort*)malloc(size * 12u);
+        return map;
+    }
 
-    [DllImport("light_native", EntryPoint = "?os@@YAXPAU__s__ColorCorrectMap@@GGGGGG@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    // Adds one row to the map: the "from" red, green, blue, then the "to" ones.
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void os(ColorCorrectMap* map, ushort value1, ushort value2, ushort value3, ushort value4, ushort value5, ushort value6);
+    internal unsafe static void os(ColorCorrectMap* map, ushort value1, ushort value2, ushort value3, ushort value4, ushort value5, ushort value6)
+    {
+        if (map->count >= map->size)
+        {
+            return;
+        }
+        ushort* row = map->values + map->count * 6;
+        row[0] = value1;
+        row[1] = value2;
+        row[2] = value3;
+        row[3] = value4;
+        row[4] = value5;
+        row[5] = value6;
+        map->count = map->count + 1;
+    }
 
-    [DllImport("light_native", EntryPoint = "?ot@@YAXPAU__s__ColorCorrectMap@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void ot(ColorCorrectMap* map);
+    internal unsafe static void ot(ColorCorrectMap* map)
+    {
+        free(map->values);
+        free(map);
+    }
 
-    [DllImport("light_native", EntryPoint = "?ou@@YAPAU__s__ColorCorrectModel@@PAU__s__ColorCorrectMap@@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
+    // The model holds each row as its "from" colour and the move to its "to" colour.
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern ColorCorrectModel* ou(ColorCorrectMap* map);
+    internal unsafe static ColorCorrectModel* ou(ColorCorrectMap* map)
+    {
+        ColorCorrectModel* model = (ColorCorrectModel*)malloc((uint)sizeof(ColorCorrectModel));
+        int count = map->count;
+        model->count = count;
+        model->points = (float*)malloc((uint)(count * 6 * sizeof(float)));
+        for (int i = 0; i < count; i++)
+        {
+            ushort* row = map->values + i * 6;
+            float* point = model->points + i * 6;
+            for (int c = 0; c < 3; c++)
+            {
+                point[c] = row[c];
+                point[c + 3] = row[c + 3] - row[c];
+            }
+        }
+        return model;
+    }
+
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static void ov(ColorCorrectModel* model)
+    {
+        free(model->points);
+        free(model);
+    }
+
+    // Moves a colour by the model: each row pulls it by its move, weighted by the
+    // inverse square distance to its "from" colour against a fixed reach, so a
+    // "from" colour lands on its "to" colour and far colours barely move.
+    internal unsafe static void ColorCorrectPixel(ColorCorrectModel* model, RawLayerPixel* pixel)
+    {
+        ushort* p = (ushort*)pixel;
+        float sumw = 1f / (16384f * 16384f);
+        float mr = 0f, mg = 0f, mb = 0f;
+        for (int i = 0; i < model->count; i++)
+        {
+            float* point = model->points + i * 6;
+            float dr = p[0] - point[0], dg = p[1] - point[1], db = p[2] - point[2];
+            float d2 = dr * dr + dg * dg + db * db;
+            if (d2 == 0f)
+            {
+                sumw = 1f;
+                mr = point[3];
+                mg = point[4];
+                mb = point[5];
+                break;
+            }
+            float w = 1f / d2;
+            sumw += w;
+            mr += w * point[3];
+            mg += w * point[4];
+            mb += w * point[5];
+        }
+        p[0] = (ushort)Math.Max(0f, Math.Min(65535f, p[0] + mr / sumw + 0.5f));
+        p[1] = (ushort)Math.Max(0f, Math.Min(65535f, p[1] + mg / sumw + 0.5f));
+        p[2] = (ushort)Math.Max(0f, Math.Min(65535f, p[2] + mb / sumw + 0.5f));
+    }
 
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static void* malloc(uint size)

@@ -292,6 +292,38 @@ namespace light {
 			drawPreview();
 		}
 
+		//
+		// Paint the swatch right of the dialog button with the colour the comboBox names;
+		// a name that is no colour leaves the control's background, and clear or invert show a ramp.
+		//
+		protected unsafe void drawPreview()
+		{
+			if (graph_ == null) {
+				return;
+			}
+			Rectangle r = new Rectangle(dialogbutton.Right + 3, comboBox1.Top, dialogbutton.Width, comboBox1.Height);
+			bool valid;
+			Color c = NameToColor(comboBox1.Text, &valid);
+			if (!valid) {
+				graph_.FillRectangle(new SolidBrush(BackColor), r);
+				return;
+			}
+			selectedColor_ = c;
+			if (c.A == 0 || c == Invert) {
+				if (gradbrush_ == null) {
+					gradbrush_ = new System.Drawing.Drawing2D.LinearGradientBrush(r, Color.White, Color.Black, 0f);
+				}
+				graph_.FillRectangle(gradbrush_, r);
+			}
+			else {
+				if (brush_ == null) {
+					brush_ = new SolidBrush(c);
+				}
+				graph_.FillRectangle(brush_, r);
+			}
+			graph_.DrawRectangle(Pens.Black, r);
+		}
+
 		#endregion
 
 
