@@ -140,8 +140,7 @@ namespace light.Tests
             RawLayer* pict = Layer(1, 1, over);
             using (var tool = new OverlayTool(null, "overlay", null))
             {
-                var view = (ImageViewer)Field(tool, typeof(OverlayTool), "pictview");
-                typeof(ImageViewer).GetField("raw_", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(view, Pointer.Box(pict, typeof(RawLayer*)));
+                ((ImageViewer)Field(tool, typeof(OverlayTool), "pictview")).loadLayer(pict, "picture");
                 ((ValueControl)Field(tool, typeof(OverlayTool), "pressurescroll")).Value = 50f;
                 var methods = (RadioGroup)Field(tool, typeof(OverlayTool), "methodlist");
                 for (int m = 0; m < 9; m++)
@@ -180,8 +179,7 @@ namespace light.Tests
             RawLayer* l = Layer(6, 6, back);
             using (var tool = new OverlayTool(null, "overlay", null))
             {
-                var view = (ImageViewer)Field(tool, typeof(OverlayTool), "pictview");
-                typeof(ImageViewer).GetField("raw_", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(view, Pointer.Box(pict, typeof(RawLayer*)));
+                ((ImageViewer)Field(tool, typeof(OverlayTool), "pictview")).loadLayer(pict, "picture");
                 tool.StartDraw(new PointF(2f, 2f), MouseButtons.Left, l, null);
                 Assert.Equal(65535, Pix(l, 1, 1)[0]);
                 tool.ContinueDraw(new PointF(4f, 4f), MouseButtons.Left, l, null);
