@@ -114,11 +114,6 @@ namespace light
 		public NewImageTool() { throw new NotImplementedException("pending: NewImageTool (new image)"); }
 	}
 
-	class OptionsForm : Form
-	{
-		public OptionsForm(Form1 main) { throw new NotImplementedException("pending: OptionsForm (options)"); }
-	}
-
 	class ImagePropForm : Form
 	{
 		public bool modified_;

@@ -183,7 +183,7 @@ namespace light {
 
         public ImageFile AddToDatabase(string filename) {
             string name = NormalizeFileName(filename);
-            if (name == null) {
+            if (name == null || !File.Exists(name)) {
                 return null;
             }
             ImageFile file;
@@ -208,7 +208,7 @@ namespace light {
         // properties read again when the file changed, by the loader thread.
         public ImageFile AddToDatabase(ImageFile f) {
             string name = NormalizeFileName(f.fullname);
-            if (name == null) {
+            if (name == null || !File.Exists(name)) {
                 return null;
             }
             ImageFile file;
