@@ -7,15 +7,11 @@ using System.Windows.Forms;
 
 namespace light
 {
-	partial class ColorCorrectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ColorCorrectTool.perform (mouse tools)"); } }
-	partial class MeshWarpTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: MeshWarpTool.perform (mouse tools)"); } }
-	partial class DeperspectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: DeperspectTool.perform (mouse tools)"); } }
 	partial class PaintingChalkMedia { public void StartDraw(PaintingTool tool) { throw new NotImplementedException("pending: PaintingChalkMedia.StartDraw (mouse tools)"); } }
 
 
 	public partial class ImageViewer
 	{
-		protected void prepareUndo() { throw new NotImplementedException("pending: ImageViewer.prepareUndo (viewer)"); }
 		public void loadNewImage(Size size, Color color) { throw new NotImplementedException("pending: ImageViewer.loadNewImage (new image)"); }
 		public void thumbFrom(string path) { throw new NotImplementedException("pending: ImageViewer.thumbFrom (loading images)"); }
 	}
@@ -68,20 +64,6 @@ namespace light
 		void screencapmen_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: Form1.screencapmen_Click (screen capture)"); }
 	}
 
-	partial class ColorCorrectTool
-	{
-		void xButton_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.xButton_Click (mouse tools)"); }
-		void frombutton_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.frombutton_Click (mouse tools)"); }
-		void tobutton_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.tobutton_Click (mouse tools)"); }
-		void applybut_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool.applybut_Click (mouse tools)"); }
-		void ColorCorrectTool_Text_Enter(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool_Text_Enter (mouse tools)"); }
-		void ColorCorrectTool_Text_Activate(object sender, EventArgs e) { throw new NotImplementedException("pending: ColorCorrectTool_Text_Activate (mouse tools)"); }
-		void drawPreview() { throw new NotImplementedException("pending: ColorCorrectTool.drawPreview (mouse tools)"); }
-	}
-
-	public partial class ColorControl { void drawPreview() { throw new NotImplementedException("pending: ColorControl.drawPreview (mouse tools)"); } }
-	partial class ColorSampleTool { unsafe void GenerateMagImage(PointF where, RawLayer* image) { throw new NotImplementedException("pending: ColorSampleTool.GenerateMagImage (mouse tools)"); } }
-	partial class OverlayTool { unsafe void renderOverlay(RawLayer* image, ImageViewer viewer) { throw new NotImplementedException("pending: OverlayTool.renderOverlay (mouse tools)"); } }
 	partial class PaintingTool { unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image) { throw new NotImplementedException("pending: PaintingTool.DrawArc (mouse tools)"); } }
 
 	class FillTool : MouseTool
@@ -106,11 +88,6 @@ namespace light
 		public NewImageTool() { throw new NotImplementedException("pending: NewImageTool (new image)"); }
 	}
 
-	class OptionsForm : Form
-	{
-		public OptionsForm(Form1 main) { throw new NotImplementedException("pending: OptionsForm (options)"); }
-	}
-
 	class ImagePropForm : Form
 	{
 		public bool modified_;
@@ -133,9 +110,4 @@ namespace light
 		public bool Crop { get { throw new NotImplementedException("pending: PrintLayoutDlg.Crop (printing)"); } }
 		public PrintLayoutDlg(PageSettings page, PrintLayoutComponent[] comps) { throw new NotImplementedException("pending: PrintLayoutDlg (printing)"); }
 	}
-}
-
-partial class Module1
-{
-	internal unsafe static void ov(light.ColorCorrectModel* model) { throw new NotImplementedException("pending: Module1.ov (colour correction)"); }
 }

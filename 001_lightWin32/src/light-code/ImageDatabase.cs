@@ -58,8 +58,10 @@ namespace light {
 
         private unsafe void Cleanup() {
             if (thread_ != null) {
+                mutex_.WaitOne();
                 stopflag_ = true;
                 event_.Set();
+                mutex_.ReleaseMutex();
                 thread_.Join();
                 thread_ = null;
                 for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
@@ -181,7 +183,7 @@ namespace light {
 
         public ImageFile AddToDatabase(string filename) {
             string name = NormalizeFileName(filename);
-            if (name == null) {
+            if (name == null || !File.Exists(name)) {
                 return null;
             }
             ImageFile file;
@@ -206,7 +208,7 @@ namespace light {
         // properties read again when the file changed, by the loader thread.
         public ImageFile AddToDatabase(ImageFile f) {
             string name = NormalizeFileName(f.fullname);
-            if (name == null) {
+            if (name == null || !File.Exists(name)) {
                 return null;
             }
             ImageFile file;
@@ -268,7 +270,7 @@ namespace light {
                 else {
                     name = needPropsCheck_.pop();
                 }
-                if (name == null) {
+                if (name == null && !stopflag_) {
                     event_.Reset();
                 }
                 ImageFile file = null;
@@ -282,23 +284,19 @@ namespace light {
                 if (file == null) {
                     continue;
                 }
-                if (times) {
-                    if (CheckTimes(file) || !file.validprops) {
-                        Queue(needPropsCheck_, name);
-                    }
-                    continue;
-                }
                 try {
-                    RawLayer* layer = CacheFile(file, false);
-                    if (layer != null) {
-                        Module1.ow(layer);
-                        Module1.delete(layer);
+                    if (times) {
+                        if (CheckTimes(file) || !file.validprops) {
+                            Queue(needPropsCheck_, name);
+                        }
+                    }
+                    else {
+                        CacheFile(file, false);
                     }
                 }
                 catch (Exception) {
-                    ImageFile t = new ImageFile();
-                    t.validprops = true;
-                    file.CopyPropertiesFrom(t);
+                    // A file that cannot be read keeps no properties; waiting for them ends.
+                    file.validprops = true;
                 }
             }
         }
