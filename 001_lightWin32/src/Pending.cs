@@ -31,44 +31,11 @@ namespace light
 	public partial class ImageDatabase
 	{
 		public unsafe void SaveFile(ImageFile file, RawLayer* layer, int quality) { throw new NotImplementedException("pending: ImageDatabase.SaveFile (saving images)"); }
-		public void FileRenamed(string oldname, ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.FileRenamed (file list)"); }
 	}
 
 	public partial class ImageFile
 	{
 		public unsafe void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageFile.RenderImage (printing)"); }
-		static DateTime ParseJPEGDateTime(string s) { throw new NotImplementedException("pending: ImageFile.ParseJPEGDateTime (file list)"); }
-	}
-
-	public partial class ImagePicker
-	{
-		ImagePickerLine CopyFileTo(ImagePickerLine line, string dirname) { throw new NotImplementedException("pending: ImagePicker.CopyFileTo (file list)"); }
-		public void PurgeDeleted() { throw new NotImplementedException("pending: ImagePicker.PurgeDeleted (file list)"); }
-		public void Randomize() { throw new NotImplementedException("pending: ImagePicker.Randomize (file list)"); }
-		void updatePropertyOn(ImagePickerLine[] lines, int propnum, string text) { throw new NotImplementedException("pending: ImagePicker.updatePropertyOn (file list)"); }
-	}
-
-	class DuplicateFinder : IComparable
-	{
-		public ImageFile f_;
-		public DuplicateFinder(ImageFile f) { throw new NotImplementedException("pending: DuplicateFinder (file list)"); }
-		public int CompareTo(object o) { throw new NotImplementedException("pending: DuplicateFinder.CompareTo (file list)"); }
-		public bool IsBetterThen(DuplicateFinder o) { throw new NotImplementedException("pending: DuplicateFinder.IsBetterThen (file list)"); }
-	}
-
-	class ImagePickerTimeLine : IComparable
-	{
-		public ImagePickerLine line_;
-		public DateTime time_;
-		public ImagePickerTimeLine() { throw new NotImplementedException("pending: ImagePickerTimeLine (file list)"); }
-		public int CompareTo(object o) { throw new NotImplementedException("pending: ImagePickerTimeLine.CompareTo (file list)"); }
-	}
-
-	class PropertyTextTag
-	{
-		public ImagePickerLine[] selected_;
-		public int propnum_;
-		public PropertyTextTag(ImagePickerLine[] selected, int propnum) { throw new NotImplementedException("pending: PropertyTextTag (file list)"); }
 	}
 
 	partial class Form1

@@ -230,6 +230,29 @@ namespace light {
             return file;
         }
 
+        // The file was renamed to file.fullname: its record and cache line follow it.
+        public void FileRenamed(string oldname, ImageFile file) {
+            string oldkey = NormalizeFileName(oldname);
+            string newkey = NormalizeFileName(file.fullname);
+            mutex_.WaitOne();
+            try {
+                if (oldkey != null) {
+                    Remove(oldkey);
+                }
+                if (newkey != null) {
+                    this[newkey] = file;
+                }
+                for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
+                    if (String.Equals(lines_[i].filename_, oldname)) {
+                        lines_[i].filename_ = file.fullname;
+                    }
+                }
+            }
+            finally {
+                mutex_.ReleaseMutex();
+            }
+        }
+
         public void PreloadFile(ImageFile file) {
             Queue(needPropsCheck_, file.fullname);
         }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Collections.Generic;
+using System.Security.Cryptography;
 
 namespace light {
     public partial class ImagePicker: FocusableControl, IComparer<ImagePickerLine>
@@ -502,6 +503,123 @@ namespace light {
 		}
 	}
 
+	private static void fileError(String name, SystemException x) {
+		MessageBox.Show("File \""+name+"\": " + x.Message, x.Message,
+				MessageBoxButtons.OK, MessageBoxIcon.Warning,
+				MessageBoxDefaultButton.Button1);
+	}
+
+	// Copies the line's file into dirname; the copy joins the list.
+	ImagePickerLine CopyFileTo(ImagePickerLine line, String dirname) {
+		String oldname = line.file_.fullname;
+		String newname = ChooseNewFileName(dirname, line.file_[1].ToString());
+		try {
+			File.Copy(oldname, newname);
+		} catch (SystemException x) {
+			fileError(oldname, x);
+			return null;
+		}
+		ImageFile f = this.imageData_.AddToDatabase(newname);
+		return (f == null) ? null : this.AddFile(f);
+	}
+
+	// The recycle bin here: the freedesktop trash, the file in Trash/files
+	// and where it came from in Trash/info; its new name is returned.
+	private static String MoveToTrash(String path) {
+		String trash = Path.Combine(Environment.GetFolderPath(
+			Environment.SpecialFolder.LocalApplicationData), "Trash");
+		Directory.CreateDirectory(Path.Combine(trash, "info"));
+		String dest = ChooseNewFileName(
+			Directory.CreateDirectory(Path.Combine(trash, "files")).FullName,
+			Path.GetFileName(path));
+		String info = Path.Combine(trash, "info",
+					   Path.GetFileName(dest) + ".trashinfo");
+		File.WriteAllText(info, "[Trash Info]\nPath=" + Uri.EscapeUriString(path) +
+			"\nDeletionDate=" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\n");
+		try {
+			File.Move(path, dest);
+		} catch (SystemException) {
+			File.Delete(info);
+			throw;
+		}
+		return dest;
+	}
+
+	// The files marked deleted go to the trash and leave the list; their
+	// records follow them there, bad, so that no list shows them again.
+	public void PurgeDeleted() {
+		int i, j, count = 0;
+		for (i = 0; i < this.count_; i++) {
+		    if (this.lines_[i].file_.trashed) count++;
+		}
+		if (count == 0) return;
+		if (confirm_ && MessageBox.Show("Are you sure you want to delete " +
+				count + " file" + (count > 1 ? "s?" : "?"),
+				"Delete Confirmation", MessageBoxButtons.OKCancel,
+				MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2)
+		    != DialogResult.OK) return;
+		this.clearSelections();
+		for (i = 0, j = 0; i < this.count_; i++) {
+		    ImagePickerLine l = this.lines_[i];
+		    ImageFile f = l.file_;
+		    if (f.trashed) {
+			String oldname = f.fullname;
+			try {
+			    f.fullname = MoveToTrash(oldname);
+			    f.bad = true;
+			    this.linedict_.Remove(oldname);
+			    this.imageData_.FileRenamed(oldname, f);
+			    continue;
+			} catch (SystemException x) {
+			    fileError(oldname, x);
+			}
+		    }
+		    this.lines_[j++] = l;
+		}
+		this.count_ = j;
+		this.needsort_ = true;
+		this.Invalidate();
+	}
+
+	// The list in an order of its own, by each file's random key.
+	public void Randomize() {
+		this.randomkey_ = (ulong)DateTime.Now.Ticks;
+		this.randomized_ = true;
+		this.needsort_ = true;
+		this.Invalidate();
+	}
+
+	// The text typed in keySetProp's box: a user tag on every line, or a new
+	// name for each file (ChooseNewFileName keeps equal names apart).
+	void updatePropertyOn(ImagePickerLine[] lines, int propnum, String text) {
+		foreach (ImagePickerLine l in lines) {
+		    ImageFile f = l.file_;
+		    if (propnum >= ImageFile.PROPNUM_user1 &&
+			propnum <= ImageFile.PROPNUM_user5) {
+			f.set_UserTag(propnum - ImageFile.PROPNUM_user1, text);
+		    } else if (propnum == ImageFile.PROPNUM_Name &&
+			       text.Length != 0 && text != f.Name) {
+			String oldname = f.fullname;
+			String newname = ChooseNewFileName(f.Directory, text);
+			try {
+			    File.Move(oldname, newname);
+			} catch (SystemException x) {
+			    fileError(oldname, x);
+			    continue;
+			}
+			f.fullname = newname;
+			this.linedict_.Remove(oldname);
+			this.linedict_[newname] = l;
+			this.imageData_.FileRenamed(oldname, f);
+			f.UpdateNotify(false);
+		    }
+		    l.dispcache_ = null;
+		    l.sortcache_ = null;
+		}
+		this.needsort_ = true;
+		this.Invalidate();
+	}
+
 	public void UnpickFiles() {
 		int count = 0;
 		int i;
@@ -883,7 +1001,7 @@ namespace light {
 	protected static String ChooseNewFileName(String dirname, String basename)
 	{
 		String newname;
-		String path = (dirname + "\\" + basename);
+		String path = Path.Combine(dirname, basename);
 		if (!File.Exists(path)) return path;
 		int doti = basename.LastIndexOf('.');
 		String fname, fext;
@@ -908,7 +1026,7 @@ namespace light {
 		    break;
 		}
 		do {
-		    newname = dirname + "\\" + fname + "_";
+		    newname = Path.Combine(dirname, fname + "_");
 		    newname += dup;
 		    dup++;
 		    newname += fext;
@@ -1720,8 +1838,31 @@ namespace light {
 		this.paint();
 	}
 
+	// A click on a header (no drag) sorts by its column; again, the reverse.
 	private void endMoveColumn(int x, int y) {
-		this.continueMoveColumn(x, y);
+		int d = x - this.mousestartx_;
+		if (d <= -SystemInformation.DragSize.Width || d >= SystemInformation.DragSize.Width) {
+			this.continueMoveColumn(x, y);
+			return;
+		}
+		int propnum = this.displayOrder_[this.mousecolumn_];
+		int[] so = this.sortOrder_;
+		if (!this.randomized_ && so.Length > 0 && (so[0] & ~REVERSED_FLAG) == propnum) {
+			so[0] ^= REVERSED_FLAG;
+		} else {
+			List<int> n = new List<int>();
+			n.Add(propnum);
+			foreach (int s in so) {
+				if ((s & ~REVERSED_FLAG) != propnum && n.Count < 4) n.Add(s);
+			}
+			this.sortOrder_ = n.ToArray();
+		}
+		this.randomized_ = false;
+		this.needsort_ = true;
+		for (int i = 0; i < this.count_; i++) {
+			this.lines_[i].sortcache_ = null;
+		}
+		this.paint();
 	}
 
 	private void keyUp() {
@@ -1902,5 +2043,73 @@ namespace light {
 	    this.paint();
 	}
 
+    }
+
+    // A file and its content's hash (kept in the record): equal content compares equal.
+    class DuplicateFinder : IComparable
+    {
+	public ImageFile f_;
+
+	public DuplicateFinder(ImageFile f) {
+	    f_ = f;
+	    if (f.hash != null) return;
+	    try {
+		using (MD5 md5 = MD5.Create())
+		using (FileStream s = File.OpenRead(f.fullname)) {
+		    f.hash = BitConverter.ToString(md5.ComputeHash(s));
+		}
+	    } catch (SystemException) {
+	    }
+	}
+
+	// A file that cannot be read equals no other.
+	public int CompareTo(object o) {
+	    ImageFile f = ((DuplicateFinder) o).f_;
+	    if (f_.hash == null || f.hash == null)
+		return String.CompareOrdinal(f_.fullname, f.fullname);
+	    return String.CompareOrdinal(f_.hash, f.hash);
+	}
+
+	private int Marks() {
+	    int n = f_.cropSpecified ? 1 : 0;
+	    for (int i = 0; i < 5; i++) {
+		if (f_.get_UserTag(i).Length != 0) n++;
+	    }
+	    return n;
+	}
+
+	// The copy to keep: the one with more user tags and crop, else the
+	// older, else the shorter name (ChooseNewFileName's copies add "_n").
+	public bool IsBetterThen(DuplicateFinder o) {
+	    ImageFile f = o.f_;
+	    if (Marks() != o.Marks()) return Marks() > o.Marks();
+	    if (f_.writetime != f.writetime) return f_.writetime < f.writetime;
+	    if (f_.fullname.Length != f.fullname.Length)
+		return f_.fullname.Length < f.fullname.Length;
+	    return String.CompareOrdinal(f_.fullname, f.fullname) < 0;
+	}
+    }
+
+    // A line and the time its picture was taken, in time order.
+    class ImagePickerTimeLine : IComparable
+    {
+	public ImagePickerLine line_;
+	public DateTime time_;
+
+	public int CompareTo(object o) {
+	    return time_.CompareTo(((ImagePickerTimeLine) o).time_);
+	}
+    }
+
+    // What the user text box edits: the property on the lines selected when it opened.
+    class PropertyTextTag
+    {
+	public ImagePickerLine[] selected_;
+	public int propnum_;
+
+	public PropertyTextTag(ImagePickerLine[] selected, int propnum) {
+	    selected_ = selected;
+	    propnum_ = propnum;
+	}
     }
 }

@@ -1314,6 +1314,29 @@ namespace light
         }
 
         /// <summary>
+        /// Parses an EXIF date and time, "yyyy:MM:dd HH:mm:ss".
+        /// </summary>
+        /// <returns>The date and time, or DateTime.MinValue when the text holds no valid one.</returns>
+        static unsafe DateTime ParseJPEGDateTime(string s)
+        {
+            int pos = 0;
+            int[] v = new int[6];
+            for (int i = 0; i < 6; i++)
+            {
+                if (i != 0)
+                    Module1.SkipSeparator(s, &pos);
+                int start = pos;
+                v[i] = Module1.ParseNumber(s, &pos);
+                if (pos == start || s[pos - 1] == ' ')
+                    return DateTime.MinValue;
+            }
+            if (v[0] < 1 || v[0] > 9999 || v[1] < 1 || v[1] > 12 || v[2] < 1 || v[2] > DateTime.DaysInMonth(v[0], v[1]) ||
+                v[3] > 23 || v[4] > 59 || v[5] > 59)
+                return DateTime.MinValue;
+            return new DateTime(v[0], v[1], v[2], v[3], v[4], v[5]);
+        }
+
+        /// <summary>
         /// Releases unmanaged and - optionally - managed resources
         /// </summary>
         /// <param name="disposing"><c>true</c> to release both managed and unmanaged resources; <c>false</c> to release only unmanaged resources.</param>
