@@ -583,7 +583,7 @@ namespace light {
 
 	// The list in an order of its own, by each file's random key.
 	public void Randomize() {
-		this.randomkey_ = (ulong)DateTime.Now.Ticks;
+		this.randomkey_ = BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0);
 		this.randomized_ = true;
 		this.needsort_ = true;
 		this.Invalidate();
