@@ -128,7 +128,8 @@ namespace light.Tests
                 Assert.Contains("Path=" + Path.Combine(dir_, "a.png"),
                                 File.ReadAllText(Path.Combine(dir_, "Trash", "info", "a.png.trashinfo")));
                 Assert.Equal(Path.Combine(dir_, "Trash", "files", "a.png"), a.file_.fullname);
-                Assert.NotSame(a.file_, db_.AddToDatabase(Path.Combine(dir_, "a.png")));
+                Assert.Same(a.file_, db_[a.file_.fullname]);
+                Assert.False(db_.ContainsKey(Path.Combine(dir_, "a.png")));
             }
             finally
             {

@@ -117,6 +117,7 @@ internal class FloatingForm : FocusWatcher {
 	public void
 	ActivateInvoke(object o)
 	{
+		if (!IsHandleCreated) return;	// closed before the timer fired
 		if (InvokeRequired) {
 			Object[] oa = new Object[]{o};
 			this.BeginInvoke(new ActivateInvokeEvent(ActivateInvoke), oa);
