@@ -1690,6 +1690,22 @@ namespace light
 		    }
 	    }
 
+	unsafe void screencapmen_Click(object sender, EventArgs e)
+	    {
+		Rectangle screen = SystemInformation.VirtualScreen;
+		RawLayer* l;
+		using (Bitmap bm = new Bitmap(screen.Width, screen.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+		    {
+			using (Graphics g = Graphics.FromImage(bm))
+			    g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
+			l = ImageDatabase.BitmapToLayer(bm, OrientationList.BOTTOM_LEFT, null);
+		    }
+		ImageViewer newviewer = createViewer();
+		newviewer.loadLayer(l, "Screen Capture");
+		MakeFloater( newviewer );
+		newviewer.Focus();
+	    }
+
 	void movefilesmen_Click(object sender, EventArgs e)
 	    {
 		FolderBrowserDialog dialog = new FolderBrowserDialog();

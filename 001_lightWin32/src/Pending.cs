@@ -22,15 +22,8 @@ namespace light
 	partial class BlurTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: BlurTool.GenerateTestPattern (effects)"); } }
 	partial class EdgeBurnTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: EdgeBurnTool.GenerateTestPattern (effects)"); } }
 
-	public partial class ImageViewer
-	{
-		public void loadNewImage(Size size, Color color) { throw new NotImplementedException("pending: ImageViewer.loadNewImage (new image)"); }
-		public void thumbFrom(string path) { throw new NotImplementedException("pending: ImageViewer.thumbFrom (loading images)"); }
-	}
-
 	public partial class ImageDatabase
 	{
-		public unsafe void SaveFile(ImageFile file, RawLayer* layer, int quality) { throw new NotImplementedException("pending: ImageDatabase.SaveFile (saving images)"); }
 		public void FileRenamed(string oldname, ImageFile file) { throw new NotImplementedException("pending: ImageDatabase.FileRenamed (file list)"); }
 	}
 
@@ -71,11 +64,6 @@ namespace light
 		public PropertyTextTag(ImagePickerLine[] selected, int propnum) { throw new NotImplementedException("pending: PropertyTextTag (file list)"); }
 	}
 
-	partial class Form1
-	{
-		void screencapmen_Click(object sender, EventArgs e) { throw new NotImplementedException("pending: Form1.screencapmen_Click (screen capture)"); }
-	}
-
 	partial class PaintingTool { unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image) { throw new NotImplementedException("pending: PaintingTool.DrawArc (mouse tools)"); } }
 
 	class FillTool : MouseTool
@@ -106,23 +94,9 @@ namespace light
 		public unsafe RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ResizeTool (effects)"); }
 	}
 
-	class NewImageTool : Form
-	{
-		public bool ok_;
-		public Size SelectedSize;
-		public Color SelectedColor;
-		public NewImageTool() { throw new NotImplementedException("pending: NewImageTool (new image)"); }
-	}
-
 	class OptionsForm : Form
 	{
 		public OptionsForm(Form1 main) { throw new NotImplementedException("pending: OptionsForm (options)"); }
-	}
-
-	class ImagePropForm : Form
-	{
-		public bool modified_;
-		public unsafe ImagePropForm(RawLayer* layer) { throw new NotImplementedException("pending: ImagePropForm (image properties)"); }
 	}
 
 	partial class PrintTool { void doc_PrintPage(object sender, PrintPageEventArgs e) { throw new NotImplementedException("pending: PrintTool.doc_PrintPage (printing)"); } }

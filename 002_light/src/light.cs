@@ -501,6 +501,11 @@ namespace light {
 	{
 		internal uint tag_;
 		internal uint value1_;
+		// The raw EXIF value: its type (2 ASCII, 3 short, 5 rational, 11 float...),
+		// its byte count and its bytes (little-endian, allocated with Module1.malloc).
+		internal ushort type_;
+		internal int length_;
+		internal byte* value_;
 	};
 	
 	

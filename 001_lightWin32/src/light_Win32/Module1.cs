@@ -54,6 +54,13 @@ internal partial class Module1 {
             layer->props_.list_ = (RawLayerProperty*)malloc(bytes);
             Buffer.MemoryCopy(source->props_.list_, layer->props_.list_, bytes, bytes);
             layer->props_.count_ = props;
+            for (int i = 0; i < props; i++)
+            {
+                RawLayerProperty* p = layer->props_.list_ + i;
+                byte* value = (byte*)malloc((uint)p->length_);
+                Buffer.MemoryCopy(p->value_, value, p->length_, p->length_);
+                p->value_ = value;
+            }
         }
     }
 
@@ -227,6 +234,10 @@ internal partial class Module1 {
     {
         free(layer->target_);
         layer->target_ = null;
+        for (int i = 0; i < layer->props_.count_; i++)
+        {
+            free(layer->props_.list_[i].value_);
+        }
         free(layer->props_.list_);
         layer->props_.list_ = null;
         layer->props_.count_ = 0;
@@ -327,33 +338,55 @@ internal partial class Module1 {
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int SHFileOperationW(_SHFILEOPSTRUCTW* fileOperation);
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static extern bool pg(RawLayerProperties* properties, uint index);
+    internal unsafe static bool pg(RawLayerProperties* properties, uint index)
+    {
+        return properties->list_[index].type_ == 2;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static extern bool ph(RawLayerProperties* properties, uint index);
+    internal unsafe static bool ph(RawLayerProperties* properties, uint index)
+    {
+        return properties->list_[index].type_ == 3;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static extern bool pi(RawLayerProperties* properties, uint index);
+    internal unsafe static bool pi(RawLayerProperties* properties, uint index)
+    {
+        ushort type = properties->list_[index].type_;
+        return type == 5 || type == 10;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static extern bool pj(RawLayerProperties* properties, uint index);
+    internal unsafe static bool pj(RawLayerProperties* properties, uint index)
+    {
+        return properties->list_[index].type_ == 11;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void pk(RawLayerProperties* properties, uint index, sbyte* value, uint length);
+    internal unsafe static void pk(RawLayerProperties* properties, uint index, sbyte* value, uint length)
+    {
+        RawLayerProperty* p = properties->list_ + index;
+        free(p->value_);
+        p->value_ = (byte*)malloc(length + 1);
+        Buffer.MemoryCopy(value, p->value_, length, length);
+        p->value_[length] = 0;
+        p->length_ = (int)length + 1;
+        p->type_ = 2;
+        p->value1_ = 0;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void pl(RawLayerProperties* properties, uint index, ushort value);
+    internal unsafe static void pl(RawLayerProperties* properties, uint index, ushort value)
+    {
+        RawLayerProperty* p = properties->list_ + index;
+        free(p->value_);
+        p->value_ = (byte*)malloc(2);
+        *(ushort*)p->value_ = value;
+        p->length_ = 2;
+        p->type_ = 3;
+        p->value1_ = value;
+    }
 
     [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
@@ -363,21 +396,31 @@ internal partial class Module1 {
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pn(RawLayerProperties* properties, uint index, float value);
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern sbyte* po(RawLayerProperties* properties, uint index);
+    internal unsafe static sbyte* po(RawLayerProperties* properties, uint index)
+    {
+        return (sbyte*)properties->list_[index].value_;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern ushort pp(RawLayerProperties* properties, uint index);
+    internal unsafe static ushort pp(RawLayerProperties* properties, uint index)
+    {
+        return *(ushort*)properties->list_[index].value_;
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void pq(RawLayerProperties* properties, uint index, uint* value1, uint* value2);
+    internal unsafe static void pq(RawLayerProperties* properties, uint index, uint* value1, uint* value2)
+    {
+        uint* value = (uint*)properties->list_[index].value_;
+        *value1 = value[0];
+        *value2 = value[1];
+    }
 
-    [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern float pr(RawLayerProperties* properties, uint index);
+    internal unsafe static float pr(RawLayerProperties* properties, uint index)
+    {
+        return *(float*)properties->list_[index].value_;
+    }
 
     [DllImport("light_native", CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]

@@ -22,6 +22,7 @@ namespace light
 		public static string		workingDir_ = null;
 
 		private const uint		tiffOrientationTag_ = 274;
+		private const int		thumbnailDataTag_ = 0x501B;
 
 		// Instance variables
 		public	delegate void NewFileEventHandler(ImageFile file);
@@ -164,6 +165,49 @@ namespace light
 		{
 			loadLayer(Module1.pt(which),
 				  "Test Image " + which.ToString());
+		}
+
+		unsafe public void loadNewImage(Size size, Color color)
+		{
+			PixelTargetRaw target = new PixelTargetRaw();
+			dp job = new dp();
+			job.target = &target;
+			job.newwidth = size.Width;
+			job.newheight = size.Height;
+			job.fill.red_ = (ushort)(color.R * 257);
+			job.fill.green_ = (ushort)(color.G * 257);
+			job.fill.blue_ = (ushort)(color.B * 257);
+			job.fill.alpha_ = (ushort)(color.A * 257);
+			Module1.RawCenterResize(&job);
+			RawLayer *l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			Module1.RawTargetMoveToLayer(&target, l);
+			loadLayer(l, "New Image");
+		}
+
+		unsafe public void thumbFrom(string path)
+		{
+			RawLayer *l = null;
+			try {
+				using (Bitmap bm = new Bitmap(path))
+				foreach (PropertyItem p in bm.PropertyItems)
+				{
+					if (p.Id == thumbnailDataTag_ && l == null)
+					{
+						using (Bitmap thumb = new Bitmap(new MemoryStream(p.Value)))
+							l = ImageDatabase.BitmapToLayer(thumb, OrientationList.BOTTOM_LEFT, null);
+					}
+				}
+			} catch (ArgumentException) {
+			}
+			if (l == null)
+			{
+				MessageBox.Show("No thumbnail in \"" + path + "\"", "No Thumbnail",
+						MessageBoxButtons.OK,
+						MessageBoxIcon.Exclamation,
+						MessageBoxDefaultButton.Button1);
+				return;
+			}
+			loadLayer(l, "Thumbnail of " + Path.GetFileName(path));
 		}
 
 		unsafe public void loadLayer(RawLayer *l, string name)
