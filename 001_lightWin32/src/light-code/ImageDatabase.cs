@@ -670,7 +670,7 @@ namespace light {
                 RawLayerProperty* p = props->list_ + i;
                 uint tag = p->tag_;
                 if (p->type_ < 1 || p->type_ > 12 || p->length_ % UnitSize(p->type_) != 0 || tag == 0x8769 || tag == 0x8825
-                    || tag == 0xA005 || tag == 513 || tag == 514 || tag == 273 || tag == 279 || (tag >= 0x5000 && tag < 0x6000)) {
+                    || tag == 0xA005 || tag == 259 || tag == 273 || tag == 279 || tag == 513 || tag == 514 || (tag >= 0x5000 && tag < 0x6000)) {
                     continue;
                 }
                 int k = tag < 32 ? 2 : tag >= 33434 && tag < 42240 ? 1 : 0;
