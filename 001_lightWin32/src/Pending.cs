@@ -94,11 +94,6 @@ namespace light
 		public unsafe RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ResizeTool (effects)"); }
 	}
 
-	class OptionsForm : Form
-	{
-		public OptionsForm(Form1 main) { throw new NotImplementedException("pending: OptionsForm (options)"); }
-	}
-
 	partial class PrintTool { void doc_PrintPage(object sender, PrintPageEventArgs e) { throw new NotImplementedException("pending: PrintTool.doc_PrintPage (printing)"); } }
 
 	class PrintLayoutComponent
