@@ -118,6 +118,7 @@ internal class FloatingForm : FocusWatcher {
 	ActivateInvoke(object o)
 	{
 		if (InvokeRequired) {
+			if (!IsHandleCreated) return;	// closed before the timer fired
 			Object[] oa = new Object[]{o};
 			this.BeginInvoke(new ActivateInvokeEvent(ActivateInvoke), oa);
 		}

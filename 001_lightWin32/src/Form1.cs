@@ -1694,6 +1694,7 @@ namespace light
 	    {
 		Rectangle screen = SystemInformation.VirtualScreen;
 		RawLayer* l;
+		Application.DoEvents();	// the closed menu's place painted again
 		using (Bitmap bm = new Bitmap(screen.Width, screen.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
 		    {
 			using (Graphics g = Graphics.FromImage(bm))
