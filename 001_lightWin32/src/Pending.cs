@@ -51,7 +51,6 @@ namespace light
 	{
 		public static string GetFileNameFilter() { throw new NotImplementedException("pending: ImageFile.GetFileNameFilter (loading images)"); }
 		public static bool ValidFileNameExtention(string ext) { throw new NotImplementedException("pending: ImageFile.ValidFileNameExtention (loading images)"); }
-		public unsafe void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageFile.RenderImage (printing)"); }
 		static DateTime ParseJPEGDateTime(string s) { throw new NotImplementedException("pending: ImageFile.ParseJPEGDateTime (file list)"); }
 	}
 
@@ -154,23 +153,6 @@ namespace light
 	{
 		public bool modified_;
 		public unsafe ImagePropForm(RawLayer* layer) { throw new NotImplementedException("pending: ImagePropForm (image properties)"); }
-	}
-
-	partial class PrintTool { void doc_PrintPage(object sender, PrintPageEventArgs e) { throw new NotImplementedException("pending: PrintTool.doc_PrintPage (printing)"); } }
-
-	class PrintLayoutComponent
-	{
-		public Size origsize_, cropsize_;
-		public int destpage_, destx_, desty_, destwidth_, destheight_;
-		public PrintLayoutComponent() { throw new NotImplementedException("pending: PrintLayoutComponent (printing)"); }
-	}
-
-	class PrintLayoutDlg : Form
-	{
-		public PageSettings page_;
-		public PrintLayoutComponent[] comps_;
-		public bool Crop { get { throw new NotImplementedException("pending: PrintLayoutDlg.Crop (printing)"); } }
-		public PrintLayoutDlg(PageSettings page, PrintLayoutComponent[] comps) { throw new NotImplementedException("pending: PrintLayoutDlg (printing)"); }
 	}
 }
 

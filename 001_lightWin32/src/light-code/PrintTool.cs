@@ -2,6 +2,7 @@ using System;
 using System.Drawing.Printing;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Drawing.Imaging;
 
 namespace light {
     internal partial class PrintTool : IDisposable {
@@ -51,6 +52,36 @@ namespace light {
                     doc_.Print();
                 }
             }
+        }
+
+        // Prints the images laid out on page pagenum_, each turned as laid out.
+        private unsafe void doc_PrintPage(object sender, PrintPageEventArgs e) {
+            bool more = false;
+            for (int i = 0; i < comps_.Length; ++i) {
+                PrintLayoutComponent c = comps_[i];
+                if (c.destpage_ > pagenum_)
+                    more = true;
+                if (c.destpage_ != pagenum_)
+                    continue;
+                Size sz = crop_ ? c.cropsize_ : c.origsize_;
+                bool flip = (c.destwidth_ > c.destheight_) != (sz.Width > sz.Height);
+                PixelTarget24bppRGB target = new PixelTarget24bppRGB();
+                target.backR = target.backG = target.backB = 65535;
+                srcs_[i].RenderImage(imageData_, &target, flip, crop_);
+                if (target.width > 0 && target.height > 0) {
+                    using (Bitmap bm = new Bitmap(target.width, target.height, PixelFormat.Format24bppRgb)) {
+                        // Mono's Bitmap does not read 24-bit pixels in place: copy them in.
+                        BitmapData bd = bm.LockBits(new Rectangle(0, 0, target.width, target.height), ImageLockMode.WriteOnly, bm.PixelFormat);
+                        for (int y = 0; y < target.height; ++y)
+                            Buffer.MemoryCopy((byte*)target.screenbitmap + y * target.pitch, (byte*)bd.Scan0 + y * bd.Stride, bd.Stride, target.width * 3);
+                        bm.UnlockBits(bd);
+                        e.Graphics.DrawImage(bm, new Rectangle(c.destx_ - (int)e.PageSettings.HardMarginX, c.desty_ - (int)e.PageSettings.HardMarginY, c.destwidth_, c.destheight_));
+                    }
+                }
+                Module1.Target24Release(&target);
+            }
+            ++pagenum_;
+            e.HasMorePages = more;
         }
 
         #region IDisposable Members

@@ -1160,6 +1160,45 @@ namespace light
         }
 
         /// <summary>
+        /// Renders the image for printing without opening a viewer.
+        /// </summary>
+        /// <param name="imageData">The ImageDatabase object that loads the image.</param>
+        /// <param name="target">The 24-bit target that receives the image.</param>
+        /// <param name="flip">If true, the image is turned clockwise.</param>
+        /// <param name="crop">If true, only the file's crop rectangle is rendered.</param>
+        public unsafe void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB* target, bool flip, bool crop)
+        {
+            RawLayer* layer = imageData.LoadFile(this);
+            if (layer == null)
+                return;
+
+            // bg, bh, bi and bj share their leading fields.
+            bg job;
+            job.target = target;
+            job.width = layer->width_;
+            job.height = layer->height_;
+            job.source = layer->target_;
+            job.destx = (int)this.cropx;
+            job.desty = (int)this.cropy;
+            job.tw = (int)this.cropwidth;
+            job.th = (int)this.cropheight;
+            if (crop && this.cropwidth > 0.0F && this.cropheight > 0.0F)
+            {
+                if (flip)
+                    Module1.Target24CropRotate(&job);
+                else
+                    Module1.Target24Crop((bh*)&job);
+            }
+            else if (flip)
+                Module1.Target24RotateClockwise((bi*)&job);
+            else
+                Module1.Target24Copy((bj*)&job);
+
+            Module1.ow(layer);
+            Module1.delete(layer);
+        }
+
+        /// <summary>
         /// Notifies the ImageFile update handler that the contents of this image file has changed.
         /// </summary>
         /// <param name="reloadview">
