@@ -2,8 +2,8 @@
 # Stand-in for a printer device: Debian's CUPS with its PDF printer (cups-pdf).
 # Installs them when absent, starts CUPS and makes the PDF queue the default,
 # so that File > Print Image... / Print Selected Images... (Mono's printing
-# goes through CUPS) write a PDF instead of paper. The PDF lands in
-# /var/spool/cups-pdf/ANONYMOUS/ (or ~/PDF/ of the user who printed).
+# goes through CUPS) write a PDF instead of paper. The PDF lands in ~/PDF/
+# of the user who printed (/root/PDF/ for root), named after the job.
 set -euo pipefail
 if ! command -v cupsd >/dev/null || [ ! -x /usr/lib/cups/backend/cups-pdf ]; then
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y cups printer-driver-cups-pdf
