@@ -95,5 +95,35 @@ namespace light.Tests
                 Assert.False(src.flip_);
             }
         }
+            [Fact]
+        public void ImageFileRendersAListedFileAsItIsOrCroppedAndTurned()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "printing-test.png");
+            using (Bitmap bm = new Bitmap(4, 2))
+            {
+                for (int y = 0; y < 2; y++)
+                    for (int x = 0; x < 4; x++)
+                        bm.SetPixel(x, y, Color.FromArgb(x * 60, y * 100, 0));
+                bm.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            using (ImageDatabase db = new ImageDatabase())
+            {
+                ImageFile f = db.AddToDatabase(path);
+                PixelTarget24bppRGB t = new PixelTarget24bppRGB();
+                f.RenderImage(db, &t, false, false);
+                byte* p = (byte*)t.screenbitmap;
+                Assert.Equal(new Size(4, 2), new Size(t.width, t.height));
+                Assert.Equal(new byte[] { 0, 100, 180 }, new[] { p[t.pitch + 9], p[t.pitch + 10], p[t.pitch + 11] });
+
+                f.CropRectangle = new RectangleF(1, 0, 3, 2);
+                f.RenderImage(db, &t, true, true);
+                p = (byte*)t.screenbitmap;
+                Assert.Equal(new Size(2, 3), new Size(t.width, t.height));
+                Assert.Equal(new byte[] { 0, 100, 60 }, new[] { p[0], p[1], p[2] });
+                Assert.Equal(new byte[] { 0, 0, 180 }, new[] { p[2 * t.pitch + 3], p[2 * t.pitch + 4], p[2 * t.pitch + 5] });
+                Module1.Target24Release(&t);
+            }
+            File.Delete(path);
+        }
     }
 }
