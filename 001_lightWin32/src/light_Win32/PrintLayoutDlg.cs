@@ -77,10 +77,8 @@ namespace light
             RectangleF area = this.page_.PrintableArea;
             if (area.Width <= 0f || area.Height <= 0f)
             {
-                // Mono reports no printable area: the page inside its margins.
-                PaperSize paper = this.page_.PaperSize;
-                Margins m = this.page_.Margins;
-                area = new RectangleF(m.Left, m.Top, paper.Width - m.Left - m.Right, paper.Height - m.Top - m.Bottom);
+                // Mono reports no printable area; its Bounds is the page inside its margins.
+                area = this.page_.Bounds;
             }
             int n = this.size_.SelectedIndex * 2;
             float longside = sizes_[n] * 100f;
