@@ -47,7 +47,7 @@ namespace light {
 
         // The loader thread sleeps until event_ is set, then loads what is queued.
         private void LoaderThread() {
-            for (;;) {
+            while (!stopflag_) {
                 event_.WaitOne();
                 if (stopflag_) {
                     return;
