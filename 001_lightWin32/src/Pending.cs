@@ -22,11 +22,6 @@ namespace light
 	partial class BlurTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: BlurTool.GenerateTestPattern (effects)"); } }
 	partial class EdgeBurnTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: EdgeBurnTool.GenerateTestPattern (effects)"); } }
 
-	public partial class ImageFile
-	{
-		public unsafe void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageFile.RenderImage (printing)"); }
-	}
-
 	partial class PaintingTool { unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image) { throw new NotImplementedException("pending: PaintingTool.DrawArc (mouse tools)"); } }
 
 	class FillTool : MouseTool
@@ -55,22 +50,5 @@ namespace light
 		public bool ok_;
 		public ResizeTool(ImageViewer viewer) { throw new NotImplementedException("pending: ResizeTool (effects)"); }
 		public unsafe RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ResizeTool (effects)"); }
-	}
-
-	partial class PrintTool { void doc_PrintPage(object sender, PrintPageEventArgs e) { throw new NotImplementedException("pending: PrintTool.doc_PrintPage (printing)"); } }
-
-	class PrintLayoutComponent
-	{
-		public Size origsize_, cropsize_;
-		public int destpage_, destx_, desty_, destwidth_, destheight_;
-		public PrintLayoutComponent() { throw new NotImplementedException("pending: PrintLayoutComponent (printing)"); }
-	}
-
-	class PrintLayoutDlg : Form
-	{
-		public PageSettings page_;
-		public PrintLayoutComponent[] comps_;
-		public bool Crop { get { throw new NotImplementedException("pending: PrintLayoutDlg.Crop (printing)"); } }
-		public PrintLayoutDlg(PageSettings page, PrintLayoutComponent[] comps) { throw new NotImplementedException("pending: PrintLayoutDlg (printing)"); }
 	}
 }
