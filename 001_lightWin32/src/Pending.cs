@@ -19,7 +19,6 @@ namespace light
 	partial class ColorCorrectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: ColorCorrectTool.perform (mouse tools)"); } }
 	partial class MeshWarpTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: MeshWarpTool.perform (mouse tools)"); } }
 	partial class DeperspectTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: DeperspectTool.perform (mouse tools)"); } }
-	partial class PaintingChalkMedia { public void StartDraw(PaintingTool tool) { throw new NotImplementedException("pending: PaintingChalkMedia.StartDraw (mouse tools)"); } }
 
 	partial class TintTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: TintTool.GenerateTestPattern (effects)"); } }
 	partial class BlurTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: BlurTool.GenerateTestPattern (effects)"); } }
@@ -29,7 +28,6 @@ namespace light
 	{
 		public override string GetFormTitle() { throw new NotImplementedException("pending: ImageViewer.GetFormTitle (viewer)"); }
 		protected void render() { throw new NotImplementedException("pending: ImageViewer.render (viewer)"); }
-		protected void prepareUndo() { throw new NotImplementedException("pending: ImageViewer.prepareUndo (viewer)"); }
 		public unsafe void RenderImage(PixelTarget24bppRGB* target, bool flip, bool crop) { throw new NotImplementedException("pending: ImageViewer.RenderImage (viewer)"); }
 		public void loadNewImage(Size size, Color color) { throw new NotImplementedException("pending: ImageViewer.loadNewImage (new image)"); }
 		public void thumbFrom(string path) { throw new NotImplementedException("pending: ImageViewer.thumbFrom (loading images)"); }
@@ -107,21 +105,6 @@ namespace light
 	public partial class ColorControl { void drawPreview() { throw new NotImplementedException("pending: ColorControl.drawPreview (mouse tools)"); } }
 	partial class ColorSampleTool { unsafe void GenerateMagImage(PointF where, RawLayer* image) { throw new NotImplementedException("pending: ColorSampleTool.GenerateMagImage (mouse tools)"); } }
 	partial class OverlayTool { unsafe void renderOverlay(RawLayer* image, ImageViewer viewer) { throw new NotImplementedException("pending: OverlayTool.renderOverlay (mouse tools)"); } }
-	partial class PaintingTool { unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image) { throw new NotImplementedException("pending: PaintingTool.DrawArc (mouse tools)"); } }
-
-	class FillTool : MouseTool
-	{
-		public FillTool(Control parent, string name) : base(parent, name) { throw new NotImplementedException("pending: FillTool (mouse tools)"); }
-		public override Cursor GetCursor() { throw new NotImplementedException("pending: FillTool (mouse tools)"); }
-		public override string GetFormTitle() { throw new NotImplementedException("pending: FillTool (mouse tools)"); }
-	}
-
-	class SpotColorTool : MouseTool
-	{
-		public SpotColorTool(Control parent, string name) : base(parent, name) { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-		public override Cursor GetCursor() { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-		public override string GetFormTitle() { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-	}
 
 	class GenRotationTool : Form, ImageTransform
 	{

@@ -219,6 +219,33 @@ namespace light
         {
             Module1.free((void*)speckles_);
         }
+        unsafe public virtual void StartDraw(PaintingTool tool)
+        {
+            pressure_ = tool.pressurescroll.Value * (PaintingTool.MAX_VALUE / 100.0f);
+            int brush = tool.brushgroup.SelectedIndex;
+            if (brush == 0)
+                return;
+
+            /*
+             * The grain of the paper: chalk only sticks to the raised specks, which cover
+             * less and grow coarser from the fine to the ugly brush
+             */
+            if (tool.random_ == null)
+            {
+                tool.random_ = new Random();
+            }
+            Random random = tool.random_;
+            double cover = brush == 1 ? 0.75 : brush == 2 ? 0.5 : 0.25;
+            uint grain = 1u << (brush - 1);
+            for (uint y = 0; y < SPECKLE_SIZE; y += grain)
+                for (uint x = 0; x < SPECKLE_SIZE; x += grain)
+                {
+                    float speck = random.NextDouble() < cover ? (float)(0.5 + random.NextDouble() * 0.5) : 0;
+                    for (uint i = 0; i < grain * grain; i++)
+                        speckles_[SPECKLE_SIZE * (y + i / grain) + x + i % grain] = speck;
+                }
+        }
+
         unsafe public virtual uint GetPressure(PaintingTool tool, int x, int y, float dy, float de)
         {
             if (tool.brushgroup.SelectedIndex == 0)
@@ -605,6 +632,110 @@ namespace light
             this.MaximumSize = this.Size;
             this.ResumeLayout(false);
             this.PerformLayout();
+        }
+
+        /*
+         *
+         * Draws one piece of the stroke: a curve from p1 to p2 that leaves p1 along v1
+         * and reaches p2 along v2, as wide as the size, with the chosen end on the first
+         * and last pieces, painting each pixel once per stroke with the media's pressure.
+         *
+         */
+        unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image)
+        {
+            int width = image->width_;
+            if (done_ == null)
+            {
+                donesize_ = (uint)(width * image->height_);
+                done_ = (sbyte*)Module1.malloc(donesize_);
+                for (uint i = 0; i < donesize_; i++)
+                    done_[i] = 0;
+            }
+            PixelDrawer drawer;
+            Module1.PixelDrawerInit(&drawer, (ModifierKeys & Keys.Shift) != 0 ? shiftcolor.SelectedColor : normalcolor.SelectedColor);
+            float r = Math.Max(sizescroll.Value / 2, 0.5f);
+            int end = endgroup.SelectedIndex;
+
+            /* the curve as a polyline: Hermite, its tangents as long as the chord */
+            float cx = p2.X - p1.X, cy = p2.Y - p1.Y;
+            float chord = (float)Math.Sqrt(cx * cx + cy * cy);
+            float l1 = (float)Math.Sqrt(v1.X * v1.X + v1.Y * v1.Y), l2 = (float)Math.Sqrt(v2.X * v2.X + v2.Y * v2.Y);
+            PointF m1 = l1 > 0 ? new PointF(v1.X * chord / l1, v1.Y * chord / l1) : new PointF(cx, cy);
+            PointF m2 = l2 > 0 ? new PointF(v2.X * chord / l2, v2.Y * chord / l2) : new PointF(cx, cy);
+            int n = 1 + (int)(chord / 2);
+            PointF[] pts = new PointF[n + 1];
+            RectangleF box = new RectangleF(p1, SizeF.Empty);
+            for (int i = 0; i <= n; i++)
+            {
+                float t = (float)i / n, t2 = t * t, t3 = t2 * t;
+                float h00 = 2 * t3 - 3 * t2 + 1, h10 = t3 - 2 * t2 + t, h01 = 3 * t2 - 2 * t3, h11 = t3 - t2;
+                pts[i] = new PointF(h00 * p1.X + h10 * m1.X + h01 * p2.X + h11 * m2.X,
+                                    h00 * p1.Y + h10 * m1.Y + h01 * p2.Y + h11 * m2.Y);
+                box = RectangleF.Union(box, new RectangleF(pts[i], SizeF.Empty));
+            }
+            int x1 = Math.Max(0, (int)(box.Left - r - 1)), y1 = Math.Max(0, (int)(box.Top - r - 1));
+            int x2 = Math.Min(width - 1, (int)(box.Right + r + 1)), y2 = Math.Min(image->height_ - 1, (int)(box.Bottom + r + 1));
+
+            for (int y = y1; y <= y2; y++)
+                for (int x = x1; x <= x2; x++)
+                {
+                    int idx = y * width + x;
+                    if (done_[idx] != 0)
+                        continue;
+
+                    /* the nearest piece of the polyline: distance, side, how far along, how far past an end */
+                    float px = x + 0.5f, py = y + 0.5f;
+                    float best = float.MaxValue, dy = 0, along = 0, past = 0;
+                    bool atstart = false;
+                    for (int i = 0; i < n; i++)
+                    {
+                        float sx = pts[i + 1].X - pts[i].X, sy = pts[i + 1].Y - pts[i].Y;
+                        float len = (float)Math.Sqrt(sx * sx + sy * sy);
+                        float ax = px - pts[i].X, ay = py - pts[i].Y;
+                        float proj = len > 0 ? (ax * sx + ay * sy) / len : (i == 0 && firstSeg_ ? -1 : 1);
+                        float t = Math.Min(Math.Max(len > 0 ? proj : 0, 0), len);
+                        float qx = px - pts[i].X - (len > 0 ? sx * t / len : 0), qy = py - pts[i].Y - (len > 0 ? sy * t / len : 0);
+                        float dist = (float)Math.Sqrt(qx * qx + qy * qy);
+                        if (dist < best)
+                        {
+                            best = dist;
+                            dy = (ax * sy - ay * sx) < 0 ? -dist : dist;
+                            along = (i + (len > 0 ? t / len : 0)) / n;
+                            past = 0;
+                            if (i == 0 && proj < 0)
+                            {
+                                past = len > 0 ? -proj : dist;
+                                atstart = true;
+                            }
+                            else if (i == n - 1 && proj > len)
+                            {
+                                past = len > 0 ? proj - len : dist;
+                                atstart = false;
+                            }
+                            if (past > 0)
+                                dy = Math.Sign(dy) * (float)Math.Sqrt(Math.Max(0, dist * dist - past * past));
+                        }
+                    }
+
+                    /* the width here, narrowing for a wedge end, and the end itself */
+                    float rr = r;
+                    if (end == 3 && firstSeg_)
+                        rr = Math.Max(r * along, 0.5f);
+                    else if (end == 3 && lastSeg_)
+                        rr = Math.Max(r * (1 - along), 0.5f);
+                    float edge = Math.Abs(dy);
+                    if (past > 0)
+                    {
+                        if (!(atstart ? firstSeg_ : lastSeg_) || end == 1 || end == 3)
+                            continue;
+                        edge = end == 0 ? (float)Math.Sqrt(past * past + dy * dy) : past + Math.Abs(dy);
+                    }
+                    if (edge > rr)
+                        continue;
+
+                    done_[idx] = 1;
+                    Module1.PixelDrawerDraw(&drawer, &image->target_[idx], media_.GetPressure(this, x, y, dy, rr - edge));
+                }
         }
 
         [return: MarshalAs(UnmanagedType.U1)]

@@ -75,6 +75,21 @@ namespace light {
             return undodata_ != null && image == undoimage_;
         }
 
+        // Keeps the image's pixels the first time a tool draws on it; each later
+        // call puts them back, so the tool can draw its result afresh.
+        protected unsafe void keepUndo(RawLayer *image) {
+            uint bytes = (uint)(image->width_ * image->height_) << 3;
+            if (canUndo(image) && undowhere_.Size == new Size(image->width_, image->height_)) {
+                Buffer.MemoryCopy(undodata_, image->target_, bytes, bytes);
+                return;
+            }
+            clearUndo();
+            undodata_ = (RawLayerPixel *)Module1.malloc(bytes);
+            Buffer.MemoryCopy(image->target_, undodata_, bytes, bytes);
+            undoimage_ = image;
+            undowhere_ = new Rectangle(0, 0, image->width_, image->height_);
+        }
+
         #region IDisposable Members
 
         [HandleProcessCorruptedStateExceptions]

@@ -411,6 +411,21 @@ namespace light
 			}
 		}
 
+		unsafe protected void prepareUndo()
+		{
+			RawLayer *l = raw_;
+			if (l == null) return;
+			RawLayer *d = undo2_;
+			if (d != null)
+			{
+				Module1.ow(d);
+				Module1.delete(d);
+			}
+			undo2_ = undo1_;
+			undo1_ = undo0_;
+			undo0_ = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+		}
+
 		unsafe public void undo()
 		{
 			RawLayer *l = raw_;

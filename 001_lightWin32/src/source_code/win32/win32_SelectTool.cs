@@ -65,7 +65,7 @@ namespace light
 
 	protected void cropbutton_Click(object sender, EventArgs e)	// user pressed the crop button
 	{
-		if (lastview_ != null && croprect_.Width > 0 || croprect_.Height > 0)
+		if (lastview_ != null && (croprect_.Width > 0 || croprect_.Height > 0))
 		{
 			lastview_.Apply(new CropTransform(croprect_), true);
 			croprect_ = lastview_.CroppingRectangle;
@@ -360,6 +360,27 @@ namespace light
 		ContinueDraw(where, button, image, viewer);
 
 		return 1;	// works like paintbrush
+	}
+
+	public unsafe override int ContinueDraw(PointF where, MouseButtons button, RawLayer* image, ImageViewer viewer)
+	{
+		if (image == (RawLayer *) 0)
+			return 0;
+
+		float dx = where.X - oppospos_.X;
+		float dy = where.Y - oppospos_.Y;
+		if (dx == 0 && dy == 0)		// no area yet
+			return 0;
+
+		// the constraint snaps the drag to the diagonal of its width:height ratio, either way up
+		float[] ratios = {0, 1, 2, 3F / 2, 3, 4F / 3, 5F / 3, 10F / 7, 7F / 5};
+		int constrain = constraingroup.SelectedIndex;
+		if (constrain > 0)
+			Module1.SnapToAxis(1 / ratios[constrain], &dx, &dy);
+
+		croprect_ = viewer.FixCropRect(new RectangleF(Math.Min(oppospos_.X, oppospos_.X + dx),
+			Math.Min(oppospos_.Y, oppospos_.Y + dy), Math.Abs(dx), Math.Abs(dy)));
+		return 1;
 	}
 
 	public unsafe override int EndDraw(PointF where, MouseButtons button, RawLayer* image, ImageViewer viewer)
