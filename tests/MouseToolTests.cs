@@ -8,7 +8,8 @@ namespace light.Tests
     // A viewer holding a layer of its own, without loading a file.
     unsafe class LayerViewer : ImageViewer
     {
-        public LayerViewer(Control parent, RawLayer* l) : base(parent, "viewer", null, false) { raw_ = l; }
+        public LayerViewer(Control parent, RawLayer* l) : base(parent, "viewer", null, false) { raw_ = l; resetCenter(); }
+        public RawLayer* Layer { get { return raw_; } }
     }
 
     public unsafe class MouseToolTests
@@ -66,28 +67,47 @@ namespace light.Tests
             }
         }
 
+        static void Mouse(ImageViewer v, string what, int x, int y)
+        {
+            typeof(Control).GetMethod(what, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
+
         [Fact]
-        public void DrawnLineChangesOnlyItsPathAndFollowsTheMouse()
+        public void DrawnLineChangesOnlyItsPathFollowsTheMouseAndUndoes()
         {
             DrawingToolState.shapegroupindex_ = 1;   // Line
             DrawingToolState.sizescrollvalue_ = 4;
             MouseToolState.pressurescrollvalue_ = 100;
             MouseToolState.normalcolorcolor_ = Color.Black;
-            RawLayer* l = Grey(40, 40, 65535);
+            using (var form = new Form())
+            using (var viewer = new LayerViewer(form, Grey(40, 40, 65535)))
             using (var tool = new DrawingTool(null, "Drawing Tool"))
             {
-                tool.StartDraw(new PointF(5, 20), MouseButtons.Left, l, null);
-                tool.ContinueDraw(new PointF(35, 20), MouseButtons.Left, l, null);
-                Assert.Equal(0, At(l, 30, 20).red_);
-                tool.ContinueDraw(new PointF(5, 35), MouseButtons.Left, l, null);   // the line moves: its old end is restored
-                tool.EndDraw(new PointF(5, 35), MouseButtons.Left, l, null);
-                Assert.Equal(0, At(l, 5, 30).red_);
-                Assert.Equal(65535, At(l, 30, 20).red_);
-                Assert.Equal(65535, At(l, 20, 10).red_);
-                Assert.False(tool.canUndo(l));
+                viewer.Size = new Size(40, 40);
+                viewer.ResizeMode = ResizeModeList.Zoom100;   // client point = image point
+                ImageViewer.GlobalMouseTool = tool;
+                ImageViewer.MouseMode = MouseModeList.MouseTool;
+                try
+                {
+                    Mouse(viewer, "OnMouseDown", 5, 20);
+                    Mouse(viewer, "OnMouseMove", 35, 20);
+                    Assert.Equal(0, At(viewer.Layer, 30, 20).red_);
+                    Mouse(viewer, "OnMouseMove", 5, 35);   // the line moves: its old end is restored
+                    Mouse(viewer, "OnMouseUp", 5, 35);
+                    Assert.Equal(0, At(viewer.Layer, 5, 30).red_);
+                    Assert.Equal(65535, At(viewer.Layer, 30, 20).red_);
+                    Assert.Equal(65535, At(viewer.Layer, 20, 10).red_);
+                    viewer.undo();
+                    Assert.Equal(65535, At(viewer.Layer, 5, 30).red_);
+                }
+                finally
+                {
+                    ImageViewer.MouseMode = MouseModeList.MouseTransform;
+                    ImageViewer.GlobalMouseTool = null;
+                    DrawingToolState.shapegroupindex_ = 0;
+                }
             }
-            DrawingToolState.shapegroupindex_ = 0;
-            Free(l);
         }
 
         [Fact]
