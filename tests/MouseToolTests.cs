@@ -18,6 +18,8 @@ namespace light.Tests
         {
             if (MyStyle.BaseFont == null)
                 MyStyle.SetBaseFont(SystemFonts.DefaultFont);
+            if (Turds.instance_ == null)
+                new Turds();
         }
 
         // w x h layer of one grey level, opaque.

@@ -69,6 +69,19 @@ namespace light
 			}
 		}
 
+		// Queues a pixel, once as long as it waits to be tried for the fill (mask 255).
+		static unsafe void Push(PointStack* stack, byte* mask, int x, int y, int v)
+		{
+			if (x < 0 || y < 0 || x >= stack->width || y >= stack->height)
+				return;
+			byte* m = mask + y * stack->width + x;
+			if (*m == 1 || (v == 0 && *m == 255))
+				return;
+			if (v == 0)
+				*m = 255;
+			Module1.PointStackPush(stack, x, y, v);
+		}
+
 		// Floods out from (x, y) over the pixels whose keys are within the tolerance (a fraction of
 		// their range) of the clicked one's, through openings at least the aperture wide, paints them
 		// and lets the paint bleed past the edge, fading over the bleed's width in pixels.
@@ -84,7 +97,7 @@ namespace light
 				seed[j] = Key(keys[j], pix + y * w + x);
 			int k = aperture / 2;
 
-			byte* mask = (byte*) Module1.malloc((uint) (w * h));	// 0 not reached, 1 filled, d+1 bled d pixels
+			byte* mask = (byte*) Module1.malloc((uint) (w * h));	// 0 not reached, 1 filled, d+1 bled d pixels, 255 queued
 			for (int i = 0; i < w * h; i++)
 				mask[i] = 0;
 			PointStack stack = new PointStack();
@@ -121,10 +134,10 @@ namespace light
 						continue;
 					*m = (byte) (next + 1);
 				}
-				Module1.PointStackPush(&stack, px + 1, py, next);
-				Module1.PointStackPush(&stack, px - 1, py, next);
-				Module1.PointStackPush(&stack, px, py + 1, next);
-				Module1.PointStackPush(&stack, px, py - 1, next);
+				Push(&stack, mask, px + 1, py, next);
+				Push(&stack, mask, px - 1, py, next);
+				Push(&stack, mask, px, py + 1, next);
+				Push(&stack, mask, px, py - 1, next);
 			}
 			Module1.PointStackRelease(&stack);
 
