@@ -58,8 +58,10 @@ namespace light {
 
         private unsafe void Cleanup() {
             if (thread_ != null) {
+                mutex_.WaitOne();
                 stopflag_ = true;
                 event_.Set();
+                mutex_.ReleaseMutex();
                 thread_.Join();
                 thread_ = null;
                 for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
@@ -181,7 +183,7 @@ namespace light {
 
         public ImageFile AddToDatabase(string filename) {
             string name = NormalizeFileName(filename);
-            if (name == null) {
+            if (name == null || !File.Exists(name)) {
                 return null;
             }
             ImageFile file;
@@ -206,7 +208,7 @@ namespace light {
         // properties read again when the file changed, by the loader thread.
         public ImageFile AddToDatabase(ImageFile f) {
             string name = NormalizeFileName(f.fullname);
-            if (name == null) {
+            if (name == null || !File.Exists(name)) {
                 return null;
             }
             ImageFile file;
@@ -226,6 +228,29 @@ namespace light {
             }
             Queue(needTimesCheck_, name);
             return file;
+        }
+
+        // The file was renamed to file.fullname: its record and cache line follow it.
+        public void FileRenamed(string oldname, ImageFile file) {
+            string oldkey = NormalizeFileName(oldname);
+            string newkey = NormalizeFileName(file.fullname);
+            mutex_.WaitOne();
+            try {
+                if (oldkey != null) {
+                    Remove(oldkey);
+                }
+                if (newkey != null) {
+                    this[newkey] = file;
+                }
+                for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
+                    if (String.Equals(lines_[i].filename_, oldname)) {
+                        lines_[i].filename_ = file.fullname;
+                    }
+                }
+            }
+            finally {
+                mutex_.ReleaseMutex();
+            }
         }
 
         public void PreloadFile(ImageFile file) {
@@ -268,7 +293,7 @@ namespace light {
                 else {
                     name = needPropsCheck_.pop();
                 }
-                if (name == null) {
+                if (name == null && !stopflag_) {
                     event_.Reset();
                 }
                 ImageFile file = null;
@@ -282,23 +307,19 @@ namespace light {
                 if (file == null) {
                     continue;
                 }
-                if (times) {
-                    if (CheckTimes(file) || !file.validprops) {
-                        Queue(needPropsCheck_, name);
-                    }
-                    continue;
-                }
                 try {
-                    RawLayer* layer = CacheFile(file, false);
-                    if (layer != null) {
-                        Module1.ow(layer);
-                        Module1.delete(layer);
+                    if (times) {
+                        if (CheckTimes(file) || !file.validprops) {
+                            Queue(needPropsCheck_, name);
+                        }
+                    }
+                    else {
+                        CacheFile(file, false);
                     }
                 }
                 catch (Exception) {
-                    ImageFile t = new ImageFile();
-                    t.validprops = true;
-                    file.CopyPropertiesFrom(t);
+                    // A file that cannot be read keeps no properties; waiting for them ends.
+                    file.validprops = true;
                 }
             }
         }
