@@ -16,27 +16,11 @@ namespace light
 	partial class SaturationTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: SaturationTool.perform (effects)"); } }
 	partial class BlurTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: BlurTool.perform (effects)"); } }
 	partial class EdgeBurnTool { public unsafe virtual RawLayer* perform(RawLayer* l) { throw new NotImplementedException("pending: EdgeBurnTool.perform (effects)"); } }
-	partial class PaintingChalkMedia { public void StartDraw(PaintingTool tool) { throw new NotImplementedException("pending: PaintingChalkMedia.StartDraw (mouse tools)"); } }
 
 	partial class TintTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: TintTool.GenerateTestPattern (effects)"); } }
 	partial class BlurTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: BlurTool.GenerateTestPattern (effects)"); } }
 	partial class EdgeBurnTool { unsafe RawLayer* GenerateTestPattern(int w, int h) { throw new NotImplementedException("pending: EdgeBurnTool.GenerateTestPattern (effects)"); } }
 
-	partial class PaintingTool { unsafe void DrawArc(PointF p1, PointF v1, PointF p2, PointF v2, RawLayer* image) { throw new NotImplementedException("pending: PaintingTool.DrawArc (mouse tools)"); } }
-
-	class FillTool : MouseTool
-	{
-		public FillTool(Control parent, string name) : base(parent, name) { throw new NotImplementedException("pending: FillTool (mouse tools)"); }
-		public override Cursor GetCursor() { throw new NotImplementedException("pending: FillTool (mouse tools)"); }
-		public override string GetFormTitle() { throw new NotImplementedException("pending: FillTool (mouse tools)"); }
-	}
-
-	class SpotColorTool : MouseTool
-	{
-		public SpotColorTool(Control parent, string name) : base(parent, name) { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-		public override Cursor GetCursor() { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-		public override string GetFormTitle() { throw new NotImplementedException("pending: SpotColorTool (mouse tools)"); }
-	}
 
 	class GenRotationTool : Form, ImageTransform
 	{
