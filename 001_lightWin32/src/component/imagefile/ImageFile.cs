@@ -1194,6 +1194,45 @@ namespace light
         }
 
         /// <summary>
+        /// Renders the image for printing without opening a viewer.
+        /// </summary>
+        /// <param name="imageData">The ImageDatabase object that loads the image.</param>
+        /// <param name="target">The 24-bit target that receives the image.</param>
+        /// <param name="flip">If true, the image is turned clockwise.</param>
+        /// <param name="crop">If true, only the file's crop rectangle is rendered.</param>
+        public unsafe void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB* target, bool flip, bool crop)
+        {
+            RawLayer* layer = imageData.LoadFile(this);
+            if (layer == null)
+                return;
+
+            // bg, bh, bi and bj share their leading fields.
+            bg job;
+            job.target = target;
+            job.width = layer->width_;
+            job.height = layer->height_;
+            job.source = layer->target_;
+            job.destx = (int)this.cropx;
+            job.desty = (int)this.cropy;
+            job.tw = (int)this.cropwidth;
+            job.th = (int)this.cropheight;
+            if (crop && this.cropwidth > 0.0F && this.cropheight > 0.0F)
+            {
+                if (flip)
+                    Module1.Target24CropRotate(&job);
+                else
+                    Module1.Target24Crop((bh*)&job);
+            }
+            else if (flip)
+                Module1.Target24RotateClockwise((bi*)&job);
+            else
+                Module1.Target24Copy((bj*)&job);
+
+            Module1.ow(layer);
+            Module1.delete(layer);
+        }
+
+        /// <summary>
         /// Notifies the ImageFile update handler that the contents of this image file has changed.
         /// </summary>
         /// <param name="reloadview">
@@ -1311,6 +1350,29 @@ namespace light
         {
             return (this.datetimeorig != null) ? ParseJPEGDateTime(this.datetimeorig) : (this.datetime != null) ?
                 ParseJPEGDateTime(this.datetime) : DateTime.FromFileTime((long)this.writetime);
+        }
+
+        /// <summary>
+        /// Parses an EXIF date and time, "yyyy:MM:dd HH:mm:ss".
+        /// </summary>
+        /// <returns>The date and time, or DateTime.MinValue when the text holds no valid one.</returns>
+        static unsafe DateTime ParseJPEGDateTime(string s)
+        {
+            int pos = 0;
+            int[] v = new int[6];
+            for (int i = 0; i < 6; i++)
+            {
+                if (i != 0)
+                    Module1.SkipSeparator(s, &pos);
+                int start = pos;
+                v[i] = Module1.ParseNumber(s, &pos);
+                if (pos == start || s[pos - 1] == ' ')
+                    return DateTime.MinValue;
+            }
+            if (v[0] < 1 || v[0] > 9999 || v[1] < 1 || v[1] > 12 || v[2] < 1 || v[2] > DateTime.DaysInMonth(v[0], v[1]) ||
+                v[3] > 23 || v[4] > 59 || v[5] > 59)
+                return DateTime.MinValue;
+            return new DateTime(v[0], v[1], v[2], v[3], v[4], v[5]);
         }
 
         /// <summary>
