@@ -59,8 +59,12 @@ namespace light.Tests
         public void CropLimitSizeAndCenterCropGiveTheirSizes()
         {
             RawLayer* l = NewLayer(40, 20, 0, 0, 0, 21, 10);
+            l->props_.list_ = (RawLayerProperty*)Module1.malloc((uint)sizeof(RawLayerProperty));
+            l->props_.list_[0] = new RawLayerProperty { tag_ = 270, type_ = 2, length_ = 2, value_ = (byte*)Module1.malloc(2) };
+            l->props_.count_ = 1;
             RawLayer* c = new CropTransform(new RectangleF(20, 9, 30, 2)).perform(l);   // clipped at the right side
             Assert.Equal(new Size(20, 2), new Size(c->width_, c->height_));
+            Assert.True(c->props_.count_ == 1 && c->props_.list_[0].value_ != l->props_.list_[0].value_);
             Assert.Equal(65535, At(c, 1, 1).red_);
             Assert.True(new CropTransform(new RectangleF(50, 0, 5, 5)).perform(l) == null);
             RawLayer* s = new LimitSize(10).perform(l);

@@ -334,20 +334,7 @@ namespace light {
         private unsafe RawLayer* CacheFile(ImageFile file, bool copy) {
             string name = file.fullname;
             CacheLine line;
-            uint i;
-            for (;;) {
-                mutex_.WaitOne();
-                for (i = 0; i < NUM_CACHE_LINES; ++i) {
-                    if (String.Equals(lines_[i].filename_, name)) {
-                        break;
-                    }
-                }
-                if (i == NUM_CACHE_LINES || !lines_[i].busy_) {
-                    break;
-                }
-                mutex_.ReleaseMutex();
-                Module1.Sleep(10);
-            }
+            uint i = FindLine(name);
             try {
                 if (i < NUM_CACHE_LINES) {
                     if (!copy) {
@@ -420,6 +407,25 @@ namespace light {
                 x = x << 8 | value[at + (big ? k : size - 1 - k)];
             }
             return x;
+        }
+
+        // The number of the file's cache line once no one is loading into it, or
+        // NUM_CACHE_LINES when it has none; returns holding mutex_.
+        private uint FindLine(string name) {
+            uint i;
+            for (;;) {
+                mutex_.WaitOne();
+                for (i = 0; i < NUM_CACHE_LINES; ++i) {
+                    if (String.Equals(lines_[i].filename_, name)) {
+                        break;
+                    }
+                }
+                if (i == NUM_CACHE_LINES || !lines_[i].busy_) {
+                    return i;
+                }
+                mutex_.ReleaseMutex();
+                Module1.Sleep(10);
+            }
         }
 
         private static unsafe RawLayer* CopyLayer(RawLayer* source) {
@@ -624,20 +630,7 @@ namespace light {
                 }
             }
             string name = NormalizeFileName(file.fullname);
-            uint lineno;
-            for (;;) {
-                mutex_.WaitOne();
-                for (lineno = 0; lineno < NUM_CACHE_LINES; ++lineno) {
-                    if (String.Equals(lines_[lineno].filename_, name)) {
-                        break;
-                    }
-                }
-                if (lineno == NUM_CACHE_LINES || !lines_[lineno].busy_) {
-                    break;
-                }
-                mutex_.ReleaseMutex();
-                Module1.Sleep(10);
-            }
+            uint lineno = FindLine(name);
             ImageFile record;
             try {
                 if (lineno < NUM_CACHE_LINES) {

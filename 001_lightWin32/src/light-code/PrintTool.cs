@@ -69,12 +69,7 @@ namespace light {
                 target.backR = target.backG = target.backB = 65535;
                 srcs_[i].RenderImage(imageData_, &target, flip, crop_);
                 if (target.width > 0 && target.height > 0) {
-                    using (Bitmap bm = new Bitmap(target.width, target.height, PixelFormat.Format24bppRgb)) {
-                        // Mono's Bitmap does not read 24-bit pixels in place: copy them in.
-                        BitmapData bd = bm.LockBits(new Rectangle(0, 0, target.width, target.height), ImageLockMode.WriteOnly, bm.PixelFormat);
-                        for (int y = 0; y < target.height; ++y)
-                            Buffer.MemoryCopy((byte*)target.screenbitmap + y * target.pitch, (byte*)bd.Scan0 + y * bd.Stride, bd.Stride, target.width * 3);
-                        bm.UnlockBits(bd);
+                    using (Bitmap bm = ImageViewer.TargetBitmap(&target)) {
                         e.Graphics.DrawImage(bm, new Rectangle(c.destx_ - (int)e.PageSettings.HardMarginX, c.desty_ - (int)e.PageSettings.HardMarginY, c.destwidth_, c.destheight_));
                     }
                 }

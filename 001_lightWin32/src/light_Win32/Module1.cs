@@ -805,14 +805,7 @@ internal partial class Module1 {
     internal static unsafe RawLayer* RawTargetToNewLayer(PixelTargetRaw* target, RawLayer* layer)
     {
         RawLayer* result = ol((RawLayer*)@new((uint)sizeof(RawLayer)));
-        int props = layer->props_.count_;
-        if (props > 0)
-        {
-            uint bytes = (uint)(props * sizeof(RawLayerProperty));
-            result->props_.list_ = (RawLayerProperty*)malloc(bytes);
-            Buffer.MemoryCopy(layer->props_.list_, result->props_.list_, bytes, bytes);
-            result->props_.count_ = props;
-        }
+        om(result, layer);
         RawTargetMoveToLayer(target, result);
         return result;
     }

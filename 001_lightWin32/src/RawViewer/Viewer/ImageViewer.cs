@@ -1290,21 +1290,25 @@ namespace light
 			return bm;
 		}
 
-		// The whole image, or its cropping rectangle, into a 24-bit target; flip turns it clockwise.
 		unsafe public void RenderImage(PixelTarget24bppRGB *target, bool flip, bool crop)
 		{
-			RawLayer *l = raw_;
+			RenderLayer(raw_, croprect_, target, flip, crop);
+		}
+
+		// The whole layer, or croprect of it, into a 24-bit target; flip turns it clockwise.
+		unsafe internal static void RenderLayer(RawLayer *l, RectangleF croprect, PixelTarget24bppRGB *target, bool flip, bool crop)
+		{
 			if (l == null || l->target_ == null) return;
-			if (crop && croprect_.Width > 0 && croprect_.Height > 0) {
+			if (crop && croprect.Width > 0 && croprect.Height > 0) {
 				bg job;
 				job.target = target;
 				job.width = l->width_;
 				job.height = l->height_;
 				job.source = l->target_;
-				job.destx = (int)croprect_.X;
-				job.desty = (int)croprect_.Y;
-				job.tw = (int)croprect_.Width;
-				job.th = (int)croprect_.Height;
+				job.destx = (int)croprect.X;
+				job.desty = (int)croprect.Y;
+				job.tw = (int)croprect.Width;
+				job.th = (int)croprect.Height;
 				if (flip) Module1.Target24CropRotate(&job);
 				else	  Module1.Target24Crop((bh*)&job);
 			} else {

@@ -1206,28 +1206,7 @@ namespace light
             if (layer == null)
                 return;
 
-            // bg, bh, bi and bj share their leading fields.
-            bg job;
-            job.target = target;
-            job.width = layer->width_;
-            job.height = layer->height_;
-            job.source = layer->target_;
-            job.destx = (int)this.cropx;
-            job.desty = (int)this.cropy;
-            job.tw = (int)this.cropwidth;
-            job.th = (int)this.cropheight;
-            if (crop && this.cropwidth > 0.0F && this.cropheight > 0.0F)
-            {
-                if (flip)
-                    Module1.Target24CropRotate(&job);
-                else
-                    Module1.Target24Crop((bh*)&job);
-            }
-            else if (flip)
-                Module1.Target24RotateClockwise((bi*)&job);
-            else
-                Module1.Target24Copy((bj*)&job);
-
+            ImageViewer.RenderLayer(layer, this.CropRectangle, target, flip, crop);
             Module1.ow(layer);
             Module1.delete(layer);
         }
