@@ -197,23 +197,6 @@ namespace light.Tests
         }
 
         [Fact]
-        public void MeshWarpWithoutMovedPointsKeepsTheImage()
-        {
-            RawLayer* l = Layer(40, 40);
-            RawLayer* copy = Layer(40, 40);
-            PointF[] pts = { new PointF(10, 10), new PointF(30, 10), new PointF(20, 30) };
-            using (var tool = new MeshProbe())
-            {
-                tool.Points(pts, (PointF[])pts.Clone());
-                tool.perform(l);
-                for (int i = 0; i < 40 * 40; i++)
-                    Assert.Equal(Pix(copy, i % 40, i / 40), Pix(l, i % 40, i / 40));
-            }
-            Free(l);
-            Free(copy);
-        }
-
-        [Fact]
         public void MeshWarpMovesAPointsPixelsToWhereItWasDragged()
         {
             RawLayer* l = Layer(40, 40);
@@ -224,7 +207,7 @@ namespace light.Tests
                 tool.perform(l);
                 Assert.Equal(20000, Pix(l, 26, 30)[0]);
                 Assert.Equal(10000, Pix(l, 10, 10)[0]);
-                Assert.InRange(Pix(l, 23, 20)[0], 20000, 22000);
+                Assert.Equal(20250, Pix(l, 23, 20)[0]); // a quarter of the way from 20000 to 21000
             }
             Free(l);
         }

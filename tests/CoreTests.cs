@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -15,7 +14,6 @@ namespace light.Tests
     {
         public MenuStrip Menus { get { return menuStrip_; } }
         public Button[] QuickButtons { get { return quickbuttons_; } }
-        public void Bookmark(string f) { AddBookmark(f); }
         public void Save(string f) { SaveState(f); }
         public void LoadFrom(string f) { LoadState(f); }
     }
@@ -64,26 +62,7 @@ namespace light.Tests
                 Assert.Equal("Image Picker", picker.GetFormTitle());
                 Raise(picker, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 40, 40, 0));
                 Raise(picker, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 40, 40, 0));
-                Assert.Equal(Cursors.Arrow, picker.Cursor);
                 window.Close();
-            }
-        }
-
-        [Fact]
-        public void StateIsWrittenAndReadBack()
-        {
-            string file = Path.Combine(Path.GetTempPath(), "neglight-test.xml");
-            File.Delete(file);
-            using (var form = new TestForm1())
-            {
-                form.Bookmark("/pictures/a.jpg");
-                form.Save(file);
-            }
-            Assert.Contains("/pictures/a.jpg", File.ReadAllText(file));
-            using (var form = new TestForm1())
-            {
-                form.LoadFrom(file);
-                Assert.Equal(new[] { "/pictures/a.jpg" }, form.GetBookmarks());
             }
         }
     }

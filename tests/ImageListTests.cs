@@ -138,16 +138,20 @@ namespace light.Tests
         }
 
         [Fact]
-        public void DuplicatesKeepTheOlderOfTwoEqualFiles()
+        public void DuplicatesKeepTheOldestOfThreeEqualFiles()
         {
             ImagePickerLine a = Add("a.png", Color.Red);
             File.Copy(Path.Combine(dir_, "a.png"), Path.Combine(dir_, "copy.png"));
             ImagePickerLine copy = Add("copy.png", Color.Red);
+            File.Copy(Path.Combine(dir_, "a.png"), Path.Combine(dir_, "copy2.png"));
+            ImagePickerLine copy2 = Add("copy2.png", Color.Red);
             ImagePickerLine b = Add("b.png", Color.Blue);
             a.file_.writetime = (ulong)new DateTime(2020, 1, 1).ToFileTime();
+            copy.file_.writetime = (ulong)new DateTime(2024, 1, 1).ToFileTime();
+            copy2.file_.writetime = (ulong)new DateTime(2022, 1, 1).ToFileTime();
 
             picker_.DeleteDuplicates();
-            Assert.True(copy.file_.trashed);
+            Assert.True(copy.file_.trashed && copy2.file_.trashed);
             Assert.False(a.file_.trashed || b.file_.trashed);
             Assert.Equal(a.file_.hash, copy.file_.hash);
 

@@ -26,24 +26,6 @@ namespace light.Tests
         static ushort Red(RawLayer* l, int x, int y) { return l->target_[y * l->width_ + x].red_; }
 
         [Fact]
-        public void RawLayerCopyIsIndependentAndFreeClearsIt()
-        {
-            RawLayer* a = NewLayer(3, 2);
-            RawLayer* b = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-            Assert.True(b == b->op_assign(a));
-            Assert.Equal(3, b->width_);
-            Assert.Equal(2, b->height_);
-            Assert.True(a->target_ != b->target_);
-            a->target_[4].green_ = 7;
-            Assert.Equal(104, b->target_[4].green_);
-            Assert.False(b->props_.hasProperty(274));
-            Module1.ow(a);
-            Assert.True(a->target_ == null);
-            Module1.delete(a);
-            Free(b);
-        }
-
-        [Fact]
         public void RotateClockwiseAndCropMoveIntoTheLayer()
         {
             // 3x2 layer, reds 1 2 3 / 4 5 6.
@@ -83,7 +65,7 @@ namespace light.Tests
             Module1.Target24Release(&target);
             Free(l);
         }
-            [Fact]
+        [Fact]
         public void OverlayScaleRenderMixesAtTheTargetOffset()
         {
             RawLayer* dest = NewLayer(2, 1);

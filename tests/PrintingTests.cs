@@ -95,7 +95,7 @@ namespace light.Tests
                 Assert.False(src.flip_);
             }
         }
-            [Fact]
+        [Fact]
         public void ImageFileRendersAListedFileAsItIsOrCroppedAndTurned()
         {
             string path = Path.Combine(Path.GetTempPath(), "printing-test.png");

@@ -67,7 +67,7 @@ namespace light.Tests
         }
 
         // Closes the message box that the action shows; its title, or null when none came.
-        static string ClosingMessageBox(Action action)
+        internal static string ClosingMessageBox(Action action)
         {
             string seen = null;
             var timer = new Timer { Interval = 100 };

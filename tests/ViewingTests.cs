@@ -168,6 +168,7 @@ namespace light.Tests
                 Assert.Equal(3, picker.Count);
                 ImageViewer viewer = form.findCurrentViewer();
                 Assert.StartsWith("pat.png", viewer.GetFormTitle());
+                Assert.True(Item(form, "Resize", "Fit Window").Checked && Item(form, "Resize", "Nine Sample Method").Checked);
 
                 picker.ImagePicker_KeyCommand(new KeyCommandArgs((int)Keys.Down));
                 Assert.Equal(picker.SelectedItem.file_.Name, viewer.Name);
@@ -186,6 +187,31 @@ namespace light.Tests
                 Assert.Equal("Test Image 3", viewer.Name);
                 picker.FindForm().Close();
                 viewer.FindForm().Close();
+            }
+        }
+
+        [Fact]
+        public void AFailedLoadLeavesNoViewerAndTheShownPictureKeepsItsName()
+        {
+            string bad = Path.Combine(dir_, "bad.jpg");
+            ImageViewer.confirm_ = false;
+            using (var form = new TestForm1())
+            try
+            {
+                form.Show();
+                Item(form, "File", "New List").PerformClick();
+                ImagePicker picker = form.findAllPickers().Single();
+                Assert.Equal("Load Failed", SavingTests.ClosingMessageBox(() => picker.SelectedItem = picker.ScanFile(bad)));
+                Assert.Empty(form.findAllViewers());
+                picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "o6.jpg"));
+                Assert.Equal("Load Failed", SavingTests.ClosingMessageBox(() => picker.SelectedItem = picker.ScanFile(bad)));
+                form.findCurrentViewer().Apply(new CountUp(), false);
+                picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "pat.png"));
+                Assert.Equal("not an image", File.ReadAllText(bad));
+            }
+            finally
+            {
+                ImageViewer.confirm_ = true;
             }
         }
     }

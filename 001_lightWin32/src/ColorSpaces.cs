@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace light
 {
   /* Equally though orientation changers */
-  partial class ChangeOrientation : ImageTransform, IDisposable
+  class ChangeOrientation : ImageTransform, IDisposable
   {
     protected ChangeOrientationMethod method_;
 

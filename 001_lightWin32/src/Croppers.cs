@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace light
 {
   /* Scale down the image to have a maximum size given */
-  partial class LimitSize : ImageTransform, IDisposable
+  class LimitSize : ImageTransform, IDisposable
   {
     protected int maxsize_;
 
@@ -50,7 +50,7 @@ namespace light
   }
 
 
-  partial class CenterCrop : ImageTransform, IDisposable
+  class CenterCrop : ImageTransform, IDisposable
   {
     protected int maxsize_;
 

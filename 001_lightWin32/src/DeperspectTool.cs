@@ -5,7 +5,7 @@ namespace light
 	using System.Drawing.Drawing2D;
 	using System.Windows.Forms;
 	
-	partial class DeperspectTool : MouseTool, ImageTransform
+	class DeperspectTool : MouseTool, ImageTransform
 	{
 		protected static SolidBrush whitebrush_ = new SolidBrush(Color.White);
 		protected static SolidBrush blackbrush_ = new SolidBrush(Color.Black);

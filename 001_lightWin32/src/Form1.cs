@@ -1036,8 +1036,9 @@ namespace light
 		    }
 
 		ImageViewer newviewer = createViewer();
-		MakeFloater( newviewer );
-		newviewer.loadFile(f, false);
+		FloatingForm floater = MakeFloater( newviewer );
+		try { newviewer.loadFile(f, false); }
+		catch (SystemException) { floater.Close(); throw; }
 		if (focus)
 		    newviewer.Focus();
 	    }
@@ -1182,6 +1183,7 @@ namespace light
 		int sz2 = viewers_.Length;
 		Array.Resize(ref viewers_, sz2 + 1);
 		viewers_[sz2] = newviewer;
+		checkMenusItems();
 		return newviewer;
 	    }
 

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace light{
 
-internal partial class MeshWarpTool : MouseTool, ImageTransform
+internal class MeshWarpTool : MouseTool, ImageTransform
   {
     protected static SolidBrush whitebrush_ = new SolidBrush( Color.White ) ;
     protected static SolidBrush blackbrush_ = new SolidBrush( Color.Black ) ;
@@ -1123,8 +1123,8 @@ internal partial class MeshWarpTool : MouseTool, ImageTransform
 	  }
       }
 
-    // Each pixel of the result takes the source pixel the mesh maps it back to;
-    // pixels mapped outside the image come out clear.
+    // Each pixel of the result mixes the four source pixels around the quarter-pixel
+    // position the mesh maps it back to; pixels mapped outside the image come out clear.
     public virtual unsafe RawLayer *perform( RawLayer *l )
       {
 	if( mesh_ == null )
@@ -1139,19 +1139,25 @@ internal partial class MeshWarpTool : MouseTool, ImageTransform
 	int width = l->width_, height = l->height_ ;
 	PixelTargetRaw target = new PixelTargetRaw() ;
 	Module1.RawTargetResize( &target, (uint)width, (uint)height ) ;
+	ushort *q = stackalloc ushort[ 4 ] ;
 	for( int yy = 0; yy < height; yy++ )
 	    for( int xx = 0; xx < width; xx++ )
 	      {
 		int sx = xx, sy = yy ;
 		ReverseWarp( &sx, &sy ) ;
+		int fx = sx & 3, fy = sy & 3 ;
 		sx >>= 2 ;
 		sy >>= 2 ;
 		if( sx < 0 || sy < 0 || sx >= width || sy >= height )
 		    Module1.RawTargetWritePixel( &target, 0, 0, 0, 0 ) ;
 		else
 		  {
-		    RawLayerPixel *p = l->target_ + (sy * width + sx) ;
-		    Module1.RawTargetWritePixel( &target, p->red_, p->green_, p->blue_, p->alpha_ ) ;
+		    ushort *a = (ushort *)(l->target_ + (sy * width + sx)) ;
+		    ushort *b = sx + 1 < width ? a + 4 : a ;
+		    int down = sy + 1 < height ? width * 4 : 0 ;
+		    for( int cc = 0; cc < 4; cc++ )
+			q[ cc ] = (ushort)(((a[ cc ] * (4 - fx) + b[ cc ] * fx) * (4 - fy) + (a[ cc + down ] * (4 - fx) + b[ cc + down ] * fx) * fy) >> 4) ;
+		    Module1.RawTargetWritePixel( &target, q[ 0 ], q[ 1 ], q[ 2 ], q[ 3 ] ) ;
 		  }
 	      }
 	Module1.RawTargetMoveToLayer( &target, l ) ;

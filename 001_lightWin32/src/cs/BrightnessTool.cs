@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 
 namespace light {
-	partial class BrightnessTool : Form, ImageTransform {
+	class BrightnessTool : Form, ImageTransform {
 
 		public bool
 			ok_;

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using light;
 
-internal partial class Module1 {
+internal class Module1 {
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static void* @new(uint size)
     {
@@ -267,14 +267,9 @@ internal partial class Module1 {
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void pb(RawLayer* layer);
 
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static int CloseHandle(void* handle)
-    {
-        GCHandle owner = GCHandle.FromIntPtr((IntPtr)handle);
-        ((IDisposable)owner.Target).Dispose();
-        owner.Free();
-        return 1;
-    }
+    internal unsafe static extern int CloseHandle(void* handle);
 
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
@@ -315,12 +310,9 @@ internal partial class Module1 {
         System.Threading.Thread.Sleep((int)milliseconds);
     }
 
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static int UnmapViewOfFile(void* baseAddress)
-    {
-        free(baseAddress);
-        return 1;
-    }
+    internal unsafe static extern int UnmapViewOfFile(void* baseAddress);
 
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]

@@ -759,7 +759,7 @@ namespace light {
 			    df1.f_.trashed = true;
 			}
 		    }
-		    df1 = df2;
+		    if (!df2.f_.trashed) df1 = df2;
 		}
 		this.paint();
 	    }
@@ -1775,10 +1775,6 @@ namespace light {
 
 	unsafe private void ImagePicker_MouseDown(Object sender, MouseEventArgs e) {
 		this.Focus();
-		if (e.Button == MouseButtons.Right) {
-			this.contextMenuStrip_.Show(this, e.Location);
-			return;
-		}
 		if (e.Button != MouseButtons.Left) return;
 		int column = 0;
 		this.mousemode_ = this.determineMouseMode(e.X, e.Y, &column);

@@ -125,7 +125,6 @@ namespace light
 		{
 			maybeSave();
 
-			file_ = file;
 			needReset_ = true;
 			RawLayer *layer = imageData_.LoadFile(file);
 			if (layer == null) {
@@ -135,6 +134,7 @@ namespace light
 					layer = imageData_.LoadFile(file);
 				} while (layer == null);
 			}
+			file_ = file;
 			clearContent();
 			raw_ = layer;
 
@@ -1106,6 +1106,7 @@ namespace light
 			}
 
 			modified_ = false;
+			image_?.Dispose();
 			image_ = null;
 
 			Name = "(no image)";
@@ -1238,6 +1239,7 @@ namespace light
 		{
 			RawLayer *l = raw_;
 			Size s = Size;
+			image_?.Dispose();
 			image_ = null;
 			if (l == null || l->target_ == null || s.Width <= 0 || s.Height <= 0 || scale_.Width <= 0 || scale_.Height <= 0) {
 				Invalidate();

@@ -616,10 +616,6 @@ namespace light
             fileNameFilter_ = null;
         }
 
-        /// <summary>
-        /// Initializes a new ImageFile object by copying another.
-        /// </summary>
-        /// <param name="f">Another ImageFile object to clone.</param>
         // The image files the program reads: a name and its suffixes, each family.
         private static readonly string[] fileFamilies_ = {
             "JPEG", "jpg;jpeg;jpe;jfif", "BMP", "bmp;dib;rle", "GIF", "gif",
@@ -654,6 +650,10 @@ namespace light
             return valid;
         }
 
+        /// <summary>
+        /// Initializes a new ImageFile object by copying another.
+        /// </summary>
+        /// <param name="f">Another ImageFile object to clone.</param>
         public ImageFile(ImageFile f)
         {
             this.validtimes = f.validtimes;

@@ -79,7 +79,7 @@ public class MainSerializer {
             s.files = new List<ImageFile>(Form1.mainform.imageData_.Values).ToArray();
             return s;
         }
-        set { Form1.mainform.imageData_.ReadSerializer(value, false); }
+        set { Form1.mainform.imageData_.ReadSerializer(value, Form1.mainform.resetProps_); }
     }
     [XmlArrayItem("list")]
     public ImagePickerSerializer[] lists {
