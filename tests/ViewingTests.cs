@@ -195,19 +195,23 @@ namespace light.Tests
         {
             string bad = Path.Combine(dir_, "bad.jpg");
             ImageViewer.confirm_ = false;
-            using (var form = new TestForm1())
             try
             {
-                form.Show();
-                Item(form, "File", "New List").PerformClick();
-                ImagePicker picker = form.findAllPickers().Single();
-                Assert.Equal("Load Failed", SavingTests.ClosingMessageBox(() => picker.SelectedItem = picker.ScanFile(bad)));
-                Assert.Empty(form.findAllViewers());
-                picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "o6.jpg"));
-                Assert.Equal("Load Failed", SavingTests.ClosingMessageBox(() => picker.SelectedItem = picker.ScanFile(bad)));
-                form.findCurrentViewer().Apply(new CountUp(), false);
-                picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "pat.png"));
-                Assert.Equal("not an image", File.ReadAllText(bad));
+                using (var form = new TestForm1())
+                {
+                    form.Show();
+                    Item(form, "File", "New List").PerformClick();
+                    ImagePicker picker = form.findAllPickers().Single();
+                    Assert.Equal("Load Failed", SavingTests.ClosingMessageBox(() => picker.SelectedItem = picker.ScanFile(bad)));
+                    Assert.Empty(form.findAllViewers());
+                    picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "o6.jpg"));
+                    Assert.Equal("Load Failed", SavingTests.ClosingMessageBox(() => picker.SelectedItem = picker.ScanFile(bad)));
+                    form.findCurrentViewer().Apply(new CountUp(), false);
+                    picker.SelectedItem = picker.ScanFile(Path.Combine(dir_, "pat.png"));
+                    Assert.Equal("not an image", File.ReadAllText(bad));
+                    form.findCurrentViewer().FindForm().Close();
+                    picker.FindForm().Close();
+                }
             }
             finally
             {

@@ -1037,8 +1037,15 @@ namespace light
 
 		ImageViewer newviewer = createViewer();
 		FloatingForm floater = MakeFloater( newviewer );
-		try { newviewer.loadFile(f, false); }
-		catch (SystemException) { floater.Close(); throw; }
+		try
+		    {
+			newviewer.loadFile(f, false);
+		    }
+		catch (SystemException)
+		    {
+			floater.Close();
+			throw;
+		    }
 		if (focus)
 		    newviewer.Focus();
 	    }

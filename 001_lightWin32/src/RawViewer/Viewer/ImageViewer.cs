@@ -1106,7 +1106,7 @@ namespace light
 			}
 
 			modified_ = false;
-			image_?.Dispose();
+			if (image_ != null) image_.Dispose();
 			image_ = null;
 
 			Name = "(no image)";
@@ -1239,7 +1239,7 @@ namespace light
 		{
 			RawLayer *l = raw_;
 			Size s = Size;
-			image_?.Dispose();
+			if (image_ != null) image_.Dispose();
 			image_ = null;
 			if (l == null || l->target_ == null || s.Width <= 0 || s.Height <= 0 || scale_.Width <= 0 || scale_.Height <= 0) {
 				Invalidate();
