@@ -44,6 +44,12 @@ namespace light.Tests
                 viewer.loadFile(pic, true);
                 viewer.ResizeMode = ResizeModeList.Zoom200;
                 new ImageViewerSetPosition(PositionList.RightBottom).perform(viewer);
+                ImageViewer fitted = form.createViewer();
+                MainForm.MakeFloater(fitted);
+                fitted.loadFile(pic, true);
+                fitted.ResizeMode = ResizeModeList.FitWindow;
+                fitted.FindForm().ClientSize = new Size(300, 300);
+                Assert.Equal("pic.png (100%)", fitted.GetFormTitle());
                 form.Save(state);
                 CloseWindows(form);
             }
@@ -52,8 +58,8 @@ namespace light.Tests
                 form.LoadFrom(state);
                 Assert.Equal(1, form.findAllPickers().Single().Count);
                 Assert.Equal("tagged", form.imageData_[pic].user1);
-                ImageViewer viewer = form.findAllViewers().Single();
-                Assert.Equal("pic.png (200%)", viewer.GetFormTitle());
+                ImageViewer viewer = form.findAllViewers().Single(v => v.GetFormTitle() == "pic.png (200%)");
+                Assert.Equal("pic.png (100%)", form.findAllViewers().Single(v => v != viewer).GetFormTitle());
                 Assert.Equal(viewer.CenterLimitRectangle.Right, viewer.Center.X);
                 CloseWindows(form);
             }
@@ -62,7 +68,7 @@ namespace light.Tests
             {
                 form.LoadFrom(state);
                 Assert.Equal(0, form.findAllPickers().Single().Count);
-                Assert.Equal("(no image)", form.findAllViewers().Single().Name);
+                Assert.All(form.findAllViewers(), v => Assert.Equal("(no image)", v.Name));
                 CloseWindows(form);
             }
         }

@@ -125,7 +125,7 @@ namespace light
     [XmlIgnore]
     public int scalingMethod_;
     [XmlIgnore]
-    public SizeF scale_;
+    public SizeF scale_ = new SizeF(1f, 1f);
     [XmlIgnore]
     public PointF center_;
     [XmlIgnore]
