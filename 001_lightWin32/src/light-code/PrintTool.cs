@@ -51,7 +51,10 @@ namespace light {
                     doc_.PrintPage += new PrintPageEventHandler(doc_PrintPage);
                     doc_.Print();
                 }
+                dlg.Dispose();
             }
+            pd.Dispose();
+            doc.Dispose();
         }
 
         // Prints the images laid out on page pagenum_, each turned as laid out.

@@ -188,6 +188,7 @@ namespace light
         {
             this.DeleteGraphics();
             base.Invalidate();
+            base.OnSizeChanged(levent);
         }
 
         [HandleProcessCorruptedStateExceptions]

@@ -66,7 +66,10 @@ partial class PrintTool : System.IDisposable
 				this.doc_.PrintPage += new PrintPageEventHandler(doc_PrintPage);
 				this.doc_.Print();
 			}
+			pdlg.Dispose();
 		}
+		pdialog.Dispose();
+		doc.Dispose();
 	}
 	
 	

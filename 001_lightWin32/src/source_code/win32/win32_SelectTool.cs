@@ -475,7 +475,7 @@ namespace light
 
 				inbetween = right - left;
 				doublebuf.Graphics.FillRectangle(fadebrush_, left, 0, inbetween, top);
-				doublebuf.Graphics.FillRectangle(fadebrush_, left, bottom, inbetween, viewsize.Height - top);
+				doublebuf.Graphics.FillRectangle(fadebrush_, left, bottom, inbetween, viewsize.Height - bottom);
 			}
 			else
 				doublebuf.Graphics.FillRectangle(fadebrush_, 0, 0, viewsize.Width, viewsize.Height);
