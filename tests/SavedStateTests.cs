@@ -74,6 +74,25 @@ namespace light.Tests
         }
 
         [Fact]
+        public void AFailedSaveKeepsTheLastGoodStateAndDoesNotThrow()
+        {
+            string state = Path.Combine(dir_, "neglight.xml");
+            using (var form = new TestForm1())
+            {
+                ImagePicker picker = form.createPicker();
+                MainForm.MakeFloater(picker);
+                ImageFile f = picker.ScanFile(Path.Combine(dir_, "pic.png")).file_;
+                form.Save(state);
+                string good = File.ReadAllText(state);
+                f.set_UserTag(0, "\uD83D");    // half an emoji: no XML can hold it
+                Assert.Equal("XML Serialization Error", SavingTests.ClosingMessageBox(() => form.Save(state)));
+                Assert.Equal(good, File.ReadAllText(state));
+                Assert.Equal("XML Serialization Error", SavingTests.ClosingMessageBox(() => form.Save(Path.Combine(dir_, "gone", "neglight.xml"))));
+                CloseWindows(form);
+            }
+        }
+
+        [Fact]
         public void AnOptionsColourReachesTheOpenListAndTheSavedFile()
         {
             Color before = MyStyle.PickerBackColor;

@@ -1116,11 +1116,13 @@ namespace light
 		    File.Delete(newfile);
 		}
                 TextWriter writer = null;
+		bool saved = false;
 		try
 		    {
                         writer = new StreamWriter( newfile );
 			XmlSerializer serializer = new XmlSerializer(typeof(MainSerializer));
 			serializer.Serialize(writer, new MainSerializer());
+			saved = true;
 		    }
 		catch (System.Xml.XmlException xmle)
 		    {
@@ -1134,10 +1136,16 @@ namespace light
 		    {
 			MessageBox.Show(ioe.Message, "XML Serialization Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 		    }
+		catch (UnauthorizedAccessException uae)
+		    {
+			MessageBox.Show(uae.Message, "XML Serialization Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+		    }
 
 		if (writer != null)
                     writer.Close();
 
+		if (!saved)
+		    return;
 		if (File.Exists(filename))
 		    File.Replace(newfile, filename, filename + ".backup", true);
 		else
