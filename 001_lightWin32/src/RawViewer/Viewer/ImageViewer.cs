@@ -106,6 +106,7 @@ namespace light
 		private void disposeContent()
 		{
 			clearContent();
+			deleteGraphics();
 		}
 
 		protected override void Dispose(bool disposing)
@@ -153,9 +154,13 @@ namespace light
 			if (raw_ == null || file == null) return;
 			inSave_ = true;
 			UpdateFormTitle();
-			imageData_.SaveFile(file, raw_, saveQuality_);
+			try {
+				imageData_.SaveFile(file, raw_, saveQuality_);
+			} finally {
+				inSave_ = false;
+				UpdateFormTitle();
+			}
 			file_ = file;
-			inSave_ = false;
 			modified_ = false;
 			Name = file[1].ToString();
 			UpdateFormTitle();
@@ -1006,6 +1011,7 @@ namespace light
 			render();
 			UpdateFormTitle();
 			Invalidate();
+			base.OnSizeChanged(levent);
 		}
 
 		protected void ImageViewer_DragDrop(object sender, DragEventArgs e)
@@ -1128,6 +1134,8 @@ namespace light
 				db.Dispose();
 				doublebuf_ = null;
 			}
+			if (bgbrush_ != null) bgbrush_.Dispose();
+			bgbrush_ = null;
 		}
 
 		unsafe protected virtual void loadedFile()
@@ -1387,9 +1395,9 @@ namespace light
 			if ((r & 2) != 0) {
 				render();
 			}
+			if ((r & 4) != 0) stats_ = null;
 			if ((r & 4) != 0 && !modified_) {
 				modified_ = true;
-				stats_ = null;
 				UpdateFormTitle();
 			}
 		}
@@ -1399,6 +1407,7 @@ namespace light
 			Form f = this.FindForm();
 			if (f != null && f != myform_)
 			{
+				if (myform_ != null) myform_.FormClosing -= new FormClosingEventHandler(this.ImageViewer_FormClosing);
 				f.FormClosing += new FormClosingEventHandler(this.ImageViewer_FormClosing);
 				myform_ = f;
 			}
@@ -1409,6 +1418,7 @@ namespace light
 			deleteGraphics();
 			render();
 			Invalidate();
+			base.OnBackColorChanged(e);
 		}
 
 		protected override void OnForeColorChanged(EventArgs e)
