@@ -112,6 +112,9 @@ namespace light.Tests
                 RawLayer* l = v.ApplyAndReturn(tool);
                 Assert.Equal(new Size(320, 240), new Size(l->width_, l->height_));
                 Free(l);
+                width.Text = "99999999999";
+                width.Activate(width, EventArgs.Empty);
+                Assert.Equal("0", Control<SmartTextBox>(tool, "heighttext").Text);
                 tool.Dispose();
             }
         }

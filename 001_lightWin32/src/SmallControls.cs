@@ -178,10 +178,12 @@ namespace light
 
     protected override void OnTextChanged(EventArgs e)
     {
+      base.OnTextChanged(e);
       namelabel.Text = this.Text;
     }
     protected override void OnFontChanged(EventArgs e)
     {
+      base.OnFontChanged(e);
       namelabel.Font = new Font(this.Font, FontStyle.Bold | FontStyle.Italic);
 
       int i = 0;
@@ -243,6 +245,12 @@ namespace light
         return r;
       }
       set {
+        int k = 0;
+        if (k < radios.Length) { do {
+          radios[k].Dispose();
+          k += 1; } while (k < radios.Length);
+        }
+
         radios = new RadioButton[value.Length];
         var nf = new Font(this.Font, FontStyle.Regular);
 
@@ -774,12 +782,12 @@ namespace light
       case 3:
       case 4:
       case 6:
-        return float.Parse(s, CultureInfo.InvariantCulture);
+        return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 0;
 
       // cut the percent sign off
       case 7:
       case 11:
-        return float.Parse(s.Substring(0, s.Length - 1), CultureInfo.InvariantCulture);
+        return float.TryParse(s.Substring(0, s.Length - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float p) ? p : 0;
       }
 
       return 0;
@@ -792,7 +800,7 @@ namespace light
       {
       case 2:
       case 3:
-        return int.Parse(s);
+        return int.TryParse(s, out int v) ? v : 0;
       }
 
       return 0;
@@ -818,22 +826,23 @@ namespace light
       {
       case 2:
       case 3:
-        *x = int.Parse(s);
+        int.TryParse(s, out *x);
         break;
 
       case 8:
       case 9:
       {
         int i = Text.IndexOf('/');
-        *x = int.Parse(s.Substring(0, i));
+        int.TryParse(s.Substring(0, i), out *x);
         break;
       }
 
       case 10:
       {
         int i = Text.IndexOf('/');
-        *x = int.Parse(s.Substring(0, i));
-        *y = int.Parse(s.Substring(i + 1));
+        int.TryParse(s.Substring(0, i), out *x);
+        if (!int.TryParse(s.Substring(i + 1), out *y))
+          *y = 1;
         break;
       }
       }
@@ -858,6 +867,7 @@ namespace light
       }
 
       BackColor = Color.White;
+      resettimer_.Dispose();
       resettimer_ = null;
     }
 

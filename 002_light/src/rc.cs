@@ -160,11 +160,13 @@ namespace light
 
         protected override void OnTextChanged(EventArgs e)
         {
+            base.OnTextChanged(e);
             namelabel.Text = Text;
         }
 
         protected override void OnFontChanged(EventArgs e)
         {
+            base.OnFontChanged(e);
             namelabel.Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Regular | System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic);
             Font small = new Font(Font, FontStyle.Regular);
             foreach (var r in radios)
@@ -208,6 +210,7 @@ namespace light
             set
             {
                 // kill all existing ones
+                foreach (var r in radios) r.Dispose();
                 this.radios = new RadioButton[value.Length];
 
                 Font small = new Font(Font, FontStyle.Regular);

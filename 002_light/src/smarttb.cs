@@ -194,8 +194,8 @@ namespace light
             int p = parse(s);
             if (p >= 2)
             {
-                if (p <= 4 || p == 6) return float.Parse(s);
-                if (p == 7 || p == 11) return float.Parse(s.Substring(0, s.Length-1));
+                if (p <= 4 || p == 6) return float.TryParse(s, out float f) ? f : 0;
+                if (p == 7 || p == 11) return float.TryParse(s.Substring(0, s.Length-1), out float f) ? f : 0;
             }
             return 0;
         }
@@ -204,7 +204,7 @@ namespace light
         {
             string s = this.Text;
             int p = parse(s);
-            if (p == 2 || p == 3) return int.Parse(s);
+            if (p == 2 || p == 3) return int.TryParse(s, out int v) ? v : 0;
             return 0;
         }
 
@@ -229,17 +229,17 @@ namespace light
             int p = parse(s);
             if (p >= 2)
             {
-                if (p <= 3) *x = int.Parse(s);
+                if (p <= 3) int.TryParse(s, out *x);
                 else if (p == 8 || p == 9)
                 {
                     int pos = this.Text.IndexOf('/');
-                    *x = int.Parse(s.Substring(0, pos));
+                    int.TryParse(s.Substring(0, pos), out *x);
                 }
                 else if (p == 10)
                 {
                     int pos = this.Text.IndexOf('/');
-                    *x = int.Parse(s.Substring(0, pos));
-                    *y = int.Parse(s.Substring(pos + 1));
+                    int.TryParse(s.Substring(0, pos), out *x);
+                    if (!int.TryParse(s.Substring(pos + 1), out *y)) *y = 1;
                 }
             }
 
@@ -264,6 +264,7 @@ namespace light
             {
                 Color c = Color.White;
                 this.BackColor = c;
+                resettimer_.Dispose();
                 resettimer_ = null;
             }
         }
