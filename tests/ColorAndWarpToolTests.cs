@@ -208,6 +208,17 @@ namespace light.Tests
                 Assert.Equal(20000, Pix(l, 26, 30)[0]);
                 Assert.Equal(10000, Pix(l, 10, 10)[0]);
                 Assert.Equal(20250, Pix(l, 23, 20)[0]); // a quarter of the way from 20000 to 21000
+
+                // Destination points all on one spot make no mesh line: the warp leaves the image as it was.
+                RawLayer* same = Layer(40, 40);
+                tool.Points(new[] { new PointF(10, 10), new PointF(30, 10), new PointF(20, 30) },
+                            new[] { new PointF(20, 20), new PointF(20, 20), new PointF(20, 20) });
+                tool.perform(same);
+                Assert.Equal(new ushort[] { 5000, 7000, 500, 65535 }, Pix(same, 5, 7));
+                tool.Points(new[] { new PointF(10, 10), new PointF(30, 10) }, new[] { new PointF(20, 20), new PointF(20, 20) });
+                tool.perform(same);
+                Assert.Equal(new ushort[] { 5000, 7000, 500, 65535 }, Pix(same, 5, 7));
+                Free(same);
             }
             Free(l);
         }

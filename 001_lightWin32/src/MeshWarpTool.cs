@@ -540,7 +540,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 	      }
 	    float slope = (maxy - miny) / (maxx - minx) ;
 
-	    for( ii = 0; ii < numpoints; ii++ )
+	    for( ii = 0; ii < numpoints && maxx > minx; ii++ )
 	      {
 		temp = points[ ii ] ;
 		if( temp.Y > (temp.X - minx) * slope + miny )
@@ -603,6 +603,8 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 		xx = temp.X - avgx ;
 		yy = temp.Y - avgy ;
 		float rad = (float)Math.Sqrt( yy * yy + xx * xx ) ;
+		if( rad == 0.0f )
+		    continue ;
 		dests_[ ii ].X = avgrad * xx / rad + avgx ;
 		dests_[ ii ].Y = avgrad * yy / rad + avgy ;
 	      }
@@ -840,7 +842,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 
 	if( dests_.Length <= 1 )
 	    mesh_ = new MeshLine[ 0 ] ;
-	else if( dests_.Length == 2 )
+	else if( dests_.Length == 2 && dests_[ 0 ] != dests_[ 1 ] )
 	    mesh_ = new MeshLine[] { new MeshLine( 0, 1, 0.0f ) } ;
 	else
 	  {
@@ -867,7 +869,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 	    Array.Sort( lines, 0, ii ) ;
 
 	    int count = ii ;
-	    int outindex = 1 ;
+	    int outindex = Math.Min( count, 1 ) ;
 
 	    for( ii = 1; ii < count; ii++ )
 	      {
@@ -878,7 +880,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 		    outindex++ ;
 		  }
 	      }
-	    if( count != outindex )
+	    if( num != outindex )
 		Array.Resize<MeshLine>( ref lines, outindex ) ;
 
 	    mesh_ = lines ;
@@ -1048,6 +1050,13 @@ internal class MeshWarpTool : MouseTool, ImageTransform
       {
 	if( graph == null )
 	    graph = CreateGraphics() ;
+      }
+
+    protected override void Dispose( bool disposing )
+      {
+	if( disposing && graph != null )
+	    graph.Dispose() ;
+	base.Dispose( disposing ) ;
       }
 
     protected unsafe void ReverseWarp( int *x, int *y )

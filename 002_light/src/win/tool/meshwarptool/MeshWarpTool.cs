@@ -585,7 +585,7 @@ namespace light
 						maxy = pt2.Y;
 				}
 				float coeff = (maxy - miny)/(maxx - minx);
-				for(i=0; i<destslen; i++)
+				for(i=0; i<destslen && maxx > minx; i++)
 				{
 					pt1 = dests[i];
 					if(pt1.Y > (pt1.X - minx)*coeff + miny)
@@ -652,6 +652,8 @@ namespace light
 					dx = pt.X - mx;
 					dy = pt.Y - my;
 					float hyp = Module1.sqrtf(dy*dy + dx*dx);
+					if(hyp == 0.0f)
+						continue;
 					recip = 1.0f/hyp;
 					dests_[i].X = rad * dx * recip + mx;
 					dests_[i].Y = rad * dy * recip + my;
@@ -1081,7 +1083,7 @@ namespace light
 					mesh_ = new MeshLine[0] {};
 					return;
 			}
-			else if(temp1 == 1)
+			else if(temp1 == 1 && dests_[0] != dests_[1])
 			{
 					mesh_ = new MeshLine[1] { new MeshLine(0, 1, 0.0f) };
 					return;
@@ -1112,7 +1114,7 @@ namespace light
 
 			Array.Sort<MeshLine>(mesharr, 0, meshlen);
 			
-			int destind = 1;
+			int destind = Math.Min(meshlen, 1);
 			int srcind = 1;
 
 			for(; srcind<meshlen; ++srcind)
@@ -1124,7 +1126,7 @@ namespace light
 					}
 			}
 
-			if(meshlen != destind)
+			if(mesharr.Length != destind)
 					Array.Resize<MeshLine>(ref mesharr, destind);
 			mesh_ = mesharr;
 		}
@@ -1139,6 +1141,7 @@ namespace light
 		{
 			if(disposing)
 			{
+					if(graph != null) graph.Dispose();
 					base.Dispose (true);
 			}
 			else
