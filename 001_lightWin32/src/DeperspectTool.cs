@@ -228,6 +228,11 @@ namespace light
 			for (int i = 0; i < 4; i++) {
 				corners_[i] = oldcorners_[i];
 			}
+			UpdateText();
+			
+			if (changed_ != null) {
+				changed_(lastview_, this);
+			}
 		}
 	}
 
@@ -563,7 +568,9 @@ namespace light
 	{
 		if (disposing) {
 			try {
-	
+				if (graph != null) {
+					graph.Dispose();
+				}
 			}
 			finally {
 				base.Dispose(true);
