@@ -130,6 +130,26 @@ namespace light.Tests
                 tool.xButton_Click(t.xButton_, EventArgs.Empty);
                 Assert.False(t.fromValid_ || t.toValid_);
                 Assert.Equal("", t.fromRed_.Text);
+
+                // A loaded map's row without a description, and the rows past its end, lose the old ones.
+                tool.textRows_[0].userlabel_.Text = "old";
+                tool.textRows_[1].userlabel_.Text = "old";
+                string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ccmap" + Guid.NewGuid().ToString("N"));
+                System.IO.Directory.CreateDirectory(dir);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "m.rgbmap"), "15000 1000 1000 20000 1000 1000\n");
+                ColorCorrectTool.WorkingDirectory = dir;
+                var timer = new Timer { Interval = 100 };
+                timer.Tick += (s, e) => {
+                    foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
+                        if (f.Modal) { timer.Stop(); f.ActiveControl.Text = "m.rgbmap"; f.AcceptButton.PerformClick(); }
+                };
+                timer.Start();
+                tool.loadbut_Click(null, EventArgs.Empty);
+                timer.Stop();
+                Assert.True(tool.textRows_[0].fromValid_);
+                Assert.Equal("", tool.textRows_[0].userlabel_.Text);
+                Assert.Equal("", tool.textRows_[1].userlabel_.Text);
+                System.IO.Directory.Delete(dir, true);
             }
         }
 

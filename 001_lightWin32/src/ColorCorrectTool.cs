@@ -646,6 +646,7 @@ namespace light
                         }
                         t.userlabel_.Text = label;
                     }
+                    else t.userlabel_.Text = "";
                 }
 
                 // null out rest
@@ -653,6 +654,7 @@ namespace light
                 {
                     ColorCorrectTool.TextRow t = this.textRows_[r];
                     t.clear();
+                    t.userlabel_.Text = "";
                 }
             }
             catch (System.Exception ex)
