@@ -53,6 +53,7 @@ namespace light
         private void  rx()
         {
             this.clearModel();
+            this.ColorCorrectTool_SizeChanged(this, EventArgs.Empty);
         }
 
         protected void InitializeComponent(ImageDatabase imageData)
@@ -472,11 +473,14 @@ namespace light
                 this.graph_.Dispose();
                 this.graph_ = null;
             }
+            if (this.gradbrush_ != null) this.gradbrush_.Dispose();
             this.gradbrush_ = null;
             for (int r = 0; r < this.textRows_.Length; ++r)
             {
                 ColorCorrectTool.TextRow t = this.textRows_[r];
+                if (t.fromBrush_ != null) t.fromBrush_.Dispose();
                 t.fromBrush_ = null;
+                if (t.toBrush_ != null) t.toBrush_.Dispose();
                 t.toBrush_ = null;
             }
         }
@@ -619,6 +623,7 @@ namespace light
                     t.fromBlue_.setFloatValue(temp * (1f / 256f));
 
                     t.fromValid_ = true;
+                    if (t.fromBrush_ != null) t.fromBrush_.Dispose();
                     t.fromBrush_ = null;
 
                     temp = uint.Parse(parts[3]);
@@ -634,6 +639,7 @@ namespace light
                     t.toBlue_.setFloatValue(temp * (1f / 256f));
 
                     t.toValid_ = true;
+                    if (t.toBrush_ != null) t.toBrush_.Dispose();
                     t.toBrush_ = null;
 
                     if (parts.Length > 6)
@@ -792,7 +798,9 @@ namespace light
             t.toValid_ = ColorCorrectTool.readValue(t.toRed_, ref t.toRedVal_, t.toValid_)
                 & ColorCorrectTool.readValue(t.toGreen_, ref t.toGreenVal_, t.toValid_)
                 & ColorCorrectTool.readValue(t.toBlue_, ref t.toBlueVal_, t.toValid_);
+            if (t.fromBrush_ != null) t.fromBrush_.Dispose();
             t.fromBrush_ = null;
+            if (t.toBrush_ != null) t.toBrush_.Dispose();
             t.toBrush_ = null;
             this.clearModel();
             this.Invalidate();
@@ -888,6 +896,7 @@ namespace light
                     this.fromBlueVal_ = b;
 
                     this.fromValid_ = true;
+                    if (this.fromBrush_ != null) this.fromBrush_.Dispose();
                     this.fromBrush_ = null;
                 }
                 if (do_to)
@@ -902,6 +911,7 @@ namespace light
                     this.toBlueVal_ = b;
 
                     this.toValid_ = true;
+                    if (this.toBrush_ != null) this.toBrush_.Dispose();
                     this.toBrush_ = null;
                 }
             }
@@ -915,6 +925,7 @@ namespace light
                 this.fromGreenVal_ = 0;
                 this.fromBlue_.Text = "";
                 this.fromBlueVal_ = 0;
+                if (this.fromBrush_ != null) this.fromBrush_.Dispose();
                 this.fromBrush_ = null;
 
                 this.toValid_ = false;
@@ -924,6 +935,7 @@ namespace light
                 this.toGreenVal_ = 0;
                 this.toBlue_.Text = "";
                 this.toBlueVal_ = 0;
+                if (this.toBrush_ != null) this.toBrush_.Dispose();
                 this.toBrush_ = null;
             }
 

@@ -207,7 +207,8 @@ namespace light
 	{
 		if (disposing) {
 			try {
-				
+				if (graph != null) graph.Dispose();
+				if (magnifyimage != null) magnifyimage.Dispose();
 			}
 			finally {
 				base.Dispose(true);

@@ -369,6 +369,7 @@ namespace light
 					ImageViewer.WorkingDirectory=path.Substring(0, stopat);
 				pictview.loadFile(path, true);
 			}
+			d.Dispose();
 
 			if(changed_!=null)
 				changed_(lastview_, this);

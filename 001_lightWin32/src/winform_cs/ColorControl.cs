@@ -288,6 +288,7 @@ namespace light {
 
 		protected void comboBox1_TextChanged(object sender, EventArgs e)
 		{
+			if (brush_ != null) brush_.Dispose();
 			brush_ = null;
 			drawPreview();
 		}
@@ -305,7 +306,7 @@ namespace light {
 			bool valid;
 			Color c = NameToColor(comboBox1.Text, &valid);
 			if (!valid) {
-				graph_.FillRectangle(new SolidBrush(BackColor), r);
+				using (Brush back = new SolidBrush(BackColor)) graph_.FillRectangle(back, r);
 				return;
 			}
 			selectedColor_ = c;
@@ -401,6 +402,7 @@ namespace light {
 
 				BeginInvoke(new SetSelectedColorEvent(SetSelectedColor), new object[]{newColor});
 			}
+			colDialog.Dispose();
 		}
 
 		#endregion
@@ -459,6 +461,9 @@ namespace light {
 		{
 			if (disposing) {
 				try {
+					if (graph_ != null) graph_.Dispose();
+					if (brush_ != null) brush_.Dispose();
+					if (gradbrush_ != null) gradbrush_.Dispose();
 				}
 				finally {
 					base.Dispose(true);

@@ -76,11 +76,11 @@ class Graph : UserControl {
             Color b = this.BackColor;
             bgbrush_ = new SolidBrush(b);
             Color c = this.ForeColor;
-            linepen_ = new Pen(new SolidBrush(c),1);
-            axispen_ = new Pen(new SolidBrush(Color.FromArgb(
+            linepen_ = new Pen(c,1);
+            axispen_ = new Pen(Color.FromArgb(
                 (BackColor.R + ForeColor.R)/2,
                 (BackColor.G + ForeColor.G)/2,
-                (BackColor.B + ForeColor.B)/2)),1);
+                (BackColor.B + ForeColor.B)/2),1);
         }
     }
 
@@ -94,6 +94,12 @@ class Graph : UserControl {
         if(buf!=null) {
             buf.Dispose();
             doublebuf_ = null;
+        }
+        if(bgbrush_!=null) {
+            bgbrush_.Dispose();
+            linepen_.Dispose();
+            axispen_.Dispose();
+            bgbrush_ = null;
         }
     }
 
@@ -145,6 +151,7 @@ class Graph : UserControl {
     protected override void Dispose(bool disposing) {
         if(disposing) {
             try {
+                DeleteGraphics();
             } finally {
                 base.Dispose(true);
             }
