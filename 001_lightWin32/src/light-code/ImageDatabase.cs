@@ -440,57 +440,57 @@ namespace light {
             ImageFile info = new ImageFile();
             RawLayer* layer = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
             try {
-                if (file.fullname.EndsWith(".nlt", StringComparison.OrdinalIgnoreCase)) {
-                    using (FileStream fs = File.OpenRead(file.fullname)) {
-                        BinaryReader r = new BinaryReader(fs);
-                        if (Encoding.ASCII.GetString(r.ReadBytes(4)) != "NLT1") {
-                            throw new InvalidDataException("Not a Negative Light file");
-                        }
-                        int width = r.ReadInt32();
-                        int height = r.ReadInt32();
-                        int count = r.ReadInt32();
-                        layer->props_.list_ = (RawLayerProperty*)Module1.malloc((uint)(count * sizeof(RawLayerProperty)));
-                        for (int i = 0; i < count; i++) {
-                            uint tag = r.ReadUInt32();
-                            ushort type = r.ReadUInt16();
-                            AddProperty(&layer->props_, tag, type, r.ReadBytes(r.ReadInt32()));
-                        }
-                        Module1.oo(layer, (uint)width, (uint)height);
-                        long bytes = (long)width * height * sizeof(RawLayerPixel);
-                        using (UnmanagedMemoryStream pixels = new UnmanagedMemoryStream((byte*)layer->target_, 0, bytes, FileAccess.Write)) {
-                            fs.CopyTo(pixels);
-                            if (pixels.Position != bytes) {
-                                throw new EndOfStreamException("Negative Light file too short");
-                            }
+            if (file.fullname.EndsWith(".nlt", StringComparison.OrdinalIgnoreCase)) {
+                using (FileStream fs = File.OpenRead(file.fullname)) {
+                    BinaryReader r = new BinaryReader(fs);
+                    if (Encoding.ASCII.GetString(r.ReadBytes(4)) != "NLT1") {
+                        throw new InvalidDataException("Not a Negative Light file");
+                    }
+                    int width = r.ReadInt32();
+                    int height = r.ReadInt32();
+                    int count = r.ReadInt32();
+                    layer->props_.list_ = (RawLayerProperty*)Module1.malloc((uint)(count * sizeof(RawLayerProperty)));
+                    for (int i = 0; i < count; i++) {
+                        uint tag = r.ReadUInt32();
+                        ushort type = r.ReadUInt16();
+                        AddProperty(&layer->props_, tag, type, r.ReadBytes(r.ReadInt32()));
+                    }
+                    Module1.oo(layer, (uint)width, (uint)height);
+                    long bytes = (long)width * height * sizeof(RawLayerPixel);
+                    using (UnmanagedMemoryStream pixels = new UnmanagedMemoryStream((byte*)layer->target_, 0, bytes, FileAccess.Write)) {
+                        fs.CopyTo(pixels);
+                        if (pixels.Position != bytes) {
+                            throw new EndOfStreamException("Negative Light file too short");
                         }
                     }
-                    info.pixelformat = (int)PixelFormat.Format64bppArgb;
                 }
-                else {
-                    using (Bitmap bm = new Bitmap(file.fullname)) {
-                        OrientationList orient = OrientationList.BOTTOM_LEFT;
-                        PropertyItem[] items = bm.PropertyItems;
-                        bool big = bm.RawFormat.Equals(ImageFormat.Jpeg) && ExifIsBigEndian(file.fullname);
-                        layer->props_.list_ = (RawLayerProperty*)Module1.malloc((uint)(items.Length * sizeof(RawLayerProperty)));
-                        foreach (PropertyItem p in items) {
-                            byte[] value = p.Value ?? new byte[0];
-                            int unit = p.Type == 5 || p.Type == 10 ? 4 : UnitSize(p.Type);
-                            for (int k = 0; big && k + unit <= value.Length; k += unit) {
-                                Array.Reverse(value, k, unit);
-                            }
-                            if (p.Type == 2 && (value.Length == 0 || value[value.Length - 1] != 0)) {
-                                Array.Resize(ref value, value.Length + 1);
-                            }
-                            AddProperty(&layer->props_, (uint)p.Id, (ushort)p.Type, value);
+                info.pixelformat = (int)PixelFormat.Format64bppArgb;
+            }
+            else {
+                using (Bitmap bm = new Bitmap(file.fullname)) {
+                    OrientationList orient = OrientationList.BOTTOM_LEFT;
+                    PropertyItem[] items = bm.PropertyItems;
+                    bool big = bm.RawFormat.Equals(ImageFormat.Jpeg) && ExifIsBigEndian(file.fullname);
+                    layer->props_.list_ = (RawLayerProperty*)Module1.malloc((uint)(items.Length * sizeof(RawLayerProperty)));
+                    foreach (PropertyItem p in items) {
+                        byte[] value = p.Value ?? new byte[0];
+                        int unit = p.Type == 5 || p.Type == 10 ? 4 : UnitSize(p.Type);
+                        for (int k = 0; big && k + unit <= value.Length; k += unit) {
+                            Array.Reverse(value, k, unit);
                         }
-                        uint o = layer->props_.get(274);
-                        if (ImageViewer.fixOrientation_ && o >= 1 && o <= 8) {
-                            orient = (OrientationList)o;
+                        if (p.Type == 2 && (value.Length == 0 || value[value.Length - 1] != 0)) {
+                            Array.Resize(ref value, value.Length + 1);
                         }
-                        BitmapToLayer(bm, orient, layer);
-                        info.pixelformat = (int)bm.PixelFormat;
+                        AddProperty(&layer->props_, (uint)p.Id, (ushort)p.Type, value);
                     }
+                    uint o = layer->props_.get(274);
+                    if (ImageViewer.fixOrientation_ && o >= 1 && o <= 8) {
+                        orient = (OrientationList)o;
+                    }
+                    BitmapToLayer(bm, orient, layer);
+                    info.pixelformat = (int)bm.PixelFormat;
                 }
+            }
             }
             catch {
                 Module1.ow(layer);
