@@ -51,6 +51,12 @@ namespace light.Tests
                 fitted.FindForm().ClientSize = new Size(300, 300);
                 Assert.Equal("pic.png (100%)", fitted.GetFormTitle());
                 form.Save(state);
+                // A save that fails keeps the last good state and does not throw.
+                string good = File.ReadAllText(state);
+                form.imageData_[pic].set_UserTag(0, "\uD83D");    // half an emoji: no XML can hold it
+                Assert.Equal("XML Serialization Error", SavingTests.ClosingMessageBox(() => form.Save(state)));
+                Assert.Equal(good, File.ReadAllText(state));
+                Assert.Equal("XML Serialization Error", SavingTests.ClosingMessageBox(() => form.Save(Path.Combine(dir_, "gone", "neglight.xml"))));
                 CloseWindows(form);
             }
             using (var form = new TestForm1())
@@ -69,25 +75,6 @@ namespace light.Tests
                 form.LoadFrom(state);
                 Assert.Equal(0, form.findAllPickers().Single().Count);
                 Assert.All(form.findAllViewers(), v => Assert.Equal("(no image)", v.Name));
-                CloseWindows(form);
-            }
-        }
-
-        [Fact]
-        public void AFailedSaveKeepsTheLastGoodStateAndDoesNotThrow()
-        {
-            string state = Path.Combine(dir_, "neglight.xml");
-            using (var form = new TestForm1())
-            {
-                ImagePicker picker = form.createPicker();
-                MainForm.MakeFloater(picker);
-                ImageFile f = picker.ScanFile(Path.Combine(dir_, "pic.png")).file_;
-                form.Save(state);
-                string good = File.ReadAllText(state);
-                f.set_UserTag(0, "\uD83D");    // half an emoji: no XML can hold it
-                Assert.Equal("XML Serialization Error", SavingTests.ClosingMessageBox(() => form.Save(state)));
-                Assert.Equal(good, File.ReadAllText(state));
-                Assert.Equal("XML Serialization Error", SavingTests.ClosingMessageBox(() => form.Save(Path.Combine(dir_, "gone", "neglight.xml"))));
                 CloseWindows(form);
             }
         }
