@@ -188,6 +188,12 @@ namespace light.Tests
             Assert.Equal(new[] { 0, 1 }, new[] { a.index_, b.index_ });
             click();
             Assert.Equal(new[] { 1, 0 }, new[] { a.index_, b.index_ });
+
+            // Letters of either case and other characters by one rule: '_' before any letter.
+            ImagePickerLine u = Add("_.png", Color.Green);
+            ImagePickerLine ab = Add("Ab.png", Color.Green);
+            ImagePickerLine aa = Add("aa.png", Color.Green);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, new[] { b.index_, ab.index_, aa.index_, a.index_, u.index_ });
         }
 
         [Fact]

@@ -114,12 +114,23 @@ class FileNameComparer : IComparable, IDisposable
 				}
 			}
 
+			if ((c1 >= 'A') && (c1 <= 'Z'))
+				c1 += 'a' - 'A';
+
+			if ((c2 >= 'A') && (c2 <= 'Z'))
+				c2 += 'a' - 'A';
+
 			int tc = (c1 - c2);
 			if (tc != 0)
 				return
 					tc;
 		}
 	
+		int rest = (end1 - offset1) - (end2 - offset2);
+		if (rest != 0)
+			return
+				rest;
+
 		return
 			len1 - len2;
 	}

@@ -95,9 +95,13 @@ namespace light
 					continue;
 				}
 
+				if(IsUpperAlpha(ch)) ch += 'a'-'A';
+				if(IsUpperAlpha(och)) och += 'a'-'A';
 				diff=ch-och;
 				if(diff != 0) return diff;
 			}
+			diff=(end-pos) - (oend-opos);
+			if(diff != 0) return diff;
 			return namelen_ - other.namelen_;
 		}
 
