@@ -106,6 +106,7 @@ namespace light {
 		return;
 	    }
 	    try {
+	        deleteGraphics();
 	        disposeControls();
 	    } finally {
 		base.Dispose(true);
@@ -259,14 +260,17 @@ namespace light {
 	}
 
 	protected override void OnBackColorChanged(EventArgs e) {
+	    base.OnBackColorChanged(e);
 	    this.deleteGraphics();
 	    this.Invalidate();
 	}
 	protected override void OnForeColorChanged(EventArgs e) {
+	    base.OnForeColorChanged(e);
 	    this.deleteGraphics();
 	    this.Invalidate();
 	}
 	protected override void OnFontChanged(EventArgs e) {
+	    base.OnFontChanged(e);
 	    this.deleteGraphics();
 	    this.needsort_ = true;
 	    this.Invalidate();
@@ -775,7 +779,7 @@ namespace light {
 			FileInfo info = new FileInfo(fdrop[i]);
 			if ((info.Attributes & FileAttributes.Directory) != 0) {
 			    try {
-				lp = this.ScanDirectory(info.FullName);
+				lp = this.ScanDirectory(info.FullName) ?? lp;
 			    } catch (SystemException x) {
 				String err = x.Message;
 				MessageBox.Show(
@@ -1056,7 +1060,7 @@ namespace light {
 	    this.borderfgpen_ = new Pen(this.fgbrush_, 2);
 	    this.borderfgpen_.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
 	    Color red = Color.Red;
-	    this.strikepen_ = new Pen(new SolidBrush(red), 4);
+	    this.strikepen_ = new Pen(red, 4);
 	    this.heavybrush_ = this.fgbrush_;
 	    this.mediumbrush_ = new SolidBrush(Color.FromArgb(
 		(this.ForeColor.R + this.BackColor.R) / 2,
@@ -1072,6 +1076,9 @@ namespace light {
 	    if ((g = this.graph_) != null) {
 		g.Dispose();
 		this.graph_ = null;
+		foreach (IDisposable d in new IDisposable[] { fgbrush_, bgbrush_, highbrush_, headerbrush_,
+				borderbgpen_, borderfgpen_, strikepen_, mediumbrush_, lightbrush_ })
+		    d.Dispose();
 	    }
 	    BufferedGraphics b;
 	    if ((b = this.doublebuf_) != null) {
@@ -2061,8 +2068,10 @@ namespace light {
 	// A file that cannot be read equals no other.
 	public int CompareTo(object o) {
 	    ImageFile f = ((DuplicateFinder) o).f_;
-	    if (f_.hash == null || f.hash == null)
+	    if (f_.hash == null && f.hash == null)
 		return String.CompareOrdinal(f_.fullname, f.fullname);
+	    if (f_.hash == null || f.hash == null)
+		return (f_.hash == null) ? -1 : 1;
 	    return String.CompareOrdinal(f_.hash, f.hash);
 	}
 
