@@ -246,7 +246,7 @@ namespace light
 					if ( f > 0.0001 ) taps.Add( new double[] { dx, dy, f } );
 				}
 			int w = l->width_, h = l->height_;
-			RawLayer* r = Module1.ol( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) )->op_assign( l );
+			RawLayer* r = Module1.RawLayerInit( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) )->op_assign( l );
 			for ( int y = 0; y < h; y++ )
 				for ( int x = 0; x < w; x++ ) {
 					double[] sum = new double[4];
@@ -272,8 +272,8 @@ namespace light
 
 		// A checkerboard of 5 pixel squares with a white cross through it
 		unsafe RawLayer* GenerateTestPattern( int w, int h ) {
-			RawLayer* l = Module1.ol( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) );
-			Module1.oo( l, (uint) w, (uint) h );
+			RawLayer* l = Module1.RawLayerInit( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) );
+			Module1.RawLayerResize( l, (uint) w, (uint) h );
 			ushort* c = (ushort*) l->target_;
 			for ( int y = 0; y < h; y++ )
 				for ( int x = 0; x < w; x++, c += 4 ) {

@@ -193,7 +193,7 @@ namespace light {
 				float y = func_.f((float)i / MAX_VALUE);
 				map[i] = (ushort)(Math.Min(Math.Max(y, 0F), 1F) * MAX_VALUE + 0.5F);
 			}
-			RawLayer* r = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+			RawLayer* r = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
 			float[] spect = new float[256];
 			RawLayerPixel* p = r->target_;
 			for (int n = r->width_ * r->height_; n > 0; n--, p++) {

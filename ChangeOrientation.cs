@@ -17,14 +17,14 @@ namespace light
     public unsafe virtual RawLayer *perform(RawLayer *l)
     {
       PixelTargetRaw target = new PixelTargetRaw();
-      at job = new at { target = &target, width = l->width_, height = l->height_, source = l->target_ };
+      RawRotateClockwiseJob job = new RawRotateClockwiseJob { target = &target, width = l->width_, height = l->height_, source = l->target_ };
       switch (method_)
       {
       case ChangeOrientationMethod.rotate90: Module1.RawRotateClockwise(&job); break;
-      case ChangeOrientationMethod.rotate180: Module1.RawRotate180((au *)&job); break;
-      case ChangeOrientationMethod.rotate270: Module1.RawRotateCounterClockwise((av *)&job); break;
-      case ChangeOrientationMethod.flipvertical: Module1.RawFlipVertical((aw *)&job); break;
-      default: Module1.RawMirror((ax *)&job); break;
+      case ChangeOrientationMethod.rotate180: Module1.RawRotate180((RawRotate180Job *)&job); break;
+      case ChangeOrientationMethod.rotate270: Module1.RawRotateCounterClockwise((RawRotateCounterClockwiseJob *)&job); break;
+      case ChangeOrientationMethod.flipvertical: Module1.RawFlipVertical((RawFlipVerticalJob *)&job); break;
+      default: Module1.RawMirror((RawMirrorJob *)&job); break;
       }
       Module1.RawTargetMoveToLayer(&target, l);
       return l;

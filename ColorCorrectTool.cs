@@ -434,7 +434,7 @@ namespace light
                 ColorCorrectModel* m = this.model_;
 				if (m != null)
 				{
-					Module1.ov(m);
+					Module1.DeleteColorCorrectModel(m);
 					this.model_ = null;
 				}
 			}
@@ -712,17 +712,17 @@ namespace light
         {
             if (this.model_ == null)
             {
-                ColorCorrectMap* map = Module1.oq((uint)this.textRows_.Length);
+                ColorCorrectMap* map = Module1.NewColorCorrectMap((uint)this.textRows_.Length);
                 for (int r = 0; r < this.textRows_.Length; ++r)
                 {
                     ColorCorrectTool.TextRow t = this.textRows_[r];
                     if (t.fromValid_ && t.toValid_)
                     {
-                        Module1.os(map, t.fromRedVal_, t.fromGreenVal_, t.fromBlueVal_, t.toRedVal_, t.toGreenVal_, t.toBlueVal_);
+                        Module1.ColorCorrectMapAdd(map, t.fromRedVal_, t.fromGreenVal_, t.fromBlueVal_, t.toRedVal_, t.toGreenVal_, t.toBlueVal_);
                     }
                 }
-                this.model_ = Module1.ou(map);
-                Module1.ot(map);
+                this.model_ = Module1.NewColorCorrectModel(map);
+                Module1.DeleteColorCorrectMap(map);
             }
             int n = l->width_ * l->height_;
             for (int i = 0; i < n; ++i)

@@ -15,7 +15,7 @@ namespace light
         public virtual unsafe RawLayer* perform(RawLayer* l)
         {
             PixelTargetRaw target = new PixelTargetRaw();
-            az job = new az { target = &target, width = l->width_, height = l->height_, source = l->target_,
+            RawCropJob job = new RawCropJob { target = &target, width = l->width_, height = l->height_, source = l->target_,
                               destx = (int)Math.Round(this.croprect_.X), desty = (int)Math.Round(this.croprect_.Y),
                               tw = (int)Math.Round(this.croprect_.Width), th = (int)Math.Round(this.croprect_.Height) };
             Module1.RawCrop(&job);

@@ -18,7 +18,7 @@ namespace light
     {
       int w = l->width_, h = l->height_, m = w > h ? w : h;
       if (m <= maxsize_)
-        return Module1.ol((RawLayer *)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+        return Module1.RawLayerInit((RawLayer *)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
       return Scale(l, Math.Max(1, (int)((long)w * maxsize_ / m)), Math.Max(1, (int)((long)h * maxsize_ / m)));
     }
 
@@ -30,7 +30,7 @@ namespace light
                             (float)width / l->width_, (float)height / l->height_);
       scaler.viewx2 = scaler.viewx1 + width * scaler.viewincx;
       scaler.viewy2 = scaler.viewy1 + height * scaler.viewincy;
-      ba job;
+      RawScaleJob job;
       PixelTargetRaw target = new PixelTargetRaw();
       Module1.RawScaleRender(Module1.RawScaleInit(&job, &target, &scaler));
       return Module1.RawTargetToNewLayer(&target, l);
@@ -63,7 +63,7 @@ namespace light
     public unsafe virtual RawLayer *perform(RawLayer *l)
     {
       PixelTargetRaw target = new PixelTargetRaw();
-      dp job = new dp { target = &target, width = l->width_, height = l->height_, source = l->target_,
+      RawCenterResizeJob job = new RawCenterResizeJob { target = &target, width = l->width_, height = l->height_, source = l->target_,
                         newwidth = Math.Min(l->width_, maxsize_), newheight = Math.Min(l->height_, maxsize_) };
       Module1.RawCenterResize(&job);
       return Module1.RawTargetToNewLayer(&target, l);

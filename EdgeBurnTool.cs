@@ -142,7 +142,7 @@ namespace light
 		{
 			int w=l->width_, h=l->height_;
 			float reach=distancescroll.Value/200.0f*Math.Min(w, h);
-			RawLayer* r=Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+			RawLayer* r=Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
 			ushort* c=(ushort*)r->target_;
 			for(int y=0; y<h; y++) {
 				for(int x=0; x<w; x++, c+=4) {
@@ -167,8 +167,8 @@ namespace light
 		// Light grey squares with a darker grid between them
 		unsafe RawLayer* GenerateTestPattern(int w, int h)
 		{
-			RawLayer* l=Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-			Module1.oo(l, (uint)w, (uint)h);
+			RawLayer* l=Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			Module1.RawLayerResize(l, (uint)w, (uint)h);
 			ushort* c=(ushort*)l->target_;
 			for(int y=0; y<h; y++) {
 				for(int x=0; x<w; x++, c+=4) {

@@ -67,7 +67,7 @@ namespace light {
                 for (uint i = 0; i < NUM_CACHE_LINES; ++i) {
                     CacheLine line = lines_[i];
                     if (line.layer_ != null) {
-                        Module1.ow(line.layer_);
+                        Module1.RawLayerRelease(line.layer_);
                         Module1.delete(line.layer_);
                         line.layer_ = null;
                     }
@@ -359,7 +359,7 @@ namespace light {
                 i = victim;
                 line = lines_[i];
                 if (line.layer_ != null) {
-                    Module1.ow(line.layer_);
+                    Module1.RawLayerRelease(line.layer_);
                     Module1.delete(line.layer_);
                     line.layer_ = null;
                 }
@@ -429,7 +429,7 @@ namespace light {
         }
 
         private static unsafe RawLayer* CopyLayer(RawLayer* source) {
-            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
             return l->op_assign(source);
         }
 
@@ -438,7 +438,7 @@ namespace light {
         // a file ending in .nlt is read back as SaveFile wrote it.
         private static unsafe RawLayer* DecodeFile(ImageFile file) {
             ImageFile info = new ImageFile();
-            RawLayer* layer = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            RawLayer* layer = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
             try {
             if (file.fullname.EndsWith(".nlt", StringComparison.OrdinalIgnoreCase)) {
                 using (FileStream fs = File.OpenRead(file.fullname)) {
@@ -455,7 +455,7 @@ namespace light {
                         ushort type = r.ReadUInt16();
                         AddProperty(&layer->props_, tag, type, r.ReadBytes(r.ReadInt32()));
                     }
-                    Module1.oo(layer, (uint)width, (uint)height);
+                    Module1.RawLayerResize(layer, (uint)width, (uint)height);
                     long bytes = (long)width * height * sizeof(RawLayerPixel);
                     using (UnmanagedMemoryStream pixels = new UnmanagedMemoryStream((byte*)layer->target_, 0, bytes, FileAccess.Write)) {
                         fs.CopyTo(pixels);
@@ -493,7 +493,7 @@ namespace light {
             }
             }
             catch {
-                Module1.ow(layer);
+                Module1.RawLayerRelease(layer);
                 Module1.delete(layer);
                 throw;
             }
@@ -568,11 +568,11 @@ namespace light {
         // A bitmap's pixels, turned by orient, into layer (a new one when null).
         internal static unsafe RawLayer* BitmapToLayer(Bitmap bm, OrientationList orient, RawLayer* layer) {
             if (layer == null) {
-                layer = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+                layer = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
             }
             BitmapData data = bm.LockBits(new Rectangle(0, 0, bm.Width, bm.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             PixelTargetRaw target = new PixelTargetRaw();
-            cj job;
+            RawBitmapSourceJob job;
             Module1.RawBitmapSourceInit(&job, &target, (uint)bm.Width, (uint)bm.Height, data.Stride, orient, (byte*)data.Scan0);
             Module1.RawBitmapSourceRender(&job);
             bm.UnlockBits(data);
@@ -587,7 +587,7 @@ namespace light {
             RawLayerProperties* props = &layer->props_;
             RawLayerProperty* o = props->find(274);
             if (ImageViewer.fixOrientation_ && o != null) {
-                Module1.pl(props, (uint)(o - props->list_), 1);
+                Module1.PropertySetShort(props, (uint)(o - props->list_), 1);
             }
             string ext = Path.GetExtension(file.fullname).ToLowerInvariant();
             if (ext == ".nlt") {
@@ -642,7 +642,7 @@ namespace light {
             try {
                 if (lineno < NUM_CACHE_LINES) {
                     CacheLine line = lines_[lineno];
-                    Module1.ow(line.layer_);
+                    Module1.RawLayerRelease(line.layer_);
                     Module1.delete(line.layer_);
                     line.layer_ = null;
                     line.filename_ = null;

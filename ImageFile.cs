@@ -1207,7 +1207,7 @@ namespace light
                 return;
 
             ImageViewer.RenderLayer(layer, this.CropRectangle, target, flip, crop);
-            Module1.ow(layer);
+            Module1.RawLayerRelease(layer);
             Module1.delete(layer);
         }
 

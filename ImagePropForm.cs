@@ -49,18 +49,18 @@ namespace light
         unsafe string ValueText(uint i)
         {
             RawLayerProperty* p = props_->list_ + i;
-            if (Module1.pg(props_, i))
-                return Marshal.PtrToStringAnsi((IntPtr)Module1.po(props_, i));
-            if (Module1.ph(props_, i))
-                return Module1.pp(props_, i).ToString();
-            if (Module1.pi(props_, i))
+            if (Module1.PropertyIsString(props_, i))
+                return Marshal.PtrToStringAnsi((IntPtr)Module1.PropertyGetString(props_, i));
+            if (Module1.PropertyIsShort(props_, i))
+                return Module1.PropertyGetShort(props_, i).ToString();
+            if (Module1.PropertyIsRational(props_, i))
             {
                 uint a, b;
-                Module1.pq(props_, i, &a, &b);
+                Module1.PropertyGetRational(props_, i, &a, &b);
                 return p->type_ == 10 ? (int)a + "/" + (int)b : a + "/" + b;
             }
-            if (Module1.pj(props_, i))
-                return Module1.pr(props_, i).ToString();
+            if (Module1.PropertyIsFloat(props_, i))
+                return Module1.PropertyGetFloat(props_, i).ToString();
             if (p->type_ == 4)
                 return p->value1_.ToString();
             return "(" + p->length_ + " bytes)";
@@ -93,7 +93,7 @@ namespace light
                 text.Font = MyStyle.TextFont;
                 text.Name = "prop" + i;
                 text.Text = before_[i] = ValueText(i);
-                text.ReadOnly = !Module1.pg(props_, i);
+                text.ReadOnly = !Module1.PropertyIsString(props_, i);
                 if (text.ReadOnly)
                     text.BackColor = SystemColors.Control;
                 label.SetBounds(0, y, 150, text.Height);
@@ -157,7 +157,7 @@ namespace light
                 {
                     byte[] text = Encoding.ASCII.GetBytes(texts_[i].Text);
                     fixed (byte* p = text)
-                        Module1.pk(props_, i, (sbyte*)p, (uint)text.Length);
+                        Module1.PropertySetString(props_, i, (sbyte*)p, (uint)text.Length);
                     modified_ = true;
                 }
             }

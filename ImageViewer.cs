@@ -168,14 +168,14 @@ namespace light
 
 		unsafe public void loadTestImage(int which)
 		{
-			loadLayer(Module1.pt(which),
+			loadLayer(Module1.NewTestImage(which),
 				  "Test Image " + which.ToString());
 		}
 
 		unsafe public void loadNewImage(Size size, Color color)
 		{
 			PixelTargetRaw target = new PixelTargetRaw();
-			dp job = new dp();
+			RawCenterResizeJob job = new RawCenterResizeJob();
 			job.target = &target;
 			job.newwidth = size.Width;
 			job.newheight = size.Height;
@@ -184,7 +184,7 @@ namespace light
 			job.fill.blue_ = (ushort)(color.B * 257);
 			job.fill.alpha_ = (ushort)(color.A * 257);
 			Module1.RawCenterResize(&job);
-			RawLayer *l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			RawLayer *l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 			Module1.RawTargetMoveToLayer(&target, l);
 			loadLayer(l, "New Image");
 		}
@@ -241,7 +241,7 @@ namespace light
 					RawLayer *d = raw_;
 					if (d != null)
 					{
-						Module1.ow(d);
+						Module1.RawLayerRelease(d);
 						Module1.delete(d);
 					}
 
@@ -272,7 +272,7 @@ namespace light
 			RawLayer *l;
 			if (x == null)
 			{
-				l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+				l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 				if (l != null) {
 					l = l->op_assign(src.raw_);
 				}
@@ -288,7 +288,7 @@ namespace light
 				if (l != d)
 				{
 					if (d != null) {
-						Module1.ow(d);
+						Module1.RawLayerRelease(d);
 						Module1.delete(d);
 					}
 					raw_ = l;
@@ -320,7 +320,7 @@ namespace light
 
 			RawLayer *t = x.perform(l);
 			if (t == null || t != raw_) return t;
-			var s = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			var s = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 			if (s != null) s = s->op_assign(t);
 			return s;
 		}
@@ -467,12 +467,12 @@ namespace light
 			RawLayer *d = undo2_;
 			if (d != null)
 			{
-				Module1.ow(d);
+				Module1.RawLayerRelease(d);
 				Module1.delete(d);
 			}
 			undo2_ = undo1_;
 			undo1_ = undo0_;
-			undo0_ = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+			undo0_ = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
 		}
 
 		unsafe public void undo()
@@ -488,7 +488,7 @@ namespace light
 				return;
 			}
 			RawLayer *d = raw_;
-			Module1.ow(d);
+			Module1.RawLayerRelease(d);
 			Module1.delete(d);
 
 			raw_ = undo0_;
@@ -1088,25 +1088,25 @@ namespace light
 			RawLayer *u2 = undo2_;
 			if (raw != null)
 			{
-				Module1.ow(raw);
+				Module1.RawLayerRelease(raw);
 				Module1.delete(raw);
 				raw_ = null;
 			}
 			if (u0 != null)
 			{
-				Module1.ow(u0);
+				Module1.RawLayerRelease(u0);
 				Module1.delete(u0);
 				undo0_ = null;
 			}
 			if (u1 != null)
 			{
-				Module1.ow(u1);
+				Module1.RawLayerRelease(u1);
 				Module1.delete(u1);
 				undo1_ = null;
 			}
 			if (u2 != null)
 			{
-				Module1.ow(u2);
+				Module1.RawLayerRelease(u2);
 				Module1.delete(u2);
 				undo2_ = null;
 			}
@@ -1276,7 +1276,7 @@ namespace light
 			target.backR = (ushort)(c.R * 257);
 			target.backG = (ushort)(c.G * 257);
 			target.backB = (ushort)(c.B * 257);
-			ce job;
+			Target24ScaleJob job;
 			Module1.Target24ScaleInit(&job, &target, &scaler);
 			if (method_ == ScalingMethodList.Single)
 				Module1.Target24ScaleRender(&job);
@@ -1310,7 +1310,7 @@ namespace light
 		{
 			if (l == null || l->target_ == null) return;
 			if (crop && croprect.Width > 0 && croprect.Height > 0) {
-				bg job;
+				Target24CropRotateJob job;
 				job.target = target;
 				job.width = l->width_;
 				job.height = l->height_;
@@ -1320,15 +1320,15 @@ namespace light
 				job.tw = (int)croprect.Width;
 				job.th = (int)croprect.Height;
 				if (flip) Module1.Target24CropRotate(&job);
-				else	  Module1.Target24Crop((bh*)&job);
+				else	  Module1.Target24Crop((Target24CropJob*)&job);
 			} else {
-				bi job;
+				Target24RotateClockwiseJob job;
 				job.target = target;
 				job.width = l->width_;
 				job.height = l->height_;
 				job.source = l->target_;
 				if (flip) Module1.Target24RotateClockwise(&job);
-				else	  Module1.Target24Copy((bj*)&job);
+				else	  Module1.Target24Copy((Target24CopyJob*)&job);
 			}
 		}
 

@@ -20,7 +20,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static RawLayer* ol(RawLayer* layer)
+    internal unsafe static RawLayer* RawLayerInit(RawLayer* layer)
     {
         layer->width_ = 0;
         layer->height_ = 0;
@@ -31,14 +31,14 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void om(RawLayer* layer, RawLayer* source)
+    internal unsafe static void RawLayerAssign(RawLayer* layer, RawLayer* source)
     {
         if (layer == source)
         {
             return;
         }
-        ow(layer);
-        ol(layer);
+        RawLayerRelease(layer);
+        RawLayerInit(layer);
         uint count = (uint)(source->width_ * source->height_);
         if (source->target_ != null)
         {
@@ -65,7 +65,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void oo(RawLayer* layer, uint width, uint height)
+    internal unsafe static void RawLayerResize(RawLayer* layer, uint width, uint height)
     {
         if (layer->target_ != null)
         {
@@ -87,7 +87,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static ColorCorrectMap* oq(uint size)
+    internal unsafe static ColorCorrectMap* NewColorCorrectMap(uint size)
     {
         ColorCorrectMap* map = (ColorCorrectMap*)malloc((uint)sizeof(ColorCorrectMap));
         map->size = (int)size;
@@ -98,7 +98,7 @@ internal class Module1 {
 
     // Adds one row to the map: the "from" red, green, blue, then the "to" ones.
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void os(ColorCorrectMap* map, ushort value1, ushort value2, ushort value3, ushort value4, ushort value5, ushort value6)
+    internal unsafe static void ColorCorrectMapAdd(ColorCorrectMap* map, ushort value1, ushort value2, ushort value3, ushort value4, ushort value5, ushort value6)
     {
         if (map->count >= map->size)
         {
@@ -115,7 +115,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void ot(ColorCorrectMap* map)
+    internal unsafe static void DeleteColorCorrectMap(ColorCorrectMap* map)
     {
         free(map->values);
         free(map);
@@ -123,7 +123,7 @@ internal class Module1 {
 
     // The model holds each row as its "from" colour and the move to its "to" colour.
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static ColorCorrectModel* ou(ColorCorrectMap* map)
+    internal unsafe static ColorCorrectModel* NewColorCorrectModel(ColorCorrectMap* map)
     {
         ColorCorrectModel* model = (ColorCorrectModel*)malloc((uint)sizeof(ColorCorrectModel));
         int count = map->count;
@@ -143,7 +143,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void ov(ColorCorrectModel* model)
+    internal unsafe static void DeleteColorCorrectModel(ColorCorrectModel* model)
     {
         free(model->points);
         free(model);
@@ -230,7 +230,7 @@ internal class Module1 {
     internal unsafe static extern RawLayer* ol(RawLayer* layer, RawLayer* source);
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void ow(RawLayer* layer)
+    internal unsafe static void RawLayerRelease(RawLayer* layer)
     {
         free(layer->target_);
         layer->target_ = null;
@@ -331,32 +331,32 @@ internal class Module1 {
     internal unsafe static extern int SHFileOperationW(_SHFILEOPSTRUCTW* fileOperation);
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static bool pg(RawLayerProperties* properties, uint index)
+    internal unsafe static bool PropertyIsString(RawLayerProperties* properties, uint index)
     {
         return properties->list_[index].type_ == 2;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static bool ph(RawLayerProperties* properties, uint index)
+    internal unsafe static bool PropertyIsShort(RawLayerProperties* properties, uint index)
     {
         return properties->list_[index].type_ == 3;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static bool pi(RawLayerProperties* properties, uint index)
+    internal unsafe static bool PropertyIsRational(RawLayerProperties* properties, uint index)
     {
         ushort type = properties->list_[index].type_;
         return type == 5 || type == 10;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static bool pj(RawLayerProperties* properties, uint index)
+    internal unsafe static bool PropertyIsFloat(RawLayerProperties* properties, uint index)
     {
         return properties->list_[index].type_ == 11;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void pk(RawLayerProperties* properties, uint index, sbyte* value, uint length)
+    internal unsafe static void PropertySetString(RawLayerProperties* properties, uint index, sbyte* value, uint length)
     {
         RawLayerProperty* p = properties->list_ + index;
         free(p->value_);
@@ -369,7 +369,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void pl(RawLayerProperties* properties, uint index, ushort value)
+    internal unsafe static void PropertySetShort(RawLayerProperties* properties, uint index, ushort value)
     {
         RawLayerProperty* p = properties->list_ + index;
         free(p->value_);
@@ -389,19 +389,19 @@ internal class Module1 {
     internal unsafe static extern void pn(RawLayerProperties* properties, uint index, float value);
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static sbyte* po(RawLayerProperties* properties, uint index)
+    internal unsafe static sbyte* PropertyGetString(RawLayerProperties* properties, uint index)
     {
         return (sbyte*)properties->list_[index].value_;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static ushort pp(RawLayerProperties* properties, uint index)
+    internal unsafe static ushort PropertyGetShort(RawLayerProperties* properties, uint index)
     {
         return *(ushort*)properties->list_[index].value_;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void pq(RawLayerProperties* properties, uint index, uint* value1, uint* value2)
+    internal unsafe static void PropertyGetRational(RawLayerProperties* properties, uint index, uint* value1, uint* value2)
     {
         uint* value = (uint*)properties->list_[index].value_;
         *value1 = value[0];
@@ -409,7 +409,7 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static float pr(RawLayerProperties* properties, uint index)
+    internal unsafe static float PropertyGetFloat(RawLayerProperties* properties, uint index)
     {
         return *(float*)properties->list_[index].value_;
     }
@@ -419,13 +419,13 @@ internal class Module1 {
     internal unsafe static extern void ps(RawLayer* layer, char* text);
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static RawLayer* pt(int value)
+    internal unsafe static RawLayer* NewTestImage(int value)
     {
         // Test images 1..6: colour ramps, grey ramp, checkerboard, colour bars,
         // an alpha ramp and a colour circle.
         const int size = 256;
-        RawLayer* layer = ol((RawLayer*)@new((uint)sizeof(RawLayer)));
-        oo(layer, size, size);
+        RawLayer* layer = RawLayerInit((RawLayer*)@new((uint)sizeof(RawLayer)));
+        RawLayerResize(layer, size, size);
         ushort* pixel = (ushort*)layer->target_;
         for (int y = 0; y < size; y++)
         {
@@ -704,26 +704,26 @@ internal class Module1 {
 
     internal static unsafe void PointStackRelease(PointStack* stack)
     {
-        PointListRelease((am*)stack);
+        PointListRelease((PointList*)stack);
     }
 
     internal static unsafe void PointStackPush(PointStack* stack, int x, int y, int v)
     {
         if (x >= 0 && y >= 0 && (uint)x < (uint)stack->width && (uint)y < (uint)stack->height)
         {
-            int* point = (int*)PointListAdd((am*)stack);
+            int* point = (int*)PointListAdd((PointList*)stack);
             point[0] = x;
             point[1] = y;
             point[2] = v;
         }
     }
 
-    internal static unsafe void PointListRelease(am* list)
+    internal static unsafe void PointListRelease(PointList* list)
     {
         free(list->pbase);
     }
 
-    internal static unsafe PointValue* PointListAdd(am* list)
+    internal static unsafe PointValue* PointListAdd(PointList* list)
     {
         uint needed = (uint)(list->pindex + 1);
         if (needed > (uint)list->nmax)
@@ -740,7 +740,7 @@ internal class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void GcRootRelease(z* root)
+    internal static unsafe void GcRootRelease(GcRoot* root)
     {
         IntPtr handle = new IntPtr(*(void**)root);
         GCHandle gcHandle = (GCHandle)handle;
@@ -796,8 +796,8 @@ internal class Module1 {
     // A new layer holding the target's pixels and a copy of the properties of layer.
     internal static unsafe RawLayer* RawTargetToNewLayer(PixelTargetRaw* target, RawLayer* layer)
     {
-        RawLayer* result = ol((RawLayer*)@new((uint)sizeof(RawLayer)));
-        om(result, layer);
+        RawLayer* result = RawLayerInit((RawLayer*)@new((uint)sizeof(RawLayer)));
+        RawLayerAssign(result, layer);
         RawTargetMoveToLayer(target, result);
         return result;
     }
@@ -816,7 +816,7 @@ internal class Module1 {
         return scaler;
     }
 
-    internal static unsafe void RawRotateClockwise(at* job)
+    internal static unsafe void RawRotateClockwise(RawRotateClockwiseJob* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;
@@ -834,7 +834,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void RawRotate180(au* job)
+    internal static unsafe void RawRotate180(RawRotate180Job* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;
@@ -854,7 +854,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void RawRotateCounterClockwise(av* job)
+    internal static unsafe void RawRotateCounterClockwise(RawRotateCounterClockwiseJob* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;
@@ -872,7 +872,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void RawFlipVertical(aw* job)
+    internal static unsafe void RawFlipVertical(RawFlipVerticalJob* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;
@@ -890,7 +890,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void RawMirror(ax* job)
+    internal static unsafe void RawMirror(RawMirrorJob* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;
@@ -908,7 +908,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void RawCrop(az* job)
+    internal static unsafe void RawCrop(RawCropJob* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;
@@ -956,7 +956,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe ba* RawScaleInit(ba* job, PixelTargetRaw* target, PixelSourceScaleBase* scaler)
+    internal static unsafe RawScaleJob* RawScaleInit(RawScaleJob* job, PixelTargetRaw* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -971,7 +971,7 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void RawScaleRender(ba* job)
+    internal static unsafe void RawScaleRender(RawScaleJob* job)
     {
         PixelTargetRaw* target = job->target;
         int srcWidth = (int)job->srcwidth;
@@ -1052,7 +1052,7 @@ internal class Module1 {
         *pos = index;
     }
 
-    internal static unsafe void Target24CropRotate(bg* job)
+    internal static unsafe void Target24CropRotate(Target24CropRotateJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
         int width = (int)job->width;
@@ -1102,7 +1102,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void Target24Crop(bh* job)
+    internal static unsafe void Target24Crop(Target24CropJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
         int width = (int)job->width;
@@ -1151,7 +1151,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void Target24RotateClockwise(bi* job)
+    internal static unsafe void Target24RotateClockwise(Target24RotateClockwiseJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
         int width = (int)job->width;
@@ -1170,7 +1170,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void Target24Copy(bj* job)
+    internal static unsafe void Target24Copy(Target24CopyJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
         int width = (int)job->width;
@@ -1242,7 +1242,7 @@ internal class Module1 {
         return new RectangleF(x1 / 4096f, y1 / 4096f, (scaler->viewx2 - x1) / 4096f, (scaler->viewy2 - y1) / 4096f);
     }
 
-    internal static unsafe void Target24ScaleRender(ce* job)
+    internal static unsafe void Target24ScaleRender(Target24ScaleJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
         int srcWidth = (int)job->srcwidth;
@@ -1286,7 +1286,7 @@ internal class Module1 {
 
     // Target24ScaleRender with each screen pixel the mean of samples x samples
     // points of the source spread over its width and height.
-    internal static unsafe void Target24SampleRender(ce* job, int samples)
+    internal static unsafe void Target24SampleRender(Target24ScaleJob* job, int samples)
     {
         PixelTarget24bppRGB* target = job->target;
         int srcWidth = (int)job->srcwidth;
@@ -1333,7 +1333,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe ce* Target24ScaleInit(ce* job, PixelTarget24bppRGB* target, PixelSourceScaleBase* scaler)
+    internal static unsafe Target24ScaleJob* Target24ScaleInit(Target24ScaleJob* job, PixelTarget24bppRGB* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -1406,7 +1406,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe cj* RawBitmapSourceInit(cj* job, PixelTargetRaw* target, uint width, uint height, int stride, OrientationList orient, byte* data)
+    internal static unsafe RawBitmapSourceJob* RawBitmapSourceInit(RawBitmapSourceJob* job, PixelTargetRaw* target, uint width, uint height, int stride, OrientationList orient, byte* data)
     {
         job->width = (int)width;
         job->height = (int)height;
@@ -1418,7 +1418,7 @@ internal class Module1 {
     }
 
     // Reads a 32-bit BGRA bitmap into the raw target, turned as its orientation says.
-    internal static unsafe void RawBitmapSourceRender(cj* job)
+    internal static unsafe void RawBitmapSourceRender(RawBitmapSourceJob* job)
     {
         int start, inc, stride;
         bool flipped;
@@ -1708,7 +1708,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe cs* ReplaceTargetInit(cs* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
+    internal static unsafe ReplaceTarget* ReplaceTargetInit(ReplaceTarget* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
     {
         result->transparency = 65535;
         result->width = (int)width;
@@ -1719,14 +1719,14 @@ internal class Module1 {
         return result;
     }
 
-    internal static unsafe ct* ReplaceScaleSourceInit(ct* result, cs* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
+    internal static unsafe ReplaceScaleSource* ReplaceScaleSourceInit(ReplaceScaleSource* result, ReplaceTarget* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
     {
         ScaleBaseInit((PixelSourceScaleBase*)result, srcwidth, srcheight, srcdata, viewx, viewy, viewwidth, viewheight, scalewidth, scaleheight);
         result->target = target;
         return result;
     }
 
-    internal static unsafe cu* ReplaceRedTargetInit(cu* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
+    internal static unsafe ReplaceRedTarget* ReplaceRedTargetInit(ReplaceRedTarget* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
     {
         result->transparency = 65535;
         result->width = (int)width;
@@ -1737,14 +1737,14 @@ internal class Module1 {
         return result;
     }
 
-    internal static unsafe cv* ReplaceRedScaleSourceInit(cv* result, cu* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
+    internal static unsafe ReplaceRedScaleSource* ReplaceRedScaleSourceInit(ReplaceRedScaleSource* result, ReplaceRedTarget* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
     {
         ScaleBaseInit((PixelSourceScaleBase*)result, srcwidth, srcheight, srcdata, viewx, viewy, viewwidth, viewheight, scalewidth, scaleheight);
         result->target = target;
         return result;
     }
 
-    internal static unsafe cw* ReplaceGreenTargetInit(cw* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
+    internal static unsafe ReplaceGreenTarget* ReplaceGreenTargetInit(ReplaceGreenTarget* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
     {
         result->transparency = 65535;
         result->width = (int)width;
@@ -1755,14 +1755,14 @@ internal class Module1 {
         return result;
     }
 
-    internal static unsafe cx* ReplaceGreenScaleSourceInit(cx* result, cw* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
+    internal static unsafe ReplaceGreenScaleSource* ReplaceGreenScaleSourceInit(ReplaceGreenScaleSource* result, ReplaceGreenTarget* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
     {
         ScaleBaseInit((PixelSourceScaleBase*)result, srcwidth, srcheight, srcdata, viewx, viewy, viewwidth, viewheight, scalewidth, scaleheight);
         result->target = target;
         return result;
     }
 
-    internal static unsafe cy* ReplaceBlueTargetInit(cy* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
+    internal static unsafe ReplaceBlueTarget* ReplaceBlueTargetInit(ReplaceBlueTarget* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
     {
         result->transparency = 65535;
         result->width = (int)width;
@@ -1773,14 +1773,14 @@ internal class Module1 {
         return result;
     }
 
-    internal static unsafe cz* ReplaceBlueScaleSourceInit(cz* result, cy* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
+    internal static unsafe ReplaceBlueScaleSource* ReplaceBlueScaleSourceInit(ReplaceBlueScaleSource* result, ReplaceBlueTarget* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
     {
         ScaleBaseInit((PixelSourceScaleBase*)result, srcwidth, srcheight, srcdata, viewx, viewy, viewwidth, viewheight, scalewidth, scaleheight);
         result->target = target;
         return result;
     }
 
-    internal static unsafe da* ReplaceAlphaTargetInit(da* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
+    internal static unsafe ReplaceAlphaTarget* ReplaceAlphaTargetInit(ReplaceAlphaTarget* result, uint width, uint height, RawLayerPixel* data, uint offsetx, uint offsety)
     {
         result->transparency = 65535;
         result->width = (int)width;
@@ -1791,21 +1791,21 @@ internal class Module1 {
         return result;
     }
 
-    internal static unsafe db* ReplaceAlphaScaleSourceInit(db* result, da* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
+    internal static unsafe ReplaceAlphaScaleSource* ReplaceAlphaScaleSourceInit(ReplaceAlphaScaleSource* result, ReplaceAlphaTarget* target, uint srcwidth, uint srcheight, RawLayerPixel* srcdata, float viewx, float viewy, float viewwidth, float viewheight, float scalewidth, float scaleheight)
     {
         ScaleBaseInit((PixelSourceScaleBase*)result, srcwidth, srcheight, srcdata, viewx, viewy, viewwidth, viewheight, scalewidth, scaleheight);
         result->target = target;
         return result;
     }
 
-    internal static unsafe void OverlayBegin(ck* target, uint totalwidth, uint totalheight)
+    internal static unsafe void OverlayBegin(OverlayTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void OverlayWrite(ck* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void OverlayWrite(OverlayTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -1818,7 +1818,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void OverlaySkip(ck* target, uint n)
+    internal static unsafe void OverlaySkip(OverlayTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -1826,21 +1826,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void OverlayNextLine(ck* target)
+    internal static unsafe void OverlayNextLine(OverlayTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void UnderlayBegin(cm* target, uint totalwidth, uint totalheight)
+    internal static unsafe void UnderlayBegin(UnderlayTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void UnderlayWrite(cm* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void UnderlayWrite(UnderlayTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -1853,7 +1853,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void UnderlaySkip(cm* target, uint n)
+    internal static unsafe void UnderlaySkip(UnderlayTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -1861,21 +1861,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void UnderlayNextLine(cm* target)
+    internal static unsafe void UnderlayNextLine(UnderlayTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void AddBegin(co* target, uint totalwidth, uint totalheight)
+    internal static unsafe void AddBegin(AddTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void AddWrite(co* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void AddWrite(AddTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -1888,7 +1888,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void AddSkip(co* target, uint n)
+    internal static unsafe void AddSkip(AddTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -1896,21 +1896,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void AddNextLine(co* target)
+    internal static unsafe void AddNextLine(AddTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void SubtractBegin(cq* target, uint totalwidth, uint totalheight)
+    internal static unsafe void SubtractBegin(SubtractTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void SubtractWrite(cq* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void SubtractWrite(SubtractTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -1923,7 +1923,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void SubtractSkip(cq* target, uint n)
+    internal static unsafe void SubtractSkip(SubtractTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -1931,21 +1931,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void SubtractNextLine(cq* target)
+    internal static unsafe void SubtractNextLine(SubtractTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceBegin(cs* target, uint totalwidth, uint totalheight)
+    internal static unsafe void ReplaceBegin(ReplaceTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceWrite(cs* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void ReplaceWrite(ReplaceTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -1958,7 +1958,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceSkip(cs* target, uint n)
+    internal static unsafe void ReplaceSkip(ReplaceTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -1966,21 +1966,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceNextLine(cs* target)
+    internal static unsafe void ReplaceNextLine(ReplaceTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceRedBegin(cu* target, uint totalwidth, uint totalheight)
+    internal static unsafe void ReplaceRedBegin(ReplaceRedTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceRedWrite(cu* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void ReplaceRedWrite(ReplaceRedTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -1993,7 +1993,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceRedSkip(cu* target, uint n)
+    internal static unsafe void ReplaceRedSkip(ReplaceRedTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -2001,21 +2001,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceRedNextLine(cu* target)
+    internal static unsafe void ReplaceRedNextLine(ReplaceRedTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceGreenBegin(cw* target, uint totalwidth, uint totalheight)
+    internal static unsafe void ReplaceGreenBegin(ReplaceGreenTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceGreenWrite(cw* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void ReplaceGreenWrite(ReplaceGreenTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -2028,7 +2028,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceGreenSkip(cw* target, uint n)
+    internal static unsafe void ReplaceGreenSkip(ReplaceGreenTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -2036,21 +2036,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceGreenNextLine(cw* target)
+    internal static unsafe void ReplaceGreenNextLine(ReplaceGreenTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceBlueBegin(cy* target, uint totalwidth, uint totalheight)
+    internal static unsafe void ReplaceBlueBegin(ReplaceBlueTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceBlueWrite(cy* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void ReplaceBlueWrite(ReplaceBlueTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -2063,7 +2063,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceBlueSkip(cy* target, uint n)
+    internal static unsafe void ReplaceBlueSkip(ReplaceBlueTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -2071,21 +2071,21 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceBlueNextLine(cy* target)
+    internal static unsafe void ReplaceBlueNextLine(ReplaceBlueTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceAlphaBegin(da* target, uint totalwidth, uint totalheight)
+    internal static unsafe void ReplaceAlphaBegin(ReplaceAlphaTarget* target, uint totalwidth, uint totalheight)
     {
         target->offsetx = target->destx;
         target->offsety = target->desty;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe void ReplaceAlphaWrite(da* target, ushort r, ushort g, ushort b, ushort a)
+    internal static unsafe void ReplaceAlphaWrite(ReplaceAlphaTarget* target, ushort r, ushort g, ushort b, ushort a)
     {
         RawLayerPixel* dest = target->pixeloffset;
         target->pixeloffset = dest + 1;
@@ -2098,7 +2098,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceAlphaSkip(da* target, uint n)
+    internal static unsafe void ReplaceAlphaSkip(ReplaceAlphaTarget* target, uint n)
     {
         for (uint count = n; count > 0u; count--)
         {
@@ -2106,14 +2106,14 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void ReplaceAlphaNextLine(da* target)
+    internal static unsafe void ReplaceAlphaNextLine(ReplaceAlphaTarget* target)
     {
         target->offsetx = target->destx;
         target->offsety = target->offsety + 1;
         target->pixeloffset = target->data + (target->width * target->offsety + target->offsetx);
     }
 
-    internal static unsafe dc* OverlayScaleInit(dc* job, ck* target, PixelSourceScaleBase* scaler)
+    internal static unsafe OverlayScaleJob* OverlayScaleInit(OverlayScaleJob* job, OverlayTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2128,9 +2128,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void OverlayScaleRender(dc* job)
+    internal static unsafe void OverlayScaleRender(OverlayScaleJob* job)
     {
-        ck* target = job->target;
+        OverlayTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2170,7 +2170,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe dd* UnderlayScaleInit(dd* job, cm* target, PixelSourceScaleBase* scaler)
+    internal static unsafe UnderlayScaleJob* UnderlayScaleInit(UnderlayScaleJob* job, UnderlayTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2185,9 +2185,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void UnderlayScaleRender(dd* job)
+    internal static unsafe void UnderlayScaleRender(UnderlayScaleJob* job)
     {
-        cm* target = job->target;
+        UnderlayTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2227,7 +2227,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe df* AddScaleInit(df* job, co* target, PixelSourceScaleBase* scaler)
+    internal static unsafe AddScaleJob* AddScaleInit(AddScaleJob* job, AddTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2242,9 +2242,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void AddScaleRender(df* job)
+    internal static unsafe void AddScaleRender(AddScaleJob* job)
     {
-        co* target = job->target;
+        AddTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2284,7 +2284,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe dg* SubtractScaleInit(dg* job, cq* target, PixelSourceScaleBase* scaler)
+    internal static unsafe SubtractScaleJob* SubtractScaleInit(SubtractScaleJob* job, SubtractTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2299,9 +2299,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void SubtractScaleRender(dg* job)
+    internal static unsafe void SubtractScaleRender(SubtractScaleJob* job)
     {
-        cq* target = job->target;
+        SubtractTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2341,7 +2341,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe dh* ReplaceScaleInit(dh* job, cs* target, PixelSourceScaleBase* scaler)
+    internal static unsafe ReplaceScaleJob* ReplaceScaleInit(ReplaceScaleJob* job, ReplaceTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2356,9 +2356,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void ReplaceScaleRender(dh* job)
+    internal static unsafe void ReplaceScaleRender(ReplaceScaleJob* job)
     {
-        cs* target = job->target;
+        ReplaceTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2398,7 +2398,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe di* ReplaceRedScaleInit(di* job, cu* target, PixelSourceScaleBase* scaler)
+    internal static unsafe ReplaceRedScaleJob* ReplaceRedScaleInit(ReplaceRedScaleJob* job, ReplaceRedTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2413,9 +2413,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void ReplaceRedScaleRender(di* job)
+    internal static unsafe void ReplaceRedScaleRender(ReplaceRedScaleJob* job)
     {
-        cu* target = job->target;
+        ReplaceRedTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2455,7 +2455,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe dj* ReplaceGreenScaleInit(dj* job, cw* target, PixelSourceScaleBase* scaler)
+    internal static unsafe ReplaceGreenScaleJob* ReplaceGreenScaleInit(ReplaceGreenScaleJob* job, ReplaceGreenTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2470,9 +2470,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void ReplaceGreenScaleRender(dj* job)
+    internal static unsafe void ReplaceGreenScaleRender(ReplaceGreenScaleJob* job)
     {
-        cw* target = job->target;
+        ReplaceGreenTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2512,7 +2512,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe dk* ReplaceBlueScaleInit(dk* job, cy* target, PixelSourceScaleBase* scaler)
+    internal static unsafe ReplaceBlueScaleJob* ReplaceBlueScaleInit(ReplaceBlueScaleJob* job, ReplaceBlueTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2527,9 +2527,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void ReplaceBlueScaleRender(dk* job)
+    internal static unsafe void ReplaceBlueScaleRender(ReplaceBlueScaleJob* job)
     {
-        cy* target = job->target;
+        ReplaceBlueTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2569,7 +2569,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe dl* ReplaceAlphaScaleInit(dl* job, da* target, PixelSourceScaleBase* scaler)
+    internal static unsafe ReplaceAlphaScaleJob* ReplaceAlphaScaleInit(ReplaceAlphaScaleJob* job, ReplaceAlphaTarget* target, PixelSourceScaleBase* scaler)
     {
         job->srcwidth = scaler->srcwidth;
         job->srcheight = scaler->srcheight;
@@ -2584,9 +2584,9 @@ internal class Module1 {
         return job;
     }
 
-    internal static unsafe void ReplaceAlphaScaleRender(dl* job)
+    internal static unsafe void ReplaceAlphaScaleRender(ReplaceAlphaScaleJob* job)
     {
-        da* target = job->target;
+        ReplaceAlphaTarget* target = job->target;
         int srcWidth = (int)job->srcwidth;
         int srcHeight = (int)job->srcheight;
         RawLayerPixel* data = job->srcdata;
@@ -2626,7 +2626,7 @@ internal class Module1 {
         }
     }
 
-    internal static unsafe void RawCenterResize(dp* job)
+    internal static unsafe void RawCenterResize(RawCenterResizeJob* job)
     {
         PixelTargetRaw* target = job->target;
         int width = (int)job->width;

@@ -449,7 +449,7 @@ namespace light {
 		{
 			fixed (RawLayer* self = &this)
 			{
-				Module1.om(self, source);
+				Module1.RawLayerAssign(self, source);
 				return self;
 			}
 		}
@@ -529,54 +529,54 @@ namespace light {
 		private long data;
 	};
 
-	// Module1's job structs (names from the decompiler); a job that is cast to
+	// Module1's job structs; a job that is cast to
 	// a base struct starts with that struct's fields.
 	internal unsafe struct PixelMixerAdd { internal int transparency; };
 	internal unsafe struct PixelDrawer { internal int erasemode; internal short r16, g16, b16, a16; };
-	internal unsafe struct am { internal void* pbase; internal int pindex, nmax; };
-	internal unsafe struct at { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct au { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct av { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct aw { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct ax { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct az { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
-	internal unsafe struct dp { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; internal int newwidth, newheight; internal RawLayerPixel fill; };
-	internal unsafe struct bg { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
-	internal unsafe struct bh { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
-	internal unsafe struct bi { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct bj { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; };
-	internal unsafe struct cj { internal int width, height, stride; internal OrientationList orient; internal byte* data; internal PixelTargetRaw* target; };
+	internal unsafe struct PointList { internal void* pbase; internal int pindex, nmax; };
+	internal unsafe struct RawRotateClockwiseJob { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct RawRotate180Job { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct RawRotateCounterClockwiseJob { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct RawFlipVerticalJob { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct RawMirrorJob { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct RawCropJob { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
+	internal unsafe struct RawCenterResizeJob { internal PixelTargetRaw* target; internal int width, height; internal RawLayerPixel* source; internal int newwidth, newheight; internal RawLayerPixel fill; };
+	internal unsafe struct Target24CropRotateJob { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
+	internal unsafe struct Target24CropJob { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; internal int destx, desty, tw, th; };
+	internal unsafe struct Target24RotateClockwiseJob { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct Target24CopyJob { internal PixelTarget24bppRGB* target; internal int width, height; internal RawLayerPixel* source; };
+	internal unsafe struct RawBitmapSourceJob { internal int width, height, stride; internal OrientationList orient; internal byte* data; internal PixelTargetRaw* target; };
 	internal unsafe struct FileMap { internal void* file_handle, mapping_handle, view_base; };
-	internal unsafe struct z { internal void* root; };
+	internal unsafe struct GcRoot { internal void* root; };
 
 	// Mixing targets: PixelMixer fields first, then the destination layer.
-	internal unsafe struct ck { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct cm { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct co { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct cq { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct cs { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct cu { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct cw { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct cy { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
-	internal unsafe struct da { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct OverlayTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct UnderlayTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct AddTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct SubtractTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct ReplaceTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct ReplaceRedTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct ReplaceGreenTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct ReplaceBlueTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
+	internal unsafe struct ReplaceAlphaTarget { internal int transparency, width, height; internal RawLayerPixel* data; internal int destx, desty, offsetx, offsety; internal RawLayerPixel* pixeloffset; };
 
 	// Scale jobs: PixelSourceScaleBase fields first, then the target.
-	internal unsafe struct ba { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal PixelTargetRaw* target; };
-	internal unsafe struct ce { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal PixelTarget24bppRGB* target; };
-	internal unsafe struct ct { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cs* target; };
-	internal unsafe struct cv { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cu* target; };
-	internal unsafe struct cx { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cw* target; };
-	internal unsafe struct cz { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cy* target; };
-	internal unsafe struct db { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal da* target; };
-	internal unsafe struct dc { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ck* target; };
-	internal unsafe struct dd { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cm* target; };
-	internal unsafe struct df { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal co* target; };
-	internal unsafe struct dg { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cq* target; };
-	internal unsafe struct dh { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cs* target; };
-	internal unsafe struct di { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cu* target; };
-	internal unsafe struct dj { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cw* target; };
-	internal unsafe struct dk { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal cy* target; };
-	internal unsafe struct dl { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal da* target; };
+	internal unsafe struct RawScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal PixelTargetRaw* target; };
+	internal unsafe struct Target24ScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal PixelTarget24bppRGB* target; };
+	internal unsafe struct ReplaceScaleSource { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceTarget* target; };
+	internal unsafe struct ReplaceRedScaleSource { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceRedTarget* target; };
+	internal unsafe struct ReplaceGreenScaleSource { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceGreenTarget* target; };
+	internal unsafe struct ReplaceBlueScaleSource { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceBlueTarget* target; };
+	internal unsafe struct ReplaceAlphaScaleSource { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceAlphaTarget* target; };
+	internal unsafe struct OverlayScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal OverlayTarget* target; };
+	internal unsafe struct UnderlayScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal UnderlayTarget* target; };
+	internal unsafe struct AddScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal AddTarget* target; };
+	internal unsafe struct SubtractScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal SubtractTarget* target; };
+	internal unsafe struct ReplaceScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceTarget* target; };
+	internal unsafe struct ReplaceRedScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceRedTarget* target; };
+	internal unsafe struct ReplaceGreenScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceGreenTarget* target; };
+	internal unsafe struct ReplaceBlueScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceBlueTarget* target; };
+	internal unsafe struct ReplaceAlphaScaleJob { internal int srcwidth, srcheight; internal RawLayerPixel* srcdata; internal int viewx1, viewy1, viewx2, viewy2, viewincx, viewincy; internal ReplaceAlphaTarget* target; };
 
 	// Opaque native types named in Module1's signatures.
 	internal unsafe struct ColorCorrectMap { internal int size, count; internal ushort* values; };

@@ -114,7 +114,7 @@ namespace light
 				y=Math.Max(0.0f, Math.Min(y, image->height_-h));
 			}
 
-			ck target=new ck();
+			OverlayTarget target=new OverlayTarget();
 			target.transparency=(int)(pressurescroll.Value*MAX_VALUE/100.0f);
 			target.width=image->width_;
 			target.height=image->height_;
@@ -128,15 +128,15 @@ namespace light
 			void *t=&target;
 			switch(methodlist.SelectedIndex)
 			{
-				case 0: { dc j; Module1.OverlayScaleRender(Module1.OverlayScaleInit(&j, (ck*)t, &s)); break; }
-				case 1: { dd j; Module1.UnderlayScaleRender(Module1.UnderlayScaleInit(&j, (cm*)t, &s)); break; }
-				case 2: { df j; Module1.AddScaleRender(Module1.AddScaleInit(&j, (co*)t, &s)); break; }
-				case 3: { dg j; Module1.SubtractScaleRender(Module1.SubtractScaleInit(&j, (cq*)t, &s)); break; }
-				case 4: { dh j; Module1.ReplaceScaleRender(Module1.ReplaceScaleInit(&j, (cs*)t, &s)); break; }
-				case 5: { di j; Module1.ReplaceRedScaleRender(Module1.ReplaceRedScaleInit(&j, (cu*)t, &s)); break; }
-				case 6: { dj j; Module1.ReplaceGreenScaleRender(Module1.ReplaceGreenScaleInit(&j, (cw*)t, &s)); break; }
-				case 7: { dk j; Module1.ReplaceBlueScaleRender(Module1.ReplaceBlueScaleInit(&j, (cy*)t, &s)); break; }
-				default: { dl j; Module1.ReplaceAlphaScaleRender(Module1.ReplaceAlphaScaleInit(&j, (da*)t, &s)); break; }
+				case 0: { OverlayScaleJob j; Module1.OverlayScaleRender(Module1.OverlayScaleInit(&j, (OverlayTarget*)t, &s)); break; }
+				case 1: { UnderlayScaleJob j; Module1.UnderlayScaleRender(Module1.UnderlayScaleInit(&j, (UnderlayTarget*)t, &s)); break; }
+				case 2: { AddScaleJob j; Module1.AddScaleRender(Module1.AddScaleInit(&j, (AddTarget*)t, &s)); break; }
+				case 3: { SubtractScaleJob j; Module1.SubtractScaleRender(Module1.SubtractScaleInit(&j, (SubtractTarget*)t, &s)); break; }
+				case 4: { ReplaceScaleJob j; Module1.ReplaceScaleRender(Module1.ReplaceScaleInit(&j, (ReplaceTarget*)t, &s)); break; }
+				case 5: { ReplaceRedScaleJob j; Module1.ReplaceRedScaleRender(Module1.ReplaceRedScaleInit(&j, (ReplaceRedTarget*)t, &s)); break; }
+				case 6: { ReplaceGreenScaleJob j; Module1.ReplaceGreenScaleRender(Module1.ReplaceGreenScaleInit(&j, (ReplaceGreenTarget*)t, &s)); break; }
+				case 7: { ReplaceBlueScaleJob j; Module1.ReplaceBlueScaleRender(Module1.ReplaceBlueScaleInit(&j, (ReplaceBlueTarget*)t, &s)); break; }
+				default: { ReplaceAlphaScaleJob j; Module1.ReplaceAlphaScaleRender(Module1.ReplaceAlphaScaleInit(&j, (ReplaceAlphaTarget*)t, &s)); break; }
 			}
 		}
 

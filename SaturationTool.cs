@@ -239,7 +239,7 @@ namespace light
         // Moves each colour away from or towards its grey by the factor the graph gives its saturation
         public unsafe virtual RawLayer* perform(RawLayer* l)
         {
-            RawLayer* r = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+            RawLayer* r = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
             float[] spect = new float[256];
             const float fullsat = 4F / 3F * 65535F;
             RawLayerPixel* p = r->target_;

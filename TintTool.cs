@@ -248,7 +248,7 @@ namespace light
 
         public unsafe virtual RawLayer* perform(RawLayer* l)
         {
-            RawLayer* r = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+            RawLayer* r = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
             RawLayerPixel* p = r->target_;
             for (int n = r->width_ * r->height_; n > 0; n--, p++)
                 pixfunc_.perform(p, p);
@@ -258,8 +258,8 @@ namespace light
         // Hues from left to right, from white at the top through full colour to black at the bottom
         unsafe RawLayer* GenerateTestPattern(int w, int h)
         {
-            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-            Module1.oo(l, (uint)w, (uint)h);
+            RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            Module1.RawLayerResize(l, (uint)w, (uint)h);
             RawLayerPixel* p = l->target_;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++, p++)

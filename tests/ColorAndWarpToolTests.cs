@@ -38,8 +38,8 @@ namespace light.Tests
         // A layer whose pixel (x, y) is (x*1000, y*1000, 500, 65535) unless given a fill.
         static RawLayer* Layer(int w, int h, ushort[] fill = null)
         {
-            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-            Module1.oo(l, (uint)w, (uint)h);
+            RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            Module1.RawLayerResize(l, (uint)w, (uint)h);
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
@@ -52,7 +52,7 @@ namespace light.Tests
             return l;
         }
 
-        static void Free(RawLayer* l) { Module1.ow(l); Module1.delete(l); }
+        static void Free(RawLayer* l) { Module1.RawLayerRelease(l); Module1.delete(l); }
 
         static ushort[] Pix(RawLayer* l, int x, int y)
         {

@@ -15,8 +15,8 @@ namespace light.Tests
         // A w x h layer of one colour with a white pixel at (mx, my).
         static RawLayer* NewLayer(int w, int h, ushort r, ushort g, ushort b, int mx = 0, int my = 0)
         {
-            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-            Module1.oo(l, (uint)w, (uint)h);
+            RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            Module1.RawLayerResize(l, (uint)w, (uint)h);
             for (int i = 0; i < w * h; i++)
                 l->target_[i] = new RawLayerPixel { red_ = r, green_ = g, blue_ = b, alpha_ = 65535 };
             l->target_[my * w + mx] = new RawLayerPixel { red_ = 65535, green_ = 65535, blue_ = 65535, alpha_ = 65535 };
@@ -25,7 +25,7 @@ namespace light.Tests
 
         static RawLayerPixel At(RawLayer* l, int x, int y) { return l->target_[y * l->width_ + x]; }
 
-        static void Free(RawLayer* l) { Module1.ow(l); Module1.delete(l); }
+        static void Free(RawLayer* l) { Module1.RawLayerRelease(l); Module1.delete(l); }
 
         static T Control<T>(object dialog, string name)
         {

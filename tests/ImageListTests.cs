@@ -56,7 +56,7 @@ namespace light.Tests
         static unsafe void Load(ImageDatabase db, ImageFile f)
         {
             RawLayer* l = db.LoadFile(f);
-            Module1.ow(l);
+            Module1.RawLayerRelease(l);
             Module1.delete(l);
         }
 

@@ -7,8 +7,8 @@ namespace light.Tests
     {
         static RawLayer* NewLayer(int w, int h)
         {
-            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-            Module1.oo(l, (uint)w, (uint)h);
+            RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            Module1.RawLayerResize(l, (uint)w, (uint)h);
             ushort* p = (ushort*)l->target_;
             for (int i = 0; i < w * h; i++, p += 4)
             {
@@ -19,7 +19,7 @@ namespace light.Tests
 
         static void Free(RawLayer* l)
         {
-            Module1.ow(l);
+            Module1.RawLayerRelease(l);
             Module1.delete(l);
         }
 
@@ -31,7 +31,7 @@ namespace light.Tests
             // 3x2 layer, reds 1 2 3 / 4 5 6.
             RawLayer* l = NewLayer(3, 2);
             PixelTargetRaw target = new PixelTargetRaw();
-            at rot = new at { target = &target, width = 3, height = 2, source = l->target_ };
+            RawRotateClockwiseJob rot = new RawRotateClockwiseJob { target = &target, width = 3, height = 2, source = l->target_ };
             Module1.RawRotateClockwise(&rot);
             Module1.RawTargetMoveToLayer(&target, l);
             Assert.Equal(2, l->width_);
@@ -40,7 +40,7 @@ namespace light.Tests
                          new[] { Red(l, 0, 0), Red(l, 1, 0), Red(l, 0, 1), Red(l, 1, 1), Red(l, 0, 2), Red(l, 1, 2) });
 
             // Crop 2x2 at (0,1) of the rotated 2x3 layer; the part outside is clipped.
-            az crop = new az { target = &target, width = 2, height = 3, source = l->target_, destx = 0, desty = 1, tw = 2, th = 5 };
+            RawCropJob crop = new RawCropJob { target = &target, width = 2, height = 3, source = l->target_, destx = 0, desty = 1, tw = 2, th = 5 };
             Module1.RawCrop(&crop);
             Module1.RawTargetMoveToLayer(&target, l);
             Assert.Equal(2, l->width_);
@@ -57,7 +57,7 @@ namespace light.Tests
             p[0] = 0xff00; p[1] = 0x8000; p[2] = 0x1000; p[3] = 65535;   // opaque
             p[4] = 0xffff; p[5] = 0xffff; p[6] = 0xffff; p[7] = 0;       // transparent
             PixelTarget24bppRGB target = new PixelTarget24bppRGB { backR = 0x2000, backG = 0x4000, backB = 0x6000 };
-            bj job = new bj { target = &target, width = 2, height = 1, source = l->target_ };
+            Target24CopyJob job = new Target24CopyJob { target = &target, width = 2, height = 1, source = l->target_ };
             Module1.Target24Copy(&job);
             Assert.Equal(8, target.pitch);
             byte* o = target.bitmapbase - target.pitch;
@@ -74,10 +74,10 @@ namespace light.Tests
             RawLayer* src = NewLayer(1, 1);
             ushort* s = (ushort*)src->target_;
             s[0] = s[1] = s[2] = s[3] = 65535;
-            ck target = new ck { transparency = 32768, width = 2, height = 1, data = dest->target_, destx = 1, desty = 0 };
+            OverlayTarget target = new OverlayTarget { transparency = 32768, width = 2, height = 1, data = dest->target_, destx = 1, desty = 0 };
             PixelSourceScaleBase scaler;
             Module1.ScaleBaseInit(&scaler, 1, 1, src->target_, 0, 0, 1, 1, 1, 1);
-            dc job;
+            OverlayScaleJob job;
             Module1.OverlayScaleInit(&job, &target, &scaler);
             Module1.OverlayScaleRender(&job);
             Assert.Equal(new ushort[] { 0, 0, 0, 65535, 32768, 32768, 32768, 65535 },

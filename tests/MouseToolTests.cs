@@ -25,14 +25,14 @@ namespace light.Tests
         // w x h layer of one grey level, opaque.
         static RawLayer* Grey(int w, int h, ushort level)
         {
-            RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-            Module1.oo(l, (uint)w, (uint)h);
+            RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+            Module1.RawLayerResize(l, (uint)w, (uint)h);
             for (int i = 0; i < w * h; i++)
                 l->target_[i] = new RawLayerPixel { red_ = level, green_ = level, blue_ = level, alpha_ = 65535 };
             return l;
         }
 
-        static void Free(RawLayer* l) { Module1.ow(l); Module1.delete(l); }
+        static void Free(RawLayer* l) { Module1.RawLayerRelease(l); Module1.delete(l); }
 
         static RawLayerPixel At(RawLayer* l, int x, int y) { return l->target_[y * l->width_ + x]; }
 

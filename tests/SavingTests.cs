@@ -62,7 +62,7 @@ namespace light.Tests
 
         static void Free(RawLayer* l)
         {
-            Module1.ow(l);
+            Module1.RawLayerRelease(l);
             Module1.delete(l);
         }
 
@@ -125,7 +125,7 @@ namespace light.Tests
         public void SavingOverACachedFileServesTheNewPicture()
         {
             RawLayer* old = Load("o6.jpg");
-            RawLayer* l = Module1.pt(3);
+            RawLayer* l = Module1.NewTestImage(3);
             Save(l, "o6.jpg");
             RawLayer* m = Load("o6.jpg");
             Assert.Equal(256, m->width_);

@@ -56,7 +56,7 @@ namespace light.Tests
 
         static void Free(RawLayer* l)
         {
-            Module1.ow(l);
+            Module1.RawLayerRelease(l);
             Module1.delete(l);
         }
 
@@ -124,14 +124,14 @@ namespace light.Tests
         {
             using (var viewer = new TestViewer(db_))
             {
-                viewer.loadLayer(Module1.pt(4), "bars");
+                viewer.loadLayer(Module1.NewTestImage(4), "bars");
                 Assert.Equal(Color.FromArgb(0, 0, 255), viewer.Shown.GetPixel(20, 50));
                 Assert.Equal(Color.FromArgb(255, 255, 255), viewer.Shown.GetPixel(95, 50));
                 viewer.ResizeMode = ResizeModeList.Zoom25;
                 Assert.Equal("bars (25%)", viewer.GetFormTitle());
 
-                RawLayer* l = Module1.ol((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-                Module1.oo(l, 2, 1);
+                RawLayer* l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+                Module1.RawLayerResize(l, 2, 1);
                 ushort* p = (ushort*)l->target_;
                 for (int i = 0; i < 8; i++) p[i] = (ushort)(i < 3 ? 0 : 65535);
                 viewer.loadLayer(l, "black and white");
