@@ -819,8 +819,8 @@ internal class Module1 {
     internal static unsafe void RawRotateClockwise(RawRotateClockwiseJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         RawTargetResize(target, (uint)height, (uint)width);
         for (int column = 0; column < width; column++)
         {
@@ -837,8 +837,8 @@ internal class Module1 {
     internal static unsafe void RawRotate180(RawRotate180Job* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         RawTargetResize(target, (uint)width, (uint)height);
         int rowEnd = width * height;
         for (int row = 0; row < height; row++)
@@ -857,8 +857,8 @@ internal class Module1 {
     internal static unsafe void RawRotateCounterClockwise(RawRotateCounterClockwiseJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         RawTargetResize(target, (uint)height, (uint)width);
         for (int column = width - 1; column >= 0; column--)
         {
@@ -875,8 +875,8 @@ internal class Module1 {
     internal static unsafe void RawFlipVertical(RawFlipVerticalJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         RawTargetResize(target, (uint)width, (uint)height);
         for (int row = height - 1; row >= 0; row--)
         {
@@ -893,8 +893,8 @@ internal class Module1 {
     internal static unsafe void RawMirror(RawMirrorJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         RawTargetResize(target, (uint)width, (uint)height);
         for (int row = 0; row < height; row++)
         {
@@ -911,12 +911,12 @@ internal class Module1 {
     internal static unsafe void RawCrop(RawCropJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
-        int x = (int)job->destx;
-        int y = (int)job->desty;
-        int cropWidth = (int)job->tw;
-        int cropHeight = (int)job->th;
+        int width = job->width;
+        int height = job->height;
+        int x = job->destx;
+        int y = job->desty;
+        int cropWidth = job->tw;
+        int cropHeight = job->th;
         if (x < 0)
         {
             cropWidth = x + cropWidth;
@@ -974,8 +974,8 @@ internal class Module1 {
     internal static unsafe void RawScaleRender(RawScaleJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         int incX = job->viewincx;
         int incY = job->viewincy;
         RawTargetResize(target, (uint)((job->viewx2 + (incX - job->viewx1) - 1) / incX), (uint)((job->viewy2 + (incY - job->viewy1) - 1) / incY));
@@ -1055,12 +1055,12 @@ internal class Module1 {
     internal static unsafe void Target24CropRotate(Target24CropRotateJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
-        int x = (int)job->destx;
-        int y = (int)job->desty;
-        int cropWidth = (int)job->tw;
-        int cropHeight = (int)job->th;
+        int width = job->width;
+        int height = job->height;
+        int x = job->destx;
+        int y = job->desty;
+        int cropWidth = job->tw;
+        int cropHeight = job->th;
         if (x < 0)
         {
             cropWidth = x + cropWidth;
@@ -1105,12 +1105,12 @@ internal class Module1 {
     internal static unsafe void Target24Crop(Target24CropJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
-        int x = (int)job->destx;
-        int y = (int)job->desty;
-        int cropWidth = (int)job->tw;
-        int cropHeight = (int)job->th;
+        int width = job->width;
+        int height = job->height;
+        int x = job->destx;
+        int y = job->desty;
+        int cropWidth = job->tw;
+        int cropHeight = job->th;
         if (x < 0)
         {
             cropWidth = x + cropWidth;
@@ -1154,8 +1154,8 @@ internal class Module1 {
     internal static unsafe void Target24RotateClockwise(Target24RotateClockwiseJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         Target24Resize(target, (uint)height, (uint)width);
         for (int column = 0; column < width; column++)
         {
@@ -1173,8 +1173,8 @@ internal class Module1 {
     internal static unsafe void Target24Copy(Target24CopyJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         Target24Resize(target, (uint)width, (uint)height);
         RawLayerPixel* source = job->source;
         for (int row = 0; row < height; row++)
@@ -1195,7 +1195,7 @@ internal class Module1 {
         {
             scaler->viewx1 = 0;
         }
-        int maxX = (int)scaler->srcwidth << 12;
+        int maxX = scaler->srcwidth << 12;
         if (scaler->viewx2 > maxX)
         {
             scaler->viewx2 = maxX;
@@ -1204,7 +1204,7 @@ internal class Module1 {
         {
             scaler->viewy1 = 0;
         }
-        int maxY = (int)scaler->srcheight << 12;
+        int maxY = scaler->srcheight << 12;
         if (scaler->viewy2 > maxY)
         {
             scaler->viewy2 = maxY;
@@ -1245,8 +1245,8 @@ internal class Module1 {
     internal static unsafe void Target24ScaleRender(Target24ScaleJob* job)
     {
         PixelTarget24bppRGB* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -1289,8 +1289,8 @@ internal class Module1 {
     internal static unsafe void Target24SampleRender(Target24ScaleJob* job, int samples)
     {
         PixelTarget24bppRGB* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
         int incX = job->viewincx;
@@ -1350,9 +1350,9 @@ internal class Module1 {
 
     internal static unsafe void BitmapOrientation(PixelSourceBitmapBase* source, int bytesPerPixel, int* start, int* inc, int* stride, bool* flipped)
     {
-        int width = (int)source->width;
-        int height = (int)source->height;
-        int lineStride = (int)source->stride;
+        int width = source->width;
+        int height = source->height;
+        int lineStride = source->stride;
         switch (source->orient)
         {
             case OrientationList.LEFT_TOP:
@@ -2131,8 +2131,8 @@ internal class Module1 {
     internal static unsafe void OverlayScaleRender(OverlayScaleJob* job)
     {
         OverlayTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2188,8 +2188,8 @@ internal class Module1 {
     internal static unsafe void UnderlayScaleRender(UnderlayScaleJob* job)
     {
         UnderlayTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2245,8 +2245,8 @@ internal class Module1 {
     internal static unsafe void AddScaleRender(AddScaleJob* job)
     {
         AddTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2302,8 +2302,8 @@ internal class Module1 {
     internal static unsafe void SubtractScaleRender(SubtractScaleJob* job)
     {
         SubtractTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2359,8 +2359,8 @@ internal class Module1 {
     internal static unsafe void ReplaceScaleRender(ReplaceScaleJob* job)
     {
         ReplaceTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2416,8 +2416,8 @@ internal class Module1 {
     internal static unsafe void ReplaceRedScaleRender(ReplaceRedScaleJob* job)
     {
         ReplaceRedTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2473,8 +2473,8 @@ internal class Module1 {
     internal static unsafe void ReplaceGreenScaleRender(ReplaceGreenScaleJob* job)
     {
         ReplaceGreenTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2530,8 +2530,8 @@ internal class Module1 {
     internal static unsafe void ReplaceBlueScaleRender(ReplaceBlueScaleJob* job)
     {
         ReplaceBlueTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2587,8 +2587,8 @@ internal class Module1 {
     internal static unsafe void ReplaceAlphaScaleRender(ReplaceAlphaScaleJob* job)
     {
         ReplaceAlphaTarget* target = job->target;
-        int srcWidth = (int)job->srcwidth;
-        int srcHeight = (int)job->srcheight;
+        int srcWidth = job->srcwidth;
+        int srcHeight = job->srcheight;
         RawLayerPixel* data = job->srcdata;
         int x1 = job->viewx1;
         int y1 = job->viewy1;
@@ -2629,11 +2629,11 @@ internal class Module1 {
     internal static unsafe void RawCenterResize(RawCenterResizeJob* job)
     {
         PixelTargetRaw* target = job->target;
-        int width = (int)job->width;
-        int height = (int)job->height;
+        int width = job->width;
+        int height = job->height;
         RawLayerPixel* data = job->source;
-        int newWidth = (int)job->newwidth;
-        int newHeight = (int)job->newheight;
+        int newWidth = job->newwidth;
+        int newHeight = job->newheight;
         if (newWidth >= 1 && newHeight >= 1)
         {
             RawTargetResize(target, (uint)newWidth, (uint)newHeight);
