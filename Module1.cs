@@ -98,19 +98,19 @@ internal class Module1 {
 
     // Adds one row to the map: the "from" red, green, blue, then the "to" ones.
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void ColorCorrectMapAdd(ColorCorrectMap* map, ushort value1, ushort value2, ushort value3, ushort value4, ushort value5, ushort value6)
+    internal unsafe static void ColorCorrectMapAdd(ColorCorrectMap* map, ushort fromRed, ushort fromGreen, ushort fromBlue, ushort toRed, ushort toGreen, ushort toBlue)
     {
         if (map->count >= map->size)
         {
             return;
         }
         ushort* row = map->values + map->count * 6;
-        row[0] = value1;
-        row[1] = value2;
-        row[2] = value3;
-        row[3] = value4;
-        row[4] = value5;
-        row[5] = value6;
+        row[0] = fromRed;
+        row[1] = fromGreen;
+        row[2] = fromBlue;
+        row[3] = toRed;
+        row[4] = toGreen;
+        row[5] = toBlue;
         map->count = map->count + 1;
     }
 
@@ -419,7 +419,7 @@ internal class Module1 {
     internal unsafe static extern void ps(RawLayer* layer, char* text);
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static RawLayer* NewTestImage(int value)
+    internal unsafe static RawLayer* NewTestImage(int which)
     {
         // Test images 1..6: colour ramps, grey ramp, checkerboard, colour bars,
         // an alpha ramp and a colour circle.
@@ -432,7 +432,7 @@ internal class Module1 {
             for (int x = 0; x < size; x++)
             {
                 int r = 0, g = 0, b = 0, a = 255;
-                switch (value)
+                switch (which)
                 {
                     case 1: r = x; g = y; b = 255 - x; break;
                     case 2: r = g = b = x; break;
