@@ -471,14 +471,14 @@ internal class Module1 {
     [SuppressUnmanagedCodeSecurity]
     internal static extern void pv();
 
-    internal static float ceilf(float _X)
+    internal static float ceilf(float x)
     {
-        return (float)ceil((double)_X);
+        return (float)ceil((double)x);
     }
 
-    internal static float floorf(float _X)
+    internal static float floorf(float x)
     {
-        return (float)Math.Floor((double)_X);
+        return (float)Math.Floor((double)x);
     }
 
     internal static unsafe void Target24Release(PixelTarget24bppRGB* target)
@@ -553,19 +553,19 @@ internal class Module1 {
         target->writebitmap = target->bitmapbase;
     }
 
-    internal static float expf(float _X)
+    internal static float expf(float x)
     {
-        return (float)Math.Exp((double)_X);
+        return (float)Math.Exp((double)x);
     }
 
-    internal static float sqrtf(float _X)
+    internal static float sqrtf(float x)
     {
-        return (float)Math.Sqrt((double)_X);
+        return (float)Math.Sqrt((double)x);
     }
 
-    internal static float sqrt(float _X)
+    internal static float sqrt(float x)
     {
-        return (float)Math.Sqrt((double)_X);
+        return (float)Math.Sqrt((double)x);
     }
 
     internal static unsafe PixelDrawer* PixelDrawerInit(PixelDrawer* drawer, Color color)
