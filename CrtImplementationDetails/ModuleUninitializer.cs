@@ -12,18 +12,18 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool b = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref b);
+                Monitor.Enter(@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 base.Push(handler);
             }
             finally
             {
-                if (b)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -52,12 +52,12 @@ namespace CrtImplementationDetails
         [SecurityCritical, PrePrepareMethod]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool b = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref b);
+                Monitor.Enter(@lock, ref lockTaken);
                 IEnumerator enumerator = GetEnumerator();
                 try
                 {
@@ -77,7 +77,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (b)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
