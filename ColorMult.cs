@@ -21,38 +21,38 @@ namespace light
 
         public virtual unsafe void perform(RawLayerPixel* inpixel, RawLayerPixel* outpixel)
         {
-            int num2 = *(ushort*)((byte*)inpixel + 2);
-            int num = *(ushort*)((byte*)inpixel + 4);
-            int num3 = (int)(this.multr_ * *(ushort*)inpixel);
-            if (num3 < 0)
+            int green = *(ushort*)((byte*)inpixel + 2);
+            int blue = *(ushort*)((byte*)inpixel + 4);
+            int red = (int)(this.multr_ * *(ushort*)inpixel);
+            if (red < 0)
             {
-                num3 = 0;
+                red = 0;
             }
-            else if (num3 > 65535)
+            else if (red > 65535)
             {
-                num3 = 65535;
+                red = 65535;
             }
-            num2 = (int)(this.multg_ * num2);
-            if (num2 < 0)
+            green = (int)(this.multg_ * green);
+            if (green < 0)
             {
-                num2 = 0;
+                green = 0;
             }
-            else if (num2 > 65535)
+            else if (green > 65535)
             {
-                num2 = 65535;
+                green = 65535;
             }
-            num = (int)(this.multb_ * num);
-            if (num < 0)
+            blue = (int)(this.multb_ * blue);
+            if (blue < 0)
             {
-                num = 0;
+                blue = 0;
             }
-            else if (num > 65535)
+            else if (blue > 65535)
             {
-                num = 65535;
+                blue = 65535;
             }
-            *(short*)outpixel = (short)num3;
-            *(short*)((byte*)outpixel + 2) = (short)num2;
-            *(short*)((byte*)outpixel + 4) = (short)num;
+            *(short*)outpixel = (short)red;
+            *(short*)((byte*)outpixel + 2) = (short)green;
+            *(short*)((byte*)outpixel + 4) = (short)blue;
             *(ushort*)((byte*)outpixel + 6) = *(ushort*)((byte*)inpixel + 6);
         }
 

@@ -30,15 +30,15 @@ namespace light
             }
             if (angle < 120f)
             {
-                this.case_ = 0;
+                this.case_ = R_FROM_RG;
             }
             else if (angle < 240f)
             {
-                this.case_ = 1;
+                this.case_ = R_FROM_GB;
             }
             else
             {
-                this.case_ = 2;
+                this.case_ = R_FROM_BR;
             }
             if (angle >= 120f)
             {
@@ -47,9 +47,9 @@ namespace light
                     angle -= 120f;
                 } while (angle >= 120f);
             }
-            int num = (int)((120f - angle) * 0.008333334f * 16384f);
-            this.f1_ = num;
-            if (num < 0)
+            int f1 = (int)((120f - angle) * 0.008333334f * 16384f);
+            this.f1_ = f1;
+            if (f1 < 0)
             {
                 this.f1_ = 0;
             }
@@ -71,19 +71,19 @@ namespace light
             switch (this.case_)
             {
             case 0:
-                outred = (this.f2_ * green + this.f1_ * red) >> 14;
-                outgreen = (this.f2_ * blue + this.f1_ * green) >> 14;
-                outblue = (this.f2_ * red + this.f1_ * blue) >> 14;
+                outred = (this.f2_ * green + this.f1_ * red) >> FACT_SHIFT;
+                outgreen = (this.f2_ * blue + this.f1_ * green) >> FACT_SHIFT;
+                outblue = (this.f2_ * red + this.f1_ * blue) >> FACT_SHIFT;
                 break;
             case 1:
-                outred = (this.f2_ * blue + this.f1_ * green) >> 14;
-                outgreen = (this.f2_ * red + this.f1_ * blue) >> 14;
-                outblue = (this.f2_ * green + this.f1_ * red) >> 14;
+                outred = (this.f2_ * blue + this.f1_ * green) >> FACT_SHIFT;
+                outgreen = (this.f2_ * red + this.f1_ * blue) >> FACT_SHIFT;
+                outblue = (this.f2_ * green + this.f1_ * red) >> FACT_SHIFT;
                 break;
             case 2:
-                outred = (this.f2_ * red + this.f1_ * blue) >> 14;
-                outgreen = (this.f2_ * green + this.f1_ * red) >> 14;
-                outblue = (this.f2_ * blue + this.f1_ * green) >> 14;
+                outred = (this.f2_ * red + this.f1_ * blue) >> FACT_SHIFT;
+                outgreen = (this.f2_ * green + this.f1_ * red) >> FACT_SHIFT;
+                outblue = (this.f2_ * blue + this.f1_ * green) >> FACT_SHIFT;
                 break;
             }
             *(short*)outpixel = (short)outred;
