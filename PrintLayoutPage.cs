@@ -86,9 +86,9 @@ namespace light
                 flip = true;
                 fixedorientation = true;
             }
-            float num = 0f;
-            float num2 = 0f;
-            float a2 = -1e+30f;
+            float bestx = 0f;
+            float besty = 0f;
+            float bestdist = -1e+30f;
             for (int pass = 0; pass < 2; pass++)
             {
                 for (int i = 0; i <= this.numcorners_; i++)
@@ -100,11 +100,11 @@ namespace light
                         float a = printwidth - (cornerx + imagewidth);
                         float b = printheight - (cornery + imageheight);
                         float dist = (a < b) ? a : b;
-                        if (dist > a2)
+                        if (dist > bestdist)
                         {
-                            num = cornerx;
-                            num2 = cornery;
-                            a2 = dist;
+                            bestx = cornerx;
+                            besty = cornery;
+                            bestdist = dist;
                             flip = false;
                         }
                     }
@@ -113,43 +113,43 @@ namespace light
                         float a = printwidth - (cornerx + imageheight);
                         float b = printheight - (cornery + imagewidth);
                         float dist = (a < b) ? a : b;
-                        if (dist > a2)
+                        if (dist > bestdist)
                         {
-                            num = cornerx;
-                            num2 = cornery;
-                            a2 = dist;
+                            bestx = cornerx;
+                            besty = cornery;
+                            bestdist = dist;
                             flip = true;
                         }
                     }
                 }
-                if (a2 >= 0f)
+                if (bestdist >= 0f)
                 {
                     break;
                 }
                 fixedorientation = false;
             }
-            if (a2 < 0f && !force)
+            if (bestdist < 0f && !force)
             {
                 return null;
             }
             if (!flip)
             {
-                PrintLayoutPage printLayoutPage = this.AddCorner(num + imagewidth, num2 + imageheight);
-                printLayoutPage.lastx_ = num;
-                printLayoutPage.lasty_ = num2;
+                PrintLayoutPage printLayoutPage = this.AddCorner(bestx + imagewidth, besty + imageheight);
+                printLayoutPage.lastx_ = bestx;
+                printLayoutPage.lasty_ = besty;
                 printLayoutPage.lastwidth_ = imagewidth;
                 printLayoutPage.lastheight_ = imageheight;
-                printLayoutPage.lastdist_ = a2;
+                printLayoutPage.lastdist_ = bestdist;
                 printLayoutPage.lastflip_ = false;
                 return printLayoutPage;
             }
             PrintLayoutPage printLayoutPage2;
-            printLayoutPage2 = this.AddCorner(num + imageheight, num2 + imagewidth);
-            printLayoutPage2.lastx_ = num;
-            printLayoutPage2.lasty_ = num2;
+            printLayoutPage2 = this.AddCorner(bestx + imageheight, besty + imagewidth);
+            printLayoutPage2.lastx_ = bestx;
+            printLayoutPage2.lasty_ = besty;
             printLayoutPage2.lastwidth_ = imageheight;
             printLayoutPage2.lastheight_ = imagewidth;
-            printLayoutPage2.lastdist_ = a2;
+            printLayoutPage2.lastdist_ = bestdist;
             printLayoutPage2.lastflip_ = true;
             return printLayoutPage2;
         }

@@ -41,20 +41,20 @@ namespace light
                 this.imagebrush_ = null;
                 this.pagewidth_ = layout.page_.PaperSize.Width;
                 int i;
-                int j = layout.page_.PaperSize.Height;
-                this.pageheight_ = j;
-                if (this.pagewidth_ > j)
+                int paperheight = layout.page_.PaperSize.Height;
+                this.pageheight_ = paperheight;
+                if (this.pagewidth_ > paperheight)
                 {
-                    this.scale_ = (float)200 / (float)this.pagewidth_;
-                    this.pagewidth_ = 200;
-                    this.pageheight_ = (int)(this.scale_ * (float)j);
+                    this.scale_ = (float)PREVIEW_SIZE / (float)this.pagewidth_;
+                    this.pagewidth_ = PREVIEW_SIZE;
+                    this.pageheight_ = (int)(this.scale_ * (float)paperheight);
                 }
                 else
                 {
-                    float a = (float)200 / (float)j;
-                    this.scale_ = a;
-                    this.pageheight_ = 200;
-                    this.pagewidth_ = (int)((float)this.pagewidth_ * a);
+                    float scale = (float)PREVIEW_SIZE / (float)paperheight;
+                    this.scale_ = scale;
+                    this.pageheight_ = PREVIEW_SIZE;
+                    this.pagewidth_ = (int)((float)this.pagewidth_ * scale);
                 }
                 RectangleF printable = layout.page_.PrintableArea;
                 this.interiorrect_ = new Rectangle((int)(printable.X * this.scale_), (int)(printable.Y * this.scale_), (int)(printable.Width * this.scale_), (int)(printable.Height * this.scale_));
@@ -70,22 +70,22 @@ namespace light
                     }
                 }
                 i = this.numpages_;
-                int num;
-                int num2;
+                int rows;
+                int columns;
                 if (i < 5)
                 {
-                    num2 = i;
-                    num = 1;
+                    columns = i;
+                    rows = 1;
                 }
                 else
                 {
-                    num2 = 5;
-                    num = (i + 4) / 5;
+                    columns = 5;
+                    rows = (i + 4) / 5;
                 }
                 this.Text = "Print Layout Preview";
                 this.Icon = Turds.instance_.appicon_ico;
                 this.SizeGripStyle = SizeGripStyle.Hide;
-                this.ClientSize = new Size((num2 + 1) * 8 + num2 * this.pagewidth_, (num + 1) * 8 + num * this.pageheight_);
+                this.ClientSize = new Size((columns + 1) * 8 + columns * this.pagewidth_, (rows + 1) * 8 + rows * this.pageheight_);
                 this.Paint += new PaintEventHandler(this.PrintPreviewDlg_Paint);
                 this.MouseDown += new MouseEventHandler(this.PrintPreviewDlg_MouseDown);
                 constructed = true;
@@ -130,22 +130,22 @@ namespace light
 
         public void PrintPreviewDlg_Paint(object sender, PaintEventArgs e)
         {
-            int numpages_ = this.numpages_;
-            Point[] array = new Point[numpages_];
-            int num = 8;
-            int num2 = 8;
-            for (int j = 0; j < numpages_; ++j)
+            int numpages = this.numpages_;
+            Point[] origins = new Point[numpages];
+            int x = 8;
+            int y = 8;
+            for (int j = 0; j < numpages; ++j)
             {
-                array[j].X = num;
-                array[j].Y = num2;
-                num += this.pagewidth_ + 8;
-                if (num + this.pagewidth_ + 8 > this.ClientSize.Width)
+                origins[j].X = x;
+                origins[j].Y = y;
+                x += this.pagewidth_ + 8;
+                if (x + this.pagewidth_ + 8 > this.ClientSize.Width)
                 {
-                    num = 8;
-                    num2 += this.pageheight_ + 8;
-                    if (num2 > this.ClientSize.Height)
+                    x = 8;
+                    y += this.pageheight_ + 8;
+                    if (y > this.ClientSize.Height)
                     {
-                        numpages_ = j + 1;
+                        numpages = j + 1;
                         break;
                     }
                 }
@@ -157,22 +157,22 @@ namespace light
                 this.marginbrush_ = new SolidBrush(Color.LightGray);
                 this.imagebrush_ = new SolidBrush(Color.Blue);
             }
-            for (int l = 0; l < numpages_; ++l)
+            for (int l = 0; l < numpages; ++l)
             {
-                Point point = array[l];
+                Point point = origins[l];
                 Rectangle rectangle = new Rectangle(point.X, point.Y, this.pagewidth_, this.pageheight_);
                 this.graph_.FillRectangle(this.marginbrush_, rectangle);
                 Rectangle rectangle2 = new Rectangle(this.interiorrect_.X + point.X, this.interiorrect_.Y + point.Y, this.interiorrect_.Width, this.interiorrect_.Height);
                 this.graph_.FillRectangle(this.interiorbrush_, rectangle2);
-                PrintLayoutComponent[] comps_ = this.layout_.comps_;
-                for (int m = 0; m < comps_.Length; m++)
+                PrintLayoutComponent[] comps = this.layout_.comps_;
+                for (int m = 0; m < comps.Length; m++)
                 {
-                    PrintLayoutComponent printLayoutComponent = comps_[m];
-                    int destpage_ = printLayoutComponent.destpage_;
-                    if (destpage_ < numpages_)
+                    PrintLayoutComponent comp = comps[m];
+                    int destpage = comp.destpage_;
+                    if (destpage < numpages)
                     {
-                        Point point2 = array[destpage_];
-                        Rectangle rectangle3 = new Rectangle(point2.X + (int)(printLayoutComponent.destx_ * this.scale_), point2.Y + (int)(printLayoutComponent.desty_ * this.scale_), (int)(printLayoutComponent.destwidth_ * this.scale_), (int)(printLayoutComponent.destheight_ * this.scale_));
+                        Point point2 = origins[destpage];
+                        Rectangle rectangle3 = new Rectangle(point2.X + (int)(comp.destx_ * this.scale_), point2.Y + (int)(comp.desty_ * this.scale_), (int)(comp.destwidth_ * this.scale_), (int)(comp.destheight_ * this.scale_));
                         this.graph_.FillRectangle(this.imagebrush_, rectangle3);
                     }
                 }
