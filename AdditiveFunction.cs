@@ -18,7 +18,7 @@ public AdditiveFunction(double v)
             y=1;
         return y;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);

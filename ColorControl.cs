@@ -164,7 +164,7 @@ namespace light {
 			}
 		}
 
-		private void rq()
+		private void Cleanup()
 		{
 		}
 

@@ -22,7 +22,7 @@ public ExponentialFunction(double e)
             y=1;
         return y;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);

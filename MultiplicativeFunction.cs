@@ -16,7 +16,7 @@ public MultiplicativeFunction(double v, double miny, double maxy)
             y=maxy_;
         return y;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);

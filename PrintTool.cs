@@ -84,7 +84,7 @@ namespace light {
 
         #region IDisposable Members
 
-        protected virtual void Dispose(bool a) {
+        protected virtual void Dispose(bool disposing) {
         }
 
         public void Dispose() {

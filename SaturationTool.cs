@@ -44,7 +44,7 @@ namespace light
             }
         }
 
-        void si()
+        void Cleanup()
         {
         }
 

@@ -371,8 +371,8 @@ namespace light
     {
       get {
         int rc = radios.Length;
-        int rq = rowcount_;
-        int ar = rc <= rq ? rc : rq;
+        int rows = rowcount_;
+        int ar = rc <= rows ? rc : rows;
 
         return ar;
       }
@@ -380,8 +380,8 @@ namespace light
     public int ActualColumnCount
     {
       get {
-        var rq = rowcount_;
-        return (rq + radios.Length - 1) / rq;
+        var rows = rowcount_;
+        return (rows + radios.Length - 1) / rows;
       }
     }
   }

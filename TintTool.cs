@@ -43,7 +43,7 @@ namespace light
             }
         }
 
-        void sh()
+        void Cleanup()
         {
         }
 
