@@ -48,8 +48,7 @@ namespace light {
 
 			if (w < proposedSize.Width && proposedSize.Width != int.MaxValue) w = proposedSize.Width;
 			if (h < proposedSize.Height && proposedSize.Height != int.MaxValue) h = proposedSize.Height;
-			Size result = new Size(w, h);
-			return result;
+			return new Size(w, h);
 		}
 
 		public override Size MinimumSize
@@ -103,11 +102,9 @@ namespace light {
 					if (s.Width > w) w = s.Width;
 					if (s.Height > h) h = s.Height;
 				}
-				Size result = new Size(w, h);
-				return result;
+				return new Size(w, h);
 			} else {
-				Size result = new System.Drawing.Size(0, 0);
-				return result;
+				return new System.Drawing.Size(0, 0);
 			}
 		}
 

@@ -201,26 +201,22 @@ namespace light
     }
     protected override void OnForeColorChanged(EventArgs e)
     {
-      var f = this.ForeColor;
-      namelabel.ForeColor = f;
+      namelabel.ForeColor = this.ForeColor;
 
       int i = 0;
       if (i < radios.Length) { do {
-        var fx = this.ForeColor;
-        radios[i].ForeColor = fx;
+        radios[i].ForeColor = this.ForeColor;
 
         i += 1; } while (i < radios.Length);
       }
     }
     protected override void OnBackColorChanged(EventArgs e)
     {
-      var b = this.BackColor;
-      namelabel.BackColor = b;
+      namelabel.BackColor = this.BackColor;
 
       int i = 0;
       if (i < radios.Length) { do {
-        var bx = this.BackColor;
-        radios[i].BackColor = bx;
+        radios[i].BackColor = this.BackColor;
 
         i += 1; } while (i < radios.Length);
       }
@@ -748,21 +744,21 @@ namespace light
       }
 
       // cut off the digits beyond precision, but not before the dot
-      int e = 0;
+      int dot = 0;
       if (0 < s.Length)
       {
-        while (s[e] != '.')
+        while (s[dot] != '.')
         {
-          e += 1;
-          if (e >= s.Length)
+          dot += 1;
+          if (dot >= s.Length)
             break;
         }
       }
 
-      if (b < s.Length && e < s.Length)
+      if (b < s.Length && dot < s.Length)
       {
-        int bb = b > e ? b : e;
-        s = s.Substring(0, bb);
+        int cut = b > dot ? b : dot;
+        s = s.Substring(0, cut);
       }
 
       if (type_ == SmartTextType.Percent)
@@ -883,10 +879,10 @@ namespace light
        * and restores the last good text if it is rejected.
        */
 
-      IntPtr ch = m.WParam;
-      char chx = unchecked((char)ch.ToInt32());
+      IntPtr wparam = m.WParam;
+      char c = unchecked((char)wparam.ToInt32());
 
-      if (chx == 0x0D)
+      if (c == 0x0D)
       {
         call_activate();
         return;
@@ -898,11 +894,11 @@ namespace light
       int s = this.SelectionStart;
       base.WndProc(ref m);
 
-      string rs = Text;
+      string text = Text;
 
-      if (validatePartial(rs))
+      if (validatePartial(text))
       {
-        goodtext_ = rs;
+        goodtext_ = text;
         return;
       }
 

@@ -279,8 +279,8 @@ namespace light
                 return;
             }
 
-            IntPtr v = m.WParam;
-            if (v.ToInt32() == 13)
+            IntPtr wparam = m.WParam;
+            if (wparam.ToInt32() == 13)
             {
                 call_activate();
                 return;
