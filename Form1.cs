@@ -37,8 +37,8 @@ namespace light
 		    }
 		else
 		    {
-			string dir_ = Directory.GetCurrentDirectory();
-			if (String.Equals(dir_, startDirectory_))
+			string dir = Directory.GetCurrentDirectory();
+			if (String.Equals(dir, startDirectory_))
 			    {
 				SaveState(statefilename);
 			    }
@@ -46,7 +46,7 @@ namespace light
 			    {
 				Directory.SetCurrentDirectory(startDirectory_);
 				SaveState(statefilename);
-				Directory.SetCurrentDirectory(dir_);
+				Directory.SetCurrentDirectory(dir);
 			    }
 		    }
 	    }
@@ -67,7 +67,7 @@ namespace light
 
 	protected MyMenuItem growmenu_, shrinkmenu_ ;
 
-	void su()
+	void disposeDatabaseAndTimer()
 	    {
 		ImageDatabase imageData = imageData_;
 		if (imageData != null)
@@ -79,7 +79,7 @@ namespace light
 		System.Threading.Timer timer = this.timer_;
 		if (timer != null)
 		    {
-			timer.Change(-1, -1);
+			timer.Change(Timeout.Infinite, Timeout.Infinite);
 			this.timer_.Dispose();
 			this.timer_ = null;
 		    }
@@ -88,7 +88,7 @@ namespace light
 
 	public Form1()
 	    {
-		bool f = false;
+		bool constructed = false;
 		try
 		    {
 			turds_ = new Turds();
@@ -113,11 +113,11 @@ namespace light
                                300 * 1000,
                                300 * 1000
                             );
-			f = true;
+			constructed = true;
 		    }
 		finally
 		    {
-			if (f == false)
+			if (constructed == false)
 			    base.Dispose(true);
 		    }
 	    }
@@ -1710,16 +1710,16 @@ namespace light
 	unsafe void screencapmen_Click(object sender, EventArgs e)
 	    {
 		Rectangle screen = SystemInformation.VirtualScreen;
-		RawLayer* l;
+		RawLayer* layer;
 		Application.DoEvents();	// the closed menu's place painted again
 		using (Bitmap bm = new Bitmap(screen.Width, screen.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
 		    {
 			using (Graphics g = Graphics.FromImage(bm))
 			    g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
-			l = ImageDatabase.BitmapToLayer(bm, OrientationList.BOTTOM_LEFT, null);
+			layer = ImageDatabase.BitmapToLayer(bm, OrientationList.BOTTOM_LEFT, null);
 		    }
 		ImageViewer newviewer = createViewer();
-		newviewer.loadLayer(l, "Screen Capture");
+		newviewer.loadLayer(layer, "Screen Capture");
 		MakeFloater( newviewer );
 		newviewer.Focus();
 	    }
@@ -1853,12 +1853,12 @@ namespace light
 		    }
 	    }
 
-	void picker_Effects(ImagePicker sender, ImageTransform x)
+	void picker_Effects(ImagePicker sender, ImageTransform transform)
 	    {
 		ImageViewer viewer = findCurrentViewer();
 		if (viewer != null)
 		    {
-			viewer.Apply(x, true);
+			viewer.Apply(transform, true);
 			viewer.UpdateFormTitle();
 		    }
 	    }
@@ -1903,11 +1903,11 @@ namespace light
 
 	void effects_Click(object sender, EventArgs e)
 	    {
-		ImageTransform f = (ImageTransform)((ToolStripMenuItem)sender).Tag;
+		ImageTransform transform = (ImageTransform)((ToolStripMenuItem)sender).Tag;
 		ImageViewer viewer = findCurrentViewer();
 		if (viewer != null)
 		    {
-			viewer.Apply(f, true);
+			viewer.Apply(transform, true);
 			viewer.UpdateFormTitle();
 		    }
 	    }
@@ -2026,10 +2026,10 @@ namespace light
 
 	void Form1_DragDrop(object sender, System.Windows.Forms.DragEventArgs e)
 	    {
-		ImagePicker viewer = findCurrentPicker();
-		if (viewer != null)
+		ImagePicker picker = findCurrentPicker();
+		if (picker != null)
 		    {
-			viewer.DragDropImpl(e);
+			picker.DragDropImpl(e);
 		    }
 	    }
 
@@ -2120,23 +2120,23 @@ namespace light
 
 	void ImagePicker_GotFocus(object sender, EventArgs e)
 	    {
-		ImagePicker newviewer = sender as ImagePicker;
-		if (newviewer != null)
+		ImagePicker newpicker = sender as ImagePicker;
+		if (newpicker != null)
 		    {
-			ImagePicker[] vs = pickers_;
-			int sz = vs.Length;
-			if (sz > 0 && newviewer == vs[0])
+			ImagePicker[] ps = pickers_;
+			int sz = ps.Length;
+			if (sz > 0 && newpicker == ps[0])
 			    {
 				return;
 			    }
 
 			for (int i = 1; i < sz; ++i)
 			    {
-				if (vs[i] == newviewer)
+				if (ps[i] == newpicker)
 				    {
 					for (int j = i-1; j >= 0; --j)
-					    vs[j+1] = vs[j];
-					pickers_[0] = newviewer;
+					    ps[j+1] = ps[j];
+					pickers_[0] = newpicker;
 					break;
 				    }
 			    }
@@ -2272,10 +2272,10 @@ namespace light
 		    }
 		return s;
 	    }
-	public void SetBookmarks(string[] l)
+	public void SetBookmarks(string[] bookmarks)
 	    {
-		for (int i = 0; i < l.Length; ++i)
-		    AddBookmark( l[i] );
+		for (int i = 0; i < bookmarks.Length; ++i)
+		    AddBookmark( bookmarks[i] );
 	    }
 
 	public void ResetFonts()
@@ -2292,13 +2292,13 @@ namespace light
 	    }
 
 	[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-	protected override void Dispose(bool a)
+	protected override void Dispose(bool disposing)
 	    {
-		if (a)
+		if (disposing)
 		    {
 			try
 			    {
-				su();
+				disposeDatabaseAndTimer();
 			    }
 			finally
 			    {
