@@ -329,7 +329,7 @@ namespace light
 			i2.Checked = true;
 			i2.CheckState = CheckState.Checked;
 			i2.ShortcutKeys = Keys.F | Keys.Control;
-			i2.Tag = 0;
+			i2.Tag = (int)ResizeModeList.FitWindow;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -337,7 +337,7 @@ namespace light
 			i2.Text = "Fit Width";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 1;
+			i2.Tag = (int)ResizeModeList.FitWidth;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -345,7 +345,7 @@ namespace light
 			i2.Text = "Fit Height";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 2;
+			i2.Tag = (int)ResizeModeList.FitHeight;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -353,7 +353,7 @@ namespace light
 			i2.Text = "Fit Selection";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 3;
+			i2.Tag = (int)ResizeModeList.CropFit;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -361,7 +361,7 @@ namespace light
 			i2.Text = "100%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 4;
+			i2.Tag = (int)ResizeModeList.Zoom100;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -369,7 +369,7 @@ namespace light
 			i2.Text = "150%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 5;
+			i2.Tag = (int)ResizeModeList.Zoom150;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -377,7 +377,7 @@ namespace light
 			i2.Text = "200%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 6;
+			i2.Tag = (int)ResizeModeList.Zoom200;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -385,7 +385,7 @@ namespace light
 			i2.Text = "300%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 7;
+			i2.Tag = (int)ResizeModeList.Zoom300;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -393,7 +393,7 @@ namespace light
 			i2.Text = "500%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 8;
+			i2.Tag = (int)ResizeModeList.Zoom500;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -401,7 +401,7 @@ namespace light
 			i2.Text = "75%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 9;
+			i2.Tag = (int)ResizeModeList.Zoom75;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -409,7 +409,7 @@ namespace light
 			i2.Text = "50%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 10;
+			i2.Tag = (int)ResizeModeList.Zoom50;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -417,7 +417,7 @@ namespace light
 			i2.Text = "25%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 11;
+			i2.Tag = (int)ResizeModeList.Zoom25;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -442,7 +442,7 @@ namespace light
 			i2.Name = "customresizemenu";
 			i2.Text = "Custom";
 			i2.Enabled = false;
-			i2.Tag = 12;
+			i2.Tag = (int)ResizeModeList.FreeScale;
 			i.DropDownItems.Add(i2);
 		    }
 		    {
@@ -454,7 +454,7 @@ namespace light
 			i2.Checked = true;
 			i2.CheckState = CheckState.Checked;
 			i2.ShortcutKeys = Keys.D1 | Keys.Control;
-			i2.Tag = 0;
+			i2.Tag = (int)ScalingMethodList.Single;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -463,7 +463,7 @@ namespace light
 			i2.Click += new EventHandler(sample_Click);
 			i.DropDownItems.Add(i2);
 			i2.ShortcutKeys = Keys.D2 | Keys.Control;
-			i2.Tag = 1;
+			i2.Tag = (int)ScalingMethodList.Linear;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -472,7 +472,7 @@ namespace light
 			i2.Click += new EventHandler(sample_Click);
 			i.DropDownItems.Add(i2);
 			i2.ShortcutKeys = Keys.D3 | Keys.Control;
-			i2.Tag = 2;
+			i2.Tag = (int)ScalingMethodList.Quadratic;
 		    }
 
 		    resizemenus_ = new MyMenuItem[]
@@ -586,7 +586,7 @@ namespace light
 			i2.Name = "grabmodemenu";
 			i2.Text = "Grab Mode";
 			i2.Click += new EventHandler(mousemodemenu_Click);
-			i2.Tag = 0;
+			i2.Tag = (int)MouseModeList.MouseTransform;
 			i.DropDownItems.Add(i2);
 			i2.ShortcutKeys = Keys.G | Keys.Shift | Keys.Control;
 			i2.Checked = true;
