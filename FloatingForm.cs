@@ -19,7 +19,7 @@ internal class FloatingForm : FocusWatcher {
 		this.AutoValidate = AutoValidate.EnableAllowFocusChange;
 		this.SizeGripStyle = SizeGripStyle.Show;
 
-		Turds x = Turds.instance_;
+		Turds turds = Turds.instance_;
 
 		Text = grabbed.Name;
 
@@ -68,7 +68,7 @@ internal class FloatingForm : FocusWatcher {
 
 		MaximumSize = size;
 
-		Icon = x.appicon_ico;
+		Icon = turds.appicon_ico;
 
 		Point p0 = new Point(0, 0);
 
@@ -119,8 +119,8 @@ internal class FloatingForm : FocusWatcher {
 	{
 		if (!IsHandleCreated) return;	// closed before the timer fired
 		if (InvokeRequired) {
-			Object[] oa = new Object[]{o};
-			this.BeginInvoke(new ActivateInvokeEvent(ActivateInvoke), oa);
+			Object[] args = new Object[]{o};
+			this.BeginInvoke(new ActivateInvokeEvent(ActivateInvoke), args);
 		}
 		else {
 			Activate();

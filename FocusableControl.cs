@@ -14,7 +14,7 @@ public class KeyCommandArgs : IDisposable {
         handled_ = false;
     }
 
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);

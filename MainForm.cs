@@ -58,7 +58,7 @@ internal class MainForm : FocusWatcher {
 			 * handler.
 			 */
 			int value;
-			if ((value = (int) m.WParam) >= 32 && value <= 135) {
+			if ((value = (int) m.WParam) >= (int)Keys.Space && value <= (int)Keys.F24) {
 				KeyCommandArgs e = new KeyCommandArgs(value);
 				if (keyCommand_ != null)
 					keyCommand_(e);

@@ -18,7 +18,7 @@ public ColorSerializer()
     public Color getcolor() {
         return Color.FromArgb(r,g,b);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -45,7 +45,7 @@ public FontSerializer()
     public Font getfont() {
         return new Font(name,size,(FontStyle)style,GraphicsUnit.Point,((byte)(0)));
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -67,7 +67,7 @@ public PointSerializer()
         Point p = new Point(x,y);
         return p;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -89,7 +89,7 @@ public PointFSerializer()
         PointF p = new PointF(x,y);
         return p;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -111,7 +111,7 @@ public SizeSerializer()
         Size p = new Size(width,height);
         return p;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -133,7 +133,7 @@ public SizeFSerializer()
         SizeF p = new SizeF(width,height);
         return p;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -143,15 +143,15 @@ public SizeFSerializer()
 public class BoolSerializer : IDisposable {
     [XmlAttribute]
     public bool v;
-public BoolSerializer(bool a_v)
+public BoolSerializer(bool value)
 {
-    v = a_v;
+    v = value;
 }
 public BoolSerializer()
 {
     v = false;
 }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -161,15 +161,15 @@ public BoolSerializer()
 public class IntSerializer : IDisposable {
     [XmlAttribute]
     public int v;
-public IntSerializer(int a_v)
+public IntSerializer(int value)
 {
-    v = a_v;
+    v = value;
 }
 public IntSerializer()
 {
     v = 0;
 }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -179,15 +179,15 @@ public IntSerializer()
 public class StringSerializer : IDisposable {
     [XmlText]
     public string v;
-public StringSerializer(string a_v)
+public StringSerializer(string value)
 {
-    v = a_v;
+    v = value;
 }
 public StringSerializer()
 {
     v = "";
 }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -215,7 +215,7 @@ public RectFSerializer()
         RectangleF p = new RectangleF(x,y,width,height);
         return p;
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);

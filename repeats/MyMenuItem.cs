@@ -22,9 +22,9 @@ namespace light
 		}
 
 		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool a)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if(a)
+			if(disposing)
 				try
 				{
 				}
