@@ -15,9 +15,7 @@ public class FocusableControlSerializer : IDisposable {
 				new PointSerializer(location_);
 		}
 		set {
-			Point p = new Point(value.x, value.y);
-			
-			location_ = p;
+			location_ = new Point(value.x, value.y);
 		}
 	}
 
@@ -30,9 +28,7 @@ public class FocusableControlSerializer : IDisposable {
 				new SizeSerializer(size_);
 		}
 		set {
-			Size s = new Size(value.width, value.height);
-
-			size_ = s;
+			size_ = new Size(value.width, value.height);
 		}
 	}
 

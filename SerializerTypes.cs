@@ -64,8 +64,7 @@ public PointSerializer()
     y = 0; x = 0;
 }
     public Point getpoint() {
-        Point p = new Point(x,y);
-        return p;
+        return new Point(x,y);
     }
     protected virtual void Dispose(bool disposing) {
     }
@@ -86,8 +85,7 @@ public PointFSerializer()
     y = 0; x = 0;
 }
     public PointF getpoint() {
-        PointF p = new PointF(x,y);
-        return p;
+        return new PointF(x,y);
     }
     protected virtual void Dispose(bool disposing) {
     }
@@ -108,8 +106,7 @@ public SizeSerializer()
     height = 0; width = 0;
 }
     public Size getsize() {
-        Size p = new Size(width,height);
-        return p;
+        return new Size(width,height);
     }
     protected virtual void Dispose(bool disposing) {
     }
@@ -130,8 +127,7 @@ public SizeFSerializer()
     height = 0; width = 0;
 }
     public SizeF getsize() {
-        SizeF p = new SizeF(width,height);
-        return p;
+        return new SizeF(width,height);
     }
     protected virtual void Dispose(bool disposing) {
     }
@@ -212,8 +208,7 @@ public RectFSerializer()
     height = 0; width = 0; y = 0; x = 0;
 }
     public RectangleF getrect() {
-        RectangleF p = new RectangleF(x,y,width,height);
-        return p;
+        return new RectangleF(x,y,width,height);
     }
     protected virtual void Dispose(bool disposing) {
     }
