@@ -82,12 +82,12 @@ public FocusableControl(Control parent, string name)
 
     public void ReadSerializer(FocusableControlSerializer s,bool activate) {
 	    Size = s.size_;
-	    FloatingForm w = new FloatingForm(this,s.location_);
-	    w.Visible = true;
-	    w.Show();
+	    FloatingForm floater = new FloatingForm(this,s.location_);
+	    floater.Visible = true;
+	    floater.Show();
 		if(activate) {
-			w.activatetimer_ = new System.Threading.Timer(
-				w.ActivateInvoke,null,1000,System.Threading.Timeout.Infinite);
+			floater.activatetimer_ = new System.Threading.Timer(
+				floater.ActivateInvoke,null,1000,System.Threading.Timeout.Infinite);
 		}
     }
 
