@@ -37,8 +37,8 @@ namespace light
 		    }
 		else
 		    {
-			string dir_ = Directory.GetCurrentDirectory();
-			if (String.Equals(dir_, startDirectory_))
+			string dir = Directory.GetCurrentDirectory();
+			if (String.Equals(dir, startDirectory_))
 			    {
 				SaveState(statefilename);
 			    }
@@ -46,7 +46,7 @@ namespace light
 			    {
 				Directory.SetCurrentDirectory(startDirectory_);
 				SaveState(statefilename);
-				Directory.SetCurrentDirectory(dir_);
+				Directory.SetCurrentDirectory(dir);
 			    }
 		    }
 	    }
@@ -67,7 +67,7 @@ namespace light
 
 	protected MyMenuItem growmenu_, shrinkmenu_ ;
 
-	void su()
+	void disposeDatabaseAndTimer()
 	    {
 		ImageDatabase imageData = imageData_;
 		if (imageData != null)
@@ -79,7 +79,7 @@ namespace light
 		System.Threading.Timer timer = this.timer_;
 		if (timer != null)
 		    {
-			timer.Change(-1, -1);
+			timer.Change(Timeout.Infinite, Timeout.Infinite);
 			this.timer_.Dispose();
 			this.timer_ = null;
 		    }
@@ -88,7 +88,7 @@ namespace light
 
 	public Form1()
 	    {
-		bool f = false;
+		bool constructed = false;
 		try
 		    {
 			turds_ = new Turds();
@@ -113,11 +113,11 @@ namespace light
                                300 * 1000,
                                300 * 1000
                             );
-			f = true;
+			constructed = true;
 		    }
 		finally
 		    {
-			if (f == false)
+			if (constructed == false)
 			    base.Dispose(true);
 		    }
 	    }
@@ -329,7 +329,7 @@ namespace light
 			i2.Checked = true;
 			i2.CheckState = CheckState.Checked;
 			i2.ShortcutKeys = Keys.F | Keys.Control;
-			i2.Tag = 0;
+			i2.Tag = (int)ResizeModeList.FitWindow;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -337,7 +337,7 @@ namespace light
 			i2.Text = "Fit Width";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 1;
+			i2.Tag = (int)ResizeModeList.FitWidth;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -345,7 +345,7 @@ namespace light
 			i2.Text = "Fit Height";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 2;
+			i2.Tag = (int)ResizeModeList.FitHeight;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -353,7 +353,7 @@ namespace light
 			i2.Text = "Fit Selection";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 3;
+			i2.Tag = (int)ResizeModeList.CropFit;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -361,7 +361,7 @@ namespace light
 			i2.Text = "100%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 4;
+			i2.Tag = (int)ResizeModeList.Zoom100;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -369,7 +369,7 @@ namespace light
 			i2.Text = "150%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 5;
+			i2.Tag = (int)ResizeModeList.Zoom150;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -377,7 +377,7 @@ namespace light
 			i2.Text = "200%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 6;
+			i2.Tag = (int)ResizeModeList.Zoom200;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -385,7 +385,7 @@ namespace light
 			i2.Text = "300%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 7;
+			i2.Tag = (int)ResizeModeList.Zoom300;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -393,7 +393,7 @@ namespace light
 			i2.Text = "500%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 8;
+			i2.Tag = (int)ResizeModeList.Zoom500;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -401,7 +401,7 @@ namespace light
 			i2.Text = "75%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 9;
+			i2.Tag = (int)ResizeModeList.Zoom75;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -409,7 +409,7 @@ namespace light
 			i2.Text = "50%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 10;
+			i2.Tag = (int)ResizeModeList.Zoom50;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -417,7 +417,7 @@ namespace light
 			i2.Text = "25%";
 			i2.Click += new EventHandler(resize_Click);
 			i.DropDownItems.Add(i2);
-			i2.Tag = 11;
+			i2.Tag = (int)ResizeModeList.Zoom25;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -442,7 +442,7 @@ namespace light
 			i2.Name = "customresizemenu";
 			i2.Text = "Custom";
 			i2.Enabled = false;
-			i2.Tag = 12;
+			i2.Tag = (int)ResizeModeList.FreeScale;
 			i.DropDownItems.Add(i2);
 		    }
 		    {
@@ -454,7 +454,7 @@ namespace light
 			i2.Checked = true;
 			i2.CheckState = CheckState.Checked;
 			i2.ShortcutKeys = Keys.D1 | Keys.Control;
-			i2.Tag = 0;
+			i2.Tag = (int)ScalingMethodList.Single;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -463,7 +463,7 @@ namespace light
 			i2.Click += new EventHandler(sample_Click);
 			i.DropDownItems.Add(i2);
 			i2.ShortcutKeys = Keys.D2 | Keys.Control;
-			i2.Tag = 1;
+			i2.Tag = (int)ScalingMethodList.Linear;
 		    }
 		    {
 			MyMenuItem i2 = new MyMenuItem();
@@ -472,7 +472,7 @@ namespace light
 			i2.Click += new EventHandler(sample_Click);
 			i.DropDownItems.Add(i2);
 			i2.ShortcutKeys = Keys.D3 | Keys.Control;
-			i2.Tag = 2;
+			i2.Tag = (int)ScalingMethodList.Quadratic;
 		    }
 
 		    resizemenus_ = new MyMenuItem[]
@@ -586,7 +586,7 @@ namespace light
 			i2.Name = "grabmodemenu";
 			i2.Text = "Grab Mode";
 			i2.Click += new EventHandler(mousemodemenu_Click);
-			i2.Tag = 0;
+			i2.Tag = (int)MouseModeList.MouseTransform;
 			i.DropDownItems.Add(i2);
 			i2.ShortcutKeys = Keys.G | Keys.Shift | Keys.Control;
 			i2.Checked = true;
@@ -1710,16 +1710,16 @@ namespace light
 	unsafe void screencapmen_Click(object sender, EventArgs e)
 	    {
 		Rectangle screen = SystemInformation.VirtualScreen;
-		RawLayer* l;
+		RawLayer* layer;
 		Application.DoEvents();	// the closed menu's place painted again
 		using (Bitmap bm = new Bitmap(screen.Width, screen.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
 		    {
 			using (Graphics g = Graphics.FromImage(bm))
 			    g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
-			l = ImageDatabase.BitmapToLayer(bm, OrientationList.BOTTOM_LEFT, null);
+			layer = ImageDatabase.BitmapToLayer(bm, OrientationList.BOTTOM_LEFT, null);
 		    }
 		ImageViewer newviewer = createViewer();
-		newviewer.loadLayer(l, "Screen Capture");
+		newviewer.loadLayer(layer, "Screen Capture");
 		MakeFloater( newviewer );
 		newviewer.Focus();
 	    }
@@ -1853,12 +1853,12 @@ namespace light
 		    }
 	    }
 
-	void picker_Effects(ImagePicker sender, ImageTransform x)
+	void picker_Effects(ImagePicker sender, ImageTransform transform)
 	    {
 		ImageViewer viewer = findCurrentViewer();
 		if (viewer != null)
 		    {
-			viewer.Apply(x, true);
+			viewer.Apply(transform, true);
 			viewer.UpdateFormTitle();
 		    }
 	    }
@@ -1903,11 +1903,11 @@ namespace light
 
 	void effects_Click(object sender, EventArgs e)
 	    {
-		ImageTransform f = (ImageTransform)((ToolStripMenuItem)sender).Tag;
+		ImageTransform transform = (ImageTransform)((ToolStripMenuItem)sender).Tag;
 		ImageViewer viewer = findCurrentViewer();
 		if (viewer != null)
 		    {
-			viewer.Apply(f, true);
+			viewer.Apply(transform, true);
 			viewer.UpdateFormTitle();
 		    }
 	    }
@@ -2026,10 +2026,10 @@ namespace light
 
 	void Form1_DragDrop(object sender, System.Windows.Forms.DragEventArgs e)
 	    {
-		ImagePicker viewer = findCurrentPicker();
-		if (viewer != null)
+		ImagePicker picker = findCurrentPicker();
+		if (picker != null)
 		    {
-			viewer.DragDropImpl(e);
+			picker.DragDropImpl(e);
 		    }
 	    }
 
@@ -2120,23 +2120,23 @@ namespace light
 
 	void ImagePicker_GotFocus(object sender, EventArgs e)
 	    {
-		ImagePicker newviewer = sender as ImagePicker;
-		if (newviewer != null)
+		ImagePicker newpicker = sender as ImagePicker;
+		if (newpicker != null)
 		    {
-			ImagePicker[] vs = pickers_;
-			int sz = vs.Length;
-			if (sz > 0 && newviewer == vs[0])
+			ImagePicker[] ps = pickers_;
+			int sz = ps.Length;
+			if (sz > 0 && newpicker == ps[0])
 			    {
 				return;
 			    }
 
 			for (int i = 1; i < sz; ++i)
 			    {
-				if (vs[i] == newviewer)
+				if (ps[i] == newpicker)
 				    {
 					for (int j = i-1; j >= 0; --j)
-					    vs[j+1] = vs[j];
-					pickers_[0] = newviewer;
+					    ps[j+1] = ps[j];
+					pickers_[0] = newpicker;
 					break;
 				    }
 			    }
@@ -2272,10 +2272,10 @@ namespace light
 		    }
 		return s;
 	    }
-	public void SetBookmarks(string[] l)
+	public void SetBookmarks(string[] bookmarks)
 	    {
-		for (int i = 0; i < l.Length; ++i)
-		    AddBookmark( l[i] );
+		for (int i = 0; i < bookmarks.Length; ++i)
+		    AddBookmark( bookmarks[i] );
 	    }
 
 	public void ResetFonts()
@@ -2292,13 +2292,13 @@ namespace light
 	    }
 
 	[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-	protected override void Dispose(bool a)
+	protected override void Dispose(bool disposing)
 	    {
-		if (a)
+		if (disposing)
 		    {
 			try
 			    {
-				su();
+				disposeDatabaseAndTimer();
 			    }
 			finally
 			    {

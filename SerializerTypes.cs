@@ -18,7 +18,7 @@ public ColorSerializer()
     public Color getcolor() {
         return Color.FromArgb(r,g,b);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -45,7 +45,7 @@ public FontSerializer()
     public Font getfont() {
         return new Font(name,size,(FontStyle)style,GraphicsUnit.Point,((byte)(0)));
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -64,10 +64,9 @@ public PointSerializer()
     y = 0; x = 0;
 }
     public Point getpoint() {
-        Point p = new Point(x,y);
-        return p;
+        return new Point(x,y);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -86,10 +85,9 @@ public PointFSerializer()
     y = 0; x = 0;
 }
     public PointF getpoint() {
-        PointF p = new PointF(x,y);
-        return p;
+        return new PointF(x,y);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -108,10 +106,9 @@ public SizeSerializer()
     height = 0; width = 0;
 }
     public Size getsize() {
-        Size p = new Size(width,height);
-        return p;
+        return new Size(width,height);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -130,10 +127,9 @@ public SizeFSerializer()
     height = 0; width = 0;
 }
     public SizeF getsize() {
-        SizeF p = new SizeF(width,height);
-        return p;
+        return new SizeF(width,height);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -143,15 +139,15 @@ public SizeFSerializer()
 public class BoolSerializer : IDisposable {
     [XmlAttribute]
     public bool v;
-public BoolSerializer(bool a_v)
+public BoolSerializer(bool value)
 {
-    v = a_v;
+    v = value;
 }
 public BoolSerializer()
 {
     v = false;
 }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -161,15 +157,15 @@ public BoolSerializer()
 public class IntSerializer : IDisposable {
     [XmlAttribute]
     public int v;
-public IntSerializer(int a_v)
+public IntSerializer(int value)
 {
-    v = a_v;
+    v = value;
 }
 public IntSerializer()
 {
     v = 0;
 }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -179,15 +175,15 @@ public IntSerializer()
 public class StringSerializer : IDisposable {
     [XmlText]
     public string v;
-public StringSerializer(string a_v)
+public StringSerializer(string value)
 {
-    v = a_v;
+    v = value;
 }
 public StringSerializer()
 {
     v = "";
 }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
@@ -212,10 +208,9 @@ public RectFSerializer()
     height = 0; width = 0; y = 0; x = 0;
 }
     public RectangleF getrect() {
-        RectangleF p = new RectangleF(x,y,width,height);
-        return p;
+        return new RectangleF(x,y,width,height);
     }
-    protected virtual void Dispose(bool a) {
+    protected virtual void Dispose(bool disposing) {
     }
     public void Dispose() {
         Dispose(true);
