@@ -80,9 +80,9 @@ namespace light {
 
         private unsafe void HighestPriority(uint lineno) {
             uint i;
-            uint x;
+            uint priority;
             CacheLine line;
-            uint low = 0;
+            uint highest = 0;
             uint lowest = 0;
             bool empty = true;
             i = 0;
@@ -91,18 +91,18 @@ namespace light {
                     line = lines_[i];
                     if (line.filename_ != null) {
                         if (empty) {
-                            x = line.priority_;
-                            lowest = x;
-                            low = x;
+                            priority = line.priority_;
+                            lowest = priority;
+                            highest = priority;
                             empty = false;
                         }
                         else {
-                            x = line.priority_;
-                            if (x < lowest) {
-                                lowest = x;
+                            priority = line.priority_;
+                            if (priority < lowest) {
+                                lowest = priority;
                             }
-                            if (x > low) {
-                                low = x;
+                            if (priority > highest) {
+                                highest = priority;
                             }
                         }
                     }
@@ -116,7 +116,7 @@ namespace light {
                 do {
                     line = lines_[i];
                     if (i == lineno) {
-                        line.priority_ = low - lowest + 2;
+                        line.priority_ = highest - lowest + 2;
                     }
                     else if (line.filename_ != null) {
                         line.priority_ = 1 - lowest + line.priority_;
@@ -126,7 +126,7 @@ namespace light {
         }
 
         private unsafe string NormalizeFileName(string filename) {
-            string dir, nam;
+            string dir, name;
             int i, j;
             i = filename.Length;
             while (i > 0) {
@@ -138,7 +138,7 @@ namespace light {
             }
             if (i == 0) {
                 dir = "/";
-                nam = filename;
+                name = filename;
             }
             else {
                 if (i == 1) {
@@ -147,16 +147,16 @@ namespace light {
                 else {
                     dir = filename.Substring(0, i - 1);
                 }
-                nam = filename.Substring(i);
+                name = filename.Substring(i);
             }
             dir = NormalizeDirectory(dir);
             if (dir == null) {
                 return null;
             }
             if (dir[dir.Length - 1] == '/') {
-                return dir + nam;
+                return dir + name;
             }
-            return dir + "/" + nam;
+            return dir + "/" + name;
         }
 
         // A directory's one spelling: its full path, without a trailing "/"; null when it is not there.
@@ -784,8 +784,8 @@ namespace light {
 
         #region IDisposable Members
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a) {
-            if (a) {
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+            if (disposing) {
                 Cleanup();
             }
         }

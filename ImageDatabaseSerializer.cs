@@ -8,7 +8,7 @@ namespace light {
 
         #region IDisposable Members
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a) {
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
         }
 
         public void Dispose() {

@@ -51,29 +51,29 @@ public partial class ImageDatabase : System.Collections.Generic.Dictionary<strin
 	
 	void HighestPriority(uint lineno)
 	{
-		uint l2 = 0;
-		uint l1 = 0;
-		bool b = true;
+		uint lowest = 0;
+		uint highest = 0;
+		bool empty = true;
 		for (uint i = 0; i < NUM_CACHE_LINES; i++)
 		{
 			if (i == lineno) continue;
 			CacheLine line = lines_[i];
 			if (line.filename_ == null)
 			continue; 
-			if (b)
+			if (empty)
 			{
-				l1 = line.priority_;
-				l2 = l1;
-				b = false;
+				highest = line.priority_;
+				lowest = highest;
+				empty = false;
 				continue;
 			}
-			uint prio = line.priority_;
-			if (prio < l2)
-			l2 = prio;
-			if (prio > l1)
-			l1 = prio;
+			uint priority = line.priority_;
+			if (priority < lowest)
+			lowest = priority;
+			if (priority > highest)
+			highest = priority;
 		}
-		if (b)
+		if (empty)
 		{
 			lines_[lineno].priority_ = 1;
 			return;
@@ -82,9 +82,9 @@ public partial class ImageDatabase : System.Collections.Generic.Dictionary<strin
 		{
 			CacheLine line = lines_[i];
 			if (i == lineno)
-			line.priority_ = l1 - l2 + 2;
+			line.priority_ = highest - lowest + 2;
 			else if (line.filename_ != null)
-			line.priority_ += 1 - l2;
+			line.priority_ += 1 - lowest;
 		}
 	}
 	
@@ -150,21 +150,21 @@ public partial class ImageDatabase : System.Collections.Generic.Dictionary<strin
 	public void ReadSerializer(ImageDatabaseSerializer s, bool resetprops)
 	{
 		ImageFile[] files = s.files;
-		int l = 0;
+		int i = 0;
 		if (0 < files.Length)
 		{
 			do
 			{
 				if (resetprops)
 				{
-					this.AddToDatabase(files[l].fullname);
+					this.AddToDatabase(files[i].fullname);
 				}
 				else
 				{
-					this.AddToDatabase(files[l]);
+					this.AddToDatabase(files[i]);
 				}
-				l = l + 1;
-			} while (l < files.Length);
+				i = i + 1;
+			} while (i < files.Length);
 		}
 	}
 	
