@@ -226,14 +226,14 @@ namespace light
 			loadedFile();
 		}
 
-		unsafe public void Apply(ImageTransform x, bool recenter)
+		unsafe public void Apply(ImageTransform transform, bool recenter)
 		{
 			if (raw_ == null) {
 				return;
 			}
 
 			prepareUndo();			
-			RawLayer *l = x.perform(raw_);
+			RawLayer *l = transform.perform(raw_);
 			if (l != null)
 			{
 				if (l != raw_)
@@ -264,13 +264,13 @@ namespace light
 			}
 		}
 
-		unsafe public void CopyAndApply(ImageViewer src, ImageTransform x, bool recenter)
+		unsafe public void CopyAndApply(ImageViewer src, ImageTransform transform, bool recenter)
 		{
 			RawLayer *dstraw = src.raw_;
 			if (dstraw == null) return;
 
 			RawLayer *l;
-			if (x == null)
+			if (transform == null)
 			{
 				l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 				if (l != null) {
@@ -279,7 +279,7 @@ namespace light
 			}
 			else
 			{
-				l = x.perform(dstraw);
+				l = transform.perform(dstraw);
 			}
 
 			if (l != null)
@@ -312,13 +312,13 @@ namespace light
 			}
 		}
 
-		unsafe public RawLayer *ApplyAndReturn(ImageTransform x)
+		unsafe public RawLayer *ApplyAndReturn(ImageTransform transform)
 		{
 			RawLayer* l = raw_;
 			
 			if (l == null) return null;
 
-			RawLayer *t = x.perform(l);
+			RawLayer *t = transform.perform(l);
 			if (t == null || t != raw_) return t;
 			var s = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 			if (s != null) s = s->op_assign(t);
@@ -753,8 +753,7 @@ namespace light
 			float deltax = horiz / scale_.Width;
 			float vert = p.Y - halfH;
 			float deltay = vert / scale_.Height;
-			PointF result = new PointF(center_.X + deltax, center_.Y + deltay);
-			return result;
+			return new PointF(center_.X + deltax, center_.Y + deltay);
 		}
 
 		public Point LayerPointToClient(PointF p)
@@ -767,8 +766,7 @@ namespace light
 			float outfy = (float)Math.Floor(outy);
 			float horiz = p.X - center_.X;
 			float outx = scale_.Width * horiz + halfW;
-			Point result = new Point((int)(float)Math.Floor(outx), (int)outfy);
-			return result;
+			return new Point((int)(float)Math.Floor(outx), (int)outfy);
 		}
 
 		virtual public Size GetImageSize(ImageDatabase  imageData,
@@ -788,7 +786,7 @@ namespace light
 					return new Size((int)croprect_.Width, (int)croprect_.Height);
 				}
 			}
-			return new Size((int)layer->width_, (int)layer->height_);
+			return new Size(layer->width_, layer->height_);
 		}
 
 		virtual unsafe public void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB *target, bool flip, bool crop)
@@ -1004,14 +1002,14 @@ namespace light
 			fixCursor();
 		}
 
-		protected override void OnSizeChanged(EventArgs levent)
+		protected override void OnSizeChanged(EventArgs e)
 		{
 			deleteGraphics();
 			resetScale();
 			render();
 			UpdateFormTitle();
 			Invalidate();
-			base.OnSizeChanged(levent);
+			base.OnSizeChanged(e);
 		}
 
 		protected void ImageViewer_DragDrop(object sender, DragEventArgs e)
@@ -1387,16 +1385,16 @@ namespace light
 			}
 		}
 
-		protected void handleToolResult(int r)
+		protected void handleToolResult(int result)
 		{
-			if ((r & 1) != 0) {
+			if ((result & 1) != 0) {
 				paint();
 			}
-			if ((r & 2) != 0) {
+			if ((result & 2) != 0) {
 				render();
 			}
-			if ((r & 4) != 0) stats_ = null;
-			if ((r & 4) != 0 && !modified_) {
+			if ((result & 4) != 0) stats_ = null;
+			if ((result & 4) != 0 && !modified_) {
 				modified_ = true;
 				UpdateFormTitle();
 			}
@@ -1638,7 +1636,7 @@ namespace light
 
 			RawLayerPixel *pixel = l->target_;
 			double sum = 0, count = 0;
-			int width = (int)l->width_;
+			int width = l->width_;
 			int left = width / 4, right = left * 3;
 			int top = (int)((uint)l->height_ >> 2), bottom = top * 3;
 			if (top <= bottom)
