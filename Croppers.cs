@@ -16,10 +16,10 @@ namespace light
 
     public unsafe virtual RawLayer *perform(RawLayer *l)
     {
-      int w = l->width_, h = l->height_, m = w > h ? w : h;
-      if (m <= maxsize_)
+      int w = l->width_, h = l->height_, longest = w > h ? w : h;
+      if (longest <= maxsize_)
         return Module1.RawLayerInit((RawLayer *)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
-      return Scale(l, Math.Max(1, (int)((long)w * maxsize_ / m)), Math.Max(1, (int)((long)h * maxsize_ / m)));
+      return Scale(l, Math.Max(1, (int)((long)w * maxsize_ / longest)), Math.Max(1, (int)((long)h * maxsize_ / longest)));
     }
 
     /* A new layer with l scaled to width x height */

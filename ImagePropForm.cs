@@ -55,9 +55,9 @@ namespace light
                 return Module1.PropertyGetShort(props_, i).ToString();
             if (Module1.PropertyIsRational(props_, i))
             {
-                uint a, b;
-                Module1.PropertyGetRational(props_, i, &a, &b);
-                return p->type_ == 10 ? (int)a + "/" + (int)b : a + "/" + b;
+                uint numerator, denominator;
+                Module1.PropertyGetRational(props_, i, &numerator, &denominator);
+                return p->type_ == 10 ? (int)numerator + "/" + (int)denominator : numerator + "/" + denominator;
             }
             if (Module1.PropertyIsFloat(props_, i))
                 return Module1.PropertyGetFloat(props_, i).ToString();

@@ -266,8 +266,8 @@ namespace light
 
 		unsafe public void CopyAndApply(ImageViewer src, ImageTransform transform, bool recenter)
 		{
-			RawLayer *dstraw = src.raw_;
-			if (dstraw == null) return;
+			RawLayer *srcraw = src.raw_;
+			if (srcraw == null) return;
 
 			RawLayer *l;
 			if (transform == null)
@@ -279,7 +279,7 @@ namespace light
 			}
 			else
 			{
-				l = transform.perform(dstraw);
+				l = transform.perform(srcraw);
 			}
 
 			if (l != null)

@@ -55,7 +55,7 @@ namespace light
         public SizeFSerializer scale
         {
             get { return new SizeFSerializer(scale_); }
-            set { var v = value.getsize(); scale_ = v; }
+            set { scale_ = value.getsize(); }
         }
 
         [XmlIgnore]
@@ -68,13 +68,13 @@ namespace light
         public PointFSerializer center
         {
             get { return new PointFSerializer(center_); }
-            set { var v = value.getpoint(); center_ = v; }
+            set { center_ = value.getpoint(); }
         }
 
         public RectFSerializer croprect
         {
             get { return new RectFSerializer(croprect_); }
-            set { var v = value.getrect(); croprect_ = v; }
+            set { croprect_ = value.getrect(); }
         }
 
         [XmlIgnore]
@@ -85,9 +85,9 @@ namespace light
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected override void Dispose(bool b)
+        protected override void Dispose(bool disposing)
         {
-            if (b) try { } finally { base.Dispose(true); }
+            if (disposing) try { } finally { base.Dispose(true); }
             else base.Dispose(false);
         }
     }
