@@ -483,9 +483,9 @@ namespace light {
                         }
                         AddProperty(&layer->props_, (uint)p.Id, (ushort)p.Type, value);
                     }
-                    uint o = layer->props_.get(274);
-                    if (ImageViewer.fixOrientation_ && o >= 1 && o <= 8) {
-                        orient = (OrientationList)o;
+                    uint orientation = layer->props_.get(274);
+                    if (ImageViewer.fixOrientation_ && orientation >= 1 && orientation <= 8) {
+                        orient = (OrientationList)orientation;
                     }
                     BitmapToLayer(bm, orient, layer);
                     info.pixelformat = (int)bm.PixelFormat;
@@ -585,9 +585,9 @@ namespace light {
         // properties); then the database's record and cache follow the new file.
         public unsafe void SaveFile(ImageFile file, RawLayer* layer, int quality) {
             RawLayerProperties* props = &layer->props_;
-            RawLayerProperty* o = props->find(274);
-            if (ImageViewer.fixOrientation_ && o != null) {
-                Module1.PropertySetShort(props, (uint)(o - props->list_), 1);
+            RawLayerProperty* orientation = props->find(274);
+            if (ImageViewer.fixOrientation_ && orientation != null) {
+                Module1.PropertySetShort(props, (uint)(orientation - props->list_), 1);
             }
             string ext = Path.GetExtension(file.fullname).ToLowerInvariant();
             if (ext == ".nlt") {

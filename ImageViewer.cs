@@ -318,11 +318,11 @@ namespace light
 			
 			if (l == null) return null;
 
-			RawLayer *t = transform.perform(l);
-			if (t == null || t != raw_) return t;
-			var s = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-			if (s != null) s = s->op_assign(t);
-			return s;
+			RawLayer *result = transform.perform(l);
+			if (result == null || result != raw_) return result;
+			var copy = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			if (copy != null) copy = copy->op_assign(result);
+			return copy;
 		}
 
 		public void save()

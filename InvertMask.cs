@@ -12,10 +12,10 @@ namespace light
     public unsafe virtual RawLayer *perform(RawLayer *l)
     {
       UInt32 count = (UInt32)l->width_ * (UInt32)l->height_;
-      RawLayerPixel *c = l->target_;
-      for (UInt32 i = 0; i < count; i++, c++)
+      RawLayerPixel *pixel = l->target_;
+      for (UInt32 i = 0; i < count; i++, pixel++)
       {
-        c->alpha_ =(UInt16)(0xffff - c->alpha_);
+        pixel->alpha_ =(UInt16)(0xffff - pixel->alpha_);
       }
 
       return l;
