@@ -238,11 +238,11 @@ namespace light
 			{
 				if (l != raw_)
 				{
-					RawLayer *d = raw_;
-					if (d != null)
+					RawLayer *old = raw_;
+					if (old != null)
 					{
-						Module1.RawLayerRelease(d);
-						Module1.delete(d);
+						Module1.RawLayerRelease(old);
+						Module1.delete(old);
 					}
 
 					raw_ = l;
@@ -284,12 +284,12 @@ namespace light
 
 			if (l != null)
 			{
-				RawLayer *d = raw_;
-				if (l != d)
+				RawLayer *old = raw_;
+				if (l != old)
 				{
-					if (d != null) {
-						Module1.RawLayerRelease(d);
-						Module1.delete(d);
+					if (old != null) {
+						Module1.RawLayerRelease(old);
+						Module1.delete(old);
 					}
 					raw_ = l;
 				}
@@ -464,11 +464,11 @@ namespace light
 		{
 			RawLayer *l = raw_;
 			if (l == null) return;
-			RawLayer *d = undo2_;
-			if (d != null)
+			RawLayer *old = undo2_;
+			if (old != null)
 			{
-				Module1.RawLayerRelease(d);
-				Module1.delete(d);
+				Module1.RawLayerRelease(old);
+				Module1.delete(old);
 			}
 			undo2_ = undo1_;
 			undo1_ = undo0_;
@@ -487,9 +487,9 @@ namespace light
 						MessageBoxDefaultButton.Button1);
 				return;
 			}
-			RawLayer *d = raw_;
-			Module1.RawLayerRelease(d);
-			Module1.delete(d);
+			RawLayer *old = raw_;
+			Module1.RawLayerRelease(old);
+			Module1.delete(old);
 
 			raw_ = undo0_;
 			undo0_ = undo1_;
