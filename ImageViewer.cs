@@ -226,23 +226,23 @@ namespace light
 			loadedFile();
 		}
 
-		unsafe public void Apply(ImageTransform x, bool recenter)
+		unsafe public void Apply(ImageTransform transform, bool recenter)
 		{
 			if (raw_ == null) {
 				return;
 			}
 
 			prepareUndo();			
-			RawLayer *l = x.perform(raw_);
+			RawLayer *l = transform.perform(raw_);
 			if (l != null)
 			{
 				if (l != raw_)
 				{
-					RawLayer *d = raw_;
-					if (d != null)
+					RawLayer *old = raw_;
+					if (old != null)
 					{
-						Module1.RawLayerRelease(d);
-						Module1.delete(d);
+						Module1.RawLayerRelease(old);
+						Module1.delete(old);
 					}
 
 					raw_ = l;
@@ -264,13 +264,13 @@ namespace light
 			}
 		}
 
-		unsafe public void CopyAndApply(ImageViewer src, ImageTransform x, bool recenter)
+		unsafe public void CopyAndApply(ImageViewer src, ImageTransform transform, bool recenter)
 		{
-			RawLayer *dstraw = src.raw_;
-			if (dstraw == null) return;
+			RawLayer *srcraw = src.raw_;
+			if (srcraw == null) return;
 
 			RawLayer *l;
-			if (x == null)
+			if (transform == null)
 			{
 				l = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
 				if (l != null) {
@@ -279,17 +279,17 @@ namespace light
 			}
 			else
 			{
-				l = x.perform(dstraw);
+				l = transform.perform(srcraw);
 			}
 
 			if (l != null)
 			{
-				RawLayer *d = raw_;
-				if (l != d)
+				RawLayer *old = raw_;
+				if (l != old)
 				{
-					if (d != null) {
-						Module1.RawLayerRelease(d);
-						Module1.delete(d);
+					if (old != null) {
+						Module1.RawLayerRelease(old);
+						Module1.delete(old);
 					}
 					raw_ = l;
 				}
@@ -312,17 +312,17 @@ namespace light
 			}
 		}
 
-		unsafe public RawLayer *ApplyAndReturn(ImageTransform x)
+		unsafe public RawLayer *ApplyAndReturn(ImageTransform transform)
 		{
 			RawLayer* l = raw_;
 			
 			if (l == null) return null;
 
-			RawLayer *t = x.perform(l);
-			if (t == null || t != raw_) return t;
-			var s = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
-			if (s != null) s = s->op_assign(t);
-			return s;
+			RawLayer *result = transform.perform(l);
+			if (result == null || result != raw_) return result;
+			var copy = Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)));
+			if (copy != null) copy = copy->op_assign(result);
+			return copy;
 		}
 
 		public void save()
@@ -464,11 +464,11 @@ namespace light
 		{
 			RawLayer *l = raw_;
 			if (l == null) return;
-			RawLayer *d = undo2_;
-			if (d != null)
+			RawLayer *old = undo2_;
+			if (old != null)
 			{
-				Module1.RawLayerRelease(d);
-				Module1.delete(d);
+				Module1.RawLayerRelease(old);
+				Module1.delete(old);
 			}
 			undo2_ = undo1_;
 			undo1_ = undo0_;
@@ -487,9 +487,9 @@ namespace light
 						MessageBoxDefaultButton.Button1);
 				return;
 			}
-			RawLayer *d = raw_;
-			Module1.RawLayerRelease(d);
-			Module1.delete(d);
+			RawLayer *old = raw_;
+			Module1.RawLayerRelease(old);
+			Module1.delete(old);
 
 			raw_ = undo0_;
 			undo0_ = undo1_;
@@ -753,8 +753,7 @@ namespace light
 			float deltax = horiz / scale_.Width;
 			float vert = p.Y - halfH;
 			float deltay = vert / scale_.Height;
-			PointF result = new PointF(center_.X + deltax, center_.Y + deltay);
-			return result;
+			return new PointF(center_.X + deltax, center_.Y + deltay);
 		}
 
 		public Point LayerPointToClient(PointF p)
@@ -767,8 +766,7 @@ namespace light
 			float outfy = (float)Math.Floor(outy);
 			float horiz = p.X - center_.X;
 			float outx = scale_.Width * horiz + halfW;
-			Point result = new Point((int)(float)Math.Floor(outx), (int)outfy);
-			return result;
+			return new Point((int)(float)Math.Floor(outx), (int)outfy);
 		}
 
 		virtual public Size GetImageSize(ImageDatabase  imageData,
@@ -788,7 +786,7 @@ namespace light
 					return new Size((int)croprect_.Width, (int)croprect_.Height);
 				}
 			}
-			return new Size((int)layer->width_, (int)layer->height_);
+			return new Size(layer->width_, layer->height_);
 		}
 
 		virtual unsafe public void RenderImage(ImageDatabase imageData, PixelTarget24bppRGB *target, bool flip, bool crop)
@@ -1004,14 +1002,14 @@ namespace light
 			fixCursor();
 		}
 
-		protected override void OnSizeChanged(EventArgs levent)
+		protected override void OnSizeChanged(EventArgs e)
 		{
 			deleteGraphics();
 			resetScale();
 			render();
 			UpdateFormTitle();
 			Invalidate();
-			base.OnSizeChanged(levent);
+			base.OnSizeChanged(e);
 		}
 
 		protected void ImageViewer_DragDrop(object sender, DragEventArgs e)
@@ -1387,16 +1385,16 @@ namespace light
 			}
 		}
 
-		protected void handleToolResult(int r)
+		protected void handleToolResult(int result)
 		{
-			if ((r & 1) != 0) {
+			if ((result & 1) != 0) {
 				paint();
 			}
-			if ((r & 2) != 0) {
+			if ((result & 2) != 0) {
 				render();
 			}
-			if ((r & 4) != 0) stats_ = null;
-			if ((r & 4) != 0 && !modified_) {
+			if ((result & 4) != 0) stats_ = null;
+			if ((result & 4) != 0 && !modified_) {
 				modified_ = true;
 				UpdateFormTitle();
 			}
@@ -1638,7 +1636,7 @@ namespace light
 
 			RawLayerPixel *pixel = l->target_;
 			double sum = 0, count = 0;
-			int width = (int)l->width_;
+			int width = l->width_;
 			int left = width / 4, right = left * 3;
 			int top = (int)((uint)l->height_ >> 2), bottom = top * 3;
 			if (top <= bottom)
