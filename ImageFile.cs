@@ -1060,7 +1060,7 @@ namespace light
         [XmlIgnore]
         public string Name
         {
-            get { return this[1].ToString(); }
+            get { return this[PROPNUM_Name].ToString(); }
         }
 
         /// <summary>
@@ -1069,7 +1069,7 @@ namespace light
         [XmlIgnore]
         public string Directory
         {
-            get { return this[2].ToString(); }
+            get { return this[PROPNUM_Directory].ToString(); }
         }
 
         /// <summary>

@@ -67,9 +67,9 @@ namespace light {
 		linedict_ = new Dictionary<String, ImagePickerLine>();
 		primarySelect_ = null;
 
-		displayOrder_ = new int[] { 1, 2, 7, 6 };
+		displayOrder_ = new int[] { ImageFile.PROPNUM_Name, ImageFile.PROPNUM_Directory, ImageFile.PROPNUM_length, ImageFile.PROPNUM_writetime };
 		displayWidths_ = new int[] { 150, 300, 130, 240 };
-		sortOrder_ = new int[] { 2, 1 };
+		sortOrder_ = new int[] { ImageFile.PROPNUM_Directory, ImageFile.PROPNUM_Name };
 
 		InitializeComponent();
 
@@ -471,12 +471,12 @@ namespace light {
 
 	public void MoveFileTo(ImagePickerLine f, String dirname) {
 		ImageFile fil = f.file_;
-		if (!String.Equals(dirname, fil[2].ToString()))
+		if (!String.Equals(dirname, fil[ImageFile.PROPNUM_Directory].ToString()))
 		{
 			String oldname, newname;
 			oldname = fil.fullname;
 			String basename;
-			basename = fil[1].ToString();
+			basename = fil[ImageFile.PROPNUM_Name].ToString();
 			newname = ChooseNewFileName(dirname, basename);
 			SystemException x = null;
 			try {
@@ -516,7 +516,7 @@ namespace light {
 	// Copies the line's file into dirname; the copy joins the list.
 	ImagePickerLine CopyFileTo(ImagePickerLine line, String dirname) {
 		String oldname = line.file_.fullname;
-		String newname = ChooseNewFileName(dirname, line.file_[1].ToString());
+		String newname = ChooseNewFileName(dirname, line.file_[ImageFile.PROPNUM_Name].ToString());
 		try {
 			File.Copy(oldname, newname);
 		} catch (SystemException x) {
@@ -729,7 +729,7 @@ namespace light {
 
 	public override string GetFormTitle() {
 	    ImagePickerLine lp = this.primarySelect_;
-	    if (lp != null) return lp.file_[1].ToString();
+	    if (lp != null) return lp.file_[ImageFile.PROPNUM_Name].ToString();
 	    return "Image Picker";
 	}
 
@@ -864,7 +864,7 @@ namespace light {
 		case (int)Keys.D5:
 	        case (int)Keys.N:
 		    int propnum;
-		    if (e.key_ == (int)Keys.N) propnum = 1;
+		    if (e.key_ == (int)Keys.N) propnum = ImageFile.PROPNUM_Name;
 		    else                       propnum = e.key_ - 35;
 		    this.keySetProp(propnum);
 		    e.handled_ = true;
