@@ -292,10 +292,8 @@ namespace light {
 		Rectangle v = new Rectangle();
 		v.X = this.vscroll_.Width + 2;
 		v.Y = this.Font.Height + 4;
-		int wid = -2 - v.X;
-		v.Width = this.Width + wid;
-		int hei = -2 - this.hscroll_.Height - v.Y;
-		v.Height = this.Height + hei;
+		v.Width = this.Width - 2 - v.X;
+		v.Height = this.Height - 2 - this.hscroll_.Height - v.Y;
 		return v;
 	    }
 	}
@@ -742,8 +740,7 @@ namespace light {
 	
 	public void DeleteDuplicates() {
 	    int nvalid = 0;
-	    int cnt = this.count_;
-	    DuplicateFinder[] arr = new DuplicateFinder[cnt];
+	    DuplicateFinder[] arr = new DuplicateFinder[this.count_];
 	    for (int i = 0; i != this.count_; i++) {
 		ImageFile f = this.lines_[i].file_;
 		if (!f.trashed && !f.bad) {
@@ -967,8 +964,7 @@ namespace light {
 			ImagePickerSortSerializer c;
 			sorts[i] = c = new ImagePickerSortSerializer();
 			c.propnum = sortOrder_[i] & ~REVERSED_FLAG;
- 			int z = (sortOrder_[i] >> 16) & 1;
-			c.reverse = z != 0;
+			c.reverse = (sortOrder_[i] & REVERSED_FLAG) != 0;
 		}
 		s.sorts = sorts;
 		int cnt = this.count_;

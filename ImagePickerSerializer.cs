@@ -78,7 +78,7 @@ namespace light
 		[XmlIgnore]
 		public bool selectSpecified
 		{
-			get { return (Convert.ToBoolean(select != 0)); }
+			get { return select != 0; }
 			set { }
 		}
 
