@@ -467,14 +467,14 @@ namespace light {
 	    this.Invalidate();
 	}
 
-	public void MoveFileTo(ImagePickerLine f, String dirname) {
-		ImageFile fil = f.file_;
-		if (!String.Equals(dirname, fil[ImageFile.PROPNUM_Directory].ToString()))
+	public void MoveFileTo(ImagePickerLine line, String dirname) {
+		ImageFile file = line.file_;
+		if (!String.Equals(dirname, file[ImageFile.PROPNUM_Directory].ToString()))
 		{
 			String oldname, newname;
-			oldname = fil.fullname;
+			oldname = file.fullname;
 			String basename;
-			basename = fil[ImageFile.PROPNUM_Name].ToString();
+			basename = file[ImageFile.PROPNUM_Name].ToString();
 			newname = ChooseNewFileName(dirname, basename);
 			SystemException x = null;
 			try {
@@ -490,17 +490,17 @@ namespace light {
 				    MessageBoxDefaultButton.Button1);
 				return;
 			}
-			fil.fullname = newname;
+			file.fullname = newname;
 			if (this.linedict_.ContainsKey(oldname)) {
 			    this.linedict_.Remove(oldname);
 			}
-			this.linedict_[newname] = f;
-			f.dispcache_ = null;
-			f.sortcache_ = null;
-			this.imageData_.FileRenamed(oldname, fil);
+			this.linedict_[newname] = line;
+			line.dispcache_ = null;
+			line.sortcache_ = null;
+			this.imageData_.FileRenamed(oldname, file);
 			if (ImageFile.updateHandler_ != null) {
 				ImageFile.updateHandler_.UpdateNotify(
-				    fil, false);
+				    file, false);
 			}
 		}
 	}
@@ -686,12 +686,12 @@ namespace light {
 	    ImageFile f2 = l2.file_;
 	    if (f1 == f2) return 0;
 	    if (this.randomized_) {
-		int ch1 = f1.GetRandomKey(this.randomkey_);
-		int ch2 = f2.GetRandomKey(this.randomkey_);
-		if (ch1 == ch2) return String.Compare(f1.fullname,
+		int key1 = f1.GetRandomKey(this.randomkey_);
+		int key2 = f2.GetRandomKey(this.randomkey_);
+		if (key1 == key2) return String.Compare(f1.fullname,
 						      f2.fullname);
 		int ret = -1;
-		if (ch1 >= ch2) ret = -ret;
+		if (key1 >= key2) ret = -ret;
 		return ret;
 	    }
 	    IComparable[] cache1 = l1.sortcache_;
@@ -740,19 +740,19 @@ namespace light {
 	
 	public void DeleteDuplicates() {
 	    int nvalid = 0;
-	    DuplicateFinder[] arr = new DuplicateFinder[this.count_];
+	    DuplicateFinder[] finders = new DuplicateFinder[this.count_];
 	    for (int i = 0; i != this.count_; i++) {
 		ImageFile f = this.lines_[i].file_;
 		if (!f.trashed && !f.bad) {
-		    arr[nvalid] = new DuplicateFinder(f);
+		    finders[nvalid] = new DuplicateFinder(f);
 		    nvalid++;
 		}
 	    }
 	    if (nvalid >= 2) {
-		Array.Sort(arr, 0, nvalid);
-		DuplicateFinder df1 = arr[0];
+		Array.Sort(finders, 0, nvalid);
+		DuplicateFinder df1 = finders[0];
 		for (int i = 1; i < nvalid; i++) {
-		    DuplicateFinder df2 = arr[i];
+		    DuplicateFinder df2 = finders[i];
 		    if (df1.CompareTo(df2) == 0) {
 			if (df1.IsBetterThen(df2)) {
 			    df2.f_.trashed = true;
@@ -902,8 +902,8 @@ namespace light {
 		this.sortOrder_ = so;
 		for (int i = 0; i != so.Length; i++) {
 		    ImagePickerSortSerializer c = sorters[i];
-		    int f = c.reverse ? REVERSED_FLAG : 0;
-		    so [i] = c.propnum | f;
+		    int flag = c.reverse ? REVERSED_FLAG : 0;
+		    so [i] = c.propnum | flag;
 		}
 		this.lines_ = new ImagePickerLine[s.lines.Length + 4];
 		this.count_ = 0;
@@ -915,20 +915,20 @@ namespace light {
 		    ImageFile f = this.imageData_.AddToDatabase(c.file);
 		    if (f != null && !this.linedict_.ContainsKey(f.fullname)) {
 			ImagePickerLine l = new ImagePickerLine(f);
-			SelectionState b = SelectionState.None;
+			SelectionState state = SelectionState.None;
 			switch (c.select) {
 			case 1:
-			    b = SelectionState.Primary;
+			    state = SelectionState.Primary;
 			    break;
 			case 2:
-			    b = SelectionState.Secondary;
+			    state = SelectionState.Secondary;
 			    break;
 			}
-			l.select_ = b;
-			if (b == SelectionState.Primary) {
+			l.select_ = state;
+			if (state == SelectionState.Primary) {
 			    primary = l;
 			} else
-			if (b == SelectionState.Secondary) {
+			if (state == SelectionState.Secondary) {
 			    l.next_ = secondary;
 			    secondary = l;
 			}
@@ -970,15 +970,15 @@ namespace light {
 		int cnt = this.count_;
 		ImagePickerLineSerializer[] lines =
 				new ImagePickerLineSerializer[cnt];
-		int cc = 0;
+		int n = 0;
 		for (int i = 0; i < count_; i++) {
-			ImagePickerLine x;
-			x = lines_[i];
-			if (x.file_.bad) continue;
+			ImagePickerLine line;
+			line = lines_[i];
+			if (line.file_.bad) continue;
 			ImagePickerLineSerializer c;
-			lines[cc++] = c = new ImagePickerLineSerializer();
-			c.file = x.file_.fullname;
-			switch (x.select_) {
+			lines[n++] = c = new ImagePickerLineSerializer();
+			c.file = line.file_.fullname;
+			switch (line.select_) {
 			case SelectionState.None:
 				c.select = 0;
 				break;
@@ -990,7 +990,7 @@ namespace light {
 				break;
 			}
 		}
-		if (cc < lines.Length) Array.Resize(ref lines, cc);
+		if (n < lines.Length) Array.Resize(ref lines, n);
 		s.lines = lines;
 	}
 
