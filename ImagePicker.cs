@@ -460,8 +460,8 @@ namespace light {
 	    }
 	    this.clearSelections();
 	    for (int i = selection.Length - 1; i >= 0; i--) {
-		ImagePickerLine nl = this.CopyFileTo(selection[i], dirname);
-		if (nl != null) this.primarySelection(nl);
+		ImagePickerLine copy = this.CopyFileTo(selection[i], dirname);
+		if (copy != null) this.primarySelection(copy);
 	    }
 	    this.needsort_ = true;
 	    this.Invalidate();
@@ -726,8 +726,8 @@ namespace light {
 	}
 
 	public override string GetFormTitle() {
-	    ImagePickerLine lp = this.primarySelect_;
-	    if (lp != null) return lp.file_[ImageFile.PROPNUM_Name].ToString();
+	    ImagePickerLine primary = this.primarySelect_;
+	    if (primary != null) return primary.file_[ImageFile.PROPNUM_Name].ToString();
 	    return "Image Picker";
 	}
 
@@ -1318,51 +1318,51 @@ namespace light {
 		ImagePickerLine lp = this.primarySelect_;
 		if (lp != null) {
 			do {
-				ImagePickerLine nl = lp.next_;
+				ImagePickerLine next = lp.next_;
 				lp.next_ = null;
 				lp.select_ = SelectionState.None;
-				lp = nl;
+				lp = next;
 			} while (lp != null);
 			this.primarySelect_ = null;
 		}
 	}
 
 	private ImagePickerLine[] getAllSelections() {
-		ImagePickerLine np = this.primarySelect_;
+		ImagePickerLine first = this.primarySelect_;
 		ImagePickerLine p;
 		int i = 0;
 		int j;
 		ImagePickerLine[] lines;
-		for (p = np; p != null; p = p.next_) i++;
+		for (p = first; p != null; p = p.next_) i++;
 		lines = new ImagePickerLine[i];
-		for (j = 0, p = np; p != null; p = p.next_) lines[j++] = p;
+		for (j = 0, p = first; p != null; p = p.next_) lines[j++] = p;
 		return lines;
 	}
 
 	private void primarySelection(ImagePickerLine l) {
 		if (l.select_ != SelectionState.Primary) {
 		    if (l.select_ == SelectionState.Secondary) {
-		    	ImagePickerLine lpp;
-		    	for (lpp = this.primarySelect_;
-			     lpp != null;
-			     lpp = lpp.next_)
+		    	ImagePickerLine prev;
+		    	for (prev = this.primarySelect_;
+			     prev != null;
+			     prev = prev.next_)
 		    	{
-				if (lpp.next_ == l) lpp.next_ = l.next_;
+				if (prev.next_ == l) prev.next_ = l.next_;
 		        }
 		    }
-		    ImagePickerLine pn = this.primarySelect_;
-		    if (pn != null) {
-		        pn.select_ = SelectionState.Secondary;
+		    ImagePickerLine oldPrimary = this.primarySelect_;
+		    if (oldPrimary != null) {
+		        oldPrimary.select_ = SelectionState.Secondary;
 		        l.next_ = this.primarySelect_;
 		    } else {
 		        l.next_ = null;
 		    }
 		    this.primarySelect_ = l;
 		    l.select_ = SelectionState.Primary;
-		    SelectionChangedEventHandler sc;
-		    sc = this.selectionChanged_;
-		    if (sc != null) {
-			sc(this);
+		    SelectionChangedEventHandler handler;
+		    handler = this.selectionChanged_;
+		    if (handler != null) {
+			handler(this);
 			this.UpdateFormTitle();
 		    }
 		}
@@ -1684,24 +1684,24 @@ namespace light {
 		Keys modifier;
 		int j;
 		modifier = Control.ModifierKeys;
-		ImagePickerLine f;
+		ImagePickerLine primary;
 		if (modifier == Keys.Shift && 
-		    (f = this.primarySelect_) != null)
+		    (primary = this.primarySelect_) != null)
 		{
-		    int fi = f.index_;
-		    SelectionChangedEventHandler sc;
-		    sc = this.selectionChanged_;
+		    int primaryIndex = primary.index_;
+		    SelectionChangedEventHandler handler;
+		    handler = this.selectionChanged_;
 		    this.selectionChanged_ = null;
-		    if (fi < i) {
-			for (j = fi + 1; j <= i; j++)
+		    if (primaryIndex < i) {
+			for (j = primaryIndex + 1; j <= i; j++)
 			    this.primarySelection(this.lines_[j]);
 		    } else
-		    if (fi > i) {
-			for (j = fi - 1; j >= i; j--)
+		    if (primaryIndex > i) {
+			for (j = primaryIndex - 1; j >= i; j--)
 			    this.primarySelection(this.lines_[j]);
 		    }
-		    this.selectionChanged_ = sc;
-		    if (sc != null) sc(this);
+		    this.selectionChanged_ = handler;
+		    if (handler != null) handler(this);
 		} else {
 		    if (modifier != Keys.Control)
 			this.clearSelections();
@@ -1731,10 +1731,10 @@ namespace light {
 		for (i = 0; i != selections.Length; i++) {
 			names[i] = selections[i].file_.fullname;
 		}
-		DataObject d = new DataObject(DataFormats.FileDrop, names);
-		const DragDropEffects en = DragDropEffects.Copy
+		DataObject data = new DataObject(DataFormats.FileDrop, names);
+		const DragDropEffects effects = DragDropEffects.Copy
 					 | DragDropEffects.Link;
-		this.DoDragDrop(d, en);
+		this.DoDragDrop(data, effects);
 		this.mousemode_ = PickerMouseMode.None;
 		this.continuePreview(x, y);
 	    }
@@ -1866,10 +1866,10 @@ namespace light {
 
 	private void keyUp() {
 		ImagePickerLine[] prefetch = new ImagePickerLine[4];
-		ImagePickerLine pv = this.primarySelect_;
-		if (pv == null) return;
+		ImagePickerLine primary = this.primarySelect_;
+		if (primary == null) return;
 		int fetch = 0;
-		int i = pv.index_ - 1;
+		int i = primary.index_ - 1;
 		if (i >= 0) {
 			do {
 				ImagePickerLine l;
@@ -1930,15 +1930,15 @@ namespace light {
 		}
 
 
-		ImagePickerLine[] l = new ImagePickerLine[4];
+		ImagePickerLine[] prefetch = new ImagePickerLine[4];
 		int fetch = 0;
 		i = this.primarySelect_.index_ + 1;
 		if (i < this.count_) {
 			do {
-				ImagePickerLine l0;
-				l0 = this.lines_[i];
-				if (!l0.file_.trashed) {
-					l[fetch++] = l0;
+				ImagePickerLine l;
+				l = this.lines_[i];
+				if (!l.file_.trashed) {
+					prefetch[fetch++] = l;
 					if (fetch == 4) break;
 				}
 				if (++i >= this.count_) break;
@@ -1946,13 +1946,13 @@ namespace light {
 		}
 
 		for (j = fetch - 1; j > 0; j--) {
-			imageData_.PreloadFile(l[j].file_);
+			imageData_.PreloadFile(prefetch[j].file_);
 		}
 		if (fetch > 0) {
 			this.needscroll_ = true;
 			if (Control.ModifierKeys != Keys.Shift)
 				this.clearSelections();
-			this.primarySelection(l[0]);
+			this.primarySelection(prefetch[0]);
 			this.paint();
 		} else if (isdelete) {
 			this.paint();
