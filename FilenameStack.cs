@@ -29,8 +29,8 @@ namespace light {
             return stack_[stacklen_ = n];
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a) {
-            if (a) {
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+            if (disposing) {
                 Cleanup();
             }
         }

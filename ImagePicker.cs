@@ -754,7 +754,7 @@ namespace light {
 		for (int i = 1; i < nvalid; i++) {
 		    DuplicateFinder df2 = finders[i];
 		    if (df1.CompareTo(df2) == 0) {
-			if (df1.IsBetterThen(df2)) {
+			if (df1.IsBetterThan(df2)) {
 			    df2.f_.trashed = true;
 			} else {
 			    df1.f_.trashed = true;
@@ -1094,9 +1094,9 @@ namespace light {
 	}
 
 	private void paint() {
-	    BufferedGraphics dd = this.doublebuf_;
-	    if (dd == null) return;
-	    Graphics g = dd.Graphics;
+	    BufferedGraphics buffer = this.doublebuf_;
+	    if (buffer == null) return;
+	    Graphics g = buffer.Graphics;
 	    Rectangle r = this.ContentRectangle;
 	    int fonth = this.Font.Height;
 	    int lineh = fonth + 2;
@@ -1206,18 +1206,18 @@ namespace light {
 	    // paint columns.
 
 	    int y = r.Y;
-	    int dy = r.Y + r.Height;
+	    int bottomy = r.Y + r.Height;
 	    for (int index = this.vscroll_.Value;
 		 index < this.count_;
 		 index++)
 	    {
-		if (y >= dy) break;
+		if (y >= bottomy) break;
 		this.paintRow(index);
 		y += lineh;
 	    }
-	    if (y < dy) {
+	    if (y < bottomy) {
 		Rectangle bottom = new Rectangle(r.X, y,
-						 r.Width, dy - y);
+						 r.Width, bottomy - y);
 		g.FillRectangle(this.bgbrush_, bottom);
 	    }
 	    this.paintBorder();
@@ -1649,10 +1649,10 @@ namespace light {
 		if (cr.Contains(x, y))
 			return PickerMouseMode.Select1;
 		int celly = this.Font.Height;
-		Rectangle r;
-		r = new Rectangle(cr.X, cr.Y - celly - 2,
+		Rectangle header;
+		header = new Rectangle(cr.X, cr.Y - celly - 2,
 						cr.Width, celly + 2);
-		if (r.Contains(x, y)) {
+		if (header.Contains(x, y)) {
 			int cx, i;
 			int diff;
 			cx = cr.X - this.hscroll_.Value;
@@ -1756,15 +1756,15 @@ namespace light {
 		}
 		int startpos = r.X - this.hscroll_.Value;
 		int i;
-		int c = this.mousecolumn_;
-		for (i = 0; i < c; i++) {
+		int column = this.mousecolumn_;
+		for (i = 0; i < column; i++) {
 			startpos += this.displayWidths_[i] + 1;
 		}
 		int wid = x - startpos;
 		if (wid < 12) wid = 12;
-		int[] dw = this.displayWidths_;
-		if (dw[c] == wid) return;
-		dw[c] = wid;
+		int[] widths = this.displayWidths_;
+		if (widths[column] == wid) return;
+		widths[column] = wid;
 
 		this.paint();
 	}
@@ -1839,8 +1839,8 @@ namespace light {
 
 	// A click on a header (no drag) sorts by its column; again, the reverse.
 	private void endMoveColumn(int x, int y) {
-		int d = x - this.mousestartx_;
-		if (d <= -SystemInformation.DragSize.Width || d >= SystemInformation.DragSize.Width) {
+		int dx = x - this.mousestartx_;
+		if (dx <= -SystemInformation.DragSize.Width || dx >= SystemInformation.DragSize.Width) {
 			this.continueMoveColumn(x, y);
 			return;
 		}
@@ -1849,12 +1849,12 @@ namespace light {
 		if (!this.randomized_ && so.Length > 0 && (so[0] & ~REVERSED_FLAG) == propnum) {
 			so[0] ^= REVERSED_FLAG;
 		} else {
-			List<int> n = new List<int>();
-			n.Add(propnum);
+			List<int> order = new List<int>();
+			order.Add(propnum);
 			foreach (int s in so) {
-				if ((s & ~REVERSED_FLAG) != propnum && n.Count < 4) n.Add(s);
+				if ((s & ~REVERSED_FLAG) != propnum && order.Count < 4) order.Add(s);
 			}
-			this.sortOrder_ = n.ToArray();
+			this.sortOrder_ = order.ToArray();
 		}
 		this.randomized_ = false;
 		this.needsort_ = true;
@@ -1965,9 +1965,9 @@ namespace light {
 	    Rectangle r = this.ContentRectangle;
 	    int x = r.X - this.hscroll_.Value;
 	    int i;
-	    int[] op;
-	    for (i = 0, op = this.displayOrder_; i < op.Length; i++) {
-	    	if (op[i] == propnum) break;
+	    int[] order;
+	    for (i = 0, order = this.displayOrder_; i < order.Length; i++) {
+	    	if (order[i] == propnum) break;
 	    	x += this.displayWidths_[i] + 1;
 	    }
 	    if (x < r.Left) x = r.Left;
@@ -1983,8 +1983,8 @@ namespace light {
 	    this.usertext_.Location = new Point(x, y - 3);
 	    this.usertext_.Font = this.Font;
 	    this.usertext_.Size = new Size(200, celly + 2);
-	    ImageFile fil = this.primarySelect_.file_;
-	    this.usertext_.Text = fil[propnum].ToString();
+	    ImageFile file = this.primarySelect_.file_;
+	    this.usertext_.Text = file[propnum].ToString();
 	    this.usertext_.KeyPress += new KeyPressEventHandler(
 	    				this.usertext_KeyPress);
 	    this.usertext_.Tag = new PropertyTextTag(
@@ -2008,27 +2008,27 @@ namespace light {
 	    
 	    Array.Sort(tline, 0, cnt2);
 	    ImagePickerLine primary = this.primarySelect_;
-	    int i1;
-	    for (i1 = 0; i1 < cnt2; i1++) {
-		if (tline[i1].line_ == primary) break;
+	    int first;
+	    for (first = 0; first < cnt2; first++) {
+		if (tline[first].line_ == primary) break;
 	    }
-	    if (i1 == cnt2) return;
+	    if (first == cnt2) return;
 	    
-	    int primaryi = i1;
-	    TimeSpan t0 = new TimeSpan(0, 0, groupThreshold_);
-	    while (i1 > 0) {
-		TimeSpan t1 = tline[i1].time_ - tline[i1-1].time_;
-		if (t1 > t0) break;
-		i1--;
+	    int last = first;
+	    TimeSpan threshold = new TimeSpan(0, 0, groupThreshold_);
+	    while (first > 0) {
+		TimeSpan gap = tline[first].time_ - tline[first-1].time_;
+		if (gap > threshold) break;
+		first--;
 	    }
-	    while (primaryi + 1 < cnt2) {
-		TimeSpan t1 = tline[primaryi+1].time_ - tline[primaryi].time_;
-		if (t1 > t0) break;
-		primaryi++;
+	    while (last + 1 < cnt2) {
+		TimeSpan gap = tline[last+1].time_ - tline[last].time_;
+		if (gap > threshold) break;
+		last++;
 	    }
 	    this.clearSelections();
 	    ImagePickerLine next = null;
-	    for (int i = i1; i <= primaryi; i++) {
+	    for (int i = first; i <= last; i++) {
 		ImagePickerLine l;
 		l = tline[i].line_;
 		if (l == primary) continue;
@@ -2081,7 +2081,7 @@ namespace light {
 
 	// The copy to keep: the one with more user tags and crop, else the
 	// older, else the shorter name (ChooseNewFileName's copies add "_n").
-	public bool IsBetterThen(DuplicateFinder o) {
+	public bool IsBetterThan(DuplicateFinder o) {
 	    ImageFile f = o.f_;
 	    if (Marks() != o.Marks()) return Marks() > o.Marks();
 	    if (f_.writetime != f.writetime) return f_.writetime < f.writetime;
