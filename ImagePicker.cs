@@ -67,9 +67,9 @@ namespace light {
 		linedict_ = new Dictionary<String, ImagePickerLine>();
 		primarySelect_ = null;
 
-		displayOrder_ = new int[] { 1, 2, 7, 6 };
+		displayOrder_ = new int[] { ImageFile.PROPNUM_Name, ImageFile.PROPNUM_Directory, ImageFile.PROPNUM_length, ImageFile.PROPNUM_writetime };
 		displayWidths_ = new int[] { 150, 300, 130, 240 };
-		sortOrder_ = new int[] { 2, 1 };
+		sortOrder_ = new int[] { ImageFile.PROPNUM_Directory, ImageFile.PROPNUM_Name };
 
 		InitializeComponent();
 
@@ -292,10 +292,8 @@ namespace light {
 		Rectangle v = new Rectangle();
 		v.X = this.vscroll_.Width + 2;
 		v.Y = this.Font.Height + 4;
-		int wid = -2 - v.X;
-		v.Width = this.Width + wid;
-		int hei = -2 - this.hscroll_.Height - v.Y;
-		v.Height = this.Height + hei;
+		v.Width = this.Width - 2 - v.X;
+		v.Height = this.Height - 2 - this.hscroll_.Height - v.Y;
 		return v;
 	    }
 	}
@@ -462,21 +460,21 @@ namespace light {
 	    }
 	    this.clearSelections();
 	    for (int i = selection.Length - 1; i >= 0; i--) {
-		ImagePickerLine nl = this.CopyFileTo(selection[i], dirname);
-		if (nl != null) this.primarySelection(nl);
+		ImagePickerLine copy = this.CopyFileTo(selection[i], dirname);
+		if (copy != null) this.primarySelection(copy);
 	    }
 	    this.needsort_ = true;
 	    this.Invalidate();
 	}
 
-	public void MoveFileTo(ImagePickerLine f, String dirname) {
-		ImageFile fil = f.file_;
-		if (!String.Equals(dirname, fil[2].ToString()))
+	public void MoveFileTo(ImagePickerLine line, String dirname) {
+		ImageFile file = line.file_;
+		if (!String.Equals(dirname, file[ImageFile.PROPNUM_Directory].ToString()))
 		{
 			String oldname, newname;
-			oldname = fil.fullname;
+			oldname = file.fullname;
 			String basename;
-			basename = fil[1].ToString();
+			basename = file[ImageFile.PROPNUM_Name].ToString();
 			newname = ChooseNewFileName(dirname, basename);
 			SystemException x = null;
 			try {
@@ -492,17 +490,17 @@ namespace light {
 				    MessageBoxDefaultButton.Button1);
 				return;
 			}
-			fil.fullname = newname;
+			file.fullname = newname;
 			if (this.linedict_.ContainsKey(oldname)) {
 			    this.linedict_.Remove(oldname);
 			}
-			this.linedict_[newname] = f;
-			f.dispcache_ = null;
-			f.sortcache_ = null;
-			this.imageData_.FileRenamed(oldname, fil);
+			this.linedict_[newname] = line;
+			line.dispcache_ = null;
+			line.sortcache_ = null;
+			this.imageData_.FileRenamed(oldname, file);
 			if (ImageFile.updateHandler_ != null) {
 				ImageFile.updateHandler_.UpdateNotify(
-				    fil, false);
+				    file, false);
 			}
 		}
 	}
@@ -516,7 +514,7 @@ namespace light {
 	// Copies the line's file into dirname; the copy joins the list.
 	ImagePickerLine CopyFileTo(ImagePickerLine line, String dirname) {
 		String oldname = line.file_.fullname;
-		String newname = ChooseNewFileName(dirname, line.file_[1].ToString());
+		String newname = ChooseNewFileName(dirname, line.file_[ImageFile.PROPNUM_Name].ToString());
 		try {
 			File.Copy(oldname, newname);
 		} catch (SystemException x) {
@@ -688,12 +686,12 @@ namespace light {
 	    ImageFile f2 = l2.file_;
 	    if (f1 == f2) return 0;
 	    if (this.randomized_) {
-		int ch1 = f1.GetRandomKey(this.randomkey_);
-		int ch2 = f2.GetRandomKey(this.randomkey_);
-		if (ch1 == ch2) return String.Compare(f1.fullname,
+		int key1 = f1.GetRandomKey(this.randomkey_);
+		int key2 = f2.GetRandomKey(this.randomkey_);
+		if (key1 == key2) return String.Compare(f1.fullname,
 						      f2.fullname);
 		int ret = -1;
-		if (ch1 >= ch2) ret = -ret;
+		if (key1 >= key2) ret = -ret;
 		return ret;
 	    }
 	    IComparable[] cache1 = l1.sortcache_;
@@ -728,8 +726,8 @@ namespace light {
 	}
 
 	public override string GetFormTitle() {
-	    ImagePickerLine lp = this.primarySelect_;
-	    if (lp != null) return lp.file_[1].ToString();
+	    ImagePickerLine primary = this.primarySelect_;
+	    if (primary != null) return primary.file_[ImageFile.PROPNUM_Name].ToString();
 	    return "Image Picker";
 	}
 
@@ -742,22 +740,21 @@ namespace light {
 	
 	public void DeleteDuplicates() {
 	    int nvalid = 0;
-	    int cnt = this.count_;
-	    DuplicateFinder[] arr = new DuplicateFinder[cnt];
+	    DuplicateFinder[] finders = new DuplicateFinder[this.count_];
 	    for (int i = 0; i != this.count_; i++) {
 		ImageFile f = this.lines_[i].file_;
 		if (!f.trashed && !f.bad) {
-		    arr[nvalid] = new DuplicateFinder(f);
+		    finders[nvalid] = new DuplicateFinder(f);
 		    nvalid++;
 		}
 	    }
 	    if (nvalid >= 2) {
-		Array.Sort(arr, 0, nvalid);
-		DuplicateFinder df1 = arr[0];
+		Array.Sort(finders, 0, nvalid);
+		DuplicateFinder df1 = finders[0];
 		for (int i = 1; i < nvalid; i++) {
-		    DuplicateFinder df2 = arr[i];
+		    DuplicateFinder df2 = finders[i];
 		    if (df1.CompareTo(df2) == 0) {
-			if (df1.IsBetterThen(df2)) {
+			if (df1.IsBetterThan(df2)) {
 			    df2.f_.trashed = true;
 			} else {
 			    df1.f_.trashed = true;
@@ -864,7 +861,7 @@ namespace light {
 		case (int)Keys.D5:
 	        case (int)Keys.N:
 		    int propnum;
-		    if (e.key_ == (int)Keys.N) propnum = 1;
+		    if (e.key_ == (int)Keys.N) propnum = ImageFile.PROPNUM_Name;
 		    else                       propnum = e.key_ - 35;
 		    this.keySetProp(propnum);
 		    e.handled_ = true;
@@ -905,8 +902,8 @@ namespace light {
 		this.sortOrder_ = so;
 		for (int i = 0; i != so.Length; i++) {
 		    ImagePickerSortSerializer c = sorters[i];
-		    int f = c.reverse ? REVERSED_FLAG : 0;
-		    so [i] = c.propnum | f;
+		    int flag = c.reverse ? REVERSED_FLAG : 0;
+		    so [i] = c.propnum | flag;
 		}
 		this.lines_ = new ImagePickerLine[s.lines.Length + 4];
 		this.count_ = 0;
@@ -918,20 +915,20 @@ namespace light {
 		    ImageFile f = this.imageData_.AddToDatabase(c.file);
 		    if (f != null && !this.linedict_.ContainsKey(f.fullname)) {
 			ImagePickerLine l = new ImagePickerLine(f);
-			SelectionState b = SelectionState.None;
+			SelectionState state = SelectionState.None;
 			switch (c.select) {
 			case 1:
-			    b = SelectionState.Primary;
+			    state = SelectionState.Primary;
 			    break;
 			case 2:
-			    b = SelectionState.Secondary;
+			    state = SelectionState.Secondary;
 			    break;
 			}
-			l.select_ = b;
-			if (b == SelectionState.Primary) {
+			l.select_ = state;
+			if (state == SelectionState.Primary) {
 			    primary = l;
 			} else
-			if (b == SelectionState.Secondary) {
+			if (state == SelectionState.Secondary) {
 			    l.next_ = secondary;
 			    secondary = l;
 			}
@@ -967,22 +964,21 @@ namespace light {
 			ImagePickerSortSerializer c;
 			sorts[i] = c = new ImagePickerSortSerializer();
 			c.propnum = sortOrder_[i] & ~REVERSED_FLAG;
- 			int z = (sortOrder_[i] >> 16) & 1;
-			c.reverse = z != 0;
+			c.reverse = (sortOrder_[i] & REVERSED_FLAG) != 0;
 		}
 		s.sorts = sorts;
 		int cnt = this.count_;
 		ImagePickerLineSerializer[] lines =
 				new ImagePickerLineSerializer[cnt];
-		int cc = 0;
+		int n = 0;
 		for (int i = 0; i < count_; i++) {
-			ImagePickerLine x;
-			x = lines_[i];
-			if (x.file_.bad) continue;
+			ImagePickerLine line;
+			line = lines_[i];
+			if (line.file_.bad) continue;
 			ImagePickerLineSerializer c;
-			lines[cc++] = c = new ImagePickerLineSerializer();
-			c.file = x.file_.fullname;
-			switch (x.select_) {
+			lines[n++] = c = new ImagePickerLineSerializer();
+			c.file = line.file_.fullname;
+			switch (line.select_) {
 			case SelectionState.None:
 				c.select = 0;
 				break;
@@ -994,7 +990,7 @@ namespace light {
 				break;
 			}
 		}
-		if (cc < lines.Length) Array.Resize(ref lines, cc);
+		if (n < lines.Length) Array.Resize(ref lines, n);
 		s.lines = lines;
 	}
 
@@ -1098,9 +1094,9 @@ namespace light {
 	}
 
 	private void paint() {
-	    BufferedGraphics dd = this.doublebuf_;
-	    if (dd == null) return;
-	    Graphics g = dd.Graphics;
+	    BufferedGraphics buffer = this.doublebuf_;
+	    if (buffer == null) return;
+	    Graphics g = buffer.Graphics;
 	    Rectangle r = this.ContentRectangle;
 	    int fonth = this.Font.Height;
 	    int lineh = fonth + 2;
@@ -1210,18 +1206,18 @@ namespace light {
 	    // paint columns.
 
 	    int y = r.Y;
-	    int dy = r.Y + r.Height;
+	    int bottomy = r.Y + r.Height;
 	    for (int index = this.vscroll_.Value;
 		 index < this.count_;
 		 index++)
 	    {
-		if (y >= dy) break;
+		if (y >= bottomy) break;
 		this.paintRow(index);
 		y += lineh;
 	    }
-	    if (y < dy) {
+	    if (y < bottomy) {
 		Rectangle bottom = new Rectangle(r.X, y,
-						 r.Width, dy - y);
+						 r.Width, bottomy - y);
 		g.FillRectangle(this.bgbrush_, bottom);
 	    }
 	    this.paintBorder();
@@ -1322,51 +1318,51 @@ namespace light {
 		ImagePickerLine lp = this.primarySelect_;
 		if (lp != null) {
 			do {
-				ImagePickerLine nl = lp.next_;
+				ImagePickerLine next = lp.next_;
 				lp.next_ = null;
 				lp.select_ = SelectionState.None;
-				lp = nl;
+				lp = next;
 			} while (lp != null);
 			this.primarySelect_ = null;
 		}
 	}
 
 	private ImagePickerLine[] getAllSelections() {
-		ImagePickerLine np = this.primarySelect_;
+		ImagePickerLine first = this.primarySelect_;
 		ImagePickerLine p;
 		int i = 0;
 		int j;
 		ImagePickerLine[] lines;
-		for (p = np; p != null; p = p.next_) i++;
+		for (p = first; p != null; p = p.next_) i++;
 		lines = new ImagePickerLine[i];
-		for (j = 0, p = np; p != null; p = p.next_) lines[j++] = p;
+		for (j = 0, p = first; p != null; p = p.next_) lines[j++] = p;
 		return lines;
 	}
 
 	private void primarySelection(ImagePickerLine l) {
 		if (l.select_ != SelectionState.Primary) {
 		    if (l.select_ == SelectionState.Secondary) {
-		    	ImagePickerLine lpp;
-		    	for (lpp = this.primarySelect_;
-			     lpp != null;
-			     lpp = lpp.next_)
+		    	ImagePickerLine prev;
+		    	for (prev = this.primarySelect_;
+			     prev != null;
+			     prev = prev.next_)
 		    	{
-				if (lpp.next_ == l) lpp.next_ = l.next_;
+				if (prev.next_ == l) prev.next_ = l.next_;
 		        }
 		    }
-		    ImagePickerLine pn = this.primarySelect_;
-		    if (pn != null) {
-		        pn.select_ = SelectionState.Secondary;
+		    ImagePickerLine oldPrimary = this.primarySelect_;
+		    if (oldPrimary != null) {
+		        oldPrimary.select_ = SelectionState.Secondary;
 		        l.next_ = this.primarySelect_;
 		    } else {
 		        l.next_ = null;
 		    }
 		    this.primarySelect_ = l;
 		    l.select_ = SelectionState.Primary;
-		    SelectionChangedEventHandler sc;
-		    sc = this.selectionChanged_;
-		    if (sc != null) {
-			sc(this);
+		    SelectionChangedEventHandler handler;
+		    handler = this.selectionChanged_;
+		    if (handler != null) {
+			handler(this);
 			this.UpdateFormTitle();
 		    }
 		}
@@ -1653,10 +1649,10 @@ namespace light {
 		if (cr.Contains(x, y))
 			return PickerMouseMode.Select1;
 		int celly = this.Font.Height;
-		Rectangle r;
-		r = new Rectangle(cr.X, cr.Y - celly - 2,
+		Rectangle header;
+		header = new Rectangle(cr.X, cr.Y - celly - 2,
 						cr.Width, celly + 2);
-		if (r.Contains(x, y)) {
+		if (header.Contains(x, y)) {
 			int cx, i;
 			int diff;
 			cx = cr.X - this.hscroll_.Value;
@@ -1688,24 +1684,24 @@ namespace light {
 		Keys modifier;
 		int j;
 		modifier = Control.ModifierKeys;
-		ImagePickerLine f;
+		ImagePickerLine primary;
 		if (modifier == Keys.Shift && 
-		    (f = this.primarySelect_) != null)
+		    (primary = this.primarySelect_) != null)
 		{
-		    int fi = f.index_;
-		    SelectionChangedEventHandler sc;
-		    sc = this.selectionChanged_;
+		    int primaryIndex = primary.index_;
+		    SelectionChangedEventHandler handler;
+		    handler = this.selectionChanged_;
 		    this.selectionChanged_ = null;
-		    if (fi < i) {
-			for (j = fi + 1; j <= i; j++)
+		    if (primaryIndex < i) {
+			for (j = primaryIndex + 1; j <= i; j++)
 			    this.primarySelection(this.lines_[j]);
 		    } else
-		    if (fi > i) {
-			for (j = fi - 1; j >= i; j--)
+		    if (primaryIndex > i) {
+			for (j = primaryIndex - 1; j >= i; j--)
 			    this.primarySelection(this.lines_[j]);
 		    }
-		    this.selectionChanged_ = sc;
-		    if (sc != null) sc(this);
+		    this.selectionChanged_ = handler;
+		    if (handler != null) handler(this);
 		} else {
 		    if (modifier != Keys.Control)
 			this.clearSelections();
@@ -1735,10 +1731,10 @@ namespace light {
 		for (i = 0; i != selections.Length; i++) {
 			names[i] = selections[i].file_.fullname;
 		}
-		DataObject d = new DataObject(DataFormats.FileDrop, names);
-		const DragDropEffects en = DragDropEffects.Copy
+		DataObject data = new DataObject(DataFormats.FileDrop, names);
+		const DragDropEffects effects = DragDropEffects.Copy
 					 | DragDropEffects.Link;
-		this.DoDragDrop(d, en);
+		this.DoDragDrop(data, effects);
 		this.mousemode_ = PickerMouseMode.None;
 		this.continuePreview(x, y);
 	    }
@@ -1760,15 +1756,15 @@ namespace light {
 		}
 		int startpos = r.X - this.hscroll_.Value;
 		int i;
-		int c = this.mousecolumn_;
-		for (i = 0; i < c; i++) {
+		int column = this.mousecolumn_;
+		for (i = 0; i < column; i++) {
 			startpos += this.displayWidths_[i] + 1;
 		}
 		int wid = x - startpos;
 		if (wid < 12) wid = 12;
-		int[] dw = this.displayWidths_;
-		if (dw[c] == wid) return;
-		dw[c] = wid;
+		int[] widths = this.displayWidths_;
+		if (widths[column] == wid) return;
+		widths[column] = wid;
 
 		this.paint();
 	}
@@ -1843,8 +1839,8 @@ namespace light {
 
 	// A click on a header (no drag) sorts by its column; again, the reverse.
 	private void endMoveColumn(int x, int y) {
-		int d = x - this.mousestartx_;
-		if (d <= -SystemInformation.DragSize.Width || d >= SystemInformation.DragSize.Width) {
+		int dx = x - this.mousestartx_;
+		if (dx <= -SystemInformation.DragSize.Width || dx >= SystemInformation.DragSize.Width) {
 			this.continueMoveColumn(x, y);
 			return;
 		}
@@ -1853,12 +1849,12 @@ namespace light {
 		if (!this.randomized_ && so.Length > 0 && (so[0] & ~REVERSED_FLAG) == propnum) {
 			so[0] ^= REVERSED_FLAG;
 		} else {
-			List<int> n = new List<int>();
-			n.Add(propnum);
+			List<int> order = new List<int>();
+			order.Add(propnum);
 			foreach (int s in so) {
-				if ((s & ~REVERSED_FLAG) != propnum && n.Count < 4) n.Add(s);
+				if ((s & ~REVERSED_FLAG) != propnum && order.Count < 4) order.Add(s);
 			}
-			this.sortOrder_ = n.ToArray();
+			this.sortOrder_ = order.ToArray();
 		}
 		this.randomized_ = false;
 		this.needsort_ = true;
@@ -1870,10 +1866,10 @@ namespace light {
 
 	private void keyUp() {
 		ImagePickerLine[] prefetch = new ImagePickerLine[4];
-		ImagePickerLine pv = this.primarySelect_;
-		if (pv == null) return;
+		ImagePickerLine primary = this.primarySelect_;
+		if (primary == null) return;
 		int fetch = 0;
-		int i = pv.index_ - 1;
+		int i = primary.index_ - 1;
 		if (i >= 0) {
 			do {
 				ImagePickerLine l;
@@ -1934,15 +1930,15 @@ namespace light {
 		}
 
 
-		ImagePickerLine[] l = new ImagePickerLine[4];
+		ImagePickerLine[] prefetch = new ImagePickerLine[4];
 		int fetch = 0;
 		i = this.primarySelect_.index_ + 1;
 		if (i < this.count_) {
 			do {
-				ImagePickerLine l0;
-				l0 = this.lines_[i];
-				if (!l0.file_.trashed) {
-					l[fetch++] = l0;
+				ImagePickerLine l;
+				l = this.lines_[i];
+				if (!l.file_.trashed) {
+					prefetch[fetch++] = l;
 					if (fetch == 4) break;
 				}
 				if (++i >= this.count_) break;
@@ -1950,13 +1946,13 @@ namespace light {
 		}
 
 		for (j = fetch - 1; j > 0; j--) {
-			imageData_.PreloadFile(l[j].file_);
+			imageData_.PreloadFile(prefetch[j].file_);
 		}
 		if (fetch > 0) {
 			this.needscroll_ = true;
 			if (Control.ModifierKeys != Keys.Shift)
 				this.clearSelections();
-			this.primarySelection(l[0]);
+			this.primarySelection(prefetch[0]);
 			this.paint();
 		} else if (isdelete) {
 			this.paint();
@@ -1969,9 +1965,9 @@ namespace light {
 	    Rectangle r = this.ContentRectangle;
 	    int x = r.X - this.hscroll_.Value;
 	    int i;
-	    int[] op;
-	    for (i = 0, op = this.displayOrder_; i < op.Length; i++) {
-	    	if (op[i] == propnum) break;
+	    int[] order;
+	    for (i = 0, order = this.displayOrder_; i < order.Length; i++) {
+	    	if (order[i] == propnum) break;
 	    	x += this.displayWidths_[i] + 1;
 	    }
 	    if (x < r.Left) x = r.Left;
@@ -1987,8 +1983,8 @@ namespace light {
 	    this.usertext_.Location = new Point(x, y - 3);
 	    this.usertext_.Font = this.Font;
 	    this.usertext_.Size = new Size(200, celly + 2);
-	    ImageFile fil = this.primarySelect_.file_;
-	    this.usertext_.Text = fil[propnum].ToString();
+	    ImageFile file = this.primarySelect_.file_;
+	    this.usertext_.Text = file[propnum].ToString();
 	    this.usertext_.KeyPress += new KeyPressEventHandler(
 	    				this.usertext_KeyPress);
 	    this.usertext_.Tag = new PropertyTextTag(
@@ -2012,27 +2008,27 @@ namespace light {
 	    
 	    Array.Sort(tline, 0, cnt2);
 	    ImagePickerLine primary = this.primarySelect_;
-	    int i1;
-	    for (i1 = 0; i1 < cnt2; i1++) {
-		if (tline[i1].line_ == primary) break;
+	    int first;
+	    for (first = 0; first < cnt2; first++) {
+		if (tline[first].line_ == primary) break;
 	    }
-	    if (i1 == cnt2) return;
+	    if (first == cnt2) return;
 	    
-	    int primaryi = i1;
-	    TimeSpan t0 = new TimeSpan(0, 0, groupThreshold_);
-	    while (i1 > 0) {
-		TimeSpan t1 = tline[i1].time_ - tline[i1-1].time_;
-		if (t1 > t0) break;
-		i1--;
+	    int last = first;
+	    TimeSpan threshold = new TimeSpan(0, 0, groupThreshold_);
+	    while (first > 0) {
+		TimeSpan gap = tline[first].time_ - tline[first-1].time_;
+		if (gap > threshold) break;
+		first--;
 	    }
-	    while (primaryi + 1 < cnt2) {
-		TimeSpan t1 = tline[primaryi+1].time_ - tline[primaryi].time_;
-		if (t1 > t0) break;
-		primaryi++;
+	    while (last + 1 < cnt2) {
+		TimeSpan gap = tline[last+1].time_ - tline[last].time_;
+		if (gap > threshold) break;
+		last++;
 	    }
 	    this.clearSelections();
 	    ImagePickerLine next = null;
-	    for (int i = i1; i <= primaryi; i++) {
+	    for (int i = first; i <= last; i++) {
 		ImagePickerLine l;
 		l = tline[i].line_;
 		if (l == primary) continue;
@@ -2085,7 +2081,7 @@ namespace light {
 
 	// The copy to keep: the one with more user tags and crop, else the
 	// older, else the shorter name (ChooseNewFileName's copies add "_n").
-	public bool IsBetterThen(DuplicateFinder o) {
+	public bool IsBetterThan(DuplicateFinder o) {
 	    ImageFile f = o.f_;
 	    if (Marks() != o.Marks()) return Marks() > o.Marks();
 	    if (f_.writetime != f.writetime) return f_.writetime < f.writetime;
