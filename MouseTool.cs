@@ -93,8 +93,8 @@ namespace light {
         #region IDisposable Members
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose(bool a) {
-            if (a) {
+        protected override void Dispose(bool disposing) {
+            if (disposing) {
                 try {
                     Cleanup();
                 }

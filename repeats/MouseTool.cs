@@ -109,10 +109,10 @@ public abstract class MouseTool : FocusableControl
 	
 	public unsafe void clearUndo()
 	{
-		RawLayerPixel* p1 = this.undodata_;
-		if (p1 != null)
+		RawLayerPixel* d = this.undodata_;
+		if (d != null)
 		{
-			Module1.free(p1);
+			Module1.free(d);
 			this.undodata_ = null;
 		}
 	}
@@ -120,12 +120,12 @@ public abstract class MouseTool : FocusableControl
 	
 	public unsafe bool canUndo(RawLayer* image)
 	{
-		int l1;
+		int cando;
 		if (this.undodata_ != null && image == this.undoimage_)
-		l1 = 1;
+		cando = 1;
 		else
-		l1 = 0;
-		return (byte)l1 != 0;
+		cando = 0;
+		return (byte)cando != 0;
 	}
 	
 	
