@@ -15,7 +15,7 @@ namespace light
         {
             try
             {
-                InitializeComponent((ImageDatabase)imageData);
+                InitializeComponent(imageData);
                 this.currentRow_ = 0;
                 this.inUpdate_ = false;
                 this.graph_ = null;
@@ -37,7 +37,7 @@ namespace light
             {
                 try
                 {
-                    this.rx();
+                    this.Cleanup();
                 }
                 finally
                 {
@@ -50,7 +50,7 @@ namespace light
             }
         }
         
-        private void  rx()
+        private void  Cleanup()
         {
             this.clearModel();
             this.ColorCorrectTool_SizeChanged(this, EventArgs.Empty);
@@ -508,7 +508,7 @@ namespace light
                 return;
             }
 
-            System.IO.FileStream fs_ = null;
+            System.IO.FileStream fs = null;
             try
             {
                 SaveFileDialog dlg = new SaveFileDialog();
@@ -525,8 +525,8 @@ namespace light
                 string name = dlg.FileName;
                 ColorCorrectTool.WorkingDirectory = System.IO.Directory.GetParent(name).FullName;
 
-                fs_ = new System.IO.FileStream(name, System.IO.FileMode.Create);
-				System.IO.StreamWriter tw = new System.IO.StreamWriter(fs_, new System.Text.UTF8Encoding());
+                fs = new System.IO.FileStream(name, System.IO.FileMode.Create);
+				System.IO.StreamWriter tw = new System.IO.StreamWriter(fs, new System.Text.UTF8Encoding());
 
                 for (int r = 0; r < this.textRows_.Length; ++r)
                 {
@@ -568,9 +568,9 @@ namespace light
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message, "Save Failed", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
             }
-            if (fs_ != null)
+            if (fs != null)
 			{
-				fs_.Close();
+				fs.Close();
 			}
         }
         
@@ -578,7 +578,7 @@ namespace light
         {
             this.inUpdate_ = true;
 
-            System.IO.FileStream fs_ = null;
+            System.IO.FileStream fs = null;
             try
             {
                 OpenFileDialog dlg = new OpenFileDialog();
@@ -596,8 +596,8 @@ namespace light
                 string name = dlg.FileName;
                 ColorCorrectTool.WorkingDirectory = System.IO.Directory.GetParent(name).FullName;
 
-                fs_ = new System.IO.FileStream(name, System.IO.FileMode.Open);
-				System.IO.StreamReader tr = new System.IO.StreamReader(fs_, new System.Text.UTF8Encoding());
+                fs = new System.IO.FileStream(name, System.IO.FileMode.Open);
+				System.IO.StreamReader tr = new System.IO.StreamReader(fs, new System.Text.UTF8Encoding());
 
                 int r;
                 for (r = 0; r < this.textRows_.Length; ++r)
@@ -667,9 +667,9 @@ namespace light
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message, "Load Failed", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
             }
-            if (fs_ != null)
+            if (fs != null)
 			{
-				fs_.Close();
+				fs.Close();
 			}
 
             this.inUpdate_ = false;
