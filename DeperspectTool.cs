@@ -138,22 +138,22 @@ namespace light
 	public unsafe override void Annotate(BufferedGraphics doublebuf, RawLayer* image, ImageViewer viewer, Rectangle clientrect, RectangleF imagerect)
 	{
 		if (corners_ != null) {
-			Size is1 = viewer.GetImageSize(false);
+			Size imagesize = viewer.GetImageSize(false);
 			
 			if (lastview_ != viewer) {
 				curcorner_ = 0;
 				
-				corners_[0] = new PointF((float)is1.Width * 0.33333334f, (float)is1.Height * 0.33333334f);
-				corners_[1] = new PointF((float)is1.Width * 0.33333334f, (float)is1.Height * 2.0f * 0.33333334f);
-				corners_[2] = new PointF((float)is1.Width * 2.0f * 0.33333334f, (float)is1.Height * 0.33333334f);
-				corners_[3] = new PointF((float)is1.Width * 2.0f * 0.33333334f, (float)is1.Height * 2.0f * 0.33333334f);
+				corners_[0] = new PointF((float)imagesize.Width * 0.33333334f, (float)imagesize.Height * 0.33333334f);
+				corners_[1] = new PointF((float)imagesize.Width * 0.33333334f, (float)imagesize.Height * 2.0f * 0.33333334f);
+				corners_[2] = new PointF((float)imagesize.Width * 2.0f * 0.33333334f, (float)imagesize.Height * 0.33333334f);
+				corners_[3] = new PointF((float)imagesize.Width * 2.0f * 0.33333334f, (float)imagesize.Height * 2.0f * 0.33333334f);
 				
 				
 				UpdateText();
 			}
 
 			lastview_ = viewer;
-			lastsize_ = is1;
+			lastsize_ = imagesize;
 			
 			float widthratio = (float)clientrect.Width / imagerect.Width;
 			float heightratio = (float)clientrect.Height / imagerect.Height;
