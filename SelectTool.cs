@@ -231,10 +231,10 @@ namespace light
 
 	this.Controls.Add(constraingroup);
 
-	this.Controls.Add((Control)cropbutton);
-	this.Controls.Add((Control)copybutton);
-	this.Controls.Add((Control)pastebutton);
-	this.Controls.Add((Control)copynewbutton);
+	this.Controls.Add(cropbutton);
+	this.Controls.Add(copybutton);
+	this.Controls.Add(pastebutton);
+	this.Controls.Add(copynewbutton);
 	this.Controls.Add(copyview);
 
 
