@@ -107,7 +107,7 @@ namespace light
 				changed_(lastview_, this);
 			}
 			
-			return 1;
+			return MOUSETOOL_REPAINT;
 		}
 		
 		return 0;
@@ -124,7 +124,7 @@ namespace light
 				changed_(lastview_, this);
 			}
 			
-			return 1;
+			return MOUSETOOL_REPAINT;
 		}
 		
 		return 0;

@@ -79,7 +79,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 	ComputeMesh() ;
 	UpdateText() ;
 
-	return 1 ;		// we want all the drag events
+	return MOUSETOOL_REPAINT ;		// we want all the drag events
       }
 
     public override unsafe int ContinueDraw( PointF where,
@@ -97,7 +97,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 		dests_[ curanchor_ ] = where ;
 		ComputeMesh() ;
 		UpdateText() ;
-		return 1 ;
+		return MOUSETOOL_REPAINT ;
 	    }
 	return 0 ;
       }

@@ -359,7 +359,7 @@ namespace light
 		}
 		ContinueDraw(where, button, image, viewer);
 
-		return 1;	// works like paintbrush
+		return MOUSETOOL_REPAINT;	// works like paintbrush
 	}
 
 	public unsafe override int ContinueDraw(PointF where, MouseButtons button, RawLayer* image, ImageViewer viewer)
@@ -380,7 +380,7 @@ namespace light
 
 		croprect_ = viewer.FixCropRect(new RectangleF(Math.Min(oppospos_.X, oppospos_.X + dx),
 			Math.Min(oppospos_.Y, oppospos_.Y + dy), Math.Abs(dx), Math.Abs(dy)));
-		return 1;
+		return MOUSETOOL_REPAINT;
 	}
 
 	public unsafe override int EndDraw(PointF where, MouseButtons button, RawLayer* image, ImageViewer viewer)
@@ -401,7 +401,7 @@ namespace light
 			sizewidth.setFloatValue(croprect_.Width);
 			sizeheight.setFloatValue(croprect_.Height);
 		}
-		return 2;
+		return MOUSETOOL_RERENDER;
 	}
 	public unsafe override void Annotate(BufferedGraphics doublebuf, RawLayer* image, ImageViewer viewer, Rectangle clientrect, RectangleF imagerect)
 	{

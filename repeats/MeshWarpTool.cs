@@ -55,7 +55,7 @@ namespace light
 			ComputeMesh();
 			UpdateText();
 
-			return 1;
+			return MOUSETOOL_REPAINT;
 		}
 
 		public unsafe override int ContinueDraw(PointF where, MouseButtons button, RawLayer* image, ImageViewer viewer)
@@ -76,7 +76,7 @@ namespace light
 			ComputeMesh();
 			UpdateText();
 
-			return 1;
+			return MOUSETOOL_REPAINT;
 		}
 
 		public unsafe override void Annotate(BufferedGraphics doublebuf, RawLayer* image, ImageViewer viewer, Rectangle clientrect, RectangleF imagerect)
