@@ -580,9 +580,9 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 		avgx += temp.X ;
 		avgy += temp.Y ;
 	      }
-	    float num = numpoints ;
-	    avgx /= num ;
-	    avgy /= num ;
+	    float count = numpoints ;
+	    avgx /= count ;
+	    avgy /= count ;
 
 	    temp = points[ 0 ] ;
 	    float xx = temp.X - avgx ;
@@ -595,7 +595,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 		yy = temp.Y - avgy ;
 		avgrad += (float)Math.Sqrt( yy * yy + xx * xx ) ;
 	      }
-	    avgrad /= num ;
+	    avgrad /= count ;
 
 	    for( ii = 0; ii < numpoints; ii++ )
 	      {
@@ -838,7 +838,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 	int ii ;
 	MeshLine [] lines = null ;
 
-	int num = (dests_.Length - 1) * dests_.Length / 2 ;
+	int numpairs = (dests_.Length - 1) * dests_.Length / 2 ;
 
 	if( dests_.Length <= 1 )
 	    mesh_ = new MeshLine[ 0 ] ;
@@ -847,7 +847,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 	else
 	  {
 	    // create a list of all the lines
-	    lines = new MeshLine[ num ] ;
+	    lines = new MeshLine[ numpairs ] ;
 
 	    ii = 0 ;
 
@@ -880,7 +880,7 @@ internal class MeshWarpTool : MouseTool, ImageTransform
 		    outindex++ ;
 		  }
 	      }
-	    if( num != outindex )
+	    if( numpairs != outindex )
 		Array.Resize<MeshLine>( ref lines, outindex ) ;
 
 	    mesh_ = lines ;
