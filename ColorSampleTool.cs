@@ -192,7 +192,7 @@ namespace light
 				graph = CreateGraphics();
 			}
 			
-			int x = -205 - aperturescroll.Left;
+			int x = -MAGNIFY_SIZE * MAGNIFY_SCALE - aperturescroll.Left;
 			x = (aperturescroll.Right + x)/2 + 8;
 		
 			graph.DrawImage(magnifyimage, x, 8, MAGNIFY_SIZE * MAGNIFY_SCALE, MAGNIFY_SIZE * MAGNIFY_SCALE);
