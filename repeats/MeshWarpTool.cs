@@ -168,10 +168,10 @@ namespace light
 			this.ylabel = new System.Windows.Forms.Label();
 			this.oldlabel = new System.Windows.Forms.Label();
 			this.newlabel = new System.Windows.Forms.Label();
-			this.oldxtext = new light.SmartTextBox(SmartTextType.FLOAT);
-			this.oldytext = new light.SmartTextBox(SmartTextType.FLOAT);
-			this.newxtext = new light.SmartTextBox(SmartTextType.FLOAT);
-			this.newytext = new light.SmartTextBox(SmartTextType.FLOAT);
+			this.oldxtext = new light.SmartTextBox(SmartTextType.SingleFloat);
+			this.oldytext = new light.SmartTextBox(SmartTextType.SingleFloat);
+			this.newxtext = new light.SmartTextBox(SmartTextType.SingleFloat);
+			this.newytext = new light.SmartTextBox(SmartTextType.SingleFloat);
 			this.prevbutton = new System.Windows.Forms.Button();
 			this.nextbutton = new System.Windows.Forms.Button();
 			this.deletebutton = new System.Windows.Forms.Button();
@@ -946,26 +946,26 @@ namespace light
 
 		protected static bool LinesCross(PointF s1, PointF e1, PointF s2, PointF e2)
 		{
-			int swit = 0;
+			int times = 0;
 			float xdiff1 = e1.X - s1.X;
 			float ydiff1 = e1.Y - s1.Y;
-			float max = ydiff1*ydiff1 + xdiff1*xdiff1;
-			while(max != 0.0f)
+			float len2 = ydiff1*ydiff1 + xdiff1*xdiff1;
+			while(len2 != 0.0f)
 			{
-					float ad_xdiff = 1.0f/max;
-					float sincoeff = ad_xdiff*xdiff1;
-					float coscoeff = ad_xdiff*ydiff1;
-					float rot = -(sincoeff*s1.X + coscoeff*s1.Y);
-					float aro_rot = -(sincoeff*s1.Y - coscoeff*s1.X);
-					float hediff = sincoeff*s2.X + coscoeff*s2.Y + rot;
-					float ardiff = sincoeff*s2.Y - coscoeff*s2.X + aro_rot;
-					float hediff1 = sincoeff*e2.X + coscoeff*e2.Y + rot;
-					float ardiff1 = sincoeff*e2.Y - coscoeff*e2.X + aro_rot;
-					float xdiff = hediff1 - hediff, ydiff = ardiff1 - ardiff;
-					float val = ardiff*ydiff;
+					float invlen2 = 1.0f/len2;
+					float ux = invlen2*xdiff1;
+					float uy = invlen2*ydiff1;
+					float ox = -(ux*s1.X + uy*s1.Y);
+					float oy = -(ux*s1.Y - uy*s1.X);
+					float sx = ux*s2.X + uy*s2.Y + ox;
+					float sy = ux*s2.Y - uy*s2.X + oy;
+					float ex = ux*e2.X + uy*e2.Y + ox;
+					float ey = ux*e2.Y - uy*e2.X + oy;
+					float xdiff = ex - sx, ydiff = ey - sy;
+					float val = sy*ydiff;
 					float b;
 					{
-						var numer = -(hediff*xdiff + val);
+						var numer = -(sx*xdiff + val);
 						var denom = (ydiff*ydiff + xdiff*xdiff);
 						b = numer/denom;
 					}
@@ -973,12 +973,12 @@ namespace light
 						b = 0.0f;
 					else if(b > 1.0f)
 						b = 1.0f;
-					float hedist = b*xdiff + hediff;
-					float ardist = b*ydiff + ardiff;
-					if(ardist*ardist + hedist*hedist < 0.0025000002f)
+					float ix = b*xdiff + sx;
+					float iy = b*ydiff + sy;
+					if(iy*iy + ix*ix < 0.0025000002f)
 							return true;
 					{
-						var numer = -((hediff - 1.0f)*xdiff + val);
+						var numer = -((sx - 1.0f)*xdiff + val);
 						var denom = (ydiff*ydiff + xdiff*xdiff);
 						b = numer/denom;
 					}
@@ -986,31 +986,31 @@ namespace light
 						b = 0.0f;
 					else if(b > 1.0f)
 						b = 1.0f;
-					hedist = b*xdiff + hediff;
-					ardist = b*ydiff + ardiff;
-					float hedist1 = hedist - 1.0f;
-					if(hedist1*hedist1 + ardist*ardist < 0.0025000002f)
+					ix = b*xdiff + sx;
+					iy = b*ydiff + sy;
+					float ixminus1 = ix - 1.0f;
+					if(ixminus1*ixminus1 + iy*iy < 0.0025000002f)
 							return true;
 					if(ydiff != 0.0f)
-							b = -(ardiff/ydiff);
+							b = -(sy/ydiff);
 					else
-							b = -(hediff/xdiff);
+							b = -(sx/xdiff);
 					if(b < 0.0f)
 						b = 0.0f;
 					else if(b > 1.0f)
 						b = 1.0f;
-					hedist = b*xdiff + hediff;
-					ardist = b*ydiff + ardiff;
-					if(hedist >= 0.0f && hedist <= 1.0f && ardist*ardist < 0.0025000002f)
+					ix = b*xdiff + sx;
+					iy = b*ydiff + sy;
+					if(ix >= 0.0f && ix <= 1.0f && iy*iy < 0.0025000002f)
 							return true;
-					if(swit == 1)
+					if(times == 1)
 							return false;
 					var pttemp = s1; s1 = s2; s2 = pttemp;
 					pttemp = e1; e1 = e2; e2 = pttemp;
-					++swit;
+					++times;
 					xdiff1 = e1.X - s1.X;
 					ydiff1 = e1.Y - s1.Y;
-					max = ydiff1*ydiff1 + xdiff1*xdiff1;
+					len2 = ydiff1*ydiff1 + xdiff1*xdiff1;
 			}
 			return true;
 		}
@@ -1035,40 +1035,40 @@ namespace light
 				}
 				else
 				{
-					float hed_sum = 0.0f, ard_sum = 0.0f, rad_sum = 0.0f;
+					float sumx = 0.0f, sumy = 0.0f, sumw = 0.0f;
 					for(int j = 0; j < meshlen; ++j)
 					{
 						var line = mesh_[j];
-						var temp = line.LinearB;
-						var aro = line.LinearA;
-						float hediff = line.OffsetX + (aro*xf + temp*yf);
-						float ardiff = line.OffsetY + (-temp*xf + aro*yf);
-						var temp_hed = line.UnitX;
-						var temp_ard = line.UnitY;
-						var anovhyp_hed = line.InverseOffsetX + (temp_hed*xf + temp_ard*yf);
-						var anovhyp_ard = line.InverseOffsetY + (-temp_ard*xf + temp_hed*yf);
-						var rad = line.SegmentLength;
+						var b = line.LinearB;
+						var a = line.LinearA;
+						float tx = line.OffsetX + (a*xf + b*yf);
+						float ty = line.OffsetY + (-b*xf + a*yf);
+						var ux = line.UnitX;
+						var uy = line.UnitY;
+						var dist = line.InverseOffsetX + (ux*xf + uy*yf);
+						var ndy = line.InverseOffsetY + (-uy*xf + ux*yf);
+						var seglen = line.SegmentLength;
 
-						if( (anovhyp_ard == 0.0f && (anovhyp_hed == 0.0f || anovhyp_hed == rad)) )
+						if( (ndy == 0.0f && (dist == 0.0f || dist == seglen)) )
 						{
-								*x = (int) Module1.floorf(hediff*4.0f);
-								*y = (int) Module1.floorf(ardiff*4.0f);
+								*x = (int) Module1.floorf(tx*4.0f);
+								*y = (int) Module1.floorf(ty*4.0f);
 								return;
 						}
 
-						var rad2diff = anovhyp_hed - rad;
-						var sqreasq = anovhyp_ard*anovhyp_ard;
-						var squared = anovhyp_hed*anovhyp_hed + sqreasq;
-						var squared2 = rad2diff*rad2diff + sqreasq;
-						var coeff = (1.0f/squared + 1.0f/squared2)*rad;
+						var enddist = dist - seglen;
+						var ndy2 = ndy*ndy;
+						var squared = dist*dist + ndy2;
+						var squared2 = enddist*enddist + ndy2;
+						var w = (1.0f/squared + 1.0f/squared2)*seglen;
 						
-						hed_sum += coeff * hediff;
-						ard_sum += coeff * ardiff;
-						rad_sum += coeff;
+						sumx += w * tx;
+						sumy += w * ty;
+						sumw += w;
 					}
-					float recip = 1.0f/rad_sum;
-					*x = (int) Module1.floorf(hed_sum * 4.0f * recip);
-					*y = (int) Module1.floorf(ard_sum * 4.0f * recip);
+					float recip = 1.0f/sumw;
+					*x = (int) Module1.floorf(sumx * 4.0f * recip);
+					*y = (int) Module1.floorf(sumy * 4.0f * recip);
 				}
 			}
 		}
@@ -1077,28 +1077,28 @@ namespace light
 		{
 			int meshlen;
 			MeshLine[] mesharr = null;
-			var temp1 = this.dests_.Length - 1;
-			if(temp1 <= 0)
+			var last = this.dests_.Length - 1;
+			if(last <= 0)
 			{
 					mesh_ = new MeshLine[0] {};
 					return;
 			}
-			else if(temp1 == 1 && dests_[0] != dests_[1])
+			else if(last == 1 && dests_[0] != dests_[1])
 			{
 					mesh_ = new MeshLine[1] { new MeshLine(0, 1, 0.0f) };
 					return;
 			}
 
-			meshlen = (temp1)*(temp1 + 1)/2;
+			meshlen = (last)*(last + 1)/2;
 
 			mesharr = new MeshLine[meshlen];
 			meshlen = 0;
 
-			for(int i = 0; i <= temp1; ++i)
+			for(int i = 0; i <= last; ++i)
 			{
 					int j = i + 1;
 					
-					for(; j <= temp1; ++j)
+					for(; j <= last; ++j)
 					{
 							var dests = dests_;
 							PointF pt1 = dests[i], pt2 = dests[j];
