@@ -22,13 +22,13 @@ namespace light
 	{
 		public DrawingTool(Control parent, string name) : base(parent, name)
 		{
-			bool constructed = (bool) (false);
+			bool constructed = false;
 			try
 			{
 				InitializeComponent();
 				lastDrawTime_ = (ulong) (0L);
-				random_ = (System.Random) (null);
-				constructed = (bool) (true);
+				random_ = null;
+				constructed = true;
 			}
 			finally
 			{
@@ -195,12 +195,12 @@ namespace light
 				Module1.free(done_);
 			done_ = null;
 			clearUndo();
-			return ((int) (0));
+			return (0);
 		}
 
 		public override bool NeedUndo(RawLayer* image)
 		{
-			return ((bool) (true));
+			return (true);
 		}
 
 		protected void InitializeComponent()
@@ -223,13 +223,13 @@ namespace light
 			// 
 			this.normalcolor.Text = ("Normal Color");
 			this.normalcolor.TabIndex = 4;
-			this.normalcolor.TabStop = (bool) (true);
+			this.normalcolor.TabStop = true;
 			// 
 			// shiftcolor
 			// 
 			this.shiftcolor.Text = ("Shift Color");
 			this.shiftcolor.TabIndex = 5;
-			this.shiftcolor.TabStop = (bool) (true);
+			this.shiftcolor.TabStop = true;
 			// 
 			// sizescroll
 			// 
@@ -239,7 +239,7 @@ namespace light
 			this.sizescroll.Name = "sizescroll";
 			this.sizescroll.Text = ("Size:");
 			this.sizescroll.TabIndex = 6;
-			this.sizescroll.Accelerate = (bool) (true);
+			this.sizescroll.Accelerate = true;
 			// 
 			// pressurescroll
 			// 
@@ -249,45 +249,45 @@ namespace light
 			this.pressurescroll.Name = "pressurescroll";
 			this.pressurescroll.Text = ("Pressure:");
 			this.pressurescroll.TabIndex = 7;
-			this.pressurescroll.Accelerate = (bool) (true);
-			this.pressurescroll.Percent = (bool) (true);
+			this.pressurescroll.Accelerate = true;
+			this.pressurescroll.Percent = true;
 			// 
 			// shapegroup
 			// 
-			((UserControl) (this.shapegroup)).AutoSize = (bool) (true);
+			((UserControl) (this.shapegroup)).AutoSize = true;
 			this.shapegroup.Name = "shapegroup";
 			this.shapegroup.TabIndex = 0;
-			this.shapegroup.TabStop = (bool) (true);
+			this.shapegroup.TabStop = true;
 			((UserControl) (this.shapegroup)).Text = ("Shape");
 			this.shapegroup.RowCount = 2;
 			this.shapegroup.Choices = new string[] {"Spot", "Line", "Rectangle", "Frame", "Disk", "Circle"};
 			// 
 			// edgegroup
 			// 
-			((UserControl) (this.edgegroup)).AutoSize = (bool) (true);
+			((UserControl) (this.edgegroup)).AutoSize = true;
 			this.edgegroup.Name = "edgegroup";
 			this.edgegroup.TabIndex = 1;
-			this.edgegroup.TabStop = (bool) (true);
+			this.edgegroup.TabStop = true;
 			((UserControl) (this.edgegroup)).Text = ("Edge");
 			this.edgegroup.RowCount = 1;
 			this.edgegroup.Choices = new string[] {"Hard", "Soft", "Gaussian", "Fuzzy"};
 			// 
 			// cornergroup
 			// 
-			((UserControl) (this.cornergroup)).AutoSize = (bool) (true);
+			((UserControl) (this.cornergroup)).AutoSize = true;
 			this.cornergroup.Name = "cornergroup";
 			this.cornergroup.TabIndex = 2;
-			this.cornergroup.TabStop = (bool) (true);
+			this.cornergroup.TabStop = true;
 			((UserControl) (this.cornergroup)).Text = ("Corner");
 			this.cornergroup.RowCount = 1;
 			this.cornergroup.Choices = new string[] {"Square", "Round", "Flare", "X Flare"};
 			// 
 			// repetgroup
 			// 
-			((UserControl) (this.repetgroup)).AutoSize = (bool) (true);
+			((UserControl) (this.repetgroup)).AutoSize = true;
 			this.repetgroup.Name = "repetgroup";
 			this.repetgroup.TabIndex = 3;
-			this.repetgroup.TabStop = (bool) (true);
+			this.repetgroup.TabStop = true;
 			((UserControl) (this.repetgroup)).Text = ("Repetition");
 			this.repetgroup.RowCount = 1;
 			this.repetgroup.Choices = new string[] {"Once Only", "Slow", "Fast", "Maximum"};
@@ -300,99 +300,63 @@ namespace light
 			this.normalcolor.SelectedColor = MouseToolState.normalcolorcolor_;
 			this.shiftcolor.SelectedColor = MouseToolState.shiftcolorcolor_;
 			this.Closed += new ClosedEventHandler(this.DrawingTool_Closed);
-			System.Drawing.Color backColor = System.Drawing.SystemColors.Control;
-			this.BackColor = ((System.Drawing.Color) (backColor));
-			this.Controls.Add(((Control) (this.shapegroup)));
-			this.Controls.Add(((Control) (this.edgegroup)));
-			this.Controls.Add(((Control) (this.cornergroup)));
-			this.Controls.Add(((Control) (this.repetgroup)));
-			this.Controls.Add(((Control) (this.pressurescroll)));
-			this.Controls.Add(((Control) (this.sizescroll)));
-			this.Controls.Add(((Control) (this.normalcolor)));
-			this.Controls.Add(((Control) (this.shiftcolor)));
+			this.BackColor = System.Drawing.SystemColors.Control;
+			this.Controls.Add(this.shapegroup);
+			this.Controls.Add(this.edgegroup);
+			this.Controls.Add(this.cornergroup);
+			this.Controls.Add(this.repetgroup);
+			this.Controls.Add(this.pressurescroll);
+			this.Controls.Add(this.sizescroll);
+			this.Controls.Add(this.normalcolor);
+			this.Controls.Add(this.shiftcolor);
 			this.Name = ("DrawingTool");
-			this.shapegroup.ResumeLayout((bool) (true));
-			System.Drawing.Point shapeLocation = new System.Drawing.Point((int) (8), (int) (8));
-			this.shapegroup.Location = ((System.Drawing.Point) (shapeLocation));
-			System.Drawing.Size shapeProposed = new System.Drawing.Size((int) (600), (int) (50));
-			System.Drawing.Size shapeSize = this.shapegroup.GetPreferredSize(((System.Drawing.Size) (shapeProposed)));
-			this.shapegroup.Size = ((System.Drawing.Size) (shapeSize));
-			this.edgegroup.ResumeLayout((bool) (true));
-			System.Drawing.Point edgeLocation =
-				new System.Drawing.Point((int) (8), (int) ((((int) (this.shapegroup.Bottom)) + (int) (8))));
-			this.edgegroup.Location = ((System.Drawing.Point) (edgeLocation));
-			System.Drawing.Size edgeProposed = new System.Drawing.Size((int) (600), (int) (50));
-			System.Drawing.Size edgeSize = this.edgegroup.GetPreferredSize(((System.Drawing.Size) (edgeProposed)));
-			this.edgegroup.Size = ((System.Drawing.Size) (edgeSize));
-			this.cornergroup.ResumeLayout((bool) (true));
-			System.Drawing.Point cornerLocation =
-				new System.Drawing.Point((int) (8), (int) ((((int) (this.edgegroup.Bottom)) + (int) (8))));
-			this.cornergroup.Location = ((System.Drawing.Point) (cornerLocation));
-			System.Drawing.Size cornerProposed = new System.Drawing.Size((int) (600), (int) (50));
-			System.Drawing.Size cornerSize = this.cornergroup.GetPreferredSize(((System.Drawing.Size) (cornerProposed)));
-			this.cornergroup.Size = ((System.Drawing.Size) (cornerSize));
-			this.repetgroup.ResumeLayout((bool) (true));
-			System.Drawing.Point repetLocation =
-				new System.Drawing.Point((int) (8), (int) ((((int) (this.cornergroup.Bottom)) + (int) (8))));
-			this.repetgroup.Location = ((System.Drawing.Point) (repetLocation));
-			System.Drawing.Size repetProposed = new System.Drawing.Size((int) (600), (int) (50));
-			System.Drawing.Size repetSize = this.repetgroup.GetPreferredSize(((System.Drawing.Size) (repetProposed)));
-			this.repetgroup.Size = ((System.Drawing.Size) (repetSize));
-			System.Drawing.Point normalLocation =
-				new System.Drawing.Point((int) (8), (int) ((((int) (this.repetgroup.Bottom)) + (int) (8))));
-			this.normalcolor.Location = ((System.Drawing.Point) (normalLocation));
-			System.Drawing.Size normalProposed = new System.Drawing.Size((int) (0), (int) (0));
-			System.Drawing.Size normalSize = this.normalcolor.GetPreferredSize(((System.Drawing.Size) (normalProposed)));
-			this.normalcolor.Size = ((System.Drawing.Size) (normalSize));
-			System.Drawing.Point shiftLocation =
-				new System.Drawing.Point((int) ((((int) (this.normalcolor.Right)) + (int) (8))), (int) (((int) (this.normalcolor.Top))));
-			this.shiftcolor.Location = ((System.Drawing.Point) (shiftLocation));
-			System.Drawing.Size shiftProposed = new System.Drawing.Size((int) (0), (int) (0));
-			System.Drawing.Size shiftSize = this.shiftcolor.GetPreferredSize(((System.Drawing.Size) (shiftProposed)));
-			this.shiftcolor.Size = ((System.Drawing.Size) (shiftSize));
-			System.Drawing.Point sizeLocation =
-				new System.Drawing.Point((int) (8), (int) ((((int) (this.normalcolor.Bottom)) + (int) (8))));
-			this.sizescroll.Location = ((System.Drawing.Point) (sizeLocation));
-			System.Drawing.Size sizeProposed = new System.Drawing.Size((int) (600), (int) (0));
-			System.Drawing.Size sizeSize = this.sizescroll.GetPreferredSize(((System.Drawing.Size) (sizeProposed)));
-			this.sizescroll.Size = ((System.Drawing.Size) (sizeSize));
-			System.Drawing.Point pressureLocation =
-				new System.Drawing.Point((int) (8), (int) ((((int) (this.sizescroll.Bottom)) + (int) (8))));
-			this.pressurescroll.Location = ((System.Drawing.Point) (pressureLocation));
-			System.Drawing.Size pressureProposed = new System.Drawing.Size((int) (600), (int) (0));
-			System.Drawing.Size pressureSize = this.pressurescroll.GetPreferredSize(((System.Drawing.Size) (pressureProposed)));
-			this.pressurescroll.Size = ((System.Drawing.Size) (pressureSize));
+			this.shapegroup.ResumeLayout(true);
+			this.shapegroup.Location = new System.Drawing.Point(8, 8);
+			this.shapegroup.Size = this.shapegroup.GetPreferredSize(new System.Drawing.Size(600, 50));
+			this.edgegroup.ResumeLayout(true);
+			this.edgegroup.Location = new System.Drawing.Point(8, this.shapegroup.Bottom + 8);
+			this.edgegroup.Size = this.edgegroup.GetPreferredSize(new System.Drawing.Size(600, 50));
+			this.cornergroup.ResumeLayout(true);
+			this.cornergroup.Location = new System.Drawing.Point(8, this.edgegroup.Bottom + 8);
+			this.cornergroup.Size = this.cornergroup.GetPreferredSize(new System.Drawing.Size(600, 50));
+			this.repetgroup.ResumeLayout(true);
+			this.repetgroup.Location = new System.Drawing.Point(8, this.cornergroup.Bottom + 8);
+			this.repetgroup.Size = this.repetgroup.GetPreferredSize(new System.Drawing.Size(600, 50));
+			this.normalcolor.Location = new System.Drawing.Point(8, this.repetgroup.Bottom + 8);
+			this.normalcolor.Size = this.normalcolor.GetPreferredSize(new System.Drawing.Size(0, 0));
+			this.shiftcolor.Location = new System.Drawing.Point(this.normalcolor.Right + 8, this.normalcolor.Top);
+			this.shiftcolor.Size = this.shiftcolor.GetPreferredSize(new System.Drawing.Size(0, 0));
+			this.sizescroll.Location = new System.Drawing.Point(8, this.normalcolor.Bottom + 8);
+			this.sizescroll.Size = this.sizescroll.GetPreferredSize(new System.Drawing.Size(600, 0));
+			this.pressurescroll.Location = new System.Drawing.Point(8, this.sizescroll.Bottom + 8);
+			this.pressurescroll.Size = this.pressurescroll.GetPreferredSize(new System.Drawing.Size(600, 0));
 			int right;
-			if (((Control) (this.shiftcolor)).Right > ((Control) (this.pressurescroll)).Right)
+			if (this.shiftcolor.Right > this.pressurescroll.Right)
 			{
-				right = (int) (((Control) (this.shiftcolor)).Right);
+				right = this.shiftcolor.Right;
 			}
 			else
 			{
-				right = (int) (((Control) (this.pressurescroll)).Right);
+				right = this.pressurescroll.Right;
 			}
 
-			System.Drawing.Size toolSize =
-				new System.Drawing.Size((int) ((((int) (right)) + (int) (8))), (int) ((((int) (this.pressurescroll.Bottom)) + (int) (8))));
-			this.Size = ((System.Drawing.Size) (toolSize));
-			System.Drawing.Size minimumSize = this.Size;
-			this.MinimumSize = ((System.Drawing.Size) (minimumSize));
-			System.Drawing.Size maximumSize = this.Size;
-			this.MaximumSize = ((System.Drawing.Size) (maximumSize));
-			this.ResumeLayout((bool) (false));
+			this.Size = new System.Drawing.Size(right + 8, this.pressurescroll.Bottom + 8);
+			this.MinimumSize = this.Size;
+			this.MaximumSize = this.Size;
+			this.ResumeLayout(false);
 			this.PerformLayout();
 		}
 
 		protected void DrawingTool_Closed(FocusableControl c)
 		{
-			DrawingToolState.sizescrollvalue_ = (float) (this.sizescroll.Value);
-			MouseToolState.pressurescrollvalue_ = (float) (this.pressurescroll.Value);
-			DrawingToolState.shapegroupindex_ = (int) (this.shapegroup.SelectedIndex);
-			DrawingToolState.edgegroupindex_ = (int) (this.edgegroup.SelectedIndex);
-			DrawingToolState.cornergroupindex_ = (int) (this.cornergroup.SelectedIndex);
-			DrawingToolState.repetgroupindex_ = (int) (this.repetgroup.SelectedIndex);
-			MouseToolState.normalcolorcolor_ = (System.Drawing.Color) (this.normalcolor.SelectedColor);
-			MouseToolState.shiftcolorcolor_ = (System.Drawing.Color) (this.shiftcolor.SelectedColor);
+			DrawingToolState.sizescrollvalue_ = this.sizescroll.Value;
+			MouseToolState.pressurescrollvalue_ = this.pressurescroll.Value;
+			DrawingToolState.shapegroupindex_ = this.shapegroup.SelectedIndex;
+			DrawingToolState.edgegroupindex_ = this.edgegroup.SelectedIndex;
+			DrawingToolState.cornergroupindex_ = this.cornergroup.SelectedIndex;
+			DrawingToolState.repetgroupindex_ = this.repetgroup.SelectedIndex;
+			MouseToolState.normalcolorcolor_ = this.normalcolor.SelectedColor;
+			MouseToolState.shiftcolorcolor_ = this.shiftcolor.SelectedColor;
 		}
 
 		[HandleProcessCorruptedStateExceptions]
