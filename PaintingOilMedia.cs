@@ -55,7 +55,7 @@ namespace light
 		uint i;
 		uint j;
 		int k;
-		int l;
+		int pressure;
 
 		if (brush_ != (uint *) 0)
 		{
@@ -63,15 +63,15 @@ namespace light
 			brush_ = (uint *) 0;
 		}
 
-		l = (int) ((uint) ((double) (tool.pressurescroll.Value * 655.35F + 0.5F)));
-		if (l < 0) l = 0;
-		else if (l > 65535) l = 65535;
+		pressure = (int) ((uint) ((double) (tool.pressurescroll.Value * 655.35F + 0.5F)));
+		if (pressure < 0) pressure = 0;
+		else if (pressure > PaintingTool.MAX_VALUE) pressure = PaintingTool.MAX_VALUE;
 
 		if (tool.brushgroup.SelectedIndex == 0)		// solid
 		{
 			brushsize_ = 1;
 			brush_ = (uint *) malloc(sizeof(uint));
-			*brush_ = (uint) l;
+			*brush_ = (uint) pressure;
 			return;
 		}
 
@@ -79,14 +79,14 @@ namespace light
 		brushsize_ = (uint) ((double) (diam * 2 + 1));
 		if (brushsize_ > 100) brushsize_ = 100;
 		brushm_ = (float) brushsize_ / diam;
-		brusho_ = (float) (diam / 2);
+		brusho_ = diam / 2;
 
 		float *oilflow = (float *) malloc(brushsize_ * sizeof(uint));
 		if (tool.random_ == null)
 			tool.random_ = new Random();
-		Random r = tool.random_;
+		Random random = tool.random_;
 		for (i = 0; i < brushsize_; i++)
-			oilflow[i] = (float) ((double) r.NextDouble());
+			oilflow[i] = (float) random.NextDouble();
 
 		uint steps;
 		float offset;
@@ -139,7 +139,7 @@ namespace light
 		brush_ = brush = (uint *) malloc(brushsize_ * sizeof(uint));
 		for (i = 0; i < brushsize_; i++)
 		{
-			brush[i] = (uint) ((double) (oilflow[i] * l / offset));
+			brush[i] = (uint) ((double) (oilflow[i] * pressure / offset));
 		}
 
 		free(oilflow);
