@@ -25,25 +25,25 @@ namespace light
 
 		override public System.Drawing.Size GetPreferredSize(System.Drawing.Size proposedSize)
 		{
-			System.Drawing.Size tt = valuetext.GetPreferredSize( Size.Empty );
+			System.Drawing.Size textSize = valuetext.GetPreferredSize( Size.Empty );
 
 			if ( proposedSize.Width < 250 )
 				proposedSize.Width = 250;
-			int m = tt.Height + 4;
-			if ( proposedSize.Height < m )
-				proposedSize.Height = tt.Height + 4;
+			int minHeight = textSize.Height + 4;
+			if ( proposedSize.Height < minHeight )
+				proposedSize.Height = textSize.Height + 4;
 
 			return proposedSize;
 		}
 
 		virtual public System.Drawing.Size GetMinimumSize(System.Drawing.Size proposedSize)
 		{
-			int m = this.Font.Height + 8;
+			int minHeight = this.Font.Height + 8;
 
 			if ( proposedSize.Width < 200 )
 				proposedSize.Width = 200;
-			if ( proposedSize.Height < m )
-				proposedSize.Height = m;
+			if ( proposedSize.Height < minHeight )
+				proposedSize.Height = minHeight;
 
 			return proposedSize;
 		}
@@ -125,10 +125,10 @@ namespace light
 			if ( accelerate_ ) {
 				float min = this.Minimum;
 				float max = this.Maximum;
-				float k   = max - min;
-				float t   = (v - min) / k;
+				float range = max - min;
+				float t   = (v - min) / range;
 				t = (float) Math.Sqrt( t );
-				v = k * t + min;
+				v = range * t + min;
 			}
 			float pos_f = v / resolution_ + 0.5f;
 			pos = (int) Math.Floor( pos_f );
@@ -147,10 +147,10 @@ namespace light
 			if ( accelerate_ ) {
 				float min = this.Minimum;
 				float max = this.Maximum;
-				float k   = max - min;
-				float t   = (v - min) / k;
+				float range = max - min;
+				float t   = (v - min) / range;
 				t = t * t;
-				v = k * t + min;
+				v = range * t + min;
 			}
 			valuetext.setFloatValue( v );
 		}
@@ -209,8 +209,8 @@ namespace light
 				return hScrollBar1.Minimum * resolution_;
 			}
 			set {
-				float g = value / resolution_;
-				float v = (float) Math.Floor( g );
+				float scaled = value / resolution_;
+				float v = (float) Math.Floor( scaled );
 				hScrollBar1.Minimum = (int) v;
 				fixScroll();
 			}
@@ -221,8 +221,8 @@ namespace light
 				return hScrollBar1.Maximum * resolution_;
 			}
 			set {
-				float g = value / resolution_;
-				float v = (float) Math.Ceiling( g );
+				float scaled = value / resolution_;
+				float v = (float) Math.Ceiling( scaled );
 				hScrollBar1.Maximum = (int) v;
 				fixScroll();
 			}
@@ -242,14 +242,14 @@ namespace light
 			get { return resolution_; }
 			set {
 				if ( value != resolution_ ) {
-					float k  = hScrollBar1.Minimum * resolution_;
-					float h = hScrollBar1.Maximum * resolution_;
+					float oldMin = hScrollBar1.Minimum * resolution_;
+					float oldMax = hScrollBar1.Maximum * resolution_;
 					resolution_ = value;
-					float g = k / value;
-					float v = (float) Math.Floor( g );
+					float scaled = oldMin / value;
+					float v = (float) Math.Floor( scaled );
 					hScrollBar1.Minimum = (int) v;
-					g = h / resolution_;
-					v = (float) Math.Ceiling( g );
+					scaled = oldMax / resolution_;
+					v = (float) Math.Ceiling( scaled );
 					hScrollBar1.Maximum = (int) v;
 					fixScroll();
 				}
