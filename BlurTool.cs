@@ -238,36 +238,36 @@ namespace light
 		// with "Edge Only" a pixel takes the blur only as far as it differs from it (edges)
 		public unsafe virtual RawLayer* perform( RawLayer* l ) {
 			double radius = parameterscroll.Value;
-			int k = (int) Math.Ceiling( radius * 1.5 ) + 1;
+			int reach = (int) Math.Ceiling( radius * 1.5 ) + 1;
 			var taps = new System.Collections.Generic.List<double[]>();
-			for ( int dy = -k; dy <= k; dy++ )
-				for ( int dx = -k; dx <= k; dx++ ) {
+			for ( int dy = -reach; dy <= reach; dy++ )
+				for ( int dx = -reach; dx <= reach; dx++ ) {
 					double f = blurfunc_.blurFactor( dx, dy, radius );
 					if ( f > 0.0001 ) taps.Add( new double[] { dx, dy, f } );
 				}
 			int w = l->width_, h = l->height_;
-			RawLayer* r = Module1.RawLayerInit( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) )->op_assign( l );
+			RawLayer* result = Module1.RawLayerInit( (RawLayer*) Module1.@new( (uint) sizeof( RawLayer ) ) )->op_assign( l );
 			for ( int y = 0; y < h; y++ )
 				for ( int x = 0; x < w; x++ ) {
 					double[] sum = new double[4];
 					double wsum = 0;
-					foreach ( double[] t in taps ) {
-						int sx = x + (int) t[0], sy = y + (int) t[1];
+					foreach ( double[] tap in taps ) {
+						int sx = x + (int) tap[0], sy = y + (int) tap[1];
 						if ( sx < 0 || sy < 0 || sx >= w || sy >= h ) continue;
 						ushort* c = (ushort*) ( l->target_ + sy * w + sx );
-						for ( int i = 0; i < 4; i++ ) sum[i] += t[2] * c[i];
-						wsum += t[2];
+						for ( int i = 0; i < 4; i++ ) sum[i] += tap[2] * c[i];
+						wsum += tap[2];
 					}
-					ushort* o = (ushort*) ( r->target_ + y * w + x );
-					double e = 1;
+					ushort* o = (ushort*) ( result->target_ + y * w + x );
+					double amount = 1;
 					if ( edgecheck.Checked ) {
-						e = 0;
-						for ( int i = 0; i < 3; i++ ) e = Math.Max( e, Math.Abs( sum[i] / wsum - o[i] ) * 8 / MAX_VALUE );
-						e = Math.Min( e, 1 );
+						amount = 0;
+						for ( int i = 0; i < 3; i++ ) amount = Math.Max( amount, Math.Abs( sum[i] / wsum - o[i] ) * 8 / MAX_VALUE );
+						amount = Math.Min( amount, 1 );
 					}
-					for ( int i = 0; i < 4; i++ ) o[i] = (ushort) ( o[i] + e * ( sum[i] / wsum - o[i] ) + 0.5 );
+					for ( int i = 0; i < 4; i++ ) o[i] = (ushort) ( o[i] + amount * ( sum[i] / wsum - o[i] ) + 0.5 );
 				}
-			return r;
+			return result;
 		}
 
 		// A checkerboard of 5 pixel squares with a white cross through it

@@ -142,17 +142,17 @@ namespace light
 		{
 			int w=l->width_, h=l->height_;
 			float reach=distancescroll.Value/200.0f*Math.Min(w, h);
-			RawLayer* r=Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
-			ushort* c=(ushort*)r->target_;
+			RawLayer* result=Module1.RawLayerInit((RawLayer*)Module1.@new((uint)sizeof(RawLayer)))->op_assign(l);
+			ushort* c=(ushort*)result->target_;
 			for(int y=0; y<h; y++) {
 				for(int x=0; x<w; x++, c+=4) {
-					float k=(1-burn(Math.Min(x, w-1-x), reach, x<w/2 ? (float)y/h : 1+(float)y/h))
+					float factor=(1-burn(Math.Min(x, w-1-x), reach, x<w/2 ? (float)y/h : 1+(float)y/h))
 						*(1-burn(Math.Min(y, h-1-y), reach, y<h/2 ? 2+(float)x/w : 3+(float)x/w));
 					for(int i=0; i<3; i++)
-						c[i]=(ushort)(c[i]*k+0.5f);
+						c[i]=(ushort)(c[i]*factor+0.5f);
 				}
 			}
-			return r;
+			return result;
 		}
 
 		float burn(int d, float reach, float along)

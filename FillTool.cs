@@ -70,16 +70,16 @@ namespace light
 		}
 
 		// Queues a pixel, once as long as it waits to be tried for the fill (mask 255).
-		static unsafe void Push(PointStack* stack, byte* mask, int x, int y, int v)
+		static unsafe void Push(PointStack* stack, byte* mask, int x, int y, int bled)
 		{
 			if (x < 0 || y < 0 || x >= stack->width || y >= stack->height)
 				return;
 			byte* m = mask + y * stack->width + x;
-			if (*m == 1 || (v == 0 && *m == 255))
+			if (*m == 1 || (bled == 0 && *m == 255))
 				return;
-			if (v == 0)
+			if (bled == 0)
 				*m = 255;
-			Module1.PointStackPush(stack, x, y, v);
+			Module1.PointStackPush(stack, x, y, bled);
 		}
 
 		// Floods out from (x, y) over the pixels whose keys are within the tolerance (a fraction of
@@ -95,7 +95,7 @@ namespace light
 			int[] seed = new int[keys.Length];
 			for (int j = 0; j < keys.Length; j++)
 				seed[j] = Key(keys[j], pix + y * w + x);
-			int k = aperture / 2;
+			int reach = aperture / 2;
 
 			byte* mask = (byte*) Module1.malloc((uint) (w * h));	// 0 not reached, 1 filled, d+1 bled d pixels, 255 queued
 			for (int i = 0; i < w * h; i++)
@@ -107,14 +107,14 @@ namespace light
 			while (stack.pindex > 0)
 			{
 				int* point = (int*) ((byte*) stack.pbase + --stack.pindex * 12);
-				int px = point[0], py = point[1], v = point[2];
+				int px = point[0], py = point[1], bled = point[2];
 				byte* m = mask + py * w + px;
 				if (*m == 1)
 					continue;
 
-				bool like = v == 0;
-				for (int ny = Math.Max(0, py - k); like && ny <= Math.Min(h - 1, py + k); ny++)
-					for (int nx = Math.Max(0, px - k); like && nx <= Math.Min(w - 1, px + k); nx++)
+				bool like = bled == 0;
+				for (int ny = Math.Max(0, py - reach); like && ny <= Math.Min(h - 1, py + reach); ny++)
+					for (int nx = Math.Max(0, px - reach); like && nx <= Math.Min(w - 1, px + reach); nx++)
 						for (int j = 0; like && j < keys.Length; j++)
 						{
 							int val = Key(keys[j], pix + ny * w + nx);
@@ -129,7 +129,7 @@ namespace light
 				}
 				else
 				{
-					next = v + 1;
+					next = bled + 1;
 					if (next >= bleed || (*m != 0 && *m <= next + 1))
 						continue;
 					*m = (byte) (next + 1);
@@ -147,8 +147,8 @@ namespace light
 				{
 					byte m = mask[py * w + px];
 					float weight = m > 1 ? 1 - (m - 1) / bleed : m;
-					for (int ny = Math.Max(0, py - k); weight < 1 && ny <= Math.Min(h - 1, py + k); ny++)
-						for (int nx = Math.Max(0, px - k); nx <= Math.Min(w - 1, px + k); nx++)
+					for (int ny = Math.Max(0, py - reach); weight < 1 && ny <= Math.Min(h - 1, py + reach); ny++)
+						for (int nx = Math.Max(0, px - reach); nx <= Math.Min(w - 1, px + reach); nx++)
 							if (mask[ny * w + nx] == 1)
 								weight = 1;
 					if (weight > 0)

@@ -67,7 +67,7 @@ namespace light
         // Each pixel of the bounding box takes the source pixel that turns onto its centre
         public unsafe RawLayer* perform(RawLayer* l)
         {
-            double a = anglescroll.Value * Math.PI / 180, cos = Math.Cos(a), sin = Math.Sin(a);
+            double angle = anglescroll.Value * Math.PI / 180, cos = Math.Cos(angle), sin = Math.Sin(angle);
             int w = l->width_, h = l->height_;
             int nw = (int)Math.Round(Math.Abs(w * cos) + Math.Abs(h * sin));
             int nh = (int)Math.Round(Math.Abs(w * sin) + Math.Abs(h * cos));
