@@ -323,7 +323,7 @@ namespace light
         unsafe public PaintingTool(Control parent, string name)
             : base(parent, name)
         {
-            bool ret = false;
+            bool constructed = false;
             try
             {
                 InitializeComponent();
@@ -331,11 +331,11 @@ namespace light
                 this.donesize_ = 0;
                 this.random_ = null;
                 this.media_ = null;
-                ret = true;
+                constructed = true;
             }
             finally
             {
-                if (ret == false)
+                if (constructed == false)
                     base.Dispose(true);
             }
         }

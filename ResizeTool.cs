@@ -139,9 +139,9 @@ namespace light
             if (percenttext.getFloatValue() == percent_)
                 return;
             percent_ = percenttext.getFloatValue();
-            float p = percent_ / 100;
-            widthtext.setIntValue((int)Math.Round(size_.Width * p));
-            heighttext.setIntValue((int)Math.Round(size_.Height * p));
+            float scale = percent_ / 100;
+            widthtext.setIntValue((int)Math.Round(size_.Width * scale));
+            heighttext.setIntValue((int)Math.Round(size_.Height * scale));
         }
 
         void okbutton_Click(object sender, EventArgs e)

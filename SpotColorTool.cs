@@ -23,15 +23,15 @@ namespace light
         public SpotColorTool(Control parent, string name)
             : base(parent, name)
         {
-            bool ret = false;
+            bool constructed = false;
             try
             {
                 InitializeComponent();
-                ret = true;
+                constructed = true;
             }
             finally
             {
-                if (ret == false)
+                if (constructed == false)
                     base.Dispose(true);
             }
         }
