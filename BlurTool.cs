@@ -12,7 +12,7 @@ namespace light
 		}
 		public abstract double blurFactor( double xoff, double yoff, double radius );
 
-		private void rg() { }
+		private void FREEOBJ() { }
 
         #region IDisposable Members
 
@@ -77,7 +77,7 @@ namespace light
 		/// Required method for Designer support - do not modify
 		/// the contents of this method with the code editor.
 		/// </summary>
-		private void rh()
+		private void FREEOBJ()
 		{
 		}
 
@@ -357,7 +357,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void ri() { }
+		private void FREEOBJ() { }
 	}
 
 	class CircleBlur : BlurFunction {
@@ -382,7 +382,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void rj() { }
+		private void FREEOBJ() { }
 	}
 
 	class GaussianBlur : BlurFunction {
@@ -403,7 +403,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void rk() { }
+		private void FREEOBJ() { }
 	}
 
 	class FuzzBlur : BlurFunction {
@@ -426,7 +426,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void rl() { }
+		private void FREEOBJ() { }
 	}
 
 }

@@ -38,7 +38,7 @@ namespace light
 			}
 		}
 		
-		void sc()
+		void FREEOBJ()
 		{
 		}
 		
