@@ -12,7 +12,7 @@ namespace light
 		}
 		public abstract double blurFactor( double xoff, double yoff, double radius );
 
-		private void FREEOBJ() { }
+		private void Cleanup() { }
 
         #region IDisposable Members
 
@@ -77,7 +77,7 @@ namespace light
 		/// Required method for Designer support - do not modify
 		/// the contents of this method with the code editor.
 		/// </summary>
-		private void FREEOBJ()
+		private void Cleanup()
 		{
 		}
 
@@ -357,7 +357,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void FREEOBJ() { }
+		private void Cleanup() { }
 	}
 
 	class CircleBlur : BlurFunction {
@@ -382,7 +382,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void FREEOBJ() { }
+		private void Cleanup() { }
 	}
 
 	class GaussianBlur : BlurFunction {
@@ -403,7 +403,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void FREEOBJ() { }
+		private void Cleanup() { }
 	}
 
 	class FuzzBlur : BlurFunction {
@@ -426,7 +426,7 @@ namespace light
 				base.Dispose( false );
 			}
 		}
-		private void FREEOBJ() { }
+		private void Cleanup() { }
 	}
 
 }

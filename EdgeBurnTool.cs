@@ -38,7 +38,7 @@ namespace light
 			}
 		}
 		
-		void FREEOBJ()
+		void Cleanup()
 		{
 		}
 		

@@ -1387,14 +1387,14 @@ namespace light
 
 		protected void handleToolResult(int result)
 		{
-			if ((result & 1) != 0) {
+			if ((result & MouseTool.MOUSETOOL_REPAINT) != 0) {
 				paint();
 			}
-			if ((result & 2) != 0) {
+			if ((result & MouseTool.MOUSETOOL_RERENDER) != 0) {
 				render();
 			}
-			if ((result & 4) != 0) stats_ = null;
-			if ((result & 4) != 0 && !modified_) {
+			if ((result & MouseTool.MOUSETOOL_MODIFY) != 0) stats_ = null;
+			if ((result & MouseTool.MOUSETOOL_MODIFY) != 0 && !modified_) {
 				modified_ = true;
 				UpdateFormTitle();
 			}

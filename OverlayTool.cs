@@ -168,7 +168,7 @@ namespace light
 			set{select_=value;}
 		}
 
-		void sb() {}
+		void Cleanup() {}
 
 		void InitializeComponent(ImageDatabase imageData)
 		{

@@ -60,7 +60,7 @@ namespace light
 		/// the contents of this method with the code editor.
 		/// </summary>
 
-        private void FREEOBJ()
+        private void Cleanup()
         {
         }
 

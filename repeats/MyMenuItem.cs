@@ -12,7 +12,7 @@ namespace light
 		{
 		}
 
-		void vd()
+		void Cleanup()
 		{
 		}
 
