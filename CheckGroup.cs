@@ -72,8 +72,7 @@ namespace light {
 			this.namelabel.TabIndex = 0;
 			this.namelabel.TabStop = false;
 			this.namelabel.Text = "Name";
-			Size s = this.namelabel.GetPreferredSize(Size.Empty);
-			this.namelabel.Size = s;
+			this.namelabel.Size = this.namelabel.GetPreferredSize(Size.Empty);
 
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
 			this.BorderStyle = BorderStyle.FixedSingle;

@@ -252,18 +252,12 @@ namespace light {
 			Size cboSize = comboBox1.GetPreferredSize(Size.Empty);	// standard height, in given font, of a combobox
 			Size lblSize = label1.GetPreferredSize(Size.Empty);		// height of a label in given font
 			comboBox1.Size = cboSize;
-			Size iconSize = new Size(40, cboSize.Height);
-			dialogbutton.Size = iconSize;
-			Point lblLoc = new Point(3, 3);
-			label1.Location = lblLoc;
-			Point cboLoc = new Point(3, lblSize.Height + 6);
-			comboBox1.Location = cboLoc;
-			Point btnLoc = new Point(comboBox1.Right + 3, comboBox1.Top);
-			dialogbutton.Location = btnLoc;
-			Size lblDlgSize = new Size(dialogbutton.Width + dialogbutton.Right + 3, lblSize.Height);
-			label1.Size = lblDlgSize;
-			Size totalSize = GetPreferredSize(Size.Empty);
-			Size = totalSize;
+			dialogbutton.Size = new Size(40, cboSize.Height);
+			label1.Location = new Point(3, 3);
+			comboBox1.Location = new Point(3, lblSize.Height + 6);
+			dialogbutton.Location = new Point(comboBox1.Right + 3, comboBox1.Top);
+			label1.Size = new Size(dialogbutton.Width + dialogbutton.Right + 3, lblSize.Height);
+			Size = GetPreferredSize(Size.Empty);
 			Paint += new System.Windows.Forms.PaintEventHandler(ColorControl_Paint);
 			SizeChanged += new System.EventHandler(ColorControl_SizeChanged);
 			ResumeLayout(false);
@@ -391,8 +385,7 @@ namespace light {
 			}
 			colDialog.SolidColorOnly = true;
 
-			Color currentColor = SelectedColor;
-			colDialog.Color = currentColor;
+			colDialog.Color = SelectedColor;
 
 			if (colDialog.ShowDialog() == DialogResult.OK) {
 				customColors_ = colDialog.CustomColors;

@@ -389,30 +389,24 @@ namespace light
             desclabel.Size = this.textRows_[0].userlabel_.Size;
             desclabel.Location = new Point(this.textRows_[0].userlabel_.Left, 8);
 
-            Size applysz = applybut.GetPreferredSize(Size.Empty);
-            applybut.Size = applysz;
+            applybut.Size = applybut.GetPreferredSize(Size.Empty);
             applybut.Location = new Point(8, texttop + 8);
 
-            Size savesz = savebut.GetPreferredSize(Size.Empty);
-            savebut.Size = savesz;
+            savebut.Size = savebut.GetPreferredSize(Size.Empty);
             savebut.Location = new Point(applybut.Right + 8, texttop + 8);
 
-            Size loadsz = loadbut.GetPreferredSize(Size.Empty);
-            loadbut.Size = loadsz;
+            loadbut.Size = loadbut.GetPreferredSize(Size.Empty);
             loadbut.Location = new Point(savebut.Right + 8, texttop + 8);
 
-            Size userawsz = userawbut.GetPreferredSize(Size.Empty);
-            userawbut.Size = userawsz;
+            userawbut.Size = userawbut.GetPreferredSize(Size.Empty);
             userawbut.Location = new Point(loadbut.Right + 8, texttop + 8);
 
-            Size updateleftsz = updateleftcheck.GetPreferredSize(Size.Empty);
-            updateleftcheck.Size = updateleftsz;
+            updateleftcheck.Size = updateleftcheck.GetPreferredSize(Size.Empty);
             updateleftcheck.Height = userawbut.Height;
             updateleftcheck.Location = new Point(userawbut.Right + 8, texttop + 8);
             updateleftcheck.Checked = true;
 
-            Size updaterightsz = updaterightcheck.GetPreferredSize(Size.Empty);
-            updaterightcheck.Size = updaterightsz;
+            updaterightcheck.Size = updaterightcheck.GetPreferredSize(Size.Empty);
             updaterightcheck.Height = userawbut.Height;
             updaterightcheck.Location = new Point(updateleftcheck.Right + 8, texttop + 8);
             updaterightcheck.Checked = true;

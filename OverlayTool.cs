@@ -272,64 +272,45 @@ namespace light
 			Controls.Add(stayinsidecheck);
 			Closed+=new ClosedEventHandler(OverlayTool_Closed);
 
-			Size msize=methodlist.GetPreferredSize(Size.Empty);
-			methodlist.Size=msize;
+			methodlist.Size=methodlist.GetPreferredSize(Size.Empty);
 
-			Size listsize=new Size(methodlist.Height, methodlist.Height);
-			pictview.Size=listsize;
+			pictview.Size=new Size(methodlist.Height, methodlist.Height);
 
 			Size sliderarea=new Size(pictview.Width+methodlist.Width+8, 0);
 
-			Size s1size=pressurescroll.GetPreferredSize(sliderarea);
-			pressurescroll.Size=s1size;
+			pressurescroll.Size=pressurescroll.GetPreferredSize(sliderarea);
 
-			Size s2size=pressurescroll.GetPreferredSize(sliderarea);
-			xstretchscroll.Size=s2size;
+			xstretchscroll.Size=pressurescroll.GetPreferredSize(sliderarea);
 
-			Size s3size=pressurescroll.GetPreferredSize(sliderarea);
-			ystretchscroll.Size=s3size;
+			ystretchscroll.Size=pressurescroll.GetPreferredSize(sliderarea);
 
-			Size b2size=selectbutton.GetPreferredSize(Size.Empty);
-			selectbutton.Size=b2size;
+			selectbutton.Size=selectbutton.GetPreferredSize(Size.Empty);
 
-			Size b1size=pickbutton.GetPreferredSize(Size.Empty);
-			pickbutton.Size=b1size;
+			pickbutton.Size=pickbutton.GetPreferredSize(Size.Empty);
 
-			Size b3size=placebutton.GetPreferredSize(Size.Empty);
-			placebutton.Size=b3size;
+			placebutton.Size=placebutton.GetPreferredSize(Size.Empty);
 
-			Size cbsize=stayinsidecheck.GetPreferredSize(Size.Empty);
-			stayinsidecheck.Size=cbsize;
+			stayinsidecheck.Size=stayinsidecheck.GetPreferredSize(Size.Empty);
 
-			Point picloc=new Point(8, 8);
-			pictview.Location=picloc;
+			pictview.Location=new Point(8, 8);
 
-			Point listloc=new Point(8+pictview.Right, 8);
-			methodlist.Location=listloc;
+			methodlist.Location=new Point(8+pictview.Right, 8);
 
-			Point b2loc=new Point(8, 8+pictview.Bottom);
-			selectbutton.Location=b2loc;
+			selectbutton.Location=new Point(8, 8+pictview.Bottom);
 			
-			Point b1loc=new Point(8+selectbutton.Right, selectbutton.Top);
-			pickbutton.Location=b1loc;
+			pickbutton.Location=new Point(8+selectbutton.Right, selectbutton.Top);
 
-			Point b3loc=new Point(8+pickbutton.Right, pickbutton.Top);
-			placebutton.Location=b3loc;
+			placebutton.Location=new Point(8+pickbutton.Right, pickbutton.Top);
 
-			Point cloc=new Point(8+placebutton.Right, pickbutton.Top);
-			stayinsidecheck.Location=cloc;
+			stayinsidecheck.Location=new Point(8+placebutton.Right, pickbutton.Top);
 
-			Point s1loc=new Point(8, 8+pickbutton.Bottom);
-			pressurescroll.Location=s1loc;
+			pressurescroll.Location=new Point(8, 8+pickbutton.Bottom);
 
-			Point s2loc=new Point(8, 8+pressurescroll.Bottom);
-			xstretchscroll.Location=s2loc;
+			xstretchscroll.Location=new Point(8, 8+pressurescroll.Bottom);
 
-			Point s3loc=new Point(8, 8+xstretchscroll.Bottom);
-			ystretchscroll.Location=s3loc;
+			ystretchscroll.Location=new Point(8, 8+xstretchscroll.Bottom);
 
-			Size fsize=new Size(8+ystretchscroll.Right, 8+ystretchscroll.Bottom);
-			Size=fsize;
+			Size=new Size(8+ystretchscroll.Right, 8+ystretchscroll.Bottom);
 			MinimumSize=Size;
 			MaximumSize=Size;
 

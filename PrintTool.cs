@@ -39,10 +39,8 @@ namespace light {
                 comps_ = new PrintLayoutComponent[s.Length];
                 for (i = 0; i < s.Length; ++i) {
                     comps_[i] = new PrintLayoutComponent();
-                    Size sz = srcs_[i].GetImageSize(imageData_, false);
-                    comps_[i].origsize_ = sz;
-                    Size cs = srcs_[i].GetImageSize(imageData_, true);
-                    comps_[i].cropsize_ = cs;
+                    comps_[i].origsize_ = srcs_[i].GetImageSize(imageData_, false);
+                    comps_[i].cropsize_ = srcs_[i].GetImageSize(imageData_, true);
                 }
                 dlg = new PrintLayoutDlg(ps.DefaultPageSettings, comps_);
                 if ((d = dlg.ShowDialog()) == DialogResult.OK) {

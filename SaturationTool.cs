@@ -156,50 +156,32 @@ namespace light
             SizeGripStyle = SizeGripStyle.Hide;
 
             // Two views in upper left corner
-            Point p4 = new Point(8, 8);
-            originalview.Location = p4;
-            Size s4 = new Size(400, 400);
-            originalview.Size = s4;
-            Point p5 = new Point(originalview.Right + 8, 8);
-            resultview.Location = p5;
-            Size s5 = new Size(400, 400);
-            resultview.Size = s5;
+            originalview.Location = new Point(8, 8);
+            originalview.Size = new Size(400, 400);
+            resultview.Location = new Point(originalview.Right + 8, 8);
+            resultview.Size = new Size(400, 400);
             // 2 graphs below
-            Point p7 = new Point(8, originalview.Bottom + 8);
-            methodgraph.Location = p7;
-            Size s7 = new Size(300, 300);
-            methodgraph.Size = s7;
-            Point p6 = new Point(methodgraph.Right + 8, methodgraph.Top);
-            resultgraph.Location = p6;
-            Size s6 = new Size(300, 300);
-            resultgraph.Size = s6;
+            methodgraph.Location = new Point(8, originalview.Bottom + 8);
+            methodgraph.Size = new Size(300, 300);
+            resultgraph.Location = new Point(methodgraph.Right + 8, methodgraph.Top);
+            resultgraph.Size = new Size(300, 300);
             // method list to right of graphs
-            Point p1 = new Point(resultgraph.Right + 8, methodgraph.Top);
-            methodlist.Location = p1;
-            Size s1 = methodlist.GetPreferredSize(Size.Empty);
-            methodlist.Size = s1;
-            Point p2 = new Point(methodlist.Left, methodlist.Bottom + 8);
-            protectbutton.Location = p2;
+            methodlist.Location = new Point(resultgraph.Right + 8, methodgraph.Top);
+            methodlist.Size = methodlist.GetPreferredSize(Size.Empty);
+            protectbutton.Location = new Point(methodlist.Left, methodlist.Bottom + 8);
             // slider below graphs
-            Point p8 = new Point(originalview.Left, methodgraph.Bottom + 8);
-            parameterscroll.Location = p8;
+            parameterscroll.Location = new Point(originalview.Left, methodgraph.Bottom + 8);
             Size s8 = new Size(resultview.Right - originalview.Left, 0);
-            Size s2 = parameterscroll.GetPreferredSize(s8);
-            parameterscroll.Size = s2;
+            parameterscroll.Size = parameterscroll.GetPreferredSize(s8);
             // buttons below the slider
-            Point p10 = new Point(originalview.Left, parameterscroll.Bottom + 8);
-            okbutton.Location = p10;
+            okbutton.Location = new Point(originalview.Left, parameterscroll.Bottom + 8);
             okbutton.Size = MyStyle.BigButtonSize;
-            Point p9 = new Point(parameterscroll.Right - MyStyle.BigButtonSize.Width, parameterscroll.Bottom + 8);
-            cancelbutton.Location = p9;
+            cancelbutton.Location = new Point(parameterscroll.Right - MyStyle.BigButtonSize.Width, parameterscroll.Bottom + 8);
             cancelbutton.Size = MyStyle.BigButtonSize;
             // Dialog occupies only as much space as contains stuff
-            Size s9 = new Size(parameterscroll.Right + 8, okbutton.Bottom + 8);
-            ClientSize = s9;
-            Size s3 = Size;
-            MinimumSize = s3;
-            Size s10 = Size;
-            MaximumSize = s10;
+            ClientSize = new Size(parameterscroll.Right + 8, okbutton.Bottom + 8);
+            MinimumSize = Size;
+            MaximumSize = Size;
             methodlist.ResumeLayout(false);
             methodlist.PerformLayout();
             ResumeLayout(false);

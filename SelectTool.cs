@@ -290,8 +290,7 @@ namespace light
 	sizeheight.Location = new Point(sizewidth.Right + 8, sizelabel.Top);
 
 	constraingroup.Location = new Point(8, sizeheight.Bottom + 8);
-	Size constrainsize = constraingroup.GetPreferredSize(new Size(300, 50));
-	constraingroup.Size = constrainsize;
+	constraingroup.Size = constraingroup.GetPreferredSize(new Size(300, 50));
 
 	cropbutton.Location = new Point(8, constraingroup.Bottom + 8);
 	copybutton.Location = new Point(cropbutton.Right + 8, cropbutton.Top);

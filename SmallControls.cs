@@ -93,8 +93,7 @@ namespace light
       namelabel.TabIndex = 0;
       namelabel.TabStop = false;
       namelabel.Text = "Name";
-      Size namelabelSize = namelabel.GetPreferredSize(Size.Empty);
-      namelabel.Size = namelabelSize;
+      namelabel.Size = namelabel.GetPreferredSize(Size.Empty);
 
       // 
       // this
@@ -143,8 +142,7 @@ namespace light
     protected override void OnLayout(LayoutEventArgs levent)
     {
       // set minimum size needed
-      Size name = namelabel.GetPreferredSize(Size.Empty);
-      namelabel.Size = name;
+      namelabel.Size = namelabel.GetPreferredSize(Size.Empty);
       namelabel.Location = new Point(3, 3);
 
       if (radios.Length > 0)
@@ -159,8 +157,7 @@ namespace light
 
         if (i < rr.Length) { do {
           RadioButton r = rr[i];
-          Size s = r.GetPreferredSize(Size.Empty);
-          r.Size = s;
+          r.Size = r.GetPreferredSize(Size.Empty);
           rp.Y = l * hx + namelabel.Height + 6;
           r.Location = rp;
           l += 1;

@@ -135,51 +135,34 @@ namespace light
             SizeGripStyle = SizeGripStyle.Hide;
 
             // View in upper left corner
-            Point p5 = new Point(8, 8);
-            originalview.Location = p5;
-            Size s5 = new Size(400, 400);
-            originalview.Size = s5;
+            originalview.Location = new Point(8, 8);
+            originalview.Size = new Size(400, 400);
             // Test pattern underneath
-            Point p6 = new Point(originalview.Left, originalview.Bottom + 8);
-            originalpattern.Location = p6;
-            Size s6 = new Size(300, 200);
-            originalpattern.Size = s6;
+            originalpattern.Location = new Point(originalview.Left, originalview.Bottom + 8);
+            originalpattern.Size = new Size(300, 200);
             // View to the right
-            Point p4 = new Point(originalview.Right + 8, 8);
-            resultview.Location = p4;
-            Size s7 = new Size(400, 400);
-            resultview.Size = s7;
+            resultview.Location = new Point(originalview.Right + 8, 8);
+            resultview.Size = new Size(400, 400);
             // Test pattern underneath
-            Point p7 = new Point(resultview.Right - 300, resultview.Bottom + 8);
-            resultpattern.Location = p7;
-            Size ss7 = new Size(300, 200);
-            resultpattern.Size = ss7;
+            resultpattern.Location = new Point(resultview.Right - 300, resultview.Bottom + 8);
+            resultpattern.Size = new Size(300, 200);
             // Radiogroup above test patterns, centered between views
-            Size rs2 = methodlist.GetPreferredSize(Size.Empty);
-            methodlist.Size = rs2;
+            methodlist.Size = methodlist.GetPreferredSize(Size.Empty);
             int right1 = resultview.Right - 8;
-            Point rp2 = new Point((right1 - methodlist.Width) / 2 + 8, originalpattern.Top);
-            methodlist.Location = rp2;
+            methodlist.Location = new Point((right1 - methodlist.Width) / 2 + 8, originalpattern.Top);
             // Control underneath radio group
-            Point p3 = new Point(originalview.Left, methodlist.Bottom + 8);
-            parameterscroll.Location = p3;
+            parameterscroll.Location = new Point(originalview.Left, methodlist.Bottom + 8);
             Size s4 = new Size(resultview.Right - originalview.Left, 0);
-            Size s3 = parameterscroll.GetPreferredSize(s4);
-            parameterscroll.Size = s3;
+            parameterscroll.Size = parameterscroll.GetPreferredSize(s4);
             // Ok and cancel buttons below that
             okbutton.Size = MyStyle.BigButtonSize;
-            Point p1 = new Point(originalview.Left, parameterscroll.Bottom + 8);
-            okbutton.Location = p1;
+            okbutton.Location = new Point(originalview.Left, parameterscroll.Bottom + 8);
             cancelbutton.Size = MyStyle.BigButtonSize;
-            Point p2 = new Point(resultview.Right - MyStyle.BigButtonSize.Width, parameterscroll.Bottom + 8);
-            cancelbutton.Location = p2;
+            cancelbutton.Location = new Point(resultview.Right - MyStyle.BigButtonSize.Width, parameterscroll.Bottom + 8);
             // Dialog same size as contents
-            Size s1 = new Size(cancelbutton.Right + 8, cancelbutton.Bottom + 8);
-            ClientSize = s1;
-            Size s = Size;
-            MinimumSize = s;
-            Size s8 = Size;
-            MaximumSize = s8;
+            ClientSize = new Size(cancelbutton.Right + 8, cancelbutton.Bottom + 8);
+            MinimumSize = Size;
+            MaximumSize = Size;
 
             ResumeLayout(false);
             PerformLayout();
