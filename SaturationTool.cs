@@ -171,8 +171,7 @@ namespace light
             protectbutton.Location = new Point(methodlist.Left, methodlist.Bottom + 8);
             // slider below graphs
             parameterscroll.Location = new Point(originalview.Left, methodgraph.Bottom + 8);
-            Size s8 = new Size(resultview.Right - originalview.Left, 0);
-            parameterscroll.Size = parameterscroll.GetPreferredSize(s8);
+            parameterscroll.Size = parameterscroll.GetPreferredSize(new Size(resultview.Right - originalview.Left, 0));
             // buttons below the slider
             okbutton.Location = new Point(originalview.Left, parameterscroll.Bottom + 8);
             okbutton.Size = MyStyle.BigButtonSize;

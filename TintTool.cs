@@ -148,12 +148,10 @@ namespace light
             resultpattern.Size = new Size(300, 200);
             // Radiogroup above test patterns, centered between views
             methodlist.Size = methodlist.GetPreferredSize(Size.Empty);
-            int right1 = resultview.Right - 8;
-            methodlist.Location = new Point((right1 - methodlist.Width) / 2 + 8, originalpattern.Top);
+            methodlist.Location = new Point((resultview.Right - 8 - methodlist.Width) / 2 + 8, originalpattern.Top);
             // Control underneath radio group
             parameterscroll.Location = new Point(originalview.Left, methodlist.Bottom + 8);
-            Size s4 = new Size(resultview.Right - originalview.Left, 0);
-            parameterscroll.Size = parameterscroll.GetPreferredSize(s4);
+            parameterscroll.Size = parameterscroll.GetPreferredSize(new Size(resultview.Right - originalview.Left, 0));
             // Ok and cancel buttons below that
             okbutton.Size = MyStyle.BigButtonSize;
             okbutton.Location = new Point(originalview.Left, parameterscroll.Bottom + 8);
