@@ -42,23 +42,23 @@ partial class PrintTool : System.IDisposable
 		pdialog.Document = doc;
 		if (pdialog.ShowDialog() == DialogResult.OK)
 		{
-			var ds = this.doc_.PrinterSettings;
-			var l = this.srcs_;
-			this.comps_ = new PrintLayoutComponent[l.Length];
-			int l1 = 0;
-			if (0 < l.Length)
+			var ps = this.doc_.PrinterSettings;
+			var srcs = this.srcs_;
+			this.comps_ = new PrintLayoutComponent[srcs.Length];
+			int i = 0;
+			if (0 < srcs.Length)
 			{
 				do
 				{
-					this.comps_[l1] = new PrintLayoutComponent();
-					var sz = this.srcs_[l1].GetImageSize(this.imageData_, false);
-					this.comps_[l1].origsize_ = sz;
-					sz = this.srcs_[l1].GetImageSize(this.imageData_, true);
-					this.comps_[l1].cropsize_ = sz;
-					l1 = l1 + 1;
-				} while (l1 < l.Length);
+					this.comps_[i] = new PrintLayoutComponent();
+					var sz = this.srcs_[i].GetImageSize(this.imageData_, false);
+					this.comps_[i].origsize_ = sz;
+					sz = this.srcs_[i].GetImageSize(this.imageData_, true);
+					this.comps_[i].cropsize_ = sz;
+					i = i + 1;
+				} while (i < srcs.Length);
 			}
-			var pdlg = new PrintLayoutDlg(ds.DefaultPageSettings, comps_);
+			var pdlg = new PrintLayoutDlg(ps.DefaultPageSettings, comps_);
 			if (pdlg.ShowDialog() == DialogResult.OK)
 			{
 				this.crop_ = pdlg.Crop;
