@@ -97,53 +97,53 @@ public partial class ImageDatabase : System.Collections.Generic.Dictionary<strin
 			drive = filename.Substring(0, 2).ToLower();
 			filename = filename.Substring(2);
 		}
-		int l1 = filename.Length;
-		while (l1 != 0)
+		int i = filename.Length;
+		while (i != 0)
 		{
-			if (filename[l1 - 1] == '/' || filename[l1 - 1] == '\\')
+			if (filename[i - 1] == '/' || filename[i - 1] == '\\')
 			break;
-			l1--;
+			i--;
 		}
 		string dir;
-		string s3;
-		if (l1 == 0)
+		string name;
+		if (i == 0)
 		{
 			dir = "\\";
-			s3 = filename;
+			name = filename;
 		}
 		else
 		{
-			if (l1 == 1)
+			if (i == 1)
 			dir = "\\";
 			else
-			dir = filename.Substring(0, l1 - 1);
-			s3 = filename.Substring(l1);
+			dir = filename.Substring(0, i - 1);
+			name = filename.Substring(i);
 		}
 		if (drive != null)
 		dir = drive + dir;
 		dir = NormalizeDirectory(dir);
 		if (dir == null)
 		return null;
-		int l2 = s3.Length;
-		if (l2 > 0)
+		int j = name.Length;
+		if (j > 0)
 		{
-			while (l2 > 0)
+			while (j > 0)
 			{
-				int i = l2 - 1;
-				if (s3[i] == '.')
+				int k = j - 1;
+				if (name[k] == '.')
 				{
-					s3 = s3.Substring(0, l2) + s3.Substring(l2).ToLower();
+					name = name.Substring(0, j) + name.Substring(j).ToLower();
 					break;
 				}
-				l2 = i;
+				j = k;
 			}
 		}
-		string s;
+		string normal;
 		if (dir[dir.Length - 1] == '\\')
-		s = dir + s3;
+		normal = dir + name;
 		else
-		s = dir + "\\" + s3;
-		return s;
+		normal = dir + "\\" + name;
+		return normal;
 	}
 	
 	
