@@ -895,35 +895,35 @@ namespace light
 		protected bool CanAdd(MeshLine[] mesh, int meshlen, MeshLine newline)
 		{
 			var dests = dests_;
-			var pt2 = dests[newline.start_];
-			var pt1 = dests[newline.end_];
-			if(pt1 == pt2)
+			var start = dests[newline.start_];
+			var end = dests[newline.end_];
+			if(end == start)
 					return false;
-			PointF pt3, pt4;
+			PointF lineend, linestart;
 			for(int i = 0; i < meshlen; ++i)
 			{
 				MeshLine line = mesh[i];
 				dests = dests_;
-				pt4 = dests[line.start_];
-				pt3 = dests[line.end_];
-				if(pt4 == pt2) {
-					if(SharpAngle(pt4, pt3, pt1))
+				linestart = dests[line.start_];
+				lineend = dests[line.end_];
+				if(linestart == start) {
+					if(SharpAngle(linestart, lineend, end))
 							return false;
 				}
-				else if(pt3 == pt2) {
-					if(SharpAngle(pt3, pt4, pt1))
+				else if(lineend == start) {
+					if(SharpAngle(lineend, linestart, end))
 							return false;
 				}
-				else if(pt4 == pt1) {
-					if(SharpAngle(pt4, pt3, pt2))
+				else if(linestart == end) {
+					if(SharpAngle(linestart, lineend, start))
 							return false;
 				}
-				else if(pt3 == pt1) {
-					if(SharpAngle(pt3, pt4, pt2))
+				else if(lineend == end) {
+					if(SharpAngle(lineend, linestart, start))
 							return false;
 				}
 				else {
-					if(LinesCross(pt4, pt3, pt2, pt1))
+					if(LinesCross(linestart, lineend, start, end))
 							return false;
 				}
 			}
@@ -962,45 +962,45 @@ namespace light
 					float ex = ux*e2.X + uy*e2.Y + ox;
 					float ey = ux*e2.Y - uy*e2.X + oy;
 					float xdiff = ex - sx, ydiff = ey - sy;
-					float val = sy*ydiff;
-					float b;
+					float ydot = sy*ydiff;
+					float frac;
 					{
-						var numer = -(sx*xdiff + val);
+						var numer = -(sx*xdiff + ydot);
 						var denom = (ydiff*ydiff + xdiff*xdiff);
-						b = numer/denom;
+						frac = numer/denom;
 					}
-					if(b < 0.0f)
-						b = 0.0f;
-					else if(b > 1.0f)
-						b = 1.0f;
-					float ix = b*xdiff + sx;
-					float iy = b*ydiff + sy;
+					if(frac < 0.0f)
+						frac = 0.0f;
+					else if(frac > 1.0f)
+						frac = 1.0f;
+					float ix = frac*xdiff + sx;
+					float iy = frac*ydiff + sy;
 					if(iy*iy + ix*ix < 0.0025000002f)
 							return true;
 					{
-						var numer = -((sx - 1.0f)*xdiff + val);
+						var numer = -((sx - 1.0f)*xdiff + ydot);
 						var denom = (ydiff*ydiff + xdiff*xdiff);
-						b = numer/denom;
+						frac = numer/denom;
 					}
-					if(b < 0.0f)
-						b = 0.0f;
-					else if(b > 1.0f)
-						b = 1.0f;
-					ix = b*xdiff + sx;
-					iy = b*ydiff + sy;
+					if(frac < 0.0f)
+						frac = 0.0f;
+					else if(frac > 1.0f)
+						frac = 1.0f;
+					ix = frac*xdiff + sx;
+					iy = frac*ydiff + sy;
 					float ixminus1 = ix - 1.0f;
 					if(ixminus1*ixminus1 + iy*iy < 0.0025000002f)
 							return true;
 					if(ydiff != 0.0f)
-							b = -(sy/ydiff);
+							frac = -(sy/ydiff);
 					else
-							b = -(sx/xdiff);
-					if(b < 0.0f)
-						b = 0.0f;
-					else if(b > 1.0f)
-						b = 1.0f;
-					ix = b*xdiff + sx;
-					iy = b*ydiff + sy;
+							frac = -(sx/xdiff);
+					if(frac < 0.0f)
+						frac = 0.0f;
+					else if(frac > 1.0f)
+						frac = 1.0f;
+					ix = frac*xdiff + sx;
+					iy = frac*ydiff + sy;
 					if(ix >= 0.0f && ix <= 1.0f && iy*iy < 0.0025000002f)
 							return true;
 					if(times == 1)
