@@ -35,20 +35,19 @@ namespace light
             // name width / height
             Size sname = namelabel.GetPreferredSize(Size.Empty);
 
-            Size srcontrib = MaxRadioSize();
+            Size radiosize = MaxRadioSize();
 
             var width = sname.Width +6; // at least name label
-            var w = (srcontrib.Width + 3) * ActualColumnCount + 3; // borders/spaces
+            var w = (radiosize.Width + 3) * ActualColumnCount + 3; // borders/spaces
             if (w > width) width = w;
 
-            var height2 = (srcontrib.Height + 3) * ActualRowCount; // radios
+            var height2 = (radiosize.Height + 3) * ActualRowCount; // radios
             var height = sname.Height + height2 + 6; //label, border, margin
 
             if (width < proposedSize.Width && proposedSize.Width != Int32.MaxValue) width = proposedSize.Width;
             if (height < proposedSize.Height && proposedSize.Height != Int32.MaxValue) height = proposedSize.Height;
 
-            var size = new Size(width, height);
-            return size;
+            return new Size(width, height);
         }
 
         public override Size MinimumSize
@@ -61,10 +60,10 @@ namespace light
 
         protected void radio_CheckedChanged(object sender, EventArgs e)
         {
-            int v = SelectedIndex;
-            if (v != lastselected_)
+            int sel = SelectedIndex;
+            if (sel != lastselected_)
             {
-                lastselected_ = v;
+                lastselected_ = sel;
                 if (selectedChanged_ != null) selectedChanged_(this, new EventArgs());
             }
         }
@@ -82,8 +81,7 @@ namespace light
             namelabel.TabIndex = 0;
             namelabel.TabStop = false;
             namelabel.Text = "Name";
-            var size = namelabel.GetPreferredSize(Size.Empty);
-            namelabel.Size = size;
+            namelabel.Size = namelabel.GetPreferredSize(Size.Empty);
 
             // 
             // myradiogroup
@@ -116,22 +114,18 @@ namespace light
                     if (s.Width > w) w = s.Width;
                     if (s.Height > h) h = s.Height;
                 }
-                var sm = new Size(w, h);
-                return sm;
+                return new Size(w, h);
             }
             else
             {
-                var zero = new Size(0, 0);
-                return zero;
+                return new Size(0, 0);
             }
         }
 
         protected override void OnLayout(LayoutEventArgs levent)
         {
-            var sname = namelabel.GetPreferredSize(Size.Empty);
-            namelabel.Size = sname;
-            var lp = new Point(3,3);
-            namelabel.Location = lp;
+            namelabel.Size = namelabel.GetPreferredSize(Size.Empty);
+            namelabel.Location = new Point(3,3);
 
             // setup buttons
             if (radios.Length > 0)
@@ -140,19 +134,17 @@ namespace light
                 int height = (this.Height - 6 - namelabel.Height) / ActualRowCount;
 
                 int row = 0;
-                int xx = 3;
+                int x = 3;
                 foreach (var r in radios)
                 {
-                    var s = r.GetPreferredSize(Size.Empty);
-                    r.Size = s;
-                    var p = new Point(xx, namelabel.Height + row * height + 6);
-                    r.Location = p;
+                    r.Size = r.GetPreferredSize(Size.Empty);
+                    r.Location = new Point(x, namelabel.Height + row * height + 6);
 
                     row = row + 1;
                     if (row == rowcount_)
                     {
                         row = 0;
-                        xx = xx + width;
+                        x = x + width;
                     }
                 }
             }
@@ -199,13 +191,13 @@ namespace light
             get
             {
                 var rr = radios;
-                int l = rr.Length;
-                var v = new string[l];
-                for (int i = 0; i < l; i++)
+                int count = rr.Length;
+                var choices = new string[count];
+                for (int i = 0; i < count; i++)
                 {
-                    v[i] = rr[i].Text;
+                    choices[i] = rr[i].Text;
                 }
-                return v;
+                return choices;
             }
             set
             {
@@ -224,13 +216,10 @@ namespace light
                     r.TabIndex = i;
                     r.TabStop = true;
                     r.Font = small;
-                    Color c = ForeColor;
-                    r.ForeColor = c;
-                    c = BackColor;
-                    r.BackColor = c;
+                    r.ForeColor = ForeColor;
+                    r.BackColor = BackColor;
                     r.Text = value[i];
-                    var s = r.GetPreferredSize(Size.Empty);
-                    r.Size = s;
+                    r.Size = r.GetPreferredSize(Size.Empty);
                     r.CheckedChanged += new EventHandler(radio_CheckedChanged);
                     radios[i] = r;
                 }
@@ -314,8 +303,8 @@ namespace light
         {
             get
             {
-                int l = radios.Length, rc = rowcount_;
-                return (l > rc) ? rc : l;
+                int count = radios.Length, rows = rowcount_;
+                return (count > rows) ? rows : count;
             }
         }
 
@@ -323,8 +312,8 @@ namespace light
         {
             get
             {
-                int rc = rowcount_;
-                return (radios.Length + rc - 1) / rc;
+                int rows = rowcount_;
+                return (radios.Length + rows - 1) / rows;
             }
         }
 
