@@ -125,7 +125,7 @@ public abstract class MouseTool : FocusableControl
 		cando = 1;
 		else
 		cando = 0;
-		return (byte)cando != 0;
+		return cando != 0;
 	}
 	
 	

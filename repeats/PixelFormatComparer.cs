@@ -21,9 +21,7 @@ namespace light
 
 		public override string ToString()
 		{
-		int	pf=v_;
-
-			switch(pf)
+			switch(v_)
 		{
 		case	(int)PixelFormat.Format1bppIndexed:	return "1bppIndexed";
 		case	(int)PixelFormat.Format4bppIndexed:	return "4bppIndexed";

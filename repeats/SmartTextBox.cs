@@ -142,8 +142,7 @@ namespace light
             try
             {
                 goodtext_ = null;
-                Color c = Color.White;
-                this.BackColor = c;
+                this.BackColor = Color.White;
                 ok = true;
             }
             finally { if (!ok) base.Dispose(true); }
@@ -262,8 +261,7 @@ namespace light
             }
             else
             {
-                Color c = Color.White;
-                this.BackColor = c;
+                this.BackColor = Color.White;
                 resettimer_.Dispose();
                 resettimer_ = null;
             }
@@ -301,8 +299,7 @@ namespace light
                 if (s > goodtext_.Length) s = goodtext_.Length;
                 Select(s, 0);
 
-                Color c = Color.Red;
-                this.BackColor = c;
+                this.BackColor = Color.Red;
                 // sleep asynchronously 
                 if (resettimer_ == null)
                     resettimer_ = new Timer(new TimerCallback(ResetBackgroundInvoke), null, 50, -1);
