@@ -67,7 +67,7 @@ namespace light
 
 	protected MyMenuItem growmenu_, shrinkmenu_ ;
 
-	void disposeDatabaseAndTimer()
+	void Cleanup()
 	    {
 		ImageDatabase imageData = imageData_;
 		if (imageData != null)
@@ -2298,7 +2298,7 @@ namespace light
 		    {
 			try
 			    {
-				disposeDatabaseAndTimer();
+				Cleanup();
 			    }
 			finally
 			    {
