@@ -401,11 +401,11 @@ internal class Module1 {
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static void PropertyGetRational(RawLayerProperties* properties, uint index, uint* value1, uint* value2)
+    internal unsafe static void PropertyGetRational(RawLayerProperties* properties, uint index, uint* numerator, uint* denominator)
     {
         uint* value = (uint*)properties->list_[index].value_;
-        *value1 = value[0];
-        *value2 = value[1];
+        *numerator = value[0];
+        *denominator = value[1];
     }
 
     [SuppressUnmanagedCodeSecurity]

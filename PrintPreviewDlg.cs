@@ -159,11 +159,9 @@ namespace light
             }
             for (int l = 0; l < numpages; ++l)
             {
-                Point point = origins[l];
-                Rectangle rectangle = new Rectangle(point.X, point.Y, this.pagewidth_, this.pageheight_);
-                this.graph_.FillRectangle(this.marginbrush_, rectangle);
-                Rectangle rectangle2 = new Rectangle(this.interiorrect_.X + point.X, this.interiorrect_.Y + point.Y, this.interiorrect_.Width, this.interiorrect_.Height);
-                this.graph_.FillRectangle(this.interiorbrush_, rectangle2);
+                Point origin = origins[l];
+                this.graph_.FillRectangle(this.marginbrush_, new Rectangle(origin.X, origin.Y, this.pagewidth_, this.pageheight_));
+                this.graph_.FillRectangle(this.interiorbrush_, new Rectangle(this.interiorrect_.X + origin.X, this.interiorrect_.Y + origin.Y, this.interiorrect_.Width, this.interiorrect_.Height));
                 PrintLayoutComponent[] comps = this.layout_.comps_;
                 for (int m = 0; m < comps.Length; m++)
                 {
@@ -171,9 +169,8 @@ namespace light
                     int destpage = comp.destpage_;
                     if (destpage < numpages)
                     {
-                        Point point2 = origins[destpage];
-                        Rectangle rectangle3 = new Rectangle(point2.X + (int)(comp.destx_ * this.scale_), point2.Y + (int)(comp.desty_ * this.scale_), (int)(comp.destwidth_ * this.scale_), (int)(comp.destheight_ * this.scale_));
-                        this.graph_.FillRectangle(this.imagebrush_, rectangle3);
+                        Point destorigin = origins[destpage];
+                        this.graph_.FillRectangle(this.imagebrush_, new Rectangle(destorigin.X + (int)(comp.destx_ * this.scale_), destorigin.Y + (int)(comp.desty_ * this.scale_), (int)(comp.destwidth_ * this.scale_), (int)(comp.destheight_ * this.scale_)));
                     }
                 }
             }
@@ -184,11 +181,11 @@ namespace light
             base.Close();
         }
 
-        protected override void OnSizeChanged(EventArgs levent)
+        protected override void OnSizeChanged(EventArgs e)
         {
             this.DeleteGraphics();
             base.Invalidate();
-            base.OnSizeChanged(levent);
+            base.OnSizeChanged(e);
         }
 
         [HandleProcessCorruptedStateExceptions]
